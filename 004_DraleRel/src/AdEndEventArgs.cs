@@ -1,0 +1,22 @@
+using System.Runtime.InteropServices;
+using Windows.Foundation;
+using Windows.Foundation.Collections;
+using Windows.UI.Core;
+using DraleRel.DB.Model;
+
+namespace DraleRel
+{
+  [Windows.Foundation.Metadata.VersionAttribute(18022400)]
+  [Windows.Foundation.Metadata.MarshalingBehaviorAttribute(Windows.Foundation.Metadata.MarshalingType.Agile)]
+  [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
+  [Windows.Foundation.Metadata.ActivatableAttribute(typeof(DraleRel.IAdEndEventArgsFactory), 18022400)]
+  public sealed class AdEndEventArgs : global::DraleRel.IAdEndEventArgsClass
+  {
+    /// <summary>
+    /// callToActionClicked tells whether the viewer used the ad's call to action before it ended.
+    /// </summary>
+    public extern AdEndEventArgs([global::System.Runtime.InteropServices.InAttribute()] string id, [global::System.Runtime.InteropServices.InAttribute()] bool callToActionClicked);
+
+    public override extern string ToString();
+  }
+}

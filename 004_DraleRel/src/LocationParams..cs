@@ -1,0 +1,6 @@
+using Windows.Devices.Geolocation;
+using Windows.Devices.Geolocation.Geofencing;
+
+namespace DraleRel
+{
+}
