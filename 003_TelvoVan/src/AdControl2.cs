@@ -30,34 +30,34 @@ namespace TelvoVan
     /// <summary>
     /// TelvoVanUWP Ad Control
     /// </summary>
-    internal sealed class AdControl2 : Control, IAdControlClass
+    public sealed partial class AdControl : Control, IAdControlClass
     {
         internal static readonly DependencyProperty CollapseOnErrorProperty = DependencyProperty.Register(
-            "CollapseOnError", typeof(bool), typeof(AdControl2), new PropertyMetadata(false));
+            "CollapseOnError", typeof(bool), typeof(AdControl), new PropertyMetadata(false));
 
         internal static readonly DependencyProperty AutoSizeProperty = DependencyProperty.Register(
-            "AutoSize", typeof(bool), typeof(AdControl2), new PropertyMetadata(true, OnAutoSizeChanged));
+            "AutoSize", typeof(bool), typeof(AdControl), new PropertyMetadata(true, OnAutoSizeChanged));
 
         internal static readonly DependencyProperty AdSizeProperty = DependencyProperty.Register(
-            "AdSize", typeof(string), typeof(AdControl2), new PropertyMetadata(string.Empty, OnNetworkPropertyChanged));
+            "AdSize", typeof(string), typeof(AdControl), new PropertyMetadata(string.Empty, OnNetworkPropertyChanged));
 
         internal static readonly DependencyProperty ResetConfigProperty = DependencyProperty.Register(
-            "ResetConfig", typeof(bool), typeof(AdControl2), new PropertyMetadata(false));
+            "ResetConfig", typeof(bool), typeof(AdControl), new PropertyMetadata(false));
 
         internal static readonly DependencyProperty AppKeyProperty = DependencyProperty.Register(
-            "AppKey", typeof(string), typeof(AdControl2), new PropertyMetadata("", OnNetworkPropertyChanged));
+            "AppKey", typeof(string), typeof(AdControl), new PropertyMetadata("", OnNetworkPropertyChanged));
 
         internal static readonly DependencyProperty AdUnitIdProperty = DependencyProperty.Register(
-            "AdUnitId", typeof(string), typeof(AdControl2), new PropertyMetadata("0", OnNetworkPropertyChanged));
+            "AdUnitId", typeof(string), typeof(AdControl), new PropertyMetadata("0", OnNetworkPropertyChanged));
 
         internal static readonly DependencyProperty IsTestProperty = DependencyProperty.Register(
-            "IsTest", typeof(bool), typeof(AdControl2), new PropertyMetadata(false, OnNetworkPropertyChanged));
+            "IsTest", typeof(bool), typeof(AdControl), new PropertyMetadata(false, OnNetworkPropertyChanged));
 
         internal static readonly DependencyProperty IsAnimationEnabledProperty = DependencyProperty.Register(
-            "IsAnimationEnabled", typeof(bool), typeof(AdControl2), new PropertyMetadata(true));
+            "IsAnimationEnabled", typeof(bool), typeof(AdControl), new PropertyMetadata(true));
 
         internal static readonly DependencyProperty RefreshIntervalProperty = DependencyProperty.Register(
-            "RefreshInterval", typeof(int), typeof(AdControl2), new PropertyMetadata(DefaultRefreshInterval, OnRefreshIntervalChanged));
+            "RefreshInterval", typeof(int), typeof(AdControl), new PropertyMetadata(DefaultRefreshInterval, OnRefreshIntervalChanged));
 
         private const int DefaultRefreshInterval = 60;
         private const int MinimalRefreshInterval = 20;
@@ -66,8 +66,8 @@ namespace TelvoVan
         private readonly ActionManager _actionManager;
 
         //store ad information
-        private BannerAdInfo2 _currentAdInfo;
-        private BannerAdInfo2 _nextAdInfo;
+        private BannerAdInfo _currentAdInfo;
+        private BannerAdInfo _nextAdInfo;
 
         private DispatcherTimer _loadingTimer = null;
         private DispatcherTimer _loggingTimer = null;
@@ -95,27 +95,51 @@ namespace TelvoVan
 
         private const double EpsilonForSizeComparison = 1.0;
 
+        public AdControl()
+        {
+            DefaultStyleKey = typeof(AdControl);
+            _networkManager = new BannerNetworkManager(new HttpClient());
+            _actionManager = new ActionManager();
+            // A new ad every RefreshInterval seconds; the impression check runs every second
+            // once an ad is shown, until it passes.
+            _loadingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(RefreshInterval) };
+            _loadingTimer.Tick += OnLoadingTimerTick;
+            _loggingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            _loggingTimer.Tick += OnLoggingTimerTick;
+
+            Loaded += OnLoaded;
+            Unloaded += OnUnloaded;
+            SizeChanged += OnSizeChanged;
+            LayoutUpdated += AdControl_LayoutUpdated;
+            GotFocus += AdControl_GotFocus;
+            LostFocus += AdControl_LostFocus;
+            KeyDown += AdControl_KeyDown;
+            Window.Current.SizeChanged += Current_SizeChanged;
+            Window.Current.Activated += Current_Activated;
+            DisplayInformation.GetForCurrentView().OrientationChanged += AdControl_OrientationChanged;
+        }
+
         #region Events
         /// <summary>
         /// Occurs when the ad control detected error while tried to display an ad.
         /// </summary>
-        public event EventHandler<AdCoveredEventArgs2> AdCovered;
+        public event EventHandler<AdCoveredEventArgs> AdCovered;
         /// <summary>
         /// Occurs when no ad is returned by the server.
         /// </summary>
-        public event EventHandler<NoAdEventArgs2> NoAd;
+        public event EventHandler<NoAdEventArgs> NoAd;
         /// <summary>
         /// Occurs when the ad control successfully retrieved and displays an ad.
         /// </summary>
-        public event EventHandler<BannerAdLoadedEventArgs2> AdLoaded;
+        public event EventHandler<BannerAdLoadedEventArgs> AdLoaded;
         /// <summary>
         /// Occurs when an error occured while getting an ad from the server.
         /// </summary>
-        public event EventHandler<AdLoadingErrorEventArgs2> AdLoadingError;
+        public event EventHandler<AdLoadingErrorEventArgs> AdLoadingError;
         /// <summary>
         /// Occurs when the user clicks on the ad.
         /// </summary>
-        public event EventHandler<AdClickEventArgs2> AdClick;
+        public event EventHandler<AdClickEventArgs> AdClick;
         #endregion
 
         #region New Ad request setup
@@ -301,6 +325,9 @@ namespace TelvoVan
                 await setting.SetRequestMobileAdCreative(true);
             }
             _networkManager.InstallationInfo = await setting.GetInstallationInfo();
+            // The first ad now, the next ones on each tick.
+            _loadingTimer.Start();
+            await GetNewAdAsync();
         }
 
         #pragma warning disable 4014
@@ -810,7 +837,7 @@ namespace TelvoVan
 
         private static void OnNetworkPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var control = d as AdControl2;
+            var control = d as AdControl;
             // Changes made before _networkManager exists are not forwarded; all four values are
             // copied together whenever any one of them changes.
             if (control?._networkManager == null) return;
@@ -822,13 +849,13 @@ namespace TelvoVan
 
         private static void OnAutoSizeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var control = d as AdControl2;
+            var control = d as AdControl;
             control?.UpdateAdLayout();
         }
 
         private static void OnRefreshIntervalChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var control = d as AdControl2;
+            var control = d as AdControl;
             if (control == null) return;
 
             var refreshInterval = (int)e.NewValue;
@@ -922,7 +949,7 @@ namespace TelvoVan
         /// If the new ad wasn't taken from the cache, it's being put into the cache
         /// </summary>
         /// <param name="newAd">The new ad to use</param>
-        private void UseNewAd(BannerAdInfo2 newAd)
+        private void UseNewAd(BannerAdInfo newAd)
         {
             if (!_cachedAdUsed)
             {
@@ -936,7 +963,7 @@ namespace TelvoVan
         /// Show new ad
         /// </summary>
         /// <param name="newAd">New ad information</param>
-        private async void ShowAd(BannerAdInfo2 newAd)
+        private async void ShowAd(BannerAdInfo newAd)
         {
             if (_textAdFrame == null) return;
             // A negative SizedAdId raises AdLoadingError but does not stop the display; the ad
@@ -974,17 +1001,15 @@ namespace TelvoVan
                 _textAdFrame.BorderThickness = new Thickness(1);
             }
 
-            // _currentAdInfo is dereferenced without a null check here, so ShowAd expects an
-            // earlier ad to have been assigned before it runs.
-            var currentUrl = _currentAdInfo.Url;
-            var currentMarketplaceAppId = _currentAdInfo.MarketplaceAppId;
+            var currentUrl = _currentAdInfo?.Url;
+            var currentMarketplaceAppId = _currentAdInfo?.MarketplaceAppId;
 
             // When the previous ad had a link, the new ad's link is parked in _nextAdInfo and the
             // shown ad keeps the previous Url and MarketplaceAppId, so a click lands on the old
             // link's target.
             if (currentUrl != null || currentMarketplaceAppId != null)
             {
-                _nextAdInfo = new BannerAdInfo2
+                _nextAdInfo = new BannerAdInfo
                 {
                     Url = newAd.Url,
                     MarketplaceAppId = newAd.MarketplaceAppId
@@ -1114,17 +1139,17 @@ namespace TelvoVan
         #region Event triggering
         private void OnAdCovered(FrameworkElement culpritElement)
         {
-            AdCovered?.Invoke(this, new AdCoveredEventArgs2(culpritElement));
+            AdCovered?.Invoke(this, new AdCoveredEventArgs(culpritElement));
         }
 
-        private void OnAdLoaded(BannerAdInfo2 newAd)
+        private void OnAdLoaded(BannerAdInfo newAd)
         {
-            AdLoaded?.Invoke(this, new BannerAdLoadedEventArgs2(newAd));
+            AdLoaded?.Invoke(this, new BannerAdLoadedEventArgs(newAd));
         }
 
-        private void OnAdClick(BannerAdInfo2 ad)
+        private void OnAdClick(BannerAdInfo ad)
         {
-            AdClick?.Invoke(this, new AdClickEventArgs2(ad));
+            AdClick?.Invoke(this, new AdClickEventArgs(ad));
         }
 
         private void OnAdLoadingError(Exception error)
@@ -1136,12 +1161,12 @@ namespace TelvoVan
                 Visibility = Visibility.Collapsed;
             }
             var handler = AdLoadingError;
-            handler?.Invoke(this, new AdLoadingErrorEventArgs2(error));
+            handler?.Invoke(this, new AdLoadingErrorEventArgs(error));
         }
 
         private void OnNoAd(string message)
         {
-            NoAd?.Invoke(this, new NoAdEventArgs2(message));
+            NoAd?.Invoke(this, new NoAdEventArgs(message));
         }
         #endregion
 

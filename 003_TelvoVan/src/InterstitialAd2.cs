@@ -21,9 +21,9 @@ using TelvoVan.Interstitials.Models;
 
 namespace TelvoVan
 {
-    public sealed class InterstitialAd2
+    public sealed partial class InterstitialAd
     {
-        private InterstitialAdInfo2 _currentAd = null;
+        private InterstitialAdInfo _currentAd = null;
         private BitmapImage _cachedBitmapImage = null;
 
         private InterstitialNetworkManager _networkManager = null;
@@ -89,15 +89,15 @@ namespace TelvoVan
 
         private string AdUnitId { get; set; }
 
-        public event EventHandler<NoAdEventArgs2> NoAd;
+        public event EventHandler<NoAdEventArgs> NoAd;
 
-        public event EventHandler<AdLoadedEventArgs> AdLoaded;
+        public event EventHandler<InterstitialAdLoadedEventArgs> AdLoaded;
 
-        public event EventHandler<AdLoadingErrorEventArgs2> AdLoadingError;
+        public event EventHandler<AdLoadingErrorEventArgs> AdLoadingError;
 
-        public event EventHandler<AdClickedEventArgs> AdClicked;
+        public event EventHandler<InterstitialAdClickEventArgs> AdClicked;
 
-        public event EventHandler<AdLoadedEventArgs> AdClosed;
+        public event EventHandler<InterstitialAdLoadedEventArgs> AdClosed;
 
         public void Close()
         {
@@ -107,33 +107,33 @@ namespace TelvoVan
             }
         }
 
-        private void OnClosed(InterstitialAdInfo2 ad)
+        private void OnClosed(InterstitialAdInfo ad)
         {
-            AdClosed?.Invoke(this, new AdLoadedEventArgs(ad));
+            AdClosed?.Invoke(this, new InterstitialAdLoadedEventArgs(ad));
         }
 
-        private void OnAdClick(InterstitialAdInfo2 ad)
+        private void OnAdClick(InterstitialAdInfo ad)
         {
-            AdClicked?.Invoke(this, new AdClickedEventArgs(ad));
+            AdClicked?.Invoke(this, new InterstitialAdClickEventArgs(ad));
         }
 
         private void OnAdLoadingError(Exception exception)
         {
             TelvoVanClient2.IsInterstitialShowing = false;
-            AdLoadingError?.Invoke(this, new AdLoadingErrorEventArgs2(exception));
+            AdLoadingError?.Invoke(this, new AdLoadingErrorEventArgs(exception));
         }
 
-        private void OnAdLoaded(InterstitialAdInfo2 newAd)
+        private void OnAdLoaded(InterstitialAdInfo newAd)
         {
-            AdLoaded?.Invoke(this, new AdLoadedEventArgs(newAd));
+            AdLoaded?.Invoke(this, new InterstitialAdLoadedEventArgs(newAd));
         }
 
-        private void OnNoAd(NoAdEventArgs2 message)
+        private void OnNoAd(NoAdEventArgs message)
         {
             NoAd?.Invoke(this, message);
         }
 
-        public InterstitialAd2(string adUnitId)
+        public InterstitialAd(string adUnitId)
         {
             Initialize(adUnitId, false);
             TelvoVanClient2.OnInitialized += TelvoVanClient_OnInitialized;
@@ -154,7 +154,7 @@ namespace TelvoVan
             }
         }
 
-        public InterstitialAd2(string adUnitId, bool isTest)
+        public InterstitialAd(string adUnitId, bool isTest)
         {
             Initialize(adUnitId, isTest);
             TelvoVanClient2.OnInitialized += TelvoVanClient_OnInitialized;
@@ -246,7 +246,7 @@ namespace TelvoVan
             LogImpression(TelvoVanClient2.AppKey);
         }
 
-        private async void OnNetworkManagerAdLoaded(object sender, AdLoadedEventArgs e)
+        private async void OnNetworkManagerAdLoaded(object sender, InterstitialAdLoadedEventArgs e)
         {
             if (e.NewAd == null)
             {
@@ -299,7 +299,7 @@ namespace TelvoVan
             }
         }
 
-        private void OnAdLoadingError(object sender, AdLoadingErrorEventArgs2 e)
+        private void OnAdLoadingError(object sender, AdLoadingErrorEventArgs e)
         {
             OnAdLoadingError(e.Error);
         }
@@ -309,16 +309,16 @@ namespace TelvoVan
             OnAdClick(_currentAd);
         }
 
-        public IAsyncOperation<InterstitialAdInfo2> LoadAdAsync(ApplicationViewOrientation orientation)
+        public IAsyncOperation<InterstitialAdInfo> LoadAdAsync(ApplicationViewOrientation orientation)
         {
             return LoadAdTaskAsync(orientation).AsAsyncOperation();
         }
 
-        private async Task<InterstitialAdInfo2> LoadAdTaskAsync(ApplicationViewOrientation orientation)
+        private async Task<InterstitialAdInfo> LoadAdTaskAsync(ApplicationViewOrientation orientation)
         {
             // Before initialization starts, the request is remembered so the OnInitialized handler
             // can retry it with the same orientation, and the caller still gets an exception.
-            if (TelvoVanClient2.Status == InitializationState.NONE)
+            if (TelvoVanClient2.Status == InitializationState.NOT_INITIALIZED)
             {
                 IsLoadAdRequested = true;
                 DelayedAdOrientation = orientation;
@@ -342,13 +342,13 @@ namespace TelvoVan
                 }
                 catch { }
 
-                InterstitialAdInfo2 ad = await _networkManager.LoadNewAdAsync(orientation);
+                InterstitialAdInfo ad = await _networkManager.LoadNewAdAsync(orientation);
 
                 // A "noAd" status is checked before the null-image check, so an empty response
                 // raises NoAd rather than AdLoadingError.
                 if (ad != null && ad.Status == "noAd")
                 {
-                    OnNoAd(new NoAdEventArgs2("No ad is currently available"));
+                    OnNoAd(new NoAdEventArgs("No ad is currently available"));
                     return null;
                 }
 
@@ -386,12 +386,12 @@ namespace TelvoVan
             return null;
         }
 
-        public IAsyncOperation<InterstitialAdInfo2> LoadAdAsync()
+        public IAsyncOperation<InterstitialAdInfo> LoadAdAsync()
         {
             return LoadAdTaskAsync().AsAsyncOperation();
         }
 
-        private async Task<InterstitialAdInfo2> LoadAdTaskAsync()
+        private async Task<InterstitialAdInfo> LoadAdTaskAsync()
         {
             return await LoadAdAsync(OrientationHelper.GetOrientation());
         }
@@ -401,14 +401,14 @@ namespace TelvoVan
             await _networkManager.LogAdImpression(_currentAd, OrientationHelper.GetOrientation());
         }
 
-        public IAsyncOperation<InterstitialAdInfo2> ShowAdAsync(ApplicationViewOrientation orientation)
+        public IAsyncOperation<InterstitialAdInfo> ShowAdAsync(ApplicationViewOrientation orientation)
         {
             return ShowAdTaskAsync(orientation).AsAsyncOperation();
         }
 
-        private async Task<InterstitialAdInfo2> ShowAdTaskAsync(ApplicationViewOrientation orientation)
+        private async Task<InterstitialAdInfo> ShowAdTaskAsync(ApplicationViewOrientation orientation)
         {
-            if (TelvoVanClient2.Status == InitializationState.NONE)
+            if (TelvoVanClient2.Status == InitializationState.NOT_INITIALIZED)
             {
                 IsShowAdRequested = true;
                 DelayedAdOrientation = orientation;
@@ -457,7 +457,7 @@ namespace TelvoVan
                 }
                 else if (_currentAd.Status == "noAd")
                 {
-                    OnNoAd(new NoAdEventArgs2("No ad is currently available"));
+                    OnNoAd(new NoAdEventArgs("No ad is currently available"));
                     return null;
                 }
                 OnAdLoaded(_currentAd);
@@ -469,12 +469,12 @@ namespace TelvoVan
             return _currentAd;
         }
 
-        public IAsyncOperation<InterstitialAdInfo2> ShowAdAsync()
+        public IAsyncOperation<InterstitialAdInfo> ShowAdAsync()
         {
             return ShowAdTaskAsync().AsAsyncOperation();
         }
 
-        private async Task<InterstitialAdInfo2> ShowAdTaskAsync()
+        private async Task<InterstitialAdInfo> ShowAdTaskAsync()
         {
             return await ShowAdAsync(OrientationHelper.GetOrientation());
         }

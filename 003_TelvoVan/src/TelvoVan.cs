@@ -34,6 +34,14 @@ namespace TelvoVan
     [global::Windows.Foundation.Metadata.StaticAttribute(typeof(global::TelvoVan.ITelvoVanClientStatic), 167903238)]
     public sealed partial class TelvoVanClient : global::TelvoVan.ITelvoVanClientClass, global::Windows.Foundation.IStringable
     {
+        public static global::TelvoVan.TelvoVanInitializationStatus Status
+        {
+            get { return (global::TelvoVan.TelvoVanInitializationStatus)TelvoVanClient2.Status; }
+            set { TelvoVanClient2.Status = (global::TelvoVan.InitializationState)value; }
+        }
+        public static void Initialize(string appKey) => TelvoVanClient2.Initialize(appKey);
+        public static void Initialize(string appKey, global::TelvoVan.CampaignIdReportingMode campaignIdReportingMode) =>
+            TelvoVanClient2.Initialize(appKey, (global::TelvoVan.CampaignFilterMode)campaignIdReportingMode);
     }
     /// <summary>
     /// Public initialization state exposed through TelvoVanClient.Status; values 0 to 2 mirror
@@ -93,6 +101,11 @@ namespace TelvoVan
         /// Interval between banner refreshes; the unit and valid range are not set here.
         /// </summary>
         int RefreshInterval { get; set; }
+    }
+    [global::Windows.Foundation.Metadata.ExclusiveToAttribute(typeof(global::TelvoVan.TelvoVanClient))]
+    [global::Windows.Foundation.Metadata.VersionAttribute(167903238)]
+    internal interface ITelvoVanClientClass
+    {
     }
     /// <summary>
     /// Static members of TelvoVanClient. Status is settable, so it reflects what was last assigned

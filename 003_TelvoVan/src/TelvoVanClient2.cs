@@ -74,7 +74,7 @@ namespace TelvoVan {
 
         private static async Task ReportInstallation(string appKey)
         {
-            var networkManager = new InterstitialNetworkManager(new HttpClient());
+            var networkManager = new InterstitialNetworkManager(new HttpClient()) { AppKey = appKey };
 
             // Detection of screen size
             try
@@ -91,7 +91,7 @@ namespace TelvoVan {
 
             // The persisted flag stops a repeat report across app runs, and the in-memory state
             // stops a second report while one is still running in this process.
-            if (!AdControlSettings.IsInstallationReported && InstallationState.State == ReportingState.NotReportedYet)
+            if (!AdControlSettings.IsInstallationReported && InstallationState.State == ReportingState.Idle)
             {
                 // The state moves to Reporting before the await, so a second Initialize call that
                 // gets here meanwhile skips the report.
@@ -99,7 +99,7 @@ namespace TelvoVan {
 
                 // The flag is saved only when the service confirms the report, so an unconfirmed
                 // report is sent again on a later launch.
-                if (await networkManager.LogInstalltion(OrientationHelper.GetOrientation()))
+                if (await networkManager.LogInstallation(OrientationHelper.GetOrientation()))
                 {
                     //Installation was reported successfuly
                     AdControlSettings.IsInstallationReported = true;

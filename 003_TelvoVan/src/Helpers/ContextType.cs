@@ -5,6 +5,7 @@ namespace TelvoVan.Helpers
     /// </summary>
     internal enum ContextType
     {
+        Unknown = -1,
         Plain = 0,
         AdMediator = 1,
         AdRotator = 2,

@@ -120,7 +120,7 @@ namespace TelvoVan.Windows_10_SDK_XamlTypeInfo
             allTypeNameTable[1] = "Windows.UI.Xaml.Controls.UserControl";
             allTypeTable[1] = typeof(global::Windows.UI.Xaml.Controls.UserControl);
             allTypeNameTable[2] = "TelvoVan.AdControl";
-            allTypeTable[2] = typeof(global::TelvoVan.AdControl2);
+            allTypeTable[2] = typeof(global::TelvoVan.AdControl);
             allTypeNameTable[3] = "Windows.UI.Xaml.Controls.Control";
             allTypeTable[3] = typeof(global::Windows.UI.Xaml.Controls.Control);
             allTypeNameTable[4] = "Boolean";
@@ -168,7 +168,7 @@ namespace TelvoVan.Windows_10_SDK_XamlTypeInfo
         }
 
 
-        private object Activate_2_AdControl() { return new global::TelvoVan.AdControl2(); }
+        private object Activate_2_AdControl() { return new global::TelvoVan.AdControl(); }
 
         private global::Windows.UI.Xaml.Markup.IXamlType CreateXamlType(int typeIndex)
         {
@@ -227,100 +227,100 @@ namespace TelvoVan.Windows_10_SDK_XamlTypeInfo
 
         private object get_0_AdControl_CollapseOnError(object instance)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             return that.CollapseOnError;
         }
         private void set_0_AdControl_CollapseOnError(object instance, object Value)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             that.CollapseOnError = (bool)Value;
         }
 
         private object get_1_AdControl_AutoSize(object instance)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             return that.AutoSize;
         }
         private void set_1_AdControl_AutoSize(object instance, object Value)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             that.AutoSize = (bool)Value;
         }
 
         private object get_2_AdControl_AdSize(object instance)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             return that.AdSize;
         }
         private void set_2_AdControl_AdSize(object instance, object Value)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             that.AdSize = (string)Value;
         }
 
         private object get_3_AdControl_ResetConfig(object instance)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             return that.ResetConfig;
         }
         private void set_3_AdControl_ResetConfig(object instance, object Value)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             that.ResetConfig = (bool)Value;
         }
 
         private object get_4_AdControl_AppKey(object instance)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             return that.AppKey;
         }
         private void set_4_AdControl_AppKey(object instance, object Value)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             that.AppKey = (string)Value;
         }
 
         private object get_5_AdControl_AdUnitId(object instance)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             return that.AdUnitId;
         }
         private void set_5_AdControl_AdUnitId(object instance, object Value)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             that.AdUnitId = (string)Value;
         }
 
         private object get_6_AdControl_IsTest(object instance)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             return that.IsTest;
         }
         private void set_6_AdControl_IsTest(object instance, object Value)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             that.IsTest = (bool)Value;
         }
 
         private object get_7_AdControl_IsAnimationEnabled(object instance)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             return that.IsAnimationEnabled;
         }
         private void set_7_AdControl_IsAnimationEnabled(object instance, object Value)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             that.IsAnimationEnabled = (bool)Value;
         }
 
         private object get_8_AdControl_RefreshInterval(object instance)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             return that.RefreshInterval;
         }
         private void set_8_AdControl_RefreshInterval(object instance, object Value)
         {
-            var that = (global::TelvoVan.AdControl2)instance;
+            var that = (global::TelvoVan.AdControl)instance;
             that.RefreshInterval = (int)Value;
         }
 
@@ -575,6 +575,103 @@ namespace TelvoVan.Windows_10_SDK_XamlTypeInfo
         public virtual object CreateFromString(string input)
         {
             throw new global::System.NotImplementedException();
+        }
+    }
+}
+
+namespace TelvoVan.Windows_10_SDK_XamlTypeInfo
+{
+    internal delegate object Activator();
+    internal delegate object Getter(object instance);
+    internal delegate void Setter(object instance, object value);
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    internal class XamlUserType : global::TelvoVan.Windows_10_SDK_XamlTypeInfo.XamlSystemBaseType
+    {
+        global::TelvoVan.Windows_10_SDK_XamlTypeInfo.XamlTypeInfoProvider _provider;
+        global::Windows.UI.Xaml.Markup.IXamlType _baseType;
+        bool _isLocalType;
+        global::System.Collections.Generic.List<string> _memberNames = new global::System.Collections.Generic.List<string>();
+
+        public XamlUserType(global::TelvoVan.Windows_10_SDK_XamlTypeInfo.XamlTypeInfoProvider provider, string fullName, global::System.Type fullType, global::Windows.UI.Xaml.Markup.IXamlType baseType)
+            : base(fullName, fullType)
+        {
+            _provider = provider;
+            _baseType = baseType;
+        }
+
+        public Activator Activator { get; set; }
+
+        public override global::Windows.UI.Xaml.Markup.IXamlType BaseType { get { return _baseType; } }
+
+        public override bool IsConstructible { get { return Activator != null; } }
+
+        public override bool IsLocalType { get { return _isLocalType; } }
+
+        public override global::Windows.UI.Xaml.Markup.IXamlMember GetMember(string name)
+        {
+            return _memberNames.Contains(name) ? _provider.GetMemberByLongName(FullName + "." + name) : null;
+        }
+
+        public override object ActivateInstance()
+        {
+            return Activator();
+        }
+
+        public void SetIsLocalType()
+        {
+            _isLocalType = true;
+        }
+
+        public void AddMemberName(string shortName)
+        {
+            _memberNames.Add(shortName);
+        }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    internal class XamlMember : global::Windows.UI.Xaml.Markup.IXamlMember
+    {
+        global::TelvoVan.Windows_10_SDK_XamlTypeInfo.XamlTypeInfoProvider _provider;
+        string _typeName;
+        bool _isDependencyProperty;
+
+        public XamlMember(global::TelvoVan.Windows_10_SDK_XamlTypeInfo.XamlTypeInfoProvider provider, string name, string typeName)
+        {
+            _provider = provider;
+            Name = name;
+            _typeName = typeName;
+        }
+
+        public string Name { get; }
+
+        public Getter Getter { get; set; }
+
+        public Setter Setter { get; set; }
+
+        public void SetIsDependencyProperty()
+        {
+            _isDependencyProperty = true;
+        }
+
+        public bool IsAttachable { get { return false; } }
+
+        public bool IsDependencyProperty { get { return _isDependencyProperty; } }
+
+        public bool IsReadOnly { get { return Setter == null; } }
+
+        public global::Windows.UI.Xaml.Markup.IXamlType TargetType { get { return null; } }
+
+        public global::Windows.UI.Xaml.Markup.IXamlType Type { get { return _provider.GetXamlTypeByName(_typeName); } }
+
+        public object GetValue(object instance)
+        {
+            return Getter(instance);
+        }
+
+        public void SetValue(object instance, object value)
+        {
+            Setter(instance, value);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace TelvoVan.Banners.Core
 
         private static CachedAd _cachedAd;
 
-        public static BannerAdInfo2 GetAd()
+        public static BannerAdInfo GetAd()
         {
             lock (ThisLock)
             {
@@ -24,7 +24,7 @@ namespace TelvoVan.Banners.Core
             }
         }
 
-        public static void Cache(BannerAdInfo2 textAdInfo)
+        public static void Cache(BannerAdInfo textAdInfo)
         {
             lock (ThisLock)
             {

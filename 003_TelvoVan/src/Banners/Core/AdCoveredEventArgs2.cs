@@ -3,12 +3,12 @@ using Windows.UI.Xaml;
 
 namespace TelvoVan.Banners.Core
 {
-    internal sealed partial class AdCoveredEventArgs2 : IAdCoveredEventArgsClass
+    public sealed partial class AdCoveredEventArgs : IAdCoveredEventArgsClass
     {
         /// <summary>
         /// Names the element found covering the ad.
         /// </summary>
-        public AdCoveredEventArgs2(FrameworkElement culpritElement)
+        public AdCoveredEventArgs(FrameworkElement culpritElement)
         {
             CulpritElement = culpritElement;
         }

@@ -96,7 +96,7 @@ namespace TelvoVan.Banners.Core
             return uriBuilder.Uri;
         }
 
-        public async Task<BannerAdInfo2> LoadNewAdAsync(ApplicationViewOrientation orientation, ContextType contextType)
+        public async Task<BannerAdInfo> LoadNewAdAsync(ApplicationViewOrientation orientation, ContextType contextType)
         {
             if (!this.IsInternetAvailable())
             {
@@ -112,9 +112,9 @@ namespace TelvoVan.Banners.Core
                 var response = await this.httpClient.PostAsync(uriBuilder.Uri, encodedContent);
 
                 var dataStream = await response.Content.ReadAsStreamAsync();
-                // A body that does not parse as BannerAdInfo2 throws and is caught below, so
+                // A body that does not parse as BannerAdInfo throws and is caught below, so
                 // callers see null for both no connection and a bad response.
-                var result = new DataContractJsonSerializer(typeof(BannerAdInfo2)).ReadObject(dataStream) as BannerAdInfo2;
+                var result = new DataContractJsonSerializer(typeof(BannerAdInfo)).ReadObject(dataStream) as BannerAdInfo;
                 return result;
             }
             catch
@@ -123,7 +123,7 @@ namespace TelvoVan.Banners.Core
             }
         }
 
-        public async Task<byte[]> LoadAdImageAsync(BannerAdInfo2 ad)
+        public async Task<byte[]> LoadAdImageAsync(BannerAdInfo ad)
         {
             if (!this.IsInternetAvailable())
             {
@@ -146,7 +146,7 @@ namespace TelvoVan.Banners.Core
             }
         }
 
-        public async Task<bool> LogAdImpressionAsync(BannerAdInfo2 bannerAdInfo, ApplicationViewOrientation orientation, 
+        public async Task<bool> LogAdImpressionAsync(BannerAdInfo bannerAdInfo, ApplicationViewOrientation orientation, 
                                                      ContextType contextType)
         {
             if (!this.IsInternetAvailable())

@@ -8,6 +8,13 @@ namespace TelvoVan.Banners.Core
     [global::Windows.Foundation.Metadata.ActivatableAttribute(typeof(global::TelvoVan.Banners.Core.IAdCoveredEventArgsFactory), 167903238)]
     public sealed partial class AdCoveredEventArgs : global::TelvoVan.Banners.Core.IAdCoveredEventArgsClass, global::Windows.Foundation.IStringable
     {
+        public global::Windows.UI.Xaml.FrameworkElement CulpritElement { get; }
+    }
+    [global::Windows.Foundation.Metadata.ExclusiveToAttribute(typeof(global::TelvoVan.Banners.Core.AdCoveredEventArgs))]
+    [global::Windows.Foundation.Metadata.VersionAttribute(167903238)]
+    internal interface IAdCoveredEventArgsClass
+    {
+        global::Windows.UI.Xaml.FrameworkElement CulpritElement { get; }
     }
     /// <summary>
     /// Factory behind the AdCoveredEventArgs constructor, taking the FrameworkElement reported as

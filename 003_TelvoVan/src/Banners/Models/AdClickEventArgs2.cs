@@ -7,12 +7,12 @@ namespace TelvoVan.Banners.Models
     [Threading(ThreadingModel.Both)]
     [Version(167903238u)]
     [Activatable(typeof(IAdClickEventArgsFactory), 167903238u)]
-    internal sealed partial class AdClickEventArgs2 : IAdClickEventArgsClass
+    public sealed partial class AdClickEventArgs : IAdClickEventArgsClass
     {
         /// <summary>
         /// Holds the clicked ad for event handlers.
         /// </summary>
-        public AdClickEventArgs2([In]BannerAdInfo2 ad)
+        public AdClickEventArgs([In]BannerAdInfo ad)
         {
             Ad = ad;
         }

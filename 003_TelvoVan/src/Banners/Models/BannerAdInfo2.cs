@@ -6,12 +6,12 @@ namespace TelvoVan.Banners.Models
     [Threading(ThreadingModel.Both)]
     [Version(167903238u)]
     [Activatable(167903238u)]
-    internal sealed class BannerAdInfo2 : IBannerAdInfoClass
+    public sealed partial class BannerAdInfo : IBannerAdInfoClass
     {
         /// <summary>
         /// Activatable with no arguments; fields are set after creation.
         /// </summary>
-        public BannerAdInfo2()
+        public BannerAdInfo()
         {}
     }
 }

@@ -7,12 +7,12 @@ namespace TelvoVan.Banners.Models
     [Threading(ThreadingModel.Both)]
     [Version(167903238u)]
     [Activatable(typeof(IBannerAdLoadedEventArgsFactory), 167903238u)]
-    internal sealed partial class BannerAdLoadedEventArgs2 : IBannerAdLoadedEventArgsClass
+    public sealed partial class BannerAdLoadedEventArgs : IBannerAdLoadedEventArgsClass
     {
         /// <summary>
         /// Holds the newly loaded ad for the loaded event.
         /// </summary>
-        public BannerAdLoadedEventArgs2([In]BannerAdInfo2 newAd)
+        public BannerAdLoadedEventArgs([In]BannerAdInfo newAd)
         {
             NewAd = newAd;
         }

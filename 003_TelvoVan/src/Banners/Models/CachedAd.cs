@@ -8,6 +8,6 @@ namespace TelvoVan.Banners.Models
     internal class CachedAd
     {
         public DateTimeOffset CachedOn { get; set; }
-        public BannerAdInfo2 AdInfo { get; set; }
+        public BannerAdInfo AdInfo { get; set; }
     }
 }

@@ -8,6 +8,7 @@ namespace TelvoVan.Banners.Models
     [global::Windows.Foundation.Metadata.ActivatableAttribute(typeof(global::TelvoVan.Banners.Models.IAdClickEventArgsFactory), 167903238)]
     public sealed partial class AdClickEventArgs : global::TelvoVan.Banners.Models.IAdClickEventArgsClass, global::Windows.Foundation.IStringable
     {
+        public global::TelvoVan.Banners.Models.BannerAdInfo Ad { get; }
     }
     /// <summary>
     /// Result of checking a banner's visibility. DialogHelper gives specific messages only for
@@ -35,6 +36,21 @@ namespace TelvoVan.Banners.Models
     [global::Windows.Foundation.Metadata.ActivatableAttribute(167903238)]
     public sealed partial class BannerAdInfo : global::TelvoVan.Banners.Models.IBannerAdInfoClass, global::Windows.Foundation.IStringable
     {
+        public string Status { get; set; }
+        public int SizedAdId { get; set; }
+        public string AdType { get; set; }
+        public string Line1 { get; set; }
+        public string Line2 { get; set; }
+        public string Line3 { get; set; }
+        public string Line4 { get; set; }
+        public string ImageURL { get; set; }
+        public string Url { get; set; }
+        public string MarketplaceAppId { get; set; }
+        public string Hash { get; set; }
+        public long Time { get; set; }
+        public bool ShowLogo { get; set; }
+        public int W { get; set; }
+        public int H { get; set; }
     }
     [global::Windows.Foundation.Metadata.ThreadingAttribute(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.MarshalingBehaviorAttribute(global::Windows.Foundation.Metadata.MarshalingType.Agile)]
@@ -42,6 +58,7 @@ namespace TelvoVan.Banners.Models
     [global::Windows.Foundation.Metadata.ActivatableAttribute(typeof(global::TelvoVan.Banners.Models.IBannerAdLoadedEventArgsFactory), 167903238)]
     public sealed partial class BannerAdLoadedEventArgs : global::TelvoVan.Banners.Models.IBannerAdLoadedEventArgsClass, global::Windows.Foundation.IStringable
     {
+        public global::TelvoVan.Banners.Models.BannerAdInfo NewAd { get; }
     }
     /// <summary>
     /// Factory behind the AdClickEventArgs constructor, building the event args from the
@@ -56,5 +73,41 @@ namespace TelvoVan.Banners.Models
         /// The ad argument carries the clicked banner's details to AdClick handlers.
         /// </summary>
         global::TelvoVan.Banners.Models.AdClickEventArgs CreateAdClickEventArgs(global::TelvoVan.Banners.Models.BannerAdInfo ad);
+    }
+    [global::Windows.Foundation.Metadata.ExclusiveToAttribute(typeof(global::TelvoVan.Banners.Models.AdClickEventArgs))]
+    [global::Windows.Foundation.Metadata.VersionAttribute(167903238)]
+    internal interface IAdClickEventArgsClass
+    {
+        global::TelvoVan.Banners.Models.BannerAdInfo Ad { get; }
+    }
+    /// <summary>
+    /// The ad as the server sends it (GetAd), read by name with DataContractJsonSerializer;
+    /// Status is "noAd" when the server has none.
+    /// </summary>
+    [global::Windows.Foundation.Metadata.ExclusiveToAttribute(typeof(global::TelvoVan.Banners.Models.BannerAdInfo))]
+    [global::Windows.Foundation.Metadata.VersionAttribute(167903238)]
+    internal interface IBannerAdInfoClass
+    {
+        string Status { get; set; }
+        int SizedAdId { get; set; }
+        string AdType { get; set; }
+        string Line1 { get; set; }
+        string Line2 { get; set; }
+        string Line3 { get; set; }
+        string Line4 { get; set; }
+        string ImageURL { get; set; }
+        string Url { get; set; }
+        string MarketplaceAppId { get; set; }
+        string Hash { get; set; }
+        long Time { get; set; }
+        bool ShowLogo { get; set; }
+        int W { get; set; }
+        int H { get; set; }
+    }
+    [global::Windows.Foundation.Metadata.ExclusiveToAttribute(typeof(global::TelvoVan.Banners.Models.BannerAdLoadedEventArgs))]
+    [global::Windows.Foundation.Metadata.VersionAttribute(167903238)]
+    internal interface IBannerAdLoadedEventArgsClass
+    {
+        global::TelvoVan.Banners.Models.BannerAdInfo NewAd { get; }
     }
 }

@@ -12,15 +12,14 @@ namespace TelvoVan.Common.Models
     [MarshalingBehavior(MarshalingType.Agile)]
     [Threading(ThreadingModel.Both)]
     [Version(0xA020006)]
-    public sealed class AdLoadingErrorEventArgs : IAdLoadingErrorEventArgsClass, global::Windows.Foundation.IStringable
+    public sealed partial class AdLoadingErrorEventArgs : IAdLoadingErrorEventArgsClass, global::Windows.Foundation.IStringable
     {
         /// <summary>
-        /// Takes the failure as an HResult rather than an exception, so only the code crosses the
-        /// Windows Runtime boundary.
+        /// The failure; the HResult of the Windows Runtime signature is an exception in .NET.
         /// </summary>
-        public extern AdLoadingErrorEventArgs([In] global::Windows.Foundation.HResult error);
+        public global::System.Exception Error { get; }
 
-        extern string global::Windows.Foundation.IStringable.ToString();
+        string global::Windows.Foundation.IStringable.ToString() => GetType().FullName;
     }
 
     [Windows.Foundation.Metadata.Guid(0x5E4DE0CD, 0xD6D5, 0x5E38, 0x73, 0x7F, 0x7E, 0xE7, 0xE0, 0xCB, 0x08, 0x24)]
@@ -31,6 +30,13 @@ namespace TelvoVan.Common.Models
         /// <summary>
         /// Must stay in step with the public constructor, which it backs.
         /// </summary>
-        AdLoadingErrorEventArgs CreateAdLoadingErrorEventArgs([In] global::Windows.Foundation.HResult error);
+        AdLoadingErrorEventArgs CreateAdLoadingErrorEventArgs([In] global::System.Exception error);
+    }
+
+    [ExclusiveTo(typeof(AdLoadingErrorEventArgs))]
+    [Version(0xA020006)]
+    internal interface IAdLoadingErrorEventArgsClass
+    {
+        global::System.Exception Error { get; }
     }
 }

@@ -13,13 +13,13 @@ namespace TelvoVan.Common.Models
     [global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.Version(167903238u)]
     [global::Windows.Foundation.Metadata.Activatable(typeof(global::TelvoVan.Common.Models.IImageLoadedEventArgsFactory), 167903238u)]
-    internal sealed partial class ImageLoadedEventArgs2
+    public sealed partial class ImageLoadedEventArgs
         : global::TelvoVan.Common.Models.IImageLoadedEventArgsClass
     {
         /// <summary>
         /// Runtime-activatable event args holding the raw bytes of a loaded ad image.
         /// </summary>
-        public ImageLoadedEventArgs2([global::System.Runtime.InteropServices.In] [global::System.Runtime.InteropServices.WindowsRuntime.ReadOnlyArray] global::System.Byte[] imageData)
+        public ImageLoadedEventArgs([global::System.Runtime.InteropServices.In] [global::System.Runtime.InteropServices.WindowsRuntime.ReadOnlyArray] global::System.Byte[] imageData)
         {
             ImageData = imageData;
         }
@@ -32,13 +32,13 @@ namespace TelvoVan.Common.Models
     [global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.Version(167903238u)]
     [global::Windows.Foundation.Metadata.Activatable(typeof(global::TelvoVan.Common.Models.INoAdEventArgsFactory), 167903238u)]
-    internal sealed partial class NoAdEventArgs2
+    public sealed partial class NoAdEventArgs
         : global::TelvoVan.Common.Models.INoAdEventArgsClass
     {
         /// <summary>
         /// Runtime-activatable event args carrying the message sent when no ad is available.
         /// </summary>
-        public NoAdEventArgs2([global::System.Runtime.InteropServices.In] global::System.String message)
+        public NoAdEventArgs([global::System.Runtime.InteropServices.In] global::System.String message)
         {
             Message = message;
         }
@@ -51,13 +51,13 @@ namespace TelvoVan.Common.Models
     [global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.Version(167903238u)]
     [global::Windows.Foundation.Metadata.Activatable(typeof(global::TelvoVan.Common.Models.IAdLoadingErrorEventArgsFactory), 167903238u)]
-    internal sealed partial class AdLoadingErrorEventArgs2
+    public sealed partial class AdLoadingErrorEventArgs
         : global::TelvoVan.Common.Models.IAdLoadingErrorEventArgsClass
     {
         /// <summary>
         /// Runtime-activatable event args carrying the exception raised while loading an ad.
         /// </summary>
-        public AdLoadingErrorEventArgs2([global::System.Runtime.InteropServices.In] global::System.Exception error)
+        public AdLoadingErrorEventArgs([global::System.Runtime.InteropServices.In] global::System.Exception error)
         {
             Error = error;
         }

@@ -14,15 +14,15 @@ namespace TelvoVan.Common.Models
     [MarshalingBehavior(MarshalingType.Agile)]
     [Threading(ThreadingModel.Both)]
     [Version(0xA020006)]
-    public sealed class ImageLoadedEventArgs : IImageLoadedEventArgsClass, global::Windows.Foundation.IStringable
+    public sealed partial class ImageLoadedEventArgs : IImageLoadedEventArgsClass, global::Windows.Foundation.IStringable
     {
         /// <summary>
         /// ReadOnlyArray marks the bytes as input only; the callee must not write back into the
         /// caller's array.
         /// </summary>
-        public extern ImageLoadedEventArgs([In] [ReadOnlyArray] byte[] imageData);
+        public byte[] ImageData { get; }
 
-        extern string global::Windows.Foundation.IStringable.ToString();
+        string global::Windows.Foundation.IStringable.ToString() => GetType().FullName;
     }
 
     [Windows.Foundation.Metadata.Guid(0xF8D20733, 0x03DA, 0x51F3, 0x40, 0x40, 0xA1, 0x90, 0x9C, 0x69, 0xFB, 0x90)]
@@ -35,5 +35,12 @@ namespace TelvoVan.Common.Models
         /// activation to work.
         /// </summary>
         ImageLoadedEventArgs CreateImageLoadedEventArgs([In] [ReadOnlyArray] byte[] imageData);
+    }
+
+    [ExclusiveTo(typeof(ImageLoadedEventArgs))]
+    [Version(0xA020006)]
+    internal interface IImageLoadedEventArgsClass
+    {
+        byte[] ImageData { get; }
     }
 }

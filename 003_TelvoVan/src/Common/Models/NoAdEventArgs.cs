@@ -11,14 +11,14 @@ namespace TelvoVan.Common.Models
     [MarshalingBehavior(MarshalingType.Agile)]
     [Threading(ThreadingModel.Both)]
     [Version(0xA020006)]
-    public sealed class NoAdEventArgs : INoAdEventArgsClass, global::Windows.Foundation.IStringable
+    public sealed partial class NoAdEventArgs : INoAdEventArgsClass, global::Windows.Foundation.IStringable
     {
         /// <summary>
         /// The message describes why no ad was available; it is passed in as a plain string.
         /// </summary>
-        public extern NoAdEventArgs([In] string message);
+        public string Message { get; }
 
-        extern string global::Windows.Foundation.IStringable.ToString();
+        string global::Windows.Foundation.IStringable.ToString() => GetType().FullName;
     }
 
     [Windows.Foundation.Metadata.Guid(0x688F770F, 0xE1B4, 0x564A, 0x6C, 0x3C, 0x45, 0x46, 0x84, 0x98, 0x2B, 0x9D)]
@@ -30,5 +30,12 @@ namespace TelvoVan.Common.Models
         /// Backs the public constructor and must keep its parameter list.
         /// </summary>
         NoAdEventArgs CreateNoAdEventArgs([In] string message);
+    }
+
+    [ExclusiveTo(typeof(NoAdEventArgs))]
+    [Version(0xA020006)]
+    internal interface INoAdEventArgsClass
+    {
+        string Message { get; }
     }
 }
