@@ -14,8 +14,20 @@ namespace TelvoVan.Interstitials.Models
     [Version(0xA020006)]
     public sealed class InterstitialAdClickEventArgs : IInterstitialAdClickEventArgsClass, global::Windows.Foundation.IStringable
     {
-        public extern InterstitialAdClickEventArgs([In] InterstitialAdInfo ad);
+        public InterstitialAdClickEventArgs([In] InterstitialAdInfo ad)
+        {
+            Ad = ad;
+        }
 
-        extern string global::Windows.Foundation.IStringable.ToString();
+        public InterstitialAdInfo Ad { get; }
+
+        string global::Windows.Foundation.IStringable.ToString() => GetType().FullName;
+    }
+
+    [ExclusiveTo(typeof(InterstitialAdClickEventArgs))]
+    [Version(0xA020006)]
+    internal interface IInterstitialAdClickEventArgsClass
+    {
+        InterstitialAdInfo Ad { get; }
     }
 }

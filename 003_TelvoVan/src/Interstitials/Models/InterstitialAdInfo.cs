@@ -13,8 +13,29 @@ namespace TelvoVan.Interstitials.Models
     [Version(0xA020006)]
     public sealed class InterstitialAdInfo : IInterstitialAdInfoClass, global::Windows.Foundation.IStringable
     {
-        public extern InterstitialAdInfo();
+        /// <summary>
+        /// The ad as the server sends it (GetAd), read by name with DataContractJsonSerializer;
+        /// Status is "noAd" when the server has none.
+        /// </summary>
+        public string Status { get; set; }
+        public int SizedAdId { get; set; }
+        public string ImageURL { get; set; }
+        public string Url { get; set; }
+        public string Hash { get; set; }
+        public long Time { get; set; }
 
-        extern string global::Windows.Foundation.IStringable.ToString();
+        string global::Windows.Foundation.IStringable.ToString() => GetType().FullName;
+    }
+
+    [ExclusiveTo(typeof(InterstitialAdInfo))]
+    [Version(0xA020006)]
+    internal interface IInterstitialAdInfoClass
+    {
+        string Status { get; set; }
+        int SizedAdId { get; set; }
+        string ImageURL { get; set; }
+        string Url { get; set; }
+        string Hash { get; set; }
+        long Time { get; set; }
     }
 }

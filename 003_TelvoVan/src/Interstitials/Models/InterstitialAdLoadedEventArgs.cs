@@ -14,8 +14,20 @@ namespace TelvoVan.Interstitials.Models
     [Version(0xA020006)]
     public sealed class InterstitialAdLoadedEventArgs : IInterstitialAdLoadedEventArgsClass, global::Windows.Foundation.IStringable
     {
-        public extern InterstitialAdLoadedEventArgs([In] InterstitialAdInfo newAd);
+        public InterstitialAdLoadedEventArgs([In] InterstitialAdInfo newAd)
+        {
+            NewAd = newAd;
+        }
 
-        extern string global::Windows.Foundation.IStringable.ToString();
+        public InterstitialAdInfo NewAd { get; }
+
+        string global::Windows.Foundation.IStringable.ToString() => GetType().FullName;
+    }
+
+    [ExclusiveTo(typeof(InterstitialAdLoadedEventArgs))]
+    [Version(0xA020006)]
+    internal interface IInterstitialAdLoadedEventArgsClass
+    {
+        InterstitialAdInfo NewAd { get; }
     }
 }
