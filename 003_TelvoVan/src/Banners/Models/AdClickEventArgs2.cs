@@ -3,8 +3,6 @@ using Windows.Foundation.Metadata;
 
 namespace TelvoVan.Banners.Models
 {
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
     [Version(167903238u)]
     [Activatable(typeof(IAdClickEventArgsFactory), 167903238u)]
     public sealed partial class AdClickEventArgs : IAdClickEventArgsClass

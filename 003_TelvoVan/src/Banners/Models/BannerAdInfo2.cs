@@ -2,8 +2,6 @@ using Windows.Foundation.Metadata;
 
 namespace TelvoVan.Banners.Models
 {
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
     [Version(167903238u)]
     [Activatable(167903238u)]
     public sealed partial class BannerAdInfo : IBannerAdInfoClass

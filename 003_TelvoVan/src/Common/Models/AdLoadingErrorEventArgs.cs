@@ -15,8 +15,13 @@ namespace TelvoVan.Common.Models
     public sealed partial class AdLoadingErrorEventArgs : IAdLoadingErrorEventArgsClass, global::Windows.Foundation.IStringable
     {
         /// <summary>
-        /// The failure; the HResult of the Windows Runtime signature is an exception in .NET.
+        /// Takes the failure as an HResult rather than an exception, so only the code crosses the
+        /// Windows Runtime boundary.
         /// </summary>
+        public AdLoadingErrorEventArgs([In] global::Windows.Foundation.HResult error) : this((global::System.Exception)error)
+        {
+        }
+
         public global::System.Exception Error { get; }
 
         string global::Windows.Foundation.IStringable.ToString() => GetType().FullName;
@@ -30,7 +35,7 @@ namespace TelvoVan.Common.Models
         /// <summary>
         /// Must stay in step with the public constructor, which it backs.
         /// </summary>
-        AdLoadingErrorEventArgs CreateAdLoadingErrorEventArgs([In] global::System.Exception error);
+        AdLoadingErrorEventArgs CreateAdLoadingErrorEventArgs([In] global::Windows.Foundation.HResult error);
     }
 
     [ExclusiveTo(typeof(AdLoadingErrorEventArgs))]

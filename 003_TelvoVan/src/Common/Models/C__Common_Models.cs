@@ -9,8 +9,6 @@ using Windows.UI.Xaml.Media;
 
 namespace TelvoVan.Common.Models
 {
-    [global::Windows.Foundation.Metadata.MarshalingBehavior(global::Windows.Foundation.Metadata.MarshalingType.Agile)]
-    [global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.Version(167903238u)]
     [global::Windows.Foundation.Metadata.Activatable(typeof(global::TelvoVan.Common.Models.IImageLoadedEventArgsFactory), 167903238u)]
     public sealed partial class ImageLoadedEventArgs
@@ -28,8 +26,6 @@ namespace TelvoVan.Common.Models
 
 namespace TelvoVan.Common.Models
 {
-    [global::Windows.Foundation.Metadata.MarshalingBehavior(global::Windows.Foundation.Metadata.MarshalingType.Agile)]
-    [global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.Version(167903238u)]
     [global::Windows.Foundation.Metadata.Activatable(typeof(global::TelvoVan.Common.Models.INoAdEventArgsFactory), 167903238u)]
     public sealed partial class NoAdEventArgs
@@ -47,8 +43,6 @@ namespace TelvoVan.Common.Models
 
 namespace TelvoVan.Common.Models
 {
-    [global::Windows.Foundation.Metadata.MarshalingBehavior(global::Windows.Foundation.Metadata.MarshalingType.Agile)]
-    [global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.Version(167903238u)]
     [global::Windows.Foundation.Metadata.Activatable(typeof(global::TelvoVan.Common.Models.IAdLoadingErrorEventArgsFactory), 167903238u)]
     public sealed partial class AdLoadingErrorEventArgs
