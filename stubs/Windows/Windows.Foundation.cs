@@ -1,5 +1,7 @@
-// Stand-in for Windows.Foundation (async interfaces, geometry, metadata attributes) of the Windows Runtime.
+// Stand-in for Windows.Foundation (async interfaces, geometry, metadata attributes, error codes) of the Windows Runtime,
+// with the .NET interop pieces (await, event token tables, array attributes).
 using System;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 namespace Windows.Foundation
@@ -19,6 +21,8 @@ namespace Windows.Foundation
     public interface IAsyncAction : IAsyncInfo { void GetResults(); }
 
     public interface IAsyncOperation<TResult> : IAsyncInfo { TResult GetResults(); }
+
+    public partial interface IAsyncOperationWithProgress<TResult, TProgress> : IAsyncInfo { TResult GetResults(); }
 
     public interface IStringable { string ToString(); }
 
@@ -46,6 +50,25 @@ namespace Windows.Foundation
         public TaskAsyncOperation(Task<TResult> task) : base(task) { }
 
         public new TResult GetResults() => ((Task<TResult>)Task).GetAwaiter().GetResult();
+    }
+
+    public sealed partial class TaskAsyncOperationWithProgress<TResult, TProgress> : TaskAsyncInfo, IAsyncOperationWithProgress<TResult, TProgress>
+    {
+        public TaskAsyncOperationWithProgress(Task<TResult> task) : base(task) { }
+
+        public new TResult GetResults() => ((Task<TResult>)Task).GetAwaiter().GetResult();
+    }
+
+    /// <summary>A Windows Runtime error code; .NET code sees it as the exception it stands for.</summary>
+    public partial struct HResult
+    {
+        private Exception exception;
+
+        public int Value;
+
+        public static implicit operator HResult(Exception exception) => new HResult { Value = exception?.HResult ?? 0, exception = exception };
+
+        public static implicit operator Exception(HResult result) => result.exception ?? Marshal.GetExceptionForHR(result.Value);
     }
 
     public partial struct Point
@@ -142,12 +165,86 @@ namespace System
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source) =>
             source is TaskAsyncInfo info ? (Task<TResult>)info.Task : Task.Run(source.GetResults);
 
+        public static Task<TResult> AsTask<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source) =>
+            source is TaskAsyncInfo info ? (Task<TResult>)info.Task : Task.Run(source.GetResults);
+
         public static TaskAwaiter GetAwaiter(this IAsyncAction source) => source.AsTask().GetAwaiter();
+
+        public static TaskAwaiter<TResult> GetAwaiter<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source) => source.AsTask().GetAwaiter();
 
         public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source) => source.AsTask().GetAwaiter();
 
         public static IAsyncAction AsAsyncAction(this Task source) => new TaskAsyncInfo(source);
 
         public static IAsyncOperation<TResult> AsAsyncOperation<TResult>(this Task<TResult> source) => new TaskAsyncOperation<TResult>(source);
+    }
+}
+
+namespace Windows.Foundation.Diagnostics
+{
+    public enum LoggingLevel { Verbose = 0, Information = 1, Warning = 2, Error = 3, Critical = 4 }
+}
+
+namespace System.Runtime.InteropServices.WindowsRuntime
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Threading;
+
+    [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
+    public sealed partial class ReadOnlyArrayAttribute : Attribute { }
+
+    public partial struct EventRegistrationToken
+    {
+        internal ulong Value;
+    }
+
+    /// <summary>The handlers of one event by their tokens; InvocationList combines them in the order they were added.</summary>
+    public sealed partial class EventRegistrationTokenTable<T> where T : class
+    {
+        private readonly List<KeyValuePair<EventRegistrationToken, T>> handlers = new List<KeyValuePair<EventRegistrationToken, T>>();
+        private ulong lastToken;
+
+        public static EventRegistrationTokenTable<T> GetOrCreateEventRegistrationTokenTable(ref EventRegistrationTokenTable<T> refEventTable) =>
+            refEventTable ?? Interlocked.CompareExchange(ref refEventTable, new EventRegistrationTokenTable<T>(), null) ?? refEventTable;
+
+        public T InvocationList
+        {
+            get { lock (handlers) return (T)(object)Delegate.Combine(handlers.Select(pair => (Delegate)(object)pair.Value).ToArray()); }
+            set
+            {
+                lock (handlers)
+                {
+                    handlers.Clear();
+                    if (value != null) AddEventHandler(value);
+                }
+            }
+        }
+
+        public EventRegistrationToken AddEventHandler(T handler)
+        {
+            if (handler == null) return default;
+            lock (handlers)
+            {
+                var token = new EventRegistrationToken { Value = ++lastToken };
+                handlers.Add(new KeyValuePair<EventRegistrationToken, T>(token, handler));
+                return token;
+            }
+        }
+
+        public void RemoveEventHandler(EventRegistrationToken token)
+        {
+            lock (handlers) handlers.RemoveAll(pair => pair.Key.Value == token.Value);
+        }
+
+        /// <summary>Removes the last registration of this handler.</summary>
+        public void RemoveEventHandler(T handler)
+        {
+            lock (handlers)
+            {
+                var index = handlers.FindLastIndex(pair => pair.Value.Equals(handler));
+                if (index >= 0) handlers.RemoveAt(index);
+            }
+        }
     }
 }
