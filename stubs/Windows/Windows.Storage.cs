@@ -1,13 +1,19 @@
-// Stand-in for Windows.Storage (application data: local folder and local settings) of the Windows Runtime.
-// Each package keeps one folder under .NET's LocalApplicationData; the settings persist in a JSON file there.
+// Stand-in for Windows.Storage (application data: local folder and local settings; files, folders and their
+// properties) of the Windows Runtime. Each package keeps one folder under .NET's LocalApplicationData; the settings
+// persist in a JSON file there; a StorageFolder or StorageFile is a real path, handled by System.IO.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Windows.ApplicationModel;
+using Windows.Foundation;
 using Windows.Foundation.Collections;
+using Windows.Storage.FileProperties;
+using Windows.Storage.Streams;
 
 namespace Windows.Storage
 {
@@ -277,12 +283,220 @@ namespace Windows.Storage
         }
     }
 
-    public sealed partial class StorageFolder
+    public enum CreationCollisionOption { GenerateUniqueName = 0, ReplaceExisting = 1, FailIfExists = 2, OpenIfExists = 3 }
+
+    public enum FileAccessMode { Read = 0, ReadWrite = 1 }
+
+    public partial interface IStorageItem
+    {
+        string Name { get; }
+        string Path { get; }
+        DateTimeOffset DateCreated { get; }
+        IAsyncAction DeleteAsync();
+        IAsyncOperation<BasicProperties> GetBasicPropertiesAsync();
+    }
+
+    public partial interface IStorageFile : IStorageItem
+    {
+        string FileType { get; }
+        string ContentType { get; }
+        IAsyncOperation<IRandomAccessStream> OpenAsync(FileAccessMode accessMode);
+        IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync();
+    }
+
+    /// <summary>A folder: a real directory.</summary>
+    public sealed partial class StorageFolder : IStorageItem
     {
         internal StorageFolder(string path) { Path = path; }
 
         public string Path { get; }
 
         public string Name => global::System.IO.Path.GetFileName(Path);
+
+        public DateTimeOffset DateCreated => Directory.GetCreationTimeUtc(Path);
+
+        public IAsyncOperation<StorageFolder> CreateFolderAsync(string desiredName, CreationCollisionOption options) => Run(() =>
+        {
+            var path = StorageItems.Create(this, desiredName, options, Directory.Exists);
+            if (options == CreationCollisionOption.ReplaceExisting && Directory.Exists(path)) Directory.Delete(path, true);
+            Directory.CreateDirectory(path);
+            return new StorageFolder(path);
+        });
+
+        public IAsyncOperation<StorageFile> CreateFileAsync(string desiredName, CreationCollisionOption options) => Run(() =>
+        {
+            var path = StorageItems.Create(this, desiredName, options, File.Exists);
+            new FileStream(path, options == CreationCollisionOption.ReplaceExisting ? FileMode.Create : FileMode.OpenOrCreate).Dispose();
+            return new StorageFile(path);
+        });
+
+        public IAsyncOperation<StorageFolder> GetFolderAsync(string name) => Run(() =>
+            Directory.Exists(StorageItems.Combine(this, name)) ? new StorageFolder(StorageItems.Combine(this, name)) : throw StorageItems.NotFound(name));
+
+        public IAsyncOperation<StorageFile> GetFileAsync(string name) => Run(() =>
+            File.Exists(StorageItems.Combine(this, name)) ? new StorageFile(StorageItems.Combine(this, name)) : throw StorageItems.NotFound(name));
+
+        public IAsyncOperation<IStorageItem> GetItemAsync(string name) => Run(() => StorageItems.Item(StorageItems.Combine(this, name)) ?? throw StorageItems.NotFound(name));
+
+        public IAsyncOperation<IReadOnlyList<IStorageItem>> GetItemsAsync() => Run(() =>
+            (IReadOnlyList<IStorageItem>)Directory.GetFileSystemEntries(Path).Select(StorageItems.Item).Where(item => item != null).ToList());
+
+        public IAsyncAction DeleteAsync() => Task.Run(() => Directory.Delete(Path, true)).AsAsyncAction();
+
+        public IAsyncOperation<BasicProperties> GetBasicPropertiesAsync() => Run(() => new BasicProperties(0, Directory.GetLastWriteTimeUtc(Path)));
+
+        private static IAsyncOperation<T> Run<T>(Func<T> work) => Task.Run(work).AsAsyncOperation();
+    }
+
+    /// <summary>A file: a real file.</summary>
+    public sealed partial class StorageFile : IStorageFile
+    {
+        internal StorageFile(string path) { Path = path; }
+
+        public string Path { get; }
+
+        public string Name => global::System.IO.Path.GetFileName(Path);
+
+        public string FileType => global::System.IO.Path.GetExtension(Path);
+
+        public string ContentType => StorageItems.ContentType(FileType);
+
+        public DateTimeOffset DateCreated => File.GetCreationTimeUtc(Path);
+
+        /// <summary>
+        /// Opens a file of the application by its URI: ms-appx:/// is the running program's base directory,
+        /// ms-appdata:///local/ the local folder of ApplicationData.
+        /// </summary>
+        public static IAsyncOperation<StorageFile> GetFileFromApplicationUriAsync(Uri uri) => Task.Run(() =>
+        {
+            var path = Uri.UnescapeDataString(uri.AbsolutePath).Replace('\\', '/').TrimStart('/');
+            string root;
+            if (uri.Scheme.Equals("ms-appx", StringComparison.OrdinalIgnoreCase)) root = AppContext.BaseDirectory;
+            else if (uri.Scheme.Equals("ms-appdata", StringComparison.OrdinalIgnoreCase) && path.StartsWith("local/"))
+            {
+                root = ApplicationData.Current.LocalFolder.Path;
+                path = path.Substring("local/".Length);
+            }
+            else throw new ArgumentException("Value does not fall within the expected range.", nameof(uri));
+            var full = global::System.IO.Path.Combine(root, path);
+            return File.Exists(full) ? new StorageFile(full) : throw StorageItems.NotFound(uri.ToString());
+        }).AsAsyncOperation();
+
+        public IAsyncOperation<IRandomAccessStream> OpenAsync(FileAccessMode accessMode) =>
+            Task.Run(() => (IRandomAccessStream)Open(accessMode == FileAccessMode.ReadWrite ? FileAccess.ReadWrite : FileAccess.Read)).AsAsyncOperation();
+
+        public IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync() =>
+            Task.Run(() => (IRandomAccessStreamWithContentType)Open(FileAccess.Read)).AsAsyncOperation();
+
+        internal StreamView Open(FileAccess access) =>
+            new StreamView(new FileStream(Path, FileMode.Open, access, FileShare.ReadWrite | FileShare.Delete), ContentType);
+
+        public IAsyncAction DeleteAsync() => Task.Run(() =>
+        {
+            if (!File.Exists(Path)) throw StorageItems.NotFound(Name);
+            File.Delete(Path);
+        }).AsAsyncAction();
+
+        public IAsyncOperation<BasicProperties> GetBasicPropertiesAsync() => Task.Run(() =>
+        {
+            var info = new FileInfo(Path);
+            return info.Exists ? new BasicProperties((ulong)info.Length, info.LastWriteTimeUtc) : throw StorageItems.NotFound(Name);
+        }).AsAsyncOperation();
+    }
+
+    public static partial class FileIO
+    {
+        public static IAsyncOperation<IBuffer> ReadBufferAsync(IStorageFile file) => Task.Run(() => File.ReadAllBytes(file.Path).AsBuffer()).AsAsyncOperation();
+
+        public static IAsyncOperation<string> ReadTextAsync(IStorageFile file) => File.ReadAllTextAsync(file.Path).AsAsyncOperation();
+
+        public static IAsyncAction WriteTextAsync(IStorageFile file, string contents) => File.WriteAllTextAsync(file.Path, contents).AsAsyncAction();
+    }
+
+    /// <summary>Paths, names and errors shared by files and folders.</summary>
+    internal static class StorageItems
+    {
+        internal static string Combine(StorageFolder folder, string name) => global::System.IO.Path.Combine(folder.Path, name.Replace('\\', '/'));
+
+        internal static IStorageItem Item(string path) =>
+            Directory.Exists(path) ? new StorageFolder(path) : File.Exists(path) ? new StorageFile(path) : (IStorageItem)null;
+
+        internal static Exception NotFound(string name) =>
+            new FileNotFoundException("The system cannot find the file specified.", name) { HResult = unchecked((int)0x80070002) };
+
+        /// <summary>The path to create an item at, following the collision option (a unique name is "name (2).ext").</summary>
+        internal static string Create(StorageFolder folder, string desiredName, CreationCollisionOption options, Func<string, bool> exists)
+        {
+            var path = Combine(folder, desiredName);
+            if (!exists(path) && Item(path) == null) return path;
+            switch (options)
+            {
+                case CreationCollisionOption.FailIfExists:
+                    throw new IOException("Cannot create a file when that file already exists.") { HResult = unchecked((int)0x800700B7) };
+                case CreationCollisionOption.GenerateUniqueName:
+                    var name = global::System.IO.Path.GetFileNameWithoutExtension(path);
+                    var extension = global::System.IO.Path.GetExtension(path);
+                    for (var i = 2; ; i++)
+                    {
+                        var unique = global::System.IO.Path.Combine(folder.Path, $"{name} ({i}){extension}");
+                        if (Item(unique) == null) return unique;
+                    }
+                default:
+                    if (!exists(path)) throw new IOException("An item of another kind already has this name.") { HResult = unchecked((int)0x800700B7) };
+                    return path;
+            }
+        }
+
+        internal static string ContentType(string fileType) => fileType.ToLowerInvariant() switch
+        {
+            ".html" or ".htm" => "text/html",
+            ".js" => "application/javascript",
+            ".json" => "application/json",
+            ".txt" => "text/plain",
+            ".png" => "image/png",
+            ".jpg" or ".jpeg" => "image/jpeg",
+            ".gif" => "image/gif",
+            ".mp4" => "video/mp4",
+            ".zip" => "application/x-zip-compressed",
+            _ => "application/octet-stream",
+        };
+    }
+}
+
+namespace Windows.Storage.FileProperties
+{
+    public sealed partial class BasicProperties
+    {
+        internal BasicProperties(ulong size, DateTime modifiedUtc)
+        {
+            Size = size;
+            DateModified = new DateTimeOffset(modifiedUtc, TimeSpan.Zero);
+        }
+
+        public ulong Size { get; }
+
+        public DateTimeOffset DateModified { get; }
+
+        public DateTimeOffset ItemDate => DateModified;
+    }
+}
+
+namespace Windows.Storage.Pickers
+{
+    public enum PickerLocationId { DocumentsLibrary = 0, ComputerFolder = 1, Desktop = 2, Downloads = 3, HomeGroup = 4, MusicLibrary = 5, PicturesLibrary = 6, VideosLibrary = 7, Objects3D = 8, Unspecified = 9 }
+}
+
+namespace System.IO
+{
+    using global::Windows.Storage;
+
+    public static partial class WindowsRuntimeStorageExtensions
+    {
+        public static Task<Stream> OpenStreamForReadAsync(this IStorageFile windowsRuntimeFile) =>
+            Task.Run(() => (Stream)new FileStream(windowsRuntimeFile.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+
+        /// <summary>Opens the file for writing at its start, keeping its content.</summary>
+        public static Task<Stream> OpenStreamForWriteAsync(this IStorageFile windowsRuntimeFile) =>
+            Task.Run(() => (Stream)new FileStream(windowsRuntimeFile.Path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete));
     }
 }
