@@ -1,0 +1,90 @@
+// Stand-in for Windows.System (launcher, keys, device profile, user profile, display requests) of the Windows
+// Runtime: a launched URI is written as one line to standard output; the device is a Windows 10 desktop; the user
+// has the advertising id turned off and the language of the process's culture.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading.Tasks;
+using Windows.Foundation;
+
+namespace Windows.System
+{
+    public enum VirtualKey
+    {
+        None = 0, Back = 8, Tab = 9, Enter = 13, Escape = 27, Space = 32, Left = 37, Up = 38, Right = 39, Down = 40,
+        GamepadA = 195, GamepadB = 196, GamepadDPadUp = 203, GamepadDPadDown = 204, GamepadDPadLeft = 205, GamepadDPadRight = 206,
+    }
+
+    public static partial class Launcher
+    {
+        /// <summary>The system opens the URI in its handler (a browser, the store…): here it is written to standard output.</summary>
+        public static IAsyncOperation<bool> LaunchUriAsync(Uri uri)
+        {
+            Console.WriteLine("[launcher] " + uri.AbsoluteUri);
+            return Task.FromResult(true).AsAsyncOperation();
+        }
+    }
+}
+
+namespace Windows.System.Profile
+{
+    public static partial class AnalyticsInfo
+    {
+        public static AnalyticsVersionInfo VersionInfo { get; } = new AnalyticsVersionInfo();
+    }
+
+    public sealed partial class AnalyticsVersionInfo
+    {
+        internal AnalyticsVersionInfo() { }
+
+        public string DeviceFamily => "Windows.Desktop";
+
+        /// <summary>Windows 10 version 10.0.16299.0 (the release of UniversalApiContract 5), four 16-bit parts in one number.</summary>
+        public string DeviceFamilyVersion => ((10UL << 48) | (0UL << 32) | (16299UL << 16) | 0UL).ToString(CultureInfo.InvariantCulture);
+    }
+}
+
+namespace Windows.System.UserProfile
+{
+    public static partial class AdvertisingManager
+    {
+        /// <summary>Empty: the user has turned the advertising id off.</summary>
+        public static string AdvertisingId => "";
+    }
+
+    public static partial class GlobalizationPreferences
+    {
+        /// <summary>The process's UI culture, en-US when it has none.</summary>
+        public static IReadOnlyList<string> Languages =>
+            new[] { string.IsNullOrEmpty(CultureInfo.CurrentUICulture.Name) ? "en-US" : CultureInfo.CurrentUICulture.Name };
+
+        /// <summary>The region of the first language (its last two-letter subtag), US when it names none.</summary>
+        public static string HomeGeographicRegion
+        {
+            get
+            {
+                var parts = Languages[0].Split('-');
+                var region = parts[parts.Length - 1];
+                return parts.Length > 1 && region.Length == 2 ? region.ToUpperInvariant() : "US";
+            }
+        }
+    }
+}
+
+namespace Windows.System.Display
+{
+    /// <summary>Keeps the display on while active; there is no display to keep on here.</summary>
+    public sealed partial class DisplayRequest
+    {
+        private int active;
+
+        public void RequestActive() => active++;
+
+        public void RequestRelease() => active = active > 0 ? active - 1 : throw new InvalidOperationException("No active display request to release.");
+    }
+}
+
+namespace Windows.System.Threading
+{
+    public enum WorkItemPriority { Low = -1, Normal = 0, High = 1 }
+}
