@@ -221,7 +221,7 @@ namespace Windows.Data.Json
     }
 
     /// <summary>Reads JSON text into the value tree and writes it back, through System.Text.Json.</summary>
-    internal static class JsonText
+    internal static partial class JsonText
     {
         // Windows escapes only what JSON requires.
         private static readonly JsonWriterOptions writerOptions = new JsonWriterOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };

@@ -10,7 +10,7 @@ namespace Windows.Foundation
 
     public enum AsyncStatus { Started = 0, Completed = 1, Canceled = 2, Error = 3 }
 
-    public interface IAsyncInfo
+    public partial interface IAsyncInfo
     {
         AsyncStatus Status { get; }
         Exception ErrorCode { get; }
@@ -18,13 +18,13 @@ namespace Windows.Foundation
         void Close();
     }
 
-    public interface IAsyncAction : IAsyncInfo { void GetResults(); }
+    public partial interface IAsyncAction : IAsyncInfo { void GetResults(); }
 
-    public interface IAsyncOperation<TResult> : IAsyncInfo { TResult GetResults(); }
+    public partial interface IAsyncOperation<TResult> : IAsyncInfo { TResult GetResults(); }
 
     public partial interface IAsyncOperationWithProgress<TResult, TProgress> : IAsyncInfo { TResult GetResults(); }
 
-    public interface IStringable { string ToString(); }
+    public partial interface IStringable { string ToString(); }
 
     /// <summary>An async action or operation over a .NET task.</summary>
     public partial class TaskAsyncInfo : IAsyncAction
@@ -97,7 +97,7 @@ namespace Windows.Foundation
 
 namespace Windows.Foundation.Collections
 {
-    public interface IPropertySet : global::System.Collections.Generic.IDictionary<string, object> { }
+    public partial interface IPropertySet : global::System.Collections.Generic.IDictionary<string, object> { }
 }
 
 namespace Windows.Foundation.Metadata
@@ -106,38 +106,38 @@ namespace Windows.Foundation.Metadata
     public enum ThreadingModel { STA = 1, MTA = 2, Both = 3, InvalidThreading = 0 }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class ActivatableAttribute : Attribute
+    public sealed partial class ActivatableAttribute : Attribute
     {
         public ActivatableAttribute(uint version) { }
         public ActivatableAttribute(Type type, uint version) { }
     }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class StaticAttribute : Attribute { public StaticAttribute(Type type, uint version) { } }
+    public sealed partial class StaticAttribute : Attribute { public StaticAttribute(Type type, uint version) { } }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class VersionAttribute : Attribute { public VersionAttribute(uint version) { } }
+    public sealed partial class VersionAttribute : Attribute { public VersionAttribute(uint version) { } }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class DefaultOverloadAttribute : Attribute { }
+    public sealed partial class DefaultOverloadAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class ExclusiveToAttribute : Attribute { public ExclusiveToAttribute(Type typeName) { } }
+    public sealed partial class ExclusiveToAttribute : Attribute { public ExclusiveToAttribute(Type typeName) { } }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class GuidAttribute : Attribute
+    public sealed partial class GuidAttribute : Attribute
     {
         public GuidAttribute(uint a, ushort b, ushort c, byte d, byte e, byte f, byte g, byte h, byte i, byte j, byte k) { }
     }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class MarshalingBehaviorAttribute : Attribute { public MarshalingBehaviorAttribute(MarshalingType behavior) { } }
+    public sealed partial class MarshalingBehaviorAttribute : Attribute { public MarshalingBehaviorAttribute(MarshalingType behavior) { } }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class OverloadAttribute : Attribute { public OverloadAttribute(string method) { } }
+    public sealed partial class OverloadAttribute : Attribute { public OverloadAttribute(string method) { } }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class ThreadingAttribute : Attribute { public ThreadingAttribute(ThreadingModel model) { } }
+    public sealed partial class ThreadingAttribute : Attribute { public ThreadingAttribute(ThreadingModel model) { } }
 
     public static partial class ApiInformation
     {

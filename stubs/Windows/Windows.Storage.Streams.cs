@@ -46,7 +46,7 @@ namespace Windows.Storage.Streams
     public partial interface IRandomAccessStreamWithContentType : IRandomAccessStream, IContentTypeProvider { }
 
     /// <summary>A buffer over a byte array.</summary>
-    internal sealed class ArrayBuffer : IBuffer
+    internal sealed partial class ArrayBuffer : IBuffer
     {
         internal readonly byte[] Array;
         private uint length;
@@ -68,7 +68,7 @@ namespace Windows.Storage.Streams
     /// A stream with its own position over a System.IO stream that its clones share; the System.IO stream is closed
     /// when the last view of it is disposed.
     /// </summary>
-    internal sealed class StreamView : IRandomAccessStreamWithContentType
+    internal sealed partial class StreamView : IRandomAccessStreamWithContentType
     {
         private sealed class Shared
         {
@@ -267,7 +267,7 @@ namespace System.IO
     using global::Windows.Storage.Streams;
 
     /// <summary>A .NET stream over a Windows Runtime stream; disposing it disposes that stream.</summary>
-    internal sealed class WindowsRuntimeStream : Stream
+    internal sealed partial class WindowsRuntimeStream : Stream
     {
         private readonly StreamView view;
 

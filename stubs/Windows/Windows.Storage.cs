@@ -414,7 +414,7 @@ namespace Windows.Storage
     }
 
     /// <summary>Paths, names and errors shared by files and folders.</summary>
-    internal static class StorageItems
+    internal static partial class StorageItems
     {
         internal static string Combine(StorageFolder folder, string name) => global::System.IO.Path.Combine(folder.Path, name.Replace('\\', '/'));
 
