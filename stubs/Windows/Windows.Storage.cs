@@ -416,7 +416,10 @@ namespace Windows.Storage
     /// <summary>Paths, names and errors shared by files and folders.</summary>
     internal static partial class StorageItems
     {
-        internal static string Combine(StorageFolder folder, string name) => global::System.IO.Path.Combine(folder.Path, name.Replace('\\', '/'));
+        /// <summary>The path of a name (or relative path) in a folder; an empty name is refused, as Windows does.</summary>
+        internal static string Combine(StorageFolder folder, string name) => string.IsNullOrEmpty(name)
+            ? throw new ArgumentException("Value does not fall within the expected range.", nameof(name)) { HResult = unchecked((int)0x80070057) }
+            : global::System.IO.Path.Combine(folder.Path, name.Replace('\\', '/'));
 
         internal static IStorageItem Item(string path) =>
             Directory.Exists(path) ? new StorageFolder(path) : File.Exists(path) ? new StorageFile(path) : (IStorageItem)null;

@@ -1,4 +1,4 @@
-// Stand-in for Windows.System (launcher, keys, device profile, user profile, display requests) of the Windows
+// Stand-in for Windows.System (launcher, device profile, user profile, display requests) of the Windows
 // Runtime: a launched URI is written as one line to standard output; the device is a Windows 10 desktop; the user
 // has the advertising id turned off and the language of the process's culture.
 using System;
@@ -9,12 +9,6 @@ using Windows.Foundation;
 
 namespace Windows.System
 {
-    public enum VirtualKey
-    {
-        None = 0, Back = 8, Tab = 9, Enter = 13, Escape = 27, Space = 32, Left = 37, Up = 38, Right = 39, Down = 40,
-        GamepadA = 195, GamepadB = 196, GamepadDPadUp = 203, GamepadDPadDown = 204, GamepadDPadLeft = 205, GamepadDPadRight = 206,
-    }
-
     public static partial class Launcher
     {
         /// <summary>The system opens the URI in its handler (a browser, the store…): here it is written to standard output.</summary>
