@@ -1,0 +1,618 @@
+// Stand-in for Windows.UI.Xaml (dependency properties, elements, plain layout, styles, routed events) and its small
+// sub-namespaces Input, Navigation and Automation.Peers. No renderer: an element's actual size is its set size,
+// else its parent's (less its margin); its position comes from its margin, alignment and Canvas offsets.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Windows.Foundation;
+using Windows.System;
+using Windows.UI.Core;
+using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Controls.Primitives;
+using Windows.UI.Xaml.Input;
+using Windows.UI.Xaml.Media;
+
+namespace Windows.UI.Xaml
+{
+    public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
+    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+    public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
+    public delegate void ExceptionRoutedEventHandler(object sender, ExceptionRoutedEventArgs e);
+    public delegate void WindowSizeChangedEventHandler(object sender, WindowSizeChangedEventArgs e);
+    public delegate void WindowActivatedEventHandler(object sender, WindowActivatedEventArgs e);
+
+    public enum Visibility { Visible = 0, Collapsed = 1 }
+    public enum HorizontalAlignment { Left = 0, Center = 1, Right = 2, Stretch = 3 }
+    public enum VerticalAlignment { Top = 0, Center = 1, Bottom = 2, Stretch = 3 }
+    public enum TextWrapping { NoWrap = 1, Wrap = 2, WrapWholeWords = 3 }
+    public enum TextAlignment { Center = 0, Left = 1, Start = 1, Right = 2, End = 2, Justify = 3, DetectFromContent = 4 }
+    public enum FocusState { Unfocused = 0, Pointer = 1, Keyboard = 2, Programmatic = 3 }
+    public enum GridUnitType { Auto = 0, Pixel = 1, Star = 2 }
+    public enum ApplicationRequiresPointerMode { Auto = 0, WhenRequested = 1 }
+    public enum FlowDirection { LeftToRight = 0, RightToLeft = 1 }
+
+    public partial struct Thickness
+    {
+        public Thickness(double uniformLength) : this(uniformLength, uniformLength, uniformLength, uniformLength) { }
+        public Thickness(double left, double top, double right, double bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+        public double Left { get; set; }
+        public double Top { get; set; }
+        public double Right { get; set; }
+        public double Bottom { get; set; }
+    }
+
+    public partial struct CornerRadius
+    {
+        public CornerRadius(double uniformRadius) { TopLeft = TopRight = BottomRight = BottomLeft = uniformRadius; }
+        public double TopLeft { get; set; }
+        public double TopRight { get; set; }
+        public double BottomRight { get; set; }
+        public double BottomLeft { get; set; }
+    }
+
+    public partial struct GridLength
+    {
+        public GridLength(double pixels) : this(pixels, GridUnitType.Pixel) { }
+        public GridLength(double value, GridUnitType type) { Value = value; GridUnitType = type; }
+        public static GridLength Auto => new GridLength(1, GridUnitType.Auto);
+        public double Value { get; }
+        public GridUnitType GridUnitType { get; }
+        public bool IsStar => GridUnitType == GridUnitType.Star;
+        public bool IsAuto => GridUnitType == GridUnitType.Auto;
+        public bool IsAbsolute => GridUnitType == GridUnitType.Pixel;
+    }
+
+    public partial struct Duration
+    {
+        private readonly TimeSpan timeSpan;
+        public Duration(TimeSpan timeSpan) { this.timeSpan = timeSpan; HasTimeSpan = true; }
+        public static Duration Automatic => default;
+        public bool HasTimeSpan { get; }
+        public TimeSpan TimeSpan => HasTimeSpan ? timeSpan : throw new InvalidOperationException("The duration has no time span.");
+        public static implicit operator Duration(TimeSpan timeSpan) => new Duration(timeSpan);
+    }
+
+    public sealed partial class DependencyProperty
+    {
+        private DependencyProperty(string name, Type propertyType, Type ownerType, PropertyMetadata metadata)
+        {
+            Name = name; PropertyType = propertyType; OwnerType = ownerType; Metadata = metadata ?? new PropertyMetadata(null);
+        }
+
+        public static object UnsetValue { get; } = new object();
+
+        internal string Name { get; }
+        internal Type PropertyType { get; }
+        internal Type OwnerType { get; }
+        internal PropertyMetadata Metadata { get; }
+
+        internal object Default => Metadata.DefaultValue ?? (PropertyType.IsValueType ? Activator.CreateInstance(PropertyType) : null);
+
+        public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata) =>
+            new DependencyProperty(name, propertyType, ownerType, typeMetadata);
+
+        public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata) =>
+            new DependencyProperty(name, propertyType, ownerType, defaultMetadata);
+
+        public PropertyMetadata GetMetadata(Type forType) => Metadata;
+
+        /// <summary>Finds the property <paramref name="name"/> declared as a static XxxProperty on the type or its bases.</summary>
+        internal static DependencyProperty Find(Type type, string name)
+        {
+            for (var t = type; t != null; t = t.BaseType)
+            {
+                var member = t.GetProperty(name + "Property", BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                if (member?.GetValue(null) is DependencyProperty dp) return dp;
+                var field = t.GetField(name + "Property", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                if (field?.GetValue(null) is DependencyProperty fdp) return fdp;
+            }
+            return null;
+        }
+    }
+
+    public partial class PropertyMetadata
+    {
+        public PropertyMetadata(object defaultValue) : this(defaultValue, null) { }
+        public PropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback)
+        {
+            DefaultValue = defaultValue; PropertyChangedCallback = propertyChangedCallback;
+        }
+        public object DefaultValue { get; }
+        public PropertyChangedCallback PropertyChangedCallback { get; }
+    }
+
+    public sealed partial class DependencyPropertyChangedEventArgs
+    {
+        internal DependencyPropertyChangedEventArgs(DependencyProperty property, object oldValue, object newValue)
+        {
+            Property = property; OldValue = oldValue; NewValue = newValue;
+        }
+        public DependencyProperty Property { get; }
+        public object OldValue { get; }
+        public object NewValue { get; }
+    }
+
+    public partial class DependencyObject
+    {
+        private readonly Dictionary<DependencyProperty, object> values = new Dictionary<DependencyProperty, object>();
+        internal readonly Dictionary<DependencyProperty, object> styleValues = new Dictionary<DependencyProperty, object>();
+
+        public object GetValue(DependencyProperty dp) =>
+            values.TryGetValue(dp, out var v) ? v : styleValues.TryGetValue(dp, out var s) ? s : dp.Default;
+
+        public object ReadLocalValue(DependencyProperty dp) => values.TryGetValue(dp, out var v) ? v : DependencyProperty.UnsetValue;
+
+        public void SetValue(DependencyProperty dp, object value)
+        {
+            var old = GetValue(dp);
+            values[dp] = value;
+            Changed(dp, old);
+        }
+
+        public void ClearValue(DependencyProperty dp)
+        {
+            var old = GetValue(dp);
+            values.Remove(dp);
+            Changed(dp, old);
+        }
+
+        internal void SetStyleValue(DependencyProperty dp, object value)
+        {
+            var old = GetValue(dp);
+            styleValues[dp] = value;
+            Changed(dp, old);
+        }
+
+        private void Changed(DependencyProperty dp, object old)
+        {
+            var now = GetValue(dp);
+            if (Equals(old, now)) return;
+            dp.Metadata.PropertyChangedCallback?.Invoke(this, new DependencyPropertyChangedEventArgs(dp, old, now));
+            OnPropertyChanged(dp);
+        }
+
+        internal virtual void OnPropertyChanged(DependencyProperty dp) { }
+    }
+
+    public partial class RoutedEventArgs
+    {
+        public RoutedEventArgs() { }
+        public object OriginalSource { get; internal set; }
+    }
+
+    public sealed partial class ExceptionRoutedEventArgs : RoutedEventArgs
+    {
+        internal ExceptionRoutedEventArgs(string message) { ErrorMessage = message; }
+        public string ErrorMessage { get; }
+    }
+
+    public sealed partial class SizeChangedEventArgs : RoutedEventArgs
+    {
+        internal SizeChangedEventArgs(Size previousSize, Size newSize) { PreviousSize = previousSize; NewSize = newSize; }
+        public Size PreviousSize { get; }
+        public Size NewSize { get; }
+    }
+
+    public partial class UIElement : DependencyObject
+    {
+        internal DependencyObject parent;
+        internal bool inTree;
+
+        public static DependencyProperty VisibilityProperty { get; } = Layout<Visibility>(nameof(Visibility), typeof(UIElement), Visibility.Visible);
+        public static DependencyProperty OpacityProperty { get; } = Layout<double>(nameof(Opacity), typeof(UIElement), 1.0);
+        public static DependencyProperty IsHitTestVisibleProperty { get; } = DependencyProperty.Register(nameof(IsHitTestVisible), typeof(bool), typeof(UIElement), new PropertyMetadata(true));
+        public static DependencyProperty RenderTransformProperty { get; } = DependencyProperty.Register(nameof(RenderTransform), typeof(Transform), typeof(UIElement), new PropertyMetadata(null));
+
+        /// <summary>A property whose change asks the window for a layout pass.</summary>
+        internal static DependencyProperty Layout<T>(string name, Type owner, object defaultValue) =>
+            DependencyProperty.Register(name, typeof(T), owner, new PropertyMetadata(defaultValue, (d, e) => Window.Current?.RequestLayout()));
+
+        public Visibility Visibility { get => (Visibility)GetValue(VisibilityProperty); set => SetValue(VisibilityProperty, value); }
+        public double Opacity { get => (double)GetValue(OpacityProperty); set => SetValue(OpacityProperty, value); }
+        public bool IsHitTestVisible { get => (bool)GetValue(IsHitTestVisibleProperty); set => SetValue(IsHitTestVisibleProperty, value); }
+        public Transform RenderTransform { get => (Transform)GetValue(RenderTransformProperty); set => SetValue(RenderTransformProperty, value); }
+        public bool IsTapEnabled { get; set; } = true;
+        public Point RenderTransformOrigin { get; set; }
+        public RectangleGeometry Clip { get; set; }
+        public Size DesiredSize => new Size(RenderSize.Width, RenderSize.Height);
+        public Size RenderSize => this is FrameworkElement f ? new Size(f.ActualWidth, f.ActualHeight) : new Size();
+
+        public event TappedEventHandler Tapped;
+        public event DoubleTappedEventHandler DoubleTapped;
+        public event PointerEventHandler PointerEntered;
+        public event PointerEventHandler PointerExited;
+        public event PointerEventHandler PointerPressed;
+        public event PointerEventHandler PointerReleased;
+        public event PointerEventHandler PointerMoved;
+        public event KeyEventHandler KeyDown;
+        public event KeyEventHandler KeyUp;
+        public event RoutedEventHandler GotFocus;
+        public event RoutedEventHandler LostFocus;
+
+        /// <summary>The children the visual tree shows under this element.</summary>
+        internal virtual IEnumerable<UIElement> VisualChildren => Enumerable.Empty<UIElement>();
+
+        /// <summary>Whether the element itself takes hits (panels and borders only with a background).</summary>
+        internal virtual bool HitsItself => true;
+
+        public void UpdateLayout() => Window.Current?.RunLayout();
+
+        public void Measure(Size availableSize) { }
+
+        public void Arrange(Rect finalRect) { }
+
+        public void InvalidateMeasure() => Window.Current?.RequestLayout();
+
+        public void InvalidateArrange() => Window.Current?.RequestLayout();
+
+        public GeneralTransform TransformToVisual(UIElement visual)
+        {
+            var me = WindowPosition;
+            var other = visual?.WindowPosition ?? new Point();
+            return new GeneralTransform(me.X - other.X, me.Y - other.Y);
+        }
+
+        /// <summary>The element's top-left corner in window coordinates.</summary>
+        internal Point WindowPosition
+        {
+            get
+            {
+                if (this is not FrameworkElement fe) return new Point();
+                var p = (parent as UIElement)?.WindowPosition ?? new Point();
+                var offset = fe.OffsetInParent();
+                return new Point(p.X + offset.X, p.Y + offset.Y);
+            }
+        }
+
+        /// <summary>Makes this element the child of <paramref name="newParent"/> (null: detached), entering or
+        /// leaving the window's tree with it.</summary>
+        internal void Attach(DependencyObject newParent)
+        {
+            if (newParent != null && parent != null && !ReferenceEquals(parent, newParent))
+            {
+                throw new InvalidOperationException("Element is already the child of another element.");
+            }
+            parent = newParent;
+            var nowInTree = newParent is UIElement p && (p.inTree || p is Popup { IsOpen: true });
+            SetInTree(nowInTree);
+        }
+
+        internal void SetInTree(bool value)
+        {
+            if (inTree == value) return;
+            inTree = value;
+            if (value) Window.Current?.RequestLayout();
+            else if (this is FrameworkElement fe) fe.RaiseUnloaded();
+            foreach (var child in VisualChildren.ToList()) child.SetInTree(value);
+        }
+
+        /// <summary>Host's part: the user taps the element (Tapped bubbles up to the root until handled).</summary>
+        public void RaiseTapped()
+        {
+            var e = new TappedRoutedEventArgs { OriginalSource = this };
+            for (var el = this; el != null && !e.Handled; el = el.parent as UIElement)
+            {
+                if (el.IsTapEnabled) el.Tapped?.Invoke(el, e);
+            }
+            (this as ButtonBase)?.RaiseClick();
+        }
+
+        /// <summary>Host's part: the user double-taps the element.</summary>
+        public void RaiseDoubleTapped() => DoubleTapped?.Invoke(this, new DoubleTappedRoutedEventArgs { OriginalSource = this });
+
+        /// <summary>Host's part: the pointer enters the element.</summary>
+        public void RaisePointerEntered() => PointerEntered?.Invoke(this, new PointerRoutedEventArgs { OriginalSource = this });
+
+        /// <summary>Host's part: the pointer leaves the element.</summary>
+        public void RaisePointerExited() => PointerExited?.Invoke(this, new PointerRoutedEventArgs { OriginalSource = this });
+
+        /// <summary>Host's part: the user presses the pointer on the element.</summary>
+        public void RaisePointerPressed() => PointerPressed?.Invoke(this, new PointerRoutedEventArgs { OriginalSource = this });
+
+        /// <summary>Host's part: the user releases the pointer on the element.</summary>
+        public void RaisePointerReleased() => PointerReleased?.Invoke(this, new PointerRoutedEventArgs { OriginalSource = this });
+
+        /// <summary>Host's part: the user presses a key while the element (or a child) has focus; bubbles until handled.</summary>
+        public void RaiseKeyDown(VirtualKey key)
+        {
+            var e = new KeyRoutedEventArgs { Key = key, OriginalSource = this };
+            for (var el = this; el != null && !e.Handled; el = el.parent as UIElement) el.KeyDown?.Invoke(el, e);
+        }
+
+        /// <summary>Host's part: the user releases a key.</summary>
+        public void RaiseKeyUp(VirtualKey key) => KeyUp?.Invoke(this, new KeyRoutedEventArgs { Key = key, OriginalSource = this });
+
+        internal void RaiseGotFocus() => GotFocus?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+
+        internal void RaiseLostFocus() => LostFocus?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+    }
+
+    public partial class FrameworkElement : UIElement
+    {
+        private bool loaded;
+        private Size lastSize;
+        private ResourceDictionary resources;
+        private Style style;
+
+        public static DependencyProperty WidthProperty { get; } = Layout<double>(nameof(Width), typeof(FrameworkElement), double.NaN);
+        public static DependencyProperty HeightProperty { get; } = Layout<double>(nameof(Height), typeof(FrameworkElement), double.NaN);
+        public static DependencyProperty MinWidthProperty { get; } = Layout<double>(nameof(MinWidth), typeof(FrameworkElement), 0.0);
+        public static DependencyProperty MinHeightProperty { get; } = Layout<double>(nameof(MinHeight), typeof(FrameworkElement), 0.0);
+        public static DependencyProperty MaxWidthProperty { get; } = Layout<double>(nameof(MaxWidth), typeof(FrameworkElement), double.PositiveInfinity);
+        public static DependencyProperty MaxHeightProperty { get; } = Layout<double>(nameof(MaxHeight), typeof(FrameworkElement), double.PositiveInfinity);
+        public static DependencyProperty MarginProperty { get; } = Layout<Thickness>(nameof(Margin), typeof(FrameworkElement), new Thickness());
+        public static DependencyProperty HorizontalAlignmentProperty { get; } = Layout<HorizontalAlignment>(nameof(HorizontalAlignment), typeof(FrameworkElement), HorizontalAlignment.Stretch);
+        public static DependencyProperty VerticalAlignmentProperty { get; } = Layout<VerticalAlignment>(nameof(VerticalAlignment), typeof(FrameworkElement), VerticalAlignment.Stretch);
+        public static DependencyProperty DataContextProperty { get; } = DependencyProperty.Register(nameof(DataContext), typeof(object), typeof(FrameworkElement), new PropertyMetadata(null));
+        public static DependencyProperty TagProperty { get; } = DependencyProperty.Register(nameof(Tag), typeof(object), typeof(FrameworkElement), new PropertyMetadata(null));
+
+        public double Width { get => (double)GetValue(WidthProperty); set => SetValue(WidthProperty, value); }
+        public double Height { get => (double)GetValue(HeightProperty); set => SetValue(HeightProperty, value); }
+        public double MinWidth { get => (double)GetValue(MinWidthProperty); set => SetValue(MinWidthProperty, value); }
+        public double MinHeight { get => (double)GetValue(MinHeightProperty); set => SetValue(MinHeightProperty, value); }
+        public double MaxWidth { get => (double)GetValue(MaxWidthProperty); set => SetValue(MaxWidthProperty, value); }
+        public double MaxHeight { get => (double)GetValue(MaxHeightProperty); set => SetValue(MaxHeightProperty, value); }
+        public Thickness Margin { get => (Thickness)GetValue(MarginProperty); set => SetValue(MarginProperty, value); }
+        public HorizontalAlignment HorizontalAlignment { get => (HorizontalAlignment)GetValue(HorizontalAlignmentProperty); set => SetValue(HorizontalAlignmentProperty, value); }
+        public VerticalAlignment VerticalAlignment { get => (VerticalAlignment)GetValue(VerticalAlignmentProperty); set => SetValue(VerticalAlignmentProperty, value); }
+        public object DataContext
+        {
+            get => ReadLocalValue(DataContextProperty) is var v && v != DependencyProperty.UnsetValue ? v : (parent as FrameworkElement)?.DataContext;
+            set => SetValue(DataContextProperty, value);
+        }
+        public object Tag { get => GetValue(TagProperty); set => SetValue(TagProperty, value); }
+        public string Name { get; set; } = "";
+        public FlowDirection FlowDirection { get; set; }
+        public string Language { get; set; } = "en-US";
+        public DependencyObject Parent => parent;
+        public bool IsLoaded => loaded;
+
+        public ResourceDictionary Resources { get => resources ??= new ResourceDictionary(); set => resources = value; }
+
+        public Style Style
+        {
+            get => style;
+            set
+            {
+                style = value;
+                styleValues.Clear();
+                value?.ApplyTo(this);
+            }
+        }
+
+        /// <summary>The width: its set width, else its parent's less the margin; 0 outside the window's tree.</summary>
+        public double ActualWidth => inTree ? Clamp(double.IsNaN(Width) ? Math.Max(0, ParentSize().Width - Margin.Left - Margin.Right) : Width, MinWidth, MaxWidth) : 0;
+
+        public double ActualHeight => inTree ? Clamp(double.IsNaN(Height) ? Math.Max(0, ParentSize().Height - Margin.Top - Margin.Bottom) : Height, MinHeight, MaxHeight) : 0;
+
+        private static double Clamp(double value, double min, double max) => Math.Max(min, Math.Min(max, value));
+
+        private Size ParentSize()
+        {
+            if (parent is FrameworkElement p) return p.SizeForChildren(this);
+            var bounds = Window.Current?.Bounds ?? new Rect(0, 0, 1280, 720);
+            return new Size(bounds.Width, bounds.Height);
+        }
+
+        /// <summary>The room this element gives a child.</summary>
+        internal virtual Size SizeForChildren(FrameworkElement child) => new Size(ActualWidth, ActualHeight);
+
+        /// <summary>The child's offset inside this element.</summary>
+        internal virtual Point OffsetOfChild(FrameworkElement child) => Align(SizeForChildren(child), child);
+
+        internal Point OffsetInParent()
+        {
+            if (parent is FrameworkElement p) return p.OffsetOfChild(this);
+            var bounds = Window.Current?.Bounds ?? new Rect(0, 0, 1280, 720);
+            return Align(new Size(bounds.Width, bounds.Height), this);
+        }
+
+        /// <summary>Places a child in a room of the given size by its margin and alignments.</summary>
+        internal static Point Align(Size room, FrameworkElement child)
+        {
+            var m = child.Margin;
+            double x = child.HorizontalAlignment switch
+            {
+                HorizontalAlignment.Right => room.Width - child.ActualWidth - m.Right,
+                HorizontalAlignment.Center => m.Left + (room.Width - m.Left - m.Right - child.ActualWidth) / 2,
+                _ => m.Left,
+            };
+            double y = child.VerticalAlignment switch
+            {
+                VerticalAlignment.Bottom => room.Height - child.ActualHeight - m.Bottom,
+                VerticalAlignment.Center => m.Top + (room.Height - m.Top - m.Bottom - child.ActualHeight) / 2,
+                _ => m.Top,
+            };
+            return new Point(x, y);
+        }
+
+        public event RoutedEventHandler Loaded;
+        public event RoutedEventHandler Unloaded;
+        public event SizeChangedEventHandler SizeChanged;
+        public event EventHandler<object> LayoutUpdated;
+
+        protected virtual void OnApplyTemplate() { }
+
+        internal void CallOnApplyTemplate() => OnApplyTemplate();
+
+        /// <summary>Finds a named element in this element's subtree (a loaded XAML's names first).</summary>
+        public object FindName(string name)
+        {
+            if (NameScope != null && NameScope.TryGetValue(name, out var named)) return named;
+            if (Name == name) return this;
+            foreach (var child in VisualChildren)
+            {
+                if (child is FrameworkElement fe && fe.FindName(name) is object found) return found;
+            }
+            return resources != null && resources.TryGetValue(name, out var resource) ? resource : null;
+        }
+
+        /// <summary>The names a XAML file loaded into this element declared.</summary>
+        internal Dictionary<string, object> NameScope;
+
+        /// <summary>One element's part of the layout pass: template, size (SizeChanged), then Loaded.</summary>
+        internal void LayoutPass()
+        {
+            if (!inTree) return;
+            (this as Control)?.EnsureTemplate();
+            var size = new Size(ActualWidth, ActualHeight);
+            if (size.Width != lastSize.Width || size.Height != lastSize.Height)
+            {
+                var previous = lastSize;
+                lastSize = size;
+                SizeChanged?.Invoke(this, new SizeChangedEventArgs(previous, size) { OriginalSource = this });
+            }
+            if (!loaded && inTree)
+            {
+                loaded = true;
+                Loaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+            }
+            foreach (var child in VisualChildren.ToList()) (child as FrameworkElement)?.LayoutPass();
+            LayoutUpdated?.Invoke(this, null);
+        }
+
+        internal void RaiseUnloaded()
+        {
+            lastSize = new Size();
+            if (!loaded) return;
+            loaded = false;
+            Unloaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+        }
+    }
+
+    public partial class ResourceDictionary : Dictionary<object, object>
+    {
+        public Uri Source { get; set; }
+        public IList<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
+
+        internal bool TryFind(object key, out object value)
+        {
+            if (TryGetValue(key, out value)) return true;
+            foreach (var merged in MergedDictionaries) if (merged.TryFind(key, out value)) return true;
+            return false;
+        }
+    }
+
+    public partial class SetterBase
+    {
+        public bool IsSealed { get; internal set; }
+    }
+
+    public sealed partial class Setter : SetterBase
+    {
+        public Setter() { }
+        public Setter(DependencyProperty targetProperty, object value) { Property = targetProperty; Value = value; }
+        public DependencyProperty Property { get; set; }
+        public object Value { get; set; }
+    }
+
+    public sealed partial class SetterBaseCollection : List<SetterBase> { }
+
+    public partial class Style : DependencyObject
+    {
+        public Style() { }
+        public Style(Type targetType) { TargetType = targetType; }
+        public Type TargetType { get; set; }
+        public Style BasedOn { get; set; }
+        public SetterBaseCollection Setters { get; } = new SetterBaseCollection();
+
+        internal void ApplyTo(FrameworkElement element)
+        {
+            BasedOn?.ApplyTo(element);
+            foreach (var setter in Setters.OfType<Setter>())
+            {
+                if (setter.Property != null) element.SetStyleValue(setter.Property, setter.Value);
+            }
+        }
+    }
+
+    public partial class DataTemplate : FrameworkTemplate
+    {
+        public DependencyObject LoadContent() => Markup.XamlReader.Build(this, null, null) as DependencyObject;
+    }
+
+    public partial class FrameworkTemplate : DependencyObject
+    {
+        /// <summary>The template's XAML, built anew each time it is applied.</summary>
+        internal global::System.Xml.Linq.XElement Content;
+        internal Markup.XamlReader.Context Context;
+    }
+
+    public partial class VisualStateManager : DependencyObject
+    {
+        public static bool GoToState(Control control, string stateName, bool useTransitions) => false;
+    }
+
+    public sealed partial class UnhandledExceptionEventArgs
+    {
+        internal UnhandledExceptionEventArgs(Exception exception) { Exception = exception; Message = exception?.Message; }
+        public bool Handled { get; set; }
+        public Exception Exception { get; }
+        public string Message { get; }
+    }
+
+    public delegate void UnhandledExceptionEventHandler(object sender, UnhandledExceptionEventArgs e);
+
+    public delegate void SuspendingEventHandler(object sender, Windows.ApplicationModel.SuspendingEventArgs e);
+}
+
+namespace Windows.UI.Xaml.Input
+{
+    public delegate void TappedEventHandler(object sender, TappedRoutedEventArgs e);
+    public delegate void DoubleTappedEventHandler(object sender, DoubleTappedRoutedEventArgs e);
+    public delegate void PointerEventHandler(object sender, PointerRoutedEventArgs e);
+    public delegate void KeyEventHandler(object sender, KeyRoutedEventArgs e);
+
+    public enum PointerDeviceType { Touch = 0, Pen = 1, Mouse = 2 }
+
+    public sealed partial class TappedRoutedEventArgs : RoutedEventArgs
+    {
+        public bool Handled { get; set; }
+        public PointerDeviceType PointerDeviceType { get; internal set; } = PointerDeviceType.Mouse;
+        public Point GetPosition(UIElement relativeTo) => new Point();
+    }
+
+    public sealed partial class DoubleTappedRoutedEventArgs : RoutedEventArgs
+    {
+        public bool Handled { get; set; }
+    }
+
+    public sealed partial class PointerRoutedEventArgs : RoutedEventArgs
+    {
+        public bool Handled { get; set; }
+    }
+
+    public sealed partial class KeyRoutedEventArgs : RoutedEventArgs
+    {
+        public VirtualKey Key { get; internal set; }
+        public VirtualKey OriginalKey => Key;
+        public bool Handled { get; set; }
+    }
+}
+
+namespace Windows.UI.Xaml.Navigation
+{
+    public enum NavigationMode { New = 0, Back = 1, Forward = 2, Refresh = 3 }
+
+    public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
+
+    public sealed partial class NavigationEventArgs
+    {
+        internal NavigationEventArgs(object content, object parameter, Type sourcePageType, NavigationMode mode)
+        {
+            Content = content; Parameter = parameter; SourcePageType = sourcePageType; NavigationMode = mode;
+        }
+        public object Content { get; }
+        public object Parameter { get; }
+        public Type SourcePageType { get; }
+        public NavigationMode NavigationMode { get; }
+        public Uri Uri { get; set; }
+    }
+}
+
+namespace Windows.UI.Xaml.Automation.Peers
+{
+    public partial class AutomationPeer : DependencyObject { }
+
+}
