@@ -18,17 +18,13 @@ namespace Windows.Graphics.Display
         public static DisplayOrientations AutoRotationPreferences { get; set; }
 
         public DisplayOrientations CurrentOrientation => DisplayOrientations.Landscape;
-        public DisplayOrientations NativeOrientation => DisplayOrientations.Landscape;
         public double RawPixelsPerViewPixel => 1.0;
         public ResolutionScale ResolutionScale => ResolutionScale.Scale100Percent;
         public float LogicalDpi => 96f;
-        public float RawDpiX => 96f;
-        public float RawDpiY => 96f;
         public double? DiagonalSizeInInches => 15.3;
         public uint ScreenWidthInRawPixels => 1280;
         public uint ScreenHeightInRawPixels => 720;
 
         public event TypedEventHandler<DisplayInformation, object> OrientationChanged;
-        public event TypedEventHandler<DisplayInformation, object> DpiChanged;
     }
 }

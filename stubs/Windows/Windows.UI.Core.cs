@@ -1,5 +1,5 @@
 // Stand-in for Windows.UI.Core and Windows.ApplicationModel.Core of the Windows Runtime: the UI thread's dispatcher
-// queue, the core window (one 1280x720 screen, activation, cursor, keys) and the system's Back button.
+// queue, the core window (one 1280x720 screen, activation, cursor) and the system's Back button.
 using System;
 using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
@@ -113,7 +113,6 @@ namespace Windows.UI.Core
 
     public enum CoreWindowActivationState { CodeActivated = 0, Deactivated = 1, PointerActivated = 2 }
     public enum CoreCursorType { Arrow = 0, Cross = 1, Custom = 2, Hand = 3, Help = 4, IBeam = 5, SizeAll = 6, SizeNortheastSouthwest = 7, SizeNorthSouth = 8, SizeNorthwestSoutheast = 9, SizeWestEast = 10, UniversalNo = 11, UpArrow = 12, Wait = 13 }
-    public enum AppViewBackButtonVisibility { Visible = 0, Collapsed = 1 }
 
     public sealed partial class CoreWindow
     {
@@ -128,15 +127,9 @@ namespace Windows.UI.Core
 
         public bool Visible { get; internal set; } = true;
 
-        public CoreWindowActivationState ActivationMode { get; private set; } = CoreWindowActivationState.CodeActivated;
-
         public CoreCursor PointerCursor { get; set; } = new CoreCursor(CoreCursorType.Arrow, 0);
 
         public event TypedEventHandler<CoreWindow, WindowActivatedEventArgs> Activated;
-        public event TypedEventHandler<CoreWindow, WindowSizeChangedEventArgs> SizeChanged;
-        public event TypedEventHandler<CoreWindow, KeyEventArgs> KeyDown;
-        public event TypedEventHandler<CoreWindow, KeyEventArgs> KeyUp;
-        public event TypedEventHandler<CoreWindow, VisibilityChangedEventArgs> VisibilityChanged;
 
         public static CoreWindow GetForCurrentThread() => current;
 
@@ -146,64 +139,28 @@ namespace Windows.UI.Core
 
         internal void SetBounds(Rect value) => bounds = value;
 
-        internal void RaiseSizeChanged(WindowSizeChangedEventArgs e) => SizeChanged?.Invoke(this, e);
-
-        internal void Activate(CoreWindowActivationState state)
-        {
-            ActivationMode = state;
-            Activated?.Invoke(this, new WindowActivatedEventArgs(state));
-        }
+        internal void Activate(CoreWindowActivationState state) => Activated?.Invoke(this, new WindowActivatedEventArgs(state));
 
         /// <summary>Host's part: the window is shown (true) or hidden, e.g. minimised (false).</summary>
-        public void SetVisible(bool visible)
-        {
-            Visible = visible;
-            VisibilityChanged?.Invoke(this, new VisibilityChangedEventArgs(visible));
-        }
-
-        /// <summary>Host's part: the user presses a key (the window's KeyDown, then the focused element's).</summary>
-        public void PressKey(Windows.System.VirtualKey key)
-        {
-            var e = new KeyEventArgs(key);
-            KeyDown?.Invoke(this, e);
-            if (!e.Handled) Windows.UI.Xaml.Window.Current?.Focused?.RaiseKeyDown(key);
-            KeyUp?.Invoke(this, new KeyEventArgs(key));
-        }
+        public void SetVisible(bool visible) => Visible = visible;
     }
 
     public sealed partial class CoreCursor
     {
-        public CoreCursor(CoreCursorType type, uint id) { Type = type; Id = id; }
+        public CoreCursor(CoreCursorType type, uint id) { Type = type; }
         public CoreCursorType Type { get; }
-        public uint Id { get; }
     }
 
     public sealed partial class WindowActivatedEventArgs
     {
         internal WindowActivatedEventArgs(CoreWindowActivationState state) { WindowActivationState = state; }
         public CoreWindowActivationState WindowActivationState { get; }
-        public bool Handled { get; set; }
     }
 
     public sealed partial class WindowSizeChangedEventArgs
     {
         internal WindowSizeChangedEventArgs(Size size) { Size = size; }
         public Size Size { get; }
-        public bool Handled { get; set; }
-    }
-
-    public sealed partial class VisibilityChangedEventArgs
-    {
-        internal VisibilityChangedEventArgs(bool visible) { Visible = visible; }
-        public bool Visible { get; }
-        public bool Handled { get; set; }
-    }
-
-    public sealed partial class KeyEventArgs
-    {
-        internal KeyEventArgs(Windows.System.VirtualKey key) { VirtualKey = key; }
-        public Windows.System.VirtualKey VirtualKey { get; }
-        public bool Handled { get; set; }
     }
 
     public sealed partial class BackRequestedEventArgs
@@ -216,8 +173,6 @@ namespace Windows.UI.Core
         private static readonly SystemNavigationManager view = new SystemNavigationManager();
 
         public static SystemNavigationManager GetForCurrentView() => view;
-
-        public AppViewBackButtonVisibility AppViewBackButtonVisibility { get; set; } = AppViewBackButtonVisibility.Collapsed;
 
         public event EventHandler<BackRequestedEventArgs> BackRequested;
 

@@ -126,11 +126,7 @@ namespace Windows.UI.Xaml
 
         public event WindowSizeChangedEventHandler SizeChanged;
 
-        public event WindowActivatedEventHandler Activated;
-
         public void Activate() => CoreWindow.Activate(CoreWindowActivationState.CodeActivated);
-
-        public void Close() => Application.CurrentOrNull?.Exit();
 
         /// <summary>Host's part: the user resizes the window; SizeChanged is raised and the elements follow.</summary>
         public void Resize(double width, double height)
@@ -138,16 +134,13 @@ namespace Windows.UI.Xaml
             CoreWindow.SetBounds(new Rect(0, 0, width, height));
             var args = new WindowSizeChangedEventArgs(new Size(width, height));
             SizeChanged?.Invoke(this, args);
-            CoreWindow.RaiseSizeChanged(args);
             RunLayout();
         }
 
         /// <summary>Host's part: the user switches to this window (true) or to another one (false).</summary>
         public void SetActivated(bool activated)
         {
-            var state = activated ? CoreWindowActivationState.PointerActivated : CoreWindowActivationState.Deactivated;
-            CoreWindow.Activate(state);
-            Activated?.Invoke(this, new WindowActivatedEventArgs(state));
+            CoreWindow.Activate(activated ? CoreWindowActivationState.PointerActivated : CoreWindowActivationState.Deactivated);
         }
 
         /// <summary>Host's part: the user taps the window at a point; the top-most hit element gets Tapped.</summary>

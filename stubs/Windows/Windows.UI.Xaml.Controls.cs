@@ -4,7 +4,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Windows.Foundation;
@@ -18,7 +17,6 @@ namespace Windows.UI.Xaml.Controls
 {
     public enum Orientation { Vertical = 0, Horizontal = 1 }
     public enum ContentDialogResult { None = 0, Primary = 1, Secondary = 2 }
-    public enum WebViewExecutionMode { SameThread = 0, SeparateThread = 1, SeparateProcess = 2 }
 
     public delegate void NotifyEventHandler(object sender, NotifyEventArgs e);
 
@@ -37,7 +35,6 @@ namespace Windows.UI.Xaml.Controls
         }
         public int Count => items.Count;
         public bool IsReadOnly => false;
-        public uint Size => (uint)items.Count;
 
         public void Add(UIElement item) => Insert(items.Count, item);
         public void Insert(int index, UIElement item)
@@ -84,10 +81,8 @@ namespace Windows.UI.Xaml.Controls
         public static DependencyProperty RowProperty { get; } = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), new PropertyMetadata(0));
         public static DependencyProperty ColumnProperty { get; } = DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), new PropertyMetadata(0));
         public static DependencyProperty RowSpanProperty { get; } = DependencyProperty.RegisterAttached("RowSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
-        public static DependencyProperty ColumnSpanProperty { get; } = DependencyProperty.RegisterAttached("ColumnSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
 
         public RowDefinitionCollection RowDefinitions { get; } = new RowDefinitionCollection();
-        public ColumnDefinitionCollection ColumnDefinitions { get; } = new ColumnDefinitionCollection();
 
         public static int GetRow(FrameworkElement element) => (int)element.GetValue(RowProperty);
         public static void SetRow(FrameworkElement element, int value) => element.SetValue(RowProperty, value);
@@ -95,57 +90,26 @@ namespace Windows.UI.Xaml.Controls
         public static void SetColumn(FrameworkElement element, int value) => element.SetValue(ColumnProperty, value);
         public static int GetRowSpan(FrameworkElement element) => (int)element.GetValue(RowSpanProperty);
         public static void SetRowSpan(FrameworkElement element, int value) => element.SetValue(RowSpanProperty, value);
-        public static int GetColumnSpan(FrameworkElement element) => (int)element.GetValue(ColumnSpanProperty);
-        public static void SetColumnSpan(FrameworkElement element, int value) => element.SetValue(ColumnSpanProperty, value);
     }
 
     public sealed partial class RowDefinition : DependencyObject
     {
         public GridLength Height { get; set; } = new GridLength(1, GridUnitType.Star);
-        public double ActualHeight => 0;
-    }
-
-    public sealed partial class ColumnDefinition : DependencyObject
-    {
-        public GridLength Width { get; set; } = new GridLength(1, GridUnitType.Star);
     }
 
     public sealed partial class RowDefinitionCollection : List<RowDefinition> { }
 
-    public sealed partial class ColumnDefinitionCollection : List<ColumnDefinition> { }
-
     public partial class Canvas : Panel
     {
-        public static DependencyProperty LeftProperty { get; } = Layout<double>("Left", typeof(Canvas), 0.0);
-        public static DependencyProperty TopProperty { get; } = Layout<double>("Top", typeof(Canvas), 0.0);
         public static DependencyProperty ZIndexProperty { get; } = DependencyProperty.RegisterAttached("ZIndex", typeof(int), typeof(Canvas), new PropertyMetadata(0));
 
-        public static double GetLeft(UIElement element) => (double)element.GetValue(LeftProperty);
-        public static void SetLeft(UIElement element, double length) => element.SetValue(LeftProperty, length);
-        public static double GetTop(UIElement element) => (double)element.GetValue(TopProperty);
-        public static void SetTop(UIElement element, double length) => element.SetValue(TopProperty, length);
         public static int GetZIndex(UIElement element) => (int)element.GetValue(ZIndexProperty);
         public static void SetZIndex(UIElement element, int value) => element.SetValue(ZIndexProperty, value);
-
-        internal override Point OffsetOfChild(FrameworkElement child) =>
-            new Point(GetLeft(child) + child.Margin.Left, GetTop(child) + child.Margin.Top);
     }
 
     public partial class StackPanel : Panel
     {
         public Orientation Orientation { get; set; }
-
-        /// <summary>Children follow each other along the orientation.</summary>
-        internal override Point OffsetOfChild(FrameworkElement child)
-        {
-            var along = 0.0;
-            foreach (var c in Children.OfType<FrameworkElement>().TakeWhile(c => c != child).Where(c => c.Visibility == Visibility.Visible))
-            {
-                along += Orientation == Orientation.Vertical ? c.ActualHeight + c.Margin.Top + c.Margin.Bottom : c.ActualWidth + c.Margin.Left + c.Margin.Right;
-            }
-            var p = base.OffsetOfChild(child);
-            return Orientation == Orientation.Vertical ? new Point(p.X, along + child.Margin.Top) : new Point(along + child.Margin.Left, p.Y);
-        }
     }
 
     public sealed partial class SwapChainPanel : Grid { }
@@ -159,9 +123,6 @@ namespace Windows.UI.Xaml.Controls
 
         public Brush Background { get => (Brush)GetValue(BackgroundProperty); set => SetValue(BackgroundProperty, value); }
         public Thickness BorderThickness { get => (Thickness)GetValue(BorderThicknessProperty); set => SetValue(BorderThicknessProperty, value); }
-        public Brush BorderBrush { get; set; }
-        public CornerRadius CornerRadius { get; set; }
-        public Thickness Padding { get; set; }
 
         public UIElement Child
         {
@@ -198,7 +159,6 @@ namespace Windows.UI.Xaml.Controls
 
         public static DependencyProperty BackgroundProperty { get; } = DependencyProperty.Register(nameof(Background), typeof(Brush), typeof(Control), new PropertyMetadata(null));
         public static DependencyProperty ForegroundProperty { get; } = DependencyProperty.Register(nameof(Foreground), typeof(Brush), typeof(Control), new PropertyMetadata(null));
-        public static DependencyProperty BorderBrushProperty { get; } = DependencyProperty.Register(nameof(BorderBrush), typeof(Brush), typeof(Control), new PropertyMetadata(null));
         public static DependencyProperty BorderThicknessProperty { get; } = DependencyProperty.Register(nameof(BorderThickness), typeof(Thickness), typeof(Control), new PropertyMetadata(new Thickness()));
         public static DependencyProperty PaddingProperty { get; } = DependencyProperty.Register(nameof(Padding), typeof(Thickness), typeof(Control), new PropertyMetadata(new Thickness()));
         public static DependencyProperty TemplateProperty { get; } = DependencyProperty.Register(nameof(Template), typeof(ControlTemplate), typeof(Control), new PropertyMetadata(null));
@@ -207,7 +167,6 @@ namespace Windows.UI.Xaml.Controls
 
         public Brush Background { get => (Brush)GetValue(BackgroundProperty); set => SetValue(BackgroundProperty, value); }
         public Brush Foreground { get => (Brush)GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
-        public Brush BorderBrush { get => (Brush)GetValue(BorderBrushProperty); set => SetValue(BorderBrushProperty, value); }
         public Thickness BorderThickness { get => (Thickness)GetValue(BorderThicknessProperty); set => SetValue(BorderThicknessProperty, value); }
         public Thickness Padding { get => (Thickness)GetValue(PaddingProperty); set => SetValue(PaddingProperty, value); }
         public ControlTemplate Template { get => (ControlTemplate)GetValue(TemplateProperty); set => SetValue(TemplateProperty, value); }
@@ -216,17 +175,8 @@ namespace Windows.UI.Xaml.Controls
         public int TabIndex { get; set; }
         public bool IsTabStop { get; set; } = true;
         public FocusState FocusState { get; private set; }
-        public HorizontalAlignment HorizontalContentAlignment { get; set; } = HorizontalAlignment.Left;
-        public VerticalAlignment VerticalContentAlignment { get; set; } = VerticalAlignment.Top;
 
         protected object DefaultStyleKey { get; set; }
-
-        public event DependencyPropertyChangedEventHandler IsEnabledChanged;
-
-        internal override void OnPropertyChanged(DependencyProperty dp)
-        {
-            if (dp == IsEnabledProperty) IsEnabledChanged?.Invoke(this, new DependencyPropertyChangedEventArgs(dp, !IsEnabled, IsEnabled));
-        }
 
         /// <summary>Focuses the control (it must be enabled, visible and a tab stop); the focused one loses focus.</summary>
         public bool Focus(FocusState value)
@@ -271,8 +221,6 @@ namespace Windows.UI.Xaml.Controls
         }
     }
 
-    public delegate void DependencyPropertyChangedEventHandler(object sender, DependencyPropertyChangedEventArgs e);
-
     public sealed partial class ControlTemplate : FrameworkTemplate
     {
         public Type TargetType { get; set; }
@@ -294,26 +242,6 @@ namespace Windows.UI.Xaml.Controls
             Template == null ? (Content is UIElement c ? new[] { c } : Enumerable.Empty<UIElement>()) : base.VisualChildren;
     }
 
-    /// <summary>Shows its templated parent's content inside a template.</summary>
-    public partial class ContentPresenter : FrameworkElement
-    {
-        private object content;
-
-        public object Content
-        {
-            get => content;
-            set
-            {
-                if (content is UIElement o && ReferenceEquals(o.parent, this)) o.Attach(null);
-                content = value;
-                if (value is UIElement n) { n.parent = null; n.Attach(this); }
-            }
-        }
-
-        internal override IEnumerable<UIElement> VisualChildren => content is UIElement c ? new[] { c } : Enumerable.Empty<UIElement>();
-        internal override bool HitsItself => false;
-    }
-
     public partial class UserControl : Control
     {
         private UIElement content;
@@ -327,92 +255,23 @@ namespace Windows.UI.Xaml.Controls
         internal override IEnumerable<UIElement> VisualChildren => content == null ? Enumerable.Empty<UIElement>() : new[] { content };
     }
 
-    public partial class Page : UserControl
-    {
-        public Frame Frame { get; internal set; }
-        public Navigation.NavigationCacheMode NavigationCacheMode { get; set; }
-        protected virtual void OnNavigatedTo(NavigationEventArgs e) { }
-        protected virtual void OnNavigatedFrom(NavigationEventArgs e) { }
-        internal void NavigatedTo(NavigationEventArgs e) => OnNavigatedTo(e);
-        internal void NavigatedFrom(NavigationEventArgs e) => OnNavigatedFrom(e);
-    }
-
-    /// <summary>Shows one page at a time; Navigate creates the page and keeps a back stack of page types.</summary>
-    public partial class Frame : ContentControl
-    {
-        private readonly Stack<(Type, object)> back = new Stack<(Type, object)>();
-
-        public Type CurrentSourcePageType { get; private set; }
-        public bool CanGoBack => back.Count > 0;
-        public event NavigatedEventHandler Navigated;
-
-        public bool Navigate(Type sourcePageType) => Navigate(sourcePageType, null);
-
-        public bool Navigate(Type sourcePageType, object parameter)
-        {
-            if (CurrentSourcePageType != null) back.Push((CurrentSourcePageType, null));
-            Show(sourcePageType, parameter, NavigationMode.New);
-            return true;
-        }
-
-        public void GoBack()
-        {
-            if (back.Count == 0) return;
-            var (type, parameter) = back.Pop();
-            Show(type, parameter, NavigationMode.Back);
-        }
-
-        private void Show(Type type, object parameter, NavigationMode mode)
-        {
-            (Content as Page)?.NavigatedFrom(new NavigationEventArgs(Content, parameter, type, mode));
-            var page = Activator.CreateInstance(type);
-            if (page is Page p) p.Frame = this;
-            Content = page;
-            CurrentSourcePageType = type;
-            var e = new NavigationEventArgs(page, parameter, type, mode);
-            (page as Page)?.NavigatedTo(e);
-            Navigated?.Invoke(this, e);
-        }
-    }
+    public partial class Page : UserControl { }
 
     public partial class Button : ButtonBase { }
 
-    public partial class HyperlinkButton : ButtonBase
-    {
-        public Uri NavigateUri { get; set; }
-    }
-
-    public partial class ProgressBar : RangeBase
-    {
-        public bool IsIndeterminate { get; set; }
-    }
-
-    public partial class ProgressRing : Control
-    {
-        public bool IsActive { get; set; }
-    }
+    public partial class ProgressBar : RangeBase { }
 
     public sealed partial class TextBlock : FrameworkElement
     {
         public string Text { get; set; } = "";
         public Brush Foreground { get; set; }
         public double FontSize { get; set; } = 15;
-        public FontFamily FontFamily { get; set; }
-        public Windows.UI.Text.FontWeight FontWeight { get; set; }
         public TextWrapping TextWrapping { get; set; } = TextWrapping.NoWrap;
-        public TextAlignment TextAlignment { get; set; }
-        public TextTrimming TextTrimming { get; set; }
-        public double LineHeight { get; set; }
-        public Thickness Padding { get; set; }
     }
-
-    public enum TextTrimming { None = 0, CharacterEllipsis = 1, WordEllipsis = 2, Clip = 3 }
 
     public sealed partial class Image : FrameworkElement
     {
         private ImageSource source;
-
-        public Stretch Stretch { get; set; } = Stretch.Uniform;
 
         /// <summary>The image shown; a BitmapImage that is already open raises ImageOpened here too.</summary>
         public ImageSource Source
@@ -426,17 +285,14 @@ namespace Windows.UI.Xaml.Controls
         }
 
         public event RoutedEventHandler ImageOpened;
-        public event ExceptionRoutedEventHandler ImageFailed;
 
-        internal void RaiseImageOpened() => ImageOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
-        internal void RaiseImageFailed(string message) => ImageFailed?.Invoke(this, new ExceptionRoutedEventArgs(message) { OriginalSource = this });
+        internal void RaiseImageOpened() => ImageOpened?.Invoke(this, new RoutedEventArgs());
     }
 
     public sealed partial class NotifyEventArgs
     {
-        internal NotifyEventArgs(string value, Uri callingUri) { Value = value; CallingUri = callingUri; }
+        internal NotifyEventArgs(string value) { Value = value; }
         public string Value { get; }
-        public Uri CallingUri { get; }
     }
 
     public sealed partial class WebViewNavigationStartingEventArgs
@@ -471,17 +327,7 @@ namespace Windows.UI.Xaml.Controls
     /// dispatcher, with success.</summary>
     public sealed partial class WebView : FrameworkElement
     {
-        public WebView() { }
-        public WebView(WebViewExecutionMode executionMode) { }
-
-        public Uri Source { get => source; set => Navigate(value); }
-        private Uri source;
         public Color DefaultBackgroundColor { get; set; } = Colors.White;
-        public bool CanGoBack => false;
-        public string DocumentTitle => "";
-
-        /// <summary>What was loaded last: the HTML given to NavigateToString, else null.</summary>
-        public string LoadedHtml { get; private set; }
 
         /// <summary>Every script call, as (function name, arguments), in order, for the host's part.</summary>
         public List<KeyValuePair<string, string[]>> InvokedScripts { get; } = new List<KeyValuePair<string, string[]>>();
@@ -493,24 +339,12 @@ namespace Windows.UI.Xaml.Controls
         public event LoadCompletedEventHandler LoadCompleted;
         public event NotifyEventHandler ScriptNotify;
 
-        public void Navigate(Uri source)
-        {
-            LoadedHtml = null;
-            Load(source, Task.FromResult(true));
-        }
+        public void Navigate(Uri source) => Load(source, Task.FromResult(true));
 
-        public void NavigateToString(string text)
-        {
-            LoadedHtml = text;
-            Load(null, Task.FromResult(true));
-        }
+        public void NavigateToString(string text) => Load(null, Task.FromResult(true));
 
         /// <summary>Resolves the URI through the resolver (the content stream is opened and closed, not shown).</summary>
-        public void NavigateToLocalStreamUri(Uri source, IUriToStreamResolver streamResolver)
-        {
-            LoadedHtml = null;
-            Load(source, Resolve(source, streamResolver));
-        }
+        public void NavigateToLocalStreamUri(Uri source, IUriToStreamResolver streamResolver) => Load(source, Resolve(source, streamResolver));
 
         private static async Task<bool> Resolve(Uri source, IUriToStreamResolver resolver)
         {
@@ -531,7 +365,6 @@ namespace Windows.UI.Xaml.Controls
 
         private void Load(Uri uri, Task<bool> content)
         {
-            source = uri;
             Post(async () =>
             {
                 var starting = new WebViewNavigationStartingEventArgs(uri);
@@ -544,7 +377,7 @@ namespace Windows.UI.Xaml.Controls
                     DOMContentLoaded?.Invoke(this, new WebViewDOMContentLoadedEventArgs(uri));
                 }
                 NavigationCompleted?.Invoke(this, new WebViewNavigationCompletedEventArgs(uri, ok, ok ? WebErrorStatus.Unknown : WebErrorStatus.NotFound));
-                if (ok) LoadCompleted?.Invoke(this, new NavigationEventArgs(null, null, null, NavigationMode.New) { Uri = uri });
+                if (ok) LoadCompleted?.Invoke(this, new NavigationEventArgs(uri));
             });
         }
 
@@ -562,7 +395,7 @@ namespace Windows.UI.Xaml.Controls
         }
 
         /// <summary>Host's part: the page's script calls window.external.notify(value).</summary>
-        public void RaiseScriptNotify(string value) => ScriptNotify?.Invoke(this, new NotifyEventArgs(value, source));
+        public void RaiseScriptNotify(string value) => ScriptNotify?.Invoke(this, new NotifyEventArgs(value));
     }
 
     /// <summary>A media player with no decoder: an opened source lasts <see cref="OpenedLength"/>; playing moves
@@ -581,9 +414,6 @@ namespace Windows.UI.Xaml.Controls
         public bool AutoPlay { get; set; } = true;
         public bool IsMuted { get; set; }
         public double Volume { get; set; } = 0.5;
-        public Stretch Stretch { get; set; } = Stretch.Uniform;
-        public bool AreTransportControlsEnabled { get; set; }
-        public bool IsLooping { get; set; }
         public Duration NaturalDuration { get; private set; } = new Duration(TimeSpan.Zero);
         public MediaElementState CurrentState { get; private set; } = MediaElementState.Closed;
 
@@ -620,7 +450,7 @@ namespace Windows.UI.Xaml.Controls
             {
                 if (mine != opening) return;
                 NaturalDuration = new Duration(OpenedLength);
-                MediaOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+                MediaOpened?.Invoke(this, new RoutedEventArgs());
                 if (AutoPlay) Play(); else SetState(MediaElementState.Paused);
             });
         }
@@ -638,7 +468,7 @@ namespace Windows.UI.Xaml.Controls
                 position = NaturalDuration.TimeSpan;
                 StopClock();
                 SetState(MediaElementState.Paused);
-                MediaEnded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+                MediaEnded?.Invoke(this, new RoutedEventArgs());
             };
             clock.Start();
         }
@@ -664,7 +494,7 @@ namespace Windows.UI.Xaml.Controls
         {
             StopClock();
             SetState(MediaElementState.Closed);
-            MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs(message) { OriginalSource = this });
+            MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs(message));
         }
 
         private void StopClock()
@@ -677,7 +507,7 @@ namespace Windows.UI.Xaml.Controls
         {
             if (CurrentState == state) return;
             CurrentState = state;
-            Post(() => CurrentStateChanged?.Invoke(this, new RoutedEventArgs { OriginalSource = this }));
+            Post(() => CurrentStateChanged?.Invoke(this, new RoutedEventArgs()));
         }
 
         private void Post(Action action)
@@ -695,54 +525,20 @@ namespace Windows.UI.Xaml.Controls
         public object Title { get; set; }
         public string PrimaryButtonText { get; set; } = "";
         public string SecondaryButtonText { get; set; } = "";
-        public string CloseButtonText { get; set; } = "";
-        public bool IsPrimaryButtonEnabled { get; set; } = true;
-        public bool IsSecondaryButtonEnabled { get; set; } = true;
-        public bool FullSizeDesired { get; set; }
-
-        public event TypedEventHandler<ContentDialog, ContentDialogOpenedEventArgs> Opened;
-        public event TypedEventHandler<ContentDialog, ContentDialogClosedEventArgs> Closed;
-        public event TypedEventHandler<ContentDialog, ContentDialogButtonClickEventArgs> PrimaryButtonClick;
 
         public IAsyncOperation<ContentDialogResult> ShowAsync() => Show().AsAsyncOperation();
 
         private async Task<ContentDialogResult> Show()
         {
             Console.WriteLine($"[dialog] {Title} | {(Content as TextBlock)?.Text ?? Content as string ?? Content?.GetType().Name} | [{PrimaryButtonText}] [{SecondaryButtonText}]");
-            var host = new Popup { Child = this };
-            host.IsOpen = true;
-            Opened?.Invoke(this, new ContentDialogOpenedEventArgs());
-            await Task.Yield();
-            var result = string.IsNullOrEmpty(PrimaryButtonText) ? ContentDialogResult.None : ContentDialogResult.Primary;
-            if (result == ContentDialogResult.Primary) PrimaryButtonClick?.Invoke(this, new ContentDialogButtonClickEventArgs());
+            // Shown (and Loaded) while it waits for its answer.
+            var host = new Popup { Child = this, IsOpen = true };
+            await Task.Delay(1);
             host.IsOpen = false;
             host.Child = null;
-            Closed?.Invoke(this, new ContentDialogClosedEventArgs(result));
-            return result;
+            return string.IsNullOrEmpty(PrimaryButtonText) ? ContentDialogResult.None : ContentDialogResult.Primary;
         }
-
-        public void Hide() { }
     }
-
-    public sealed partial class ContentDialogOpenedEventArgs { }
-
-    public sealed partial class ContentDialogClosedEventArgs
-    {
-        internal ContentDialogClosedEventArgs(ContentDialogResult result) { Result = result; }
-        public ContentDialogResult Result { get; }
-    }
-
-    public sealed partial class ContentDialogButtonClickEventArgs
-    {
-        public bool Cancel { get; set; }
-    }
-}
-
-namespace Windows.UI.Xaml.Navigation
-{
-    public delegate void LoadCompletedEventHandler(object sender, NavigationEventArgs e);
-
-    public enum NavigationCacheMode { Disabled = 0, Required = 1, Enabled = 2 }
 }
 
 namespace Windows.UI.Xaml.Controls.Primitives
@@ -754,13 +550,12 @@ namespace Windows.UI.Xaml.Controls.Primitives
         /// <summary>Host's part: the user clicks the button (RaiseTapped clicks it too).</summary>
         public void RaiseClick()
         {
-            if (IsEnabled) Click?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+            if (IsEnabled) Click?.Invoke(this, new RoutedEventArgs());
         }
     }
 
     public partial class RangeBase : Control
     {
-        public double Minimum { get; set; }
         public double Maximum { get; set; } = 1;
         public double Value { get; set; }
     }
@@ -771,10 +566,6 @@ namespace Windows.UI.Xaml.Controls.Primitives
         internal static readonly List<Popup> Open = new List<Popup>();
         private UIElement child;
         private bool isOpen;
-
-        public double HorizontalOffset { get; set; }
-        public double VerticalOffset { get; set; }
-        public bool IsLightDismissEnabled { get; set; }
 
         public UIElement Child
         {
@@ -791,12 +582,8 @@ namespace Windows.UI.Xaml.Controls.Primitives
                 isOpen = value;
                 if (value) Open.Add(this); else Open.Remove(this);
                 child?.SetInTree(value);
-                (value ? Opened : Closed)?.Invoke(this, null);
             }
         }
-
-        public event EventHandler<object> Opened;
-        public event EventHandler<object> Closed;
 
         internal override IEnumerable<UIElement> VisualChildren => child == null ? Enumerable.Empty<UIElement>() : new[] { child };
         internal override bool HitsItself => false;
@@ -807,8 +594,6 @@ namespace Windows.UI.Xaml.Controls.Primitives
             return new Size(bounds.Width, bounds.Height);
         }
 
-        internal override Point OffsetOfChild(FrameworkElement child) =>
-            new Point(HorizontalOffset + child.Margin.Left, VerticalOffset + child.Margin.Top);
     }
 }
 
@@ -817,17 +602,8 @@ namespace Windows.UI.Xaml.Shapes
     public partial class Shape : FrameworkElement
     {
         public Brush Fill { get; set; }
-        public Brush Stroke { get; set; }
-        public double StrokeThickness { get; set; } = 1;
-        public Stretch Stretch { get; set; }
         internal override bool HitsItself => Fill != null;
     }
 
-    public sealed partial class Rectangle : Shape
-    {
-        public double RadiusX { get; set; }
-        public double RadiusY { get; set; }
-    }
-
-    public sealed partial class Ellipse : Shape { }
+    public sealed partial class Rectangle : Shape { }
 }

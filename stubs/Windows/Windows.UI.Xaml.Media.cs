@@ -14,13 +14,7 @@ namespace Windows.UI.Xaml.Media
 {
     public enum Stretch { None = 0, Fill = 1, Uniform = 2, UniformToFill = 3 }
     public enum MediaElementState { Closed = 0, Opening = 1, Buffering = 2, Playing = 3, Paused = 4, Stopped = 5 }
-    public enum AlignmentX { Left = 0, Center = 1, Right = 2 }
-    public enum AlignmentY { Top = 0, Center = 1, Bottom = 2 }
-
-    public partial class Brush : DependencyObject
-    {
-        public double Opacity { get; set; } = 1;
-    }
+    public partial class Brush : DependencyObject { }
 
     public sealed partial class SolidColorBrush : Brush
     {
@@ -29,25 +23,12 @@ namespace Windows.UI.Xaml.Media
         public Color Color { get; set; }
     }
 
-    public partial class TileBrush : Brush
-    {
-        public Stretch Stretch { get; set; } = Stretch.Fill;
-        public AlignmentX AlignmentX { get; set; } = AlignmentX.Center;
-        public AlignmentY AlignmentY { get; set; } = AlignmentY.Center;
-    }
-
-    public sealed partial class ImageBrush : TileBrush
+    public sealed partial class ImageBrush : Brush
     {
         public ImageSource ImageSource { get; set; }
     }
 
     public partial class ImageSource : DependencyObject { }
-
-    public sealed partial class FontFamily
-    {
-        public FontFamily(string familyName) { Source = familyName; }
-        public string Source { get; }
-    }
 
     /// <summary>Maps points and rectangles by an offset (the stand-in's elements are never scaled or rotated).</summary>
     public partial class GeneralTransform : DependencyObject
@@ -55,10 +36,6 @@ namespace Windows.UI.Xaml.Media
         private readonly double x, y;
 
         internal GeneralTransform(double x, double y) { this.x = x; this.y = y; }
-
-        public Point TransformPoint(Point point) => new Point(point.X + x, point.Y + y);
-
-        public bool TryTransform(Point inPoint, out Point outPoint) { outPoint = TransformPoint(inPoint); return true; }
 
         public Rect TransformBounds(Rect rect) => new Rect(rect.X + x, rect.Y + y, rect.Width, rect.Height);
     }
@@ -68,34 +45,13 @@ namespace Windows.UI.Xaml.Media
         internal Transform() : base(0, 0) { }
     }
 
-    public sealed partial class TranslateTransform : Transform
-    {
-        public double X { get; set; }
-        public double Y { get; set; }
-    }
-
-    public sealed partial class ScaleTransform : Transform
-    {
-        public double ScaleX { get; set; } = 1;
-        public double ScaleY { get; set; } = 1;
-        public double CenterX { get; set; }
-        public double CenterY { get; set; }
-    }
-
     public sealed partial class CompositeTransform : Transform
     {
         public double TranslateX { get; set; }
         public double TranslateY { get; set; }
-        public double ScaleX { get; set; } = 1;
-        public double ScaleY { get; set; } = 1;
-        public double Rotation { get; set; }
-        public double CenterX { get; set; }
-        public double CenterY { get; set; }
     }
 
-    public partial class Geometry : DependencyObject { }
-
-    public sealed partial class RectangleGeometry : Geometry
+    public sealed partial class RectangleGeometry : DependencyObject
     {
         public Rect Rect { get; set; }
     }
@@ -114,9 +70,6 @@ namespace Windows.UI.Xaml.Media
         public static IEnumerable<UIElement> FindElementsInHostCoordinates(Point intersectingPoint, UIElement subtree) =>
             FindElementsInHostCoordinates(new Rect(intersectingPoint.X, intersectingPoint.Y, 0, 0), subtree);
 
-        public static IEnumerable<UIElement> FindElementsInHostCoordinates(Point intersectingPoint, UIElement subtree, bool includeAllElements) =>
-            FindElementsInHostCoordinates(intersectingPoint, subtree);
-
         /// <summary>The visible, hit-testable elements of the subtree (the window's content and open popups when it is
         /// null) whose bounds meet the rectangle, top-most first: later children and higher Canvas.ZIndex lie above.</summary>
         public static IEnumerable<UIElement> FindElementsInHostCoordinates(Rect intersectingRect, UIElement subtree)
@@ -131,9 +84,6 @@ namespace Windows.UI.Xaml.Media
             drawn.Reverse();
             return drawn;
         }
-
-        public static IEnumerable<UIElement> FindElementsInHostCoordinates(Rect intersectingRect, UIElement subtree, bool includeAllElements) =>
-            FindElementsInHostCoordinates(intersectingRect, subtree);
 
         /// <summary>Lists the hit elements in drawing order (parents before children).</summary>
         private static void Collect(UIElement element, Rect rect, List<UIElement> drawn)
@@ -157,14 +107,9 @@ namespace Windows.UI.Xaml.Media
 
 namespace Windows.UI.Xaml.Media.Imaging
 {
-    public enum BitmapCreateOptions { None = 0, IgnoreImageCache = 8 }
-
     public partial class BitmapSource : ImageSource
     {
-        public int PixelWidth { get; protected set; }
-        public int PixelHeight { get; protected set; }
-
-        /// <summary>The bytes the stream held (nothing is decoded; PNG, JPEG and GIF give their pixel size).</summary>
+        /// <summary>The bytes the stream held (nothing is decoded).</summary>
         internal byte[] Data;
 
         public void SetSource(IRandomAccessStream streamSource) => SetSourceAsync(streamSource).AsTask().GetAwaiter().GetResult();
@@ -172,7 +117,6 @@ namespace Windows.UI.Xaml.Media.Imaging
         public IAsyncAction SetSourceAsync(IRandomAccessStream streamSource) => Task.Run(() =>
         {
             Data = StreamBytes.Read(streamSource);
-            (PixelWidth, PixelHeight) = StreamBytes.ImageSize(Data);
             Opened();
         }).AsAsyncAction();
 
@@ -190,21 +134,6 @@ namespace Windows.UI.Xaml.Media.Imaging
             var buffer = new MemoryStream();
             s.CopyTo(buffer);
             return buffer.ToArray();
-        }
-
-        internal static (int, int) ImageSize(byte[] d)
-        {
-            if (d.Length >= 24 && d[0] == 0x89 && d[1] == 'P') return ((d[16] << 24) | (d[17] << 16) | (d[18] << 8) | d[19], (d[20] << 24) | (d[21] << 16) | (d[22] << 8) | d[23]);
-            if (d.Length >= 10 && d[0] == 'G' && d[1] == 'I') return (d[6] | (d[7] << 8), d[8] | (d[9] << 8));
-            for (var i = 2; d.Length > 1 && d[0] == 0xFF && d[1] == 0xD8 && i + 9 < d.Length;)
-            {
-                if (d[i] != 0xFF) break;
-                var marker = d[i + 1];
-                var length = (d[i + 2] << 8) | d[i + 3];
-                if (marker >= 0xC0 && marker <= 0xC3) return ((d[i + 7] << 8) | d[i + 8], (d[i + 5] << 8) | d[i + 6]);
-                i += 2 + length;
-            }
-            return (0, 0);
         }
     }
 
@@ -230,17 +159,12 @@ namespace Windows.UI.Xaml.Media.Imaging
             }
         }
 
-        public int DecodePixelWidth { get; set; }
-        public int DecodePixelHeight { get; set; }
-        public BitmapCreateOptions CreateOptions { get; set; }
-
         public event RoutedEventHandler ImageOpened;
-        public event ExceptionRoutedEventHandler ImageFailed;
 
         internal override void Opened() => Post(() =>
         {
             opened = true;
-            ImageOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+            ImageOpened?.Invoke(this, new RoutedEventArgs());
             foreach (var image in shownBy.ToList()) image.RaiseImageOpened();
         });
 
@@ -250,23 +174,11 @@ namespace Windows.UI.Xaml.Media.Imaging
             if (opened) Post(image.RaiseImageOpened);
         }
 
-        /// <summary>Host's part: the image cannot be loaded.</summary>
-        public void RaiseImageFailed(string message)
-        {
-            ImageFailed?.Invoke(this, new ExceptionRoutedEventArgs(message) { OriginalSource = this });
-            foreach (var image in shownBy.ToList()) image.RaiseImageFailed(message);
-        }
-
         private void Post(Action action)
         {
             if (Dispatcher != null) Dispatcher.Post(action);
             else action();
         }
-    }
-
-    public sealed partial class WriteableBitmap : BitmapSource
-    {
-        public WriteableBitmap(int pixelWidth, int pixelHeight) { PixelWidth = pixelWidth; PixelHeight = pixelHeight; }
     }
 
     /// <summary>Renders nothing: it records the element's size as its pixel size.</summary>
@@ -290,8 +202,6 @@ namespace Windows.UI.Xaml.Media.Imaging
 namespace Windows.UI.Xaml.Media.Animation
 {
     public enum EasingMode { EaseOut = 0, EaseIn = 1, EaseInOut = 2 }
-    public enum FillBehavior { HoldEnd = 0, Stop = 1 }
-    public enum ClockState { Active = 0, Filling = 1, Stopped = 2 }
 
     public partial class Timeline : DependencyObject
     {
@@ -300,11 +210,6 @@ namespace Windows.UI.Xaml.Media.Animation
         internal string TargetName;
 
         public Duration Duration { get; set; } = new Duration(TimeSpan.FromSeconds(1));
-        public TimeSpan? BeginTime { get; set; } = TimeSpan.Zero;
-        public bool AutoReverse { get; set; }
-        public FillBehavior FillBehavior { get; set; }
-        public double SpeedRatio { get; set; } = 1;
-        public RepeatBehavior RepeatBehavior { get; set; }
 
         public event EventHandler<object> Completed;
 
@@ -312,13 +217,6 @@ namespace Windows.UI.Xaml.Media.Animation
 
         /// <summary>The value the timeline ends on, or null when it has none.</summary>
         internal virtual object FinalValue => null;
-    }
-
-    public partial struct RepeatBehavior
-    {
-        public RepeatBehavior(double count) { Count = count; }
-        public double Count { get; set; }
-        public static RepeatBehavior Forever => new RepeatBehavior(double.PositiveInfinity);
     }
 
     public sealed partial class TimelineCollection : List<Timeline> { }
@@ -329,18 +227,12 @@ namespace Windows.UI.Xaml.Media.Animation
     {
         public TimelineCollection Children { get; } = new TimelineCollection();
 
-        public ClockState GetCurrentState() => state;
-        private ClockState state = ClockState.Stopped;
-
         public static void SetTarget(Timeline timeline, DependencyObject target) => timeline.Target = target;
         public static void SetTargetProperty(Timeline element, string path) => element.TargetProperty = path;
         public static void SetTargetName(Timeline element, string name) => element.TargetName = name;
-        public static string GetTargetProperty(Timeline element) => element.TargetProperty;
-        public static string GetTargetName(Timeline element) => element.TargetName;
 
         public void Begin()
         {
-            state = ClockState.Filling;
             foreach (var child in Children)
             {
                 var target = child.Target ?? Target;
@@ -357,45 +249,23 @@ namespace Windows.UI.Xaml.Media.Animation
             if (dispatcher != null) dispatcher.Post(Done); else Done();
         }
 
-        public void Stop() => state = ClockState.Stopped;
-        public void Pause() { }
-        public void Resume() { }
-        public void SkipToFill() { }
+        public void Stop() { }
     }
 
     public sealed partial class DoubleAnimation : Timeline
     {
         public double? From { get; set; }
         public double? To { get; set; }
-        public double? By { get; set; }
-        public EasingFunctionBase EasingFunction { get; set; }
-        public bool EnableDependentAnimation { get; set; }
-        internal override object FinalValue => To ?? (By.HasValue ? From + By : null);
-    }
-
-    public sealed partial class ColorAnimation : Timeline
-    {
-        public Color? From { get; set; }
-        public Color? To { get; set; }
         internal override object FinalValue => To;
     }
 
     public sealed partial class DoubleAnimationUsingKeyFrames : Timeline
     {
         public DoubleKeyFrameCollection KeyFrames { get; } = new DoubleKeyFrameCollection();
-        public bool EnableDependentAnimation { get; set; }
-        internal override object FinalValue => KeyFrames.Count == 0 ? null : KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).Last().Value;
-    }
-
-    public sealed partial class ObjectAnimationUsingKeyFrames : Timeline
-    {
-        public ObjectKeyFrameCollection KeyFrames { get; } = new ObjectKeyFrameCollection();
         internal override object FinalValue => KeyFrames.Count == 0 ? null : KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).Last().Value;
     }
 
     public sealed partial class DoubleKeyFrameCollection : List<DoubleKeyFrame> { }
-
-    public sealed partial class ObjectKeyFrameCollection : List<ObjectKeyFrame> { }
 
     public partial class DoubleKeyFrame : DependencyObject
     {
@@ -408,18 +278,6 @@ namespace Windows.UI.Xaml.Media.Animation
         public EasingFunctionBase EasingFunction { get; set; }
     }
 
-    public sealed partial class LinearDoubleKeyFrame : DoubleKeyFrame { }
-
-    public sealed partial class DiscreteDoubleKeyFrame : DoubleKeyFrame { }
-
-    public partial class ObjectKeyFrame : DependencyObject
-    {
-        public object Value { get; set; }
-        public KeyTime KeyTime { get; set; }
-    }
-
-    public sealed partial class DiscreteObjectKeyFrame : ObjectKeyFrame { }
-
     public partial struct KeyTime
     {
         public TimeSpan TimeSpan { get; set; }
@@ -431,12 +289,5 @@ namespace Windows.UI.Xaml.Media.Animation
         public EasingMode EasingMode { get; set; }
     }
 
-    public sealed partial class BackEase : EasingFunctionBase
-    {
-        public double Amplitude { get; set; } = 1;
-    }
-
-    public sealed partial class CubicEase : EasingFunctionBase { }
-
-    public sealed partial class QuadraticEase : EasingFunctionBase { }
+    public sealed partial class BackEase : EasingFunctionBase { }
 }

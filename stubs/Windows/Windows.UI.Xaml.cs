@@ -1,6 +1,6 @@
 // Stand-in for Windows.UI.Xaml (dependency properties, elements, plain layout, styles, routed events) and its small
 // sub-namespaces Input, Navigation and Automation.Peers. No renderer: an element's actual size is its set size,
-// else its parent's (less its margin); its position comes from its margin, alignment and Canvas offsets.
+// else its parent's (less its margin); its position in its parent comes from its margin and alignments.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,17 +20,14 @@ namespace Windows.UI.Xaml
     public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
     public delegate void ExceptionRoutedEventHandler(object sender, ExceptionRoutedEventArgs e);
     public delegate void WindowSizeChangedEventHandler(object sender, WindowSizeChangedEventArgs e);
-    public delegate void WindowActivatedEventHandler(object sender, WindowActivatedEventArgs e);
 
     public enum Visibility { Visible = 0, Collapsed = 1 }
     public enum HorizontalAlignment { Left = 0, Center = 1, Right = 2, Stretch = 3 }
     public enum VerticalAlignment { Top = 0, Center = 1, Bottom = 2, Stretch = 3 }
     public enum TextWrapping { NoWrap = 1, Wrap = 2, WrapWholeWords = 3 }
-    public enum TextAlignment { Center = 0, Left = 1, Start = 1, Right = 2, End = 2, Justify = 3, DetectFromContent = 4 }
     public enum FocusState { Unfocused = 0, Pointer = 1, Keyboard = 2, Programmatic = 3 }
     public enum GridUnitType { Auto = 0, Pixel = 1, Star = 2 }
     public enum ApplicationRequiresPointerMode { Auto = 0, WhenRequested = 1 }
-    public enum FlowDirection { LeftToRight = 0, RightToLeft = 1 }
 
     public partial struct Thickness
     {
@@ -42,32 +39,17 @@ namespace Windows.UI.Xaml
         public double Bottom { get; set; }
     }
 
-    public partial struct CornerRadius
-    {
-        public CornerRadius(double uniformRadius) { TopLeft = TopRight = BottomRight = BottomLeft = uniformRadius; }
-        public double TopLeft { get; set; }
-        public double TopRight { get; set; }
-        public double BottomRight { get; set; }
-        public double BottomLeft { get; set; }
-    }
-
     public partial struct GridLength
     {
-        public GridLength(double pixels) : this(pixels, GridUnitType.Pixel) { }
         public GridLength(double value, GridUnitType type) { Value = value; GridUnitType = type; }
-        public static GridLength Auto => new GridLength(1, GridUnitType.Auto);
         public double Value { get; }
         public GridUnitType GridUnitType { get; }
-        public bool IsStar => GridUnitType == GridUnitType.Star;
-        public bool IsAuto => GridUnitType == GridUnitType.Auto;
-        public bool IsAbsolute => GridUnitType == GridUnitType.Pixel;
     }
 
     public partial struct Duration
     {
         private readonly TimeSpan timeSpan;
         public Duration(TimeSpan timeSpan) { this.timeSpan = timeSpan; HasTimeSpan = true; }
-        public static Duration Automatic => default;
         public bool HasTimeSpan { get; }
         public TimeSpan TimeSpan => HasTimeSpan ? timeSpan : throw new InvalidOperationException("The duration has no time span.");
         public static implicit operator Duration(TimeSpan timeSpan) => new Duration(timeSpan);
@@ -79,8 +61,6 @@ namespace Windows.UI.Xaml
         {
             Name = name; PropertyType = propertyType; OwnerType = ownerType; Metadata = metadata ?? new PropertyMetadata(null);
         }
-
-        public static object UnsetValue { get; } = new object();
 
         internal string Name { get; }
         internal Type PropertyType { get; }
@@ -94,8 +74,6 @@ namespace Windows.UI.Xaml
 
         public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata) =>
             new DependencyProperty(name, propertyType, ownerType, defaultMetadata);
-
-        public PropertyMetadata GetMetadata(Type forType) => Metadata;
 
         /// <summary>Finds the property <paramref name="name"/> declared as a static XxxProperty on the type or its bases.</summary>
         internal static DependencyProperty Find(Type type, string name)
@@ -141,19 +119,10 @@ namespace Windows.UI.Xaml
         public object GetValue(DependencyProperty dp) =>
             values.TryGetValue(dp, out var v) ? v : styleValues.TryGetValue(dp, out var s) ? s : dp.Default;
 
-        public object ReadLocalValue(DependencyProperty dp) => values.TryGetValue(dp, out var v) ? v : DependencyProperty.UnsetValue;
-
         public void SetValue(DependencyProperty dp, object value)
         {
             var old = GetValue(dp);
             values[dp] = value;
-            Changed(dp, old);
-        }
-
-        public void ClearValue(DependencyProperty dp)
-        {
-            var old = GetValue(dp);
-            values.Remove(dp);
             Changed(dp, old);
         }
 
@@ -169,16 +138,12 @@ namespace Windows.UI.Xaml
             var now = GetValue(dp);
             if (Equals(old, now)) return;
             dp.Metadata.PropertyChangedCallback?.Invoke(this, new DependencyPropertyChangedEventArgs(dp, old, now));
-            OnPropertyChanged(dp);
         }
-
-        internal virtual void OnPropertyChanged(DependencyProperty dp) { }
     }
 
     public partial class RoutedEventArgs
     {
         public RoutedEventArgs() { }
-        public object OriginalSource { get; internal set; }
     }
 
     public sealed partial class ExceptionRoutedEventArgs : RoutedEventArgs
@@ -215,18 +180,12 @@ namespace Windows.UI.Xaml
         public bool IsTapEnabled { get; set; } = true;
         public Point RenderTransformOrigin { get; set; }
         public RectangleGeometry Clip { get; set; }
-        public Size DesiredSize => new Size(RenderSize.Width, RenderSize.Height);
-        public Size RenderSize => this is FrameworkElement f ? new Size(f.ActualWidth, f.ActualHeight) : new Size();
 
         public event TappedEventHandler Tapped;
-        public event DoubleTappedEventHandler DoubleTapped;
         public event PointerEventHandler PointerEntered;
         public event PointerEventHandler PointerExited;
         public event PointerEventHandler PointerPressed;
-        public event PointerEventHandler PointerReleased;
-        public event PointerEventHandler PointerMoved;
         public event KeyEventHandler KeyDown;
-        public event KeyEventHandler KeyUp;
         public event RoutedEventHandler GotFocus;
         public event RoutedEventHandler LostFocus;
 
@@ -237,14 +196,6 @@ namespace Windows.UI.Xaml
         internal virtual bool HitsItself => true;
 
         public void UpdateLayout() => Window.Current?.RunLayout();
-
-        public void Measure(Size availableSize) { }
-
-        public void Arrange(Rect finalRect) { }
-
-        public void InvalidateMeasure() => Window.Current?.RequestLayout();
-
-        public void InvalidateArrange() => Window.Current?.RequestLayout();
 
         public GeneralTransform TransformToVisual(UIElement visual)
         {
@@ -287,45 +238,40 @@ namespace Windows.UI.Xaml
             foreach (var child in VisualChildren.ToList()) child.SetInTree(value);
         }
 
-        /// <summary>Host's part: the user taps the element (Tapped bubbles up to the root until handled).</summary>
+        /// <summary>Host's part: the user taps the element: Tapped bubbles up to the root until handled, and the
+        /// nearest button (the element or an ancestor) is clicked.</summary>
         public void RaiseTapped()
         {
-            var e = new TappedRoutedEventArgs { OriginalSource = this };
+            var e = new TappedRoutedEventArgs();
             for (var el = this; el != null && !e.Handled; el = el.parent as UIElement)
             {
                 if (el.IsTapEnabled) el.Tapped?.Invoke(el, e);
             }
-            (this as ButtonBase)?.RaiseClick();
+            for (var el = this; el != null; el = el.parent as UIElement)
+            {
+                if (el is ButtonBase button) { button.RaiseClick(); break; }
+            }
         }
 
-        /// <summary>Host's part: the user double-taps the element.</summary>
-        public void RaiseDoubleTapped() => DoubleTapped?.Invoke(this, new DoubleTappedRoutedEventArgs { OriginalSource = this });
-
         /// <summary>Host's part: the pointer enters the element.</summary>
-        public void RaisePointerEntered() => PointerEntered?.Invoke(this, new PointerRoutedEventArgs { OriginalSource = this });
+        public void RaisePointerEntered() => PointerEntered?.Invoke(this, new PointerRoutedEventArgs());
 
         /// <summary>Host's part: the pointer leaves the element.</summary>
-        public void RaisePointerExited() => PointerExited?.Invoke(this, new PointerRoutedEventArgs { OriginalSource = this });
+        public void RaisePointerExited() => PointerExited?.Invoke(this, new PointerRoutedEventArgs());
 
         /// <summary>Host's part: the user presses the pointer on the element.</summary>
-        public void RaisePointerPressed() => PointerPressed?.Invoke(this, new PointerRoutedEventArgs { OriginalSource = this });
-
-        /// <summary>Host's part: the user releases the pointer on the element.</summary>
-        public void RaisePointerReleased() => PointerReleased?.Invoke(this, new PointerRoutedEventArgs { OriginalSource = this });
+        public void RaisePointerPressed() => PointerPressed?.Invoke(this, new PointerRoutedEventArgs());
 
         /// <summary>Host's part: the user presses a key while the element (or a child) has focus; bubbles until handled.</summary>
         public void RaiseKeyDown(VirtualKey key)
         {
-            var e = new KeyRoutedEventArgs { Key = key, OriginalSource = this };
+            var e = new KeyRoutedEventArgs { Key = key };
             for (var el = this; el != null && !e.Handled; el = el.parent as UIElement) el.KeyDown?.Invoke(el, e);
         }
 
-        /// <summary>Host's part: the user releases a key.</summary>
-        public void RaiseKeyUp(VirtualKey key) => KeyUp?.Invoke(this, new KeyRoutedEventArgs { Key = key, OriginalSource = this });
+        internal void RaiseGotFocus() => GotFocus?.Invoke(this, new RoutedEventArgs());
 
-        internal void RaiseGotFocus() => GotFocus?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
-
-        internal void RaiseLostFocus() => LostFocus?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+        internal void RaiseLostFocus() => LostFocus?.Invoke(this, new RoutedEventArgs());
     }
 
     public partial class FrameworkElement : UIElement
@@ -344,8 +290,6 @@ namespace Windows.UI.Xaml
         public static DependencyProperty MarginProperty { get; } = Layout<Thickness>(nameof(Margin), typeof(FrameworkElement), new Thickness());
         public static DependencyProperty HorizontalAlignmentProperty { get; } = Layout<HorizontalAlignment>(nameof(HorizontalAlignment), typeof(FrameworkElement), HorizontalAlignment.Stretch);
         public static DependencyProperty VerticalAlignmentProperty { get; } = Layout<VerticalAlignment>(nameof(VerticalAlignment), typeof(FrameworkElement), VerticalAlignment.Stretch);
-        public static DependencyProperty DataContextProperty { get; } = DependencyProperty.Register(nameof(DataContext), typeof(object), typeof(FrameworkElement), new PropertyMetadata(null));
-        public static DependencyProperty TagProperty { get; } = DependencyProperty.Register(nameof(Tag), typeof(object), typeof(FrameworkElement), new PropertyMetadata(null));
 
         public double Width { get => (double)GetValue(WidthProperty); set => SetValue(WidthProperty, value); }
         public double Height { get => (double)GetValue(HeightProperty); set => SetValue(HeightProperty, value); }
@@ -356,17 +300,10 @@ namespace Windows.UI.Xaml
         public Thickness Margin { get => (Thickness)GetValue(MarginProperty); set => SetValue(MarginProperty, value); }
         public HorizontalAlignment HorizontalAlignment { get => (HorizontalAlignment)GetValue(HorizontalAlignmentProperty); set => SetValue(HorizontalAlignmentProperty, value); }
         public VerticalAlignment VerticalAlignment { get => (VerticalAlignment)GetValue(VerticalAlignmentProperty); set => SetValue(VerticalAlignmentProperty, value); }
-        public object DataContext
-        {
-            get => ReadLocalValue(DataContextProperty) is var v && v != DependencyProperty.UnsetValue ? v : (parent as FrameworkElement)?.DataContext;
-            set => SetValue(DataContextProperty, value);
-        }
-        public object Tag { get => GetValue(TagProperty); set => SetValue(TagProperty, value); }
+        public object DataContext { get; set; }
+        public object Tag { get; set; }
         public string Name { get; set; } = "";
-        public FlowDirection FlowDirection { get; set; }
-        public string Language { get; set; } = "en-US";
         public DependencyObject Parent => parent;
-        public bool IsLoaded => loaded;
 
         public ResourceDictionary Resources { get => resources ??= new ResourceDictionary(); set => resources = value; }
 
@@ -461,12 +398,12 @@ namespace Windows.UI.Xaml
             {
                 var previous = lastSize;
                 lastSize = size;
-                SizeChanged?.Invoke(this, new SizeChangedEventArgs(previous, size) { OriginalSource = this });
+                SizeChanged?.Invoke(this, new SizeChangedEventArgs(previous, size));
             }
             if (!loaded && inTree)
             {
                 loaded = true;
-                Loaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+                Loaded?.Invoke(this, new RoutedEventArgs());
             }
             foreach (var child in VisualChildren.ToList()) (child as FrameworkElement)?.LayoutPass();
             LayoutUpdated?.Invoke(this, null);
@@ -477,27 +414,13 @@ namespace Windows.UI.Xaml
             lastSize = new Size();
             if (!loaded) return;
             loaded = false;
-            Unloaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+            Unloaded?.Invoke(this, new RoutedEventArgs());
         }
     }
 
-    public partial class ResourceDictionary : Dictionary<object, object>
-    {
-        public Uri Source { get; set; }
-        public IList<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
+    public partial class ResourceDictionary : Dictionary<object, object> { }
 
-        internal bool TryFind(object key, out object value)
-        {
-            if (TryGetValue(key, out value)) return true;
-            foreach (var merged in MergedDictionaries) if (merged.TryFind(key, out value)) return true;
-            return false;
-        }
-    }
-
-    public partial class SetterBase
-    {
-        public bool IsSealed { get; internal set; }
-    }
+    public partial class SetterBase { }
 
     public sealed partial class Setter : SetterBase
     {
@@ -514,22 +437,19 @@ namespace Windows.UI.Xaml
         public Style() { }
         public Style(Type targetType) { TargetType = targetType; }
         public Type TargetType { get; set; }
-        public Style BasedOn { get; set; }
         public SetterBaseCollection Setters { get; } = new SetterBaseCollection();
 
         internal void ApplyTo(FrameworkElement element)
         {
-            BasedOn?.ApplyTo(element);
-            foreach (var setter in Setters.OfType<Setter>())
+            foreach (var setter in Setters.OfType<Setter>().Where(s => s.Property != null))
             {
-                if (setter.Property != null) element.SetStyleValue(setter.Property, setter.Value);
+                // A string value is converted to the property's type, as XAML would.
+                var type = setter.Property.PropertyType;
+                var value = setter.Value is string s && type != typeof(string) && type != typeof(object)
+                    ? Markup.XamlReader.Convert(s, type, null, null) : setter.Value;
+                element.SetStyleValue(setter.Property, value);
             }
         }
-    }
-
-    public partial class DataTemplate : FrameworkTemplate
-    {
-        public DependencyObject LoadContent() => Markup.XamlReader.Build(this, null, null) as DependencyObject;
     }
 
     public partial class FrameworkTemplate : DependencyObject
@@ -537,11 +457,6 @@ namespace Windows.UI.Xaml
         /// <summary>The template's XAML, built anew each time it is applied.</summary>
         internal global::System.Xml.Linq.XElement Content;
         internal Markup.XamlReader.Context Context;
-    }
-
-    public partial class VisualStateManager : DependencyObject
-    {
-        public static bool GoToState(Control control, string stateName, bool useTransitions) => false;
     }
 
     public sealed partial class UnhandledExceptionEventArgs
@@ -560,20 +475,10 @@ namespace Windows.UI.Xaml
 namespace Windows.UI.Xaml.Input
 {
     public delegate void TappedEventHandler(object sender, TappedRoutedEventArgs e);
-    public delegate void DoubleTappedEventHandler(object sender, DoubleTappedRoutedEventArgs e);
     public delegate void PointerEventHandler(object sender, PointerRoutedEventArgs e);
     public delegate void KeyEventHandler(object sender, KeyRoutedEventArgs e);
 
-    public enum PointerDeviceType { Touch = 0, Pen = 1, Mouse = 2 }
-
     public sealed partial class TappedRoutedEventArgs : RoutedEventArgs
-    {
-        public bool Handled { get; set; }
-        public PointerDeviceType PointerDeviceType { get; internal set; } = PointerDeviceType.Mouse;
-        public Point GetPosition(UIElement relativeTo) => new Point();
-    }
-
-    public sealed partial class DoubleTappedRoutedEventArgs : RoutedEventArgs
     {
         public bool Handled { get; set; }
     }
@@ -586,28 +491,18 @@ namespace Windows.UI.Xaml.Input
     public sealed partial class KeyRoutedEventArgs : RoutedEventArgs
     {
         public VirtualKey Key { get; internal set; }
-        public VirtualKey OriginalKey => Key;
         public bool Handled { get; set; }
     }
 }
 
 namespace Windows.UI.Xaml.Navigation
 {
-    public enum NavigationMode { New = 0, Back = 1, Forward = 2, Refresh = 3 }
-
-    public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
+    public delegate void LoadCompletedEventHandler(object sender, NavigationEventArgs e);
 
     public sealed partial class NavigationEventArgs
     {
-        internal NavigationEventArgs(object content, object parameter, Type sourcePageType, NavigationMode mode)
-        {
-            Content = content; Parameter = parameter; SourcePageType = sourcePageType; NavigationMode = mode;
-        }
-        public object Content { get; }
-        public object Parameter { get; }
-        public Type SourcePageType { get; }
-        public NavigationMode NavigationMode { get; }
-        public Uri Uri { get; set; }
+        internal NavigationEventArgs(Uri uri) { Uri = uri; }
+        public Uri Uri { get; }
     }
 }
 
