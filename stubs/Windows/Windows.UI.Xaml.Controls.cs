@@ -351,7 +351,7 @@ namespace Windows.UI.Xaml.Controls
             try
             {
                 var stream = await resolver.UriToStreamAsync(source).AsTask();
-                (stream as IDisposable)?.Dispose();
+                stream?.Dispose();
                 return stream != null;
             }
             catch

@@ -112,29 +112,18 @@ namespace Windows.UI.Xaml.Media.Imaging
         /// <summary>The bytes the stream held (nothing is decoded).</summary>
         internal byte[] Data;
 
-        public void SetSource(IRandomAccessStream streamSource) => SetSourceAsync(streamSource).AsTask().GetAwaiter().GetResult();
-
-        public IAsyncAction SetSourceAsync(IRandomAccessStream streamSource) => Task.Run(() =>
+        /// <summary>Reads the stream from its position to its end, then opens the bitmap.</summary>
+        public void SetSource(IRandomAccessStream streamSource)
         {
-            Data = StreamBytes.Read(streamSource);
+            var bytes = new MemoryStream();
+            streamSource.AsStreamForRead().CopyTo(bytes);
+            Data = bytes.ToArray();
             Opened();
-        }).AsAsyncAction();
+        }
+
+        public IAsyncAction SetSourceAsync(IRandomAccessStream streamSource) => Task.Run(() => SetSource(streamSource)).AsAsyncAction();
 
         internal virtual void Opened() { }
-    }
-
-    /// <summary>Reads a Windows stream through the stand-in's own stream adapter.</summary>
-    internal static class StreamBytes
-    {
-        internal static byte[] Read(object stream)
-        {
-            var adapter = typeof(StreamBytes).Assembly.GetType("System.IO.WindowsRuntimeStreamExtensions")?.GetMethods()
-                .FirstOrDefault(m => m.Name == "AsStreamForRead" && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.IsInstanceOfType(stream));
-            using var s = adapter?.Invoke(null, new[] { stream }) as Stream ?? stream as Stream ?? Stream.Null;
-            var buffer = new MemoryStream();
-            s.CopyTo(buffer);
-            return buffer.ToArray();
-        }
     }
 
     /// <summary>A bitmap from a URI or a stream: nothing is downloaded or decoded; setting UriSource (or a stream)
