@@ -28,8 +28,6 @@ namespace Windows.UI.Xaml
 
         internal static Application CurrentOrNull => current;
 
-        public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
-
         public ApplicationRequiresPointerMode RequiresPointerMode { get; set; }
 
         public event SuspendingEventHandler Suspending;
