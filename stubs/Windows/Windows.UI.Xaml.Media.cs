@@ -88,7 +88,7 @@ namespace Windows.UI.Xaml.Media
         /// <summary>Lists the hit elements in drawing order (parents before children).</summary>
         private static void Collect(UIElement element, Rect rect, List<UIElement> drawn)
         {
-            if (element.Visibility != Visibility.Visible || !element.IsHitTestVisible || element.Opacity <= 0) return;
+            if (element.Visibility != Visibility.Visible || !element.IsHitTestVisible) return;
             if (element is Popup popup && !popup.IsOpen) return;
             if (element is FrameworkElement fe && element.HitsItself)
             {
