@@ -17,8 +17,9 @@ namespace Example
                 case "tile":
                     Tile(args.Skip(1).ToArray());
                     return 0;
+                case "telvovan": return TelvoVanExample.Run();
                 default:
-                    Console.Error.WriteLine("usage: example tile [message…]");
+                    Console.Error.WriteLine("usage: example tile [message…] | telvovan");
                     return 2;
             }
         }

@@ -91,7 +91,7 @@ namespace Windows.UI.Xaml
     {
         [ThreadStatic] private static Window current;
         private UIElement content;
-        private bool layoutPending;
+        internal bool layoutPending;
 
         internal Window()
         {

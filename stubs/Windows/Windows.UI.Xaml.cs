@@ -195,7 +195,7 @@ namespace Windows.UI.Xaml
         /// <summary>Whether the element itself takes hits (panels and borders only with a background).</summary>
         internal virtual bool HitsItself => true;
 
-        public void UpdateLayout() => Window.Current?.RunLayout();
+        public void UpdateLayout() { if (Window.Current?.layoutPending == true) Window.Current.RunLayout(); }
 
         public GeneralTransform TransformToVisual(UIElement visual)
         {
