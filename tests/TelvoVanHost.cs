@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -6,6 +7,7 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using AdServers;
 using TelvoVan;
 using Windows.ApplicationModel.Activation;
@@ -82,6 +84,9 @@ namespace Tests
                 await Task.Delay(20);
             }
         }
+
+        /// <summary>The form a request line of the server ("METHOD URL body") carried.</summary>
+        public static NameValueCollection Form(string request) => HttpUtility.ParseQueryString(request.Split(' ', 3)[2]);
 
         public static FrameworkElement Find(DependencyObject root, string name)
         {

@@ -38,7 +38,7 @@ namespace Tests
                 Assert.Equal(21, ad.SizedAdId);
                 Assert.True(interstitial.IsFreshInterstitialAvailable);
             });
-            var request = TelvoVanTests.Form(server.Requests.Single(r => r.Contains("/SW10/GetAd")));
+            var request = Form(server.Requests.Single(r => r.Contains("/SW10/GetAd")));
             Assert.Equal("2", request["aut"]);
             Assert.Equal("inter", request["hostappid"]);
             Assert.Equal(AppKey, request["appKey"]);
@@ -111,7 +111,7 @@ namespace Tests
                 Assert.Equal(1, Impressions(server));
                 interstitial.Close();
             });
-            var log = TelvoVanTests.Form(server.Requests.Single(r => r.Contains("/SW10/LogAd")));
+            var log = Form(server.Requests.Single(r => r.Contains("/SW10/LogAd")));
             Assert.Equal("21", log["SizedAdId"]);
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Specialized;
 using System.Linq;
 using System.Runtime.Loader;
 using System.Security.Cryptography;
@@ -30,9 +29,6 @@ namespace Tests
             banner.AdLoaded += (s, e) => loaded(e.NewAd);
             return banner;
         }
-
-        /// <summary>The form a request line of the server ("METHOD URL body") carried.</summary>
-        internal static NameValueCollection Form(string request) => HttpUtility.ParseQueryString(request.Split(' ', 3)[2]);
 
         [Fact]
         public async Task InitializeReportsTheInstallationOnceWithTheAppKeyAndTheInstallationId()
