@@ -262,7 +262,7 @@ namespace DraleRel
             adBundle.PartsUrls.Add("templateURL", response.GetNamedString("templateURL"));
             adBundle.Campaign = response.GetNamedString("campaign");
             JsonObject templateSetting = response.GetNamedObject("templateSettings");
-            JsonObject normalReplacements = templateSetting.GetNamedObject("normal_replacements");
+            JsonObject normalReplacements = templateSetting.GetNamedObject("normal_replacements", null);
             if(normalReplacements != null)
             {
                 foreach(var key in normalReplacements.Keys)
@@ -274,7 +274,7 @@ namespace DraleRel
                 }
             }
 
-            JsonObject cachableReplacements = templateSetting.GetNamedObject("cacheable_replacements");
+            JsonObject cachableReplacements = templateSetting.GetNamedObject("cacheable_replacements", null);
             if(cachableReplacements != null)
             {
                 foreach(var key in cachableReplacements.Keys)

@@ -4,13 +4,13 @@ namespace DraleRel
   [Windows.Foundation.Metadata.MarshalingBehaviorAttribute(Windows.Foundation.Metadata.MarshalingType.Agile)]
   [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
   [Windows.Foundation.Metadata.ActivatableAttribute(18022400)]
-  public sealed class AdConfig : global::DraleRel.IAdConfigClass
+  public sealed partial class AdConfig : global::DraleRel.IAdConfigClass
   {
     /// <summary>
     /// Activatable with no arguments; it must be configured through properties after construction.
     /// </summary>
-    public extern AdConfig();
+    public AdConfig() { }
 
-    public override extern string ToString();
+    public override string ToString() => GetType().FullName;
   }
 }

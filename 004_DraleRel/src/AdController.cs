@@ -80,16 +80,16 @@ namespace DraleRel
             {
                 lock (objectLock)
                 {
-                    // Diagnostic handlers are stored in the shared environment's table, not in
+                    // Diagnostic handlers are stored in the shared environment's event, not in
                     // this instance.
-                    return InstanceManager.Environemnt[ns].Diagnostic.AddEventHandler(value);
+                    InstanceManager.Environemnt[ns].Diagnostic += value;
                 }
             }
             remove
             {
                 lock (objectLock)
                 {
-                    InstanceManager.Environemnt[ns].Diagnostic.RemoveEventHandler(value);
+                    InstanceManager.Environemnt[ns].Diagnostic -= value;
                 }
             }
         }
@@ -99,9 +99,8 @@ namespace DraleRel
         {
             add
             {
-                // WinRT-style events keep handlers in a token table, so the add accessor can
-                // return the token that remove needs.
-                return EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref adPlayableChangedTable).AddEventHandler(value);
+                // Handlers are kept in a token table, as WinRT-style events do.
+                EventRegistrationTokenTable<EventHandler<AdPlayableEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref adPlayableChangedTable).AddEventHandler(value);
             }
             remove
             {
@@ -114,7 +113,7 @@ namespace DraleRel
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<AdEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref adStartTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref adStartTable).AddEventHandler(value);
             }
             remove
             {
@@ -127,7 +126,7 @@ namespace DraleRel
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<AdEndEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref adEndTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdEndEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref adEndTable).AddEventHandler(value);
             }
             remove
             {
@@ -140,7 +139,7 @@ namespace DraleRel
         {
             add
             {
-                return EventRegistrationTokenTable<EventHandler<AdViewEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref videoViewTable).AddEventHandler(value);
+                EventRegistrationTokenTable<EventHandler<AdViewEventArgs2>>.GetOrCreateEventRegistrationTokenTable(ref videoViewTable).AddEventHandler(value);
             }
             remove
             {
@@ -497,7 +496,7 @@ namespace DraleRel
                         ad0 = await am.GetBundleToPlayAsync();
                     }
 
-                    State.Config.ISharedConfig state_config = InstanceManager.Environemnt[ns].Config;
+                    ISharedConfig state_config = InstanceManager.Environemnt[ns].Config;
 
                     bool ok = false;
                     // Streaming is tried only when enabled, when both wait times are above zero,
@@ -506,7 +505,7 @@ namespace DraleRel
                     if (state_config.EnableStreaming &&
                         state_config.StreamingBufferWait.TotalMilliseconds > 0 &&
                         state_config.StreamingReplyWait.TotalMilliseconds > 0 &&
-                        (InstanceManager.Environemnt[ns].DeviceInfo.ConnectionType == State.Config.ConfigConnectionType.WIFI || state_config.StreamingConnection == State.Config.ConfigConnectionType.ANY))
+                        (InstanceManager.Environemnt[ns].DeviceInfo.ConnectionType == ConfigConnectionType.WIFI || state_config.StreamingConnection == ConfigConnectionType.ANY))
                     {
                         NetworkRequest req = InstanceManager.Environemnt[ns].NetworkRequest;
                         req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
@@ -530,7 +529,7 @@ namespace DraleRel
                         for (int i = 1; i <= 8; ++i)
                             if (!string.IsNullOrEmpty(config.Extra[i - 1]))
                                 req.Data.Add(string.Format("extraInfo[extra{0}]", i.ToString()), config.Extra[i - 1]);
-                        req.Data.Add("incentivized", config.Incentivized.ToString());
+                        req.Data.Add("incentivized", config.Incentivized.ToString().ToLower());
 
                         req.Url = InstanceManager.Environemnt[ns].EndPoint + "/requestStreamingAd";
                         req.Method = NetworkRequestMethod.POSTJSON;
@@ -873,7 +872,7 @@ namespace DraleRel
             if (e.Group == nsConfig)
             {
                 string applied = null;
-                if (e.Result != NetworkResultStatus.ERROR)
+                if (e.Result == NetworkResultStatus.DONE)
                 {
                     try
                     {
@@ -900,9 +899,9 @@ namespace DraleRel
         {
             JsonObject obj = JsonValue.Parse(config).GetObject();
 
-            State.Config.SharedConfig nc = new State.Config.SharedConfig();
+            SharedConfig nc = new SharedConfig();
             // Any value other than "wifi" allows streaming on any connection.
-            nc.StreamingConnection = obj.GetNamedString("connection") == "wifi" ? State.Config.ConfigConnectionType.WIFI : State.Config.ConfigConnectionType.ANY;
+            nc.StreamingConnection = obj.GetNamedString("connection") == "wifi" ? ConfigConnectionType.WIFI : ConfigConnectionType.ANY;
             // threshold and bufferStreamingWait are in milliseconds, and updateDelay is in
             // seconds.
             nc.StreamingReplyWait = TimeSpan.FromMilliseconds(MiscUtils.GetNamedValue<double>(obj, "threshold"));

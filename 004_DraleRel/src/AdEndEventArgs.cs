@@ -10,13 +10,13 @@ namespace DraleRel
   [Windows.Foundation.Metadata.MarshalingBehaviorAttribute(Windows.Foundation.Metadata.MarshalingType.Agile)]
   [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
   [Windows.Foundation.Metadata.ActivatableAttribute(typeof(DraleRel.IAdEndEventArgsFactory), 18022400)]
-  public sealed class AdEndEventArgs : global::DraleRel.IAdEndEventArgsClass
+  public sealed partial class AdEndEventArgs : global::DraleRel.IAdEndEventArgsClass
   {
     /// <summary>
     /// callToActionClicked tells whether the viewer used the ad's call to action before it ended.
     /// </summary>
-    public extern AdEndEventArgs([global::System.Runtime.InteropServices.InAttribute()] string id, [global::System.Runtime.InteropServices.InAttribute()] bool callToActionClicked);
+    public AdEndEventArgs([global::System.Runtime.InteropServices.InAttribute()] string id, [global::System.Runtime.InteropServices.InAttribute()] bool callToActionClicked) { Id = id; CallToActionClicked = callToActionClicked; }
 
-    public override extern string ToString();
+    public override string ToString() => GetType().FullName;
   }
 }

@@ -12,12 +12,12 @@ namespace DraleRel
   [Windows.Foundation.Metadata.MarshalingBehaviorAttribute(Windows.Foundation.Metadata.MarshalingType.Agile)]
   [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
   [Windows.Foundation.Metadata.ActivatableAttribute(typeof(DraleRel.IAdEventArgsFactory), 18022400)]
-  public sealed class AdEventArgs : global::DraleRel.IAdEventArgsClass
+  public sealed partial class AdEventArgs : global::DraleRel.IAdEventArgsClass
   {
     /// <summary>
     /// Implemented natively; id identifies the ad placement the event is about.
     /// </summary>
-    public extern AdEventArgs([global::System.Runtime.InteropServices.InAttribute()] string id);
-    public override extern string ToString();
+    public AdEventArgs([global::System.Runtime.InteropServices.InAttribute()] string id) { Id = id; }
+    public override string ToString() => GetType().FullName;
   }
 }

@@ -1156,7 +1156,7 @@ namespace DraleRel
                     try
                     {
 
-                        if (e.Result == NetworkResultStatus.ERROR)
+                        if (e.Result != NetworkResultStatus.DONE)
                         {
                             Log.Warn("Got error for requestAd - {0} ", e.Data);
 
@@ -1362,7 +1362,7 @@ namespace DraleRel
                     try
                     {
 
-                        if (e.Result == NetworkResultStatus.ERROR)
+                        if (e.Result != NetworkResultStatus.DONE)
                         {
 
                             Log.Trace("Got bad ad part {0}", e.Cid2);

@@ -14,13 +14,13 @@ namespace DraleRel
   [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
   [Windows.Foundation.Metadata.ActivatableAttribute(typeof(DraleRel.IAdPlayableEventArgsFactory), 18022400)]
   
-  public sealed class AdPlayableEventArgs : global::DraleRel.IAdPlayableEventArgsClass
+  public sealed partial class AdPlayableEventArgs : global::DraleRel.IAdPlayableEventArgsClass
   {
     /// <summary>
     /// adPlayable reports whether a cached ad is now ready to play (true) or has become unavailable
     /// (false).
     /// </summary>
-    public extern AdPlayableEventArgs([global::System.Runtime.InteropServices.InAttribute()] bool adPlayable);
-    public override extern string ToString();
+    public AdPlayableEventArgs([global::System.Runtime.InteropServices.InAttribute()] bool adPlayable) { AdPlayable = adPlayable; }
+    public override string ToString() => GetType().FullName;
   }
 }

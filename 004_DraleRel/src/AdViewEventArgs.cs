@@ -13,12 +13,12 @@ namespace DraleRel
   [Windows.Foundation.Metadata.MarshalingBehaviorAttribute(Windows.Foundation.Metadata.MarshalingType.Agile)]
   [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
   [Windows.Foundation.Metadata.ActivatableAttribute(typeof(DraleRel.IAdViewEventArgsFactory), 18022400)]
-  public sealed class AdViewEventArgs : global::DraleRel.IAdViewEventArgsClass
+  public sealed partial class AdViewEventArgs : global::DraleRel.IAdViewEventArgsClass
   {
     /// <summary>
     /// Despite the "Millis" names, both durations are TimeSpan values, not raw millisecond counts.
     /// </summary>
-    public extern AdViewEventArgs([global::System.Runtime.InteropServices.InAttribute()] bool isCompletedView, [global::System.Runtime.InteropServices.InAttribute()] global::System.TimeSpan watchedMillis, [global::System.Runtime.InteropServices.InAttribute()] global::System.TimeSpan videoDurationMillis, [global::System.Runtime.InteropServices.InAttribute()] string id);
-    public override extern string ToString();
+    public AdViewEventArgs([global::System.Runtime.InteropServices.InAttribute()] bool isCompletedView, [global::System.Runtime.InteropServices.InAttribute()] global::System.TimeSpan watchedMillis, [global::System.Runtime.InteropServices.InAttribute()] global::System.TimeSpan videoDurationMillis, [global::System.Runtime.InteropServices.InAttribute()] string id) { IsCompletedView = isCompletedView; WatchedDuration = watchedMillis; VideoDuration = videoDurationMillis; Id = id; }
+    public override string ToString() => GetType().FullName;
   }
 }

@@ -8,6 +8,8 @@ namespace DraleRel
   {
     Greater = 1,
     Less = 2,
-    Equal = 4
+    Equal = 4,
+    GreaterEq = Greater | Equal,
+    LessEq = Less | Equal
   }
 }

@@ -34,6 +34,7 @@ namespace DraleRel
         {
             get
             {
+                if (connectionType.HasValue) return connectionType.Value;
                 // A null profile means no internet connection, reported as OTHER.
                 var profile = NetworkInformation.GetInternetConnectionProfile();
                 if (profile == null)
@@ -56,10 +57,12 @@ namespace DraleRel
             }
             set
             {
-                // This setter assigns to itself, so calling it recurses until the stack overflows.
-                this.ConnectionType = value;
+                // A set type is reported in place of the one read from the network.
+                this.connectionType = value;
             }
         }
+
+        private ConfigConnectionType? connectionType;
 
         private ConnectionInfo ConnInfo
         {
@@ -234,9 +237,9 @@ namespace DraleRel
                 { "deviceInfo[connection]" , connInfo.Type },
                 { "deviceInfo[connectionDetail]" , connInfo.Detail },
                 { "deviceInfo[platform]" , "windows" },
-                { "deviceInfo[dim][width]" , ScreenWidth.ToString() },
-                { "deviceInfo[dim][height]" , ScreenHeight.ToString() },
-                { "deviceInfo[volume]", Volume.ToString() },
+                { "deviceInfo[dim][width]" , ScreenWidth.ToString(System.Globalization.CultureInfo.InvariantCulture) },
+                { "deviceInfo[dim][height]" , ScreenHeight.ToString(System.Globalization.CultureInfo.InvariantCulture) },
+                { "deviceInfo[volume]", Volume.ToString(System.Globalization.CultureInfo.InvariantCulture) },
                 { "deviceInfo[userAgent]", UserAgent },
                 { "deviceInfo[model]", Model},
                 { "deviceInfo[soundEnabled]", SoundEnabled.ToString().ToLower()},

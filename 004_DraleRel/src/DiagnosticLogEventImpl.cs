@@ -3,7 +3,7 @@ using Windows.Foundation.Metadata;
 namespace DraleRel
 {
     /// <summary>
-    /// Windows Runtime metadata attributes; the class adds no members of its own.
+    /// One log line as the environment hands it to Diagnostic listeners.
     /// </summary>
     [MarshalingBehavior(MarshalingType.Agile)]
     [Threading(ThreadingModel.Both)]
@@ -11,5 +11,9 @@ namespace DraleRel
     [Activatable(18022400u)]
     internal sealed class DiagnosticLogEventImpl : IDiagnosticLogEventClass
     {
+        public System.Exception Exception { get; set; }
+        public string Message { get; set; }
+        public LogLevel Level { get; set; }
+        public System.Type Type { get; set; }
     }
 }

@@ -11,13 +11,13 @@ namespace DraleRel
   [Windows.Foundation.Metadata.MarshalingBehaviorAttribute(Windows.Foundation.Metadata.MarshalingType.Agile)]
   [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
   [Windows.Foundation.Metadata.ActivatableAttribute(18022400)]
-  public sealed class DraleRelConfig : global::DraleRel.IDraleRelConfigClass
+  public sealed partial class DraleRelConfig : global::DraleRel.IDraleRelConfigClass
   {
     /// <summary>
     /// Created by the host app and passed to AdFactory.GetInstance with an app id.
     /// </summary>
-    public extern DraleRelConfig();
+    public DraleRelConfig() { }
 
-    public override extern string ToString();
+    public override string ToString() => GetType().FullName;
   }
 }

@@ -13,7 +13,7 @@ namespace DraleRel
   /// Per-namespace service container, looked up through InstanceManager.Environemnt[ns].
   /// </summary>
   interface IEnvironment {
-    EventRegistrationTokenTable<EventHandler<DiagnosticLogEventImpl>> Diagnostic { get; }
+    event EventHandler<DiagnosticLogEventImpl> Diagnostic;
 
     event EventHandler<Windows.ApplicationModel.SuspendingEventArgs> Suspending;
     event EventHandler<EventArgs> Resuming;

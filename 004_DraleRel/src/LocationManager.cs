@@ -64,11 +64,11 @@ namespace DraleRel
                 return new Dictionary<string, string>();
             }
             var result = new Dictionary<string, string>();
-            result.Add("demo[location][accuracyMeters]", Location.Accuracy.ToString());
-            result.Add("demo[location][lat]", Location.Point.Position.Latitude.ToString());
-            result.Add("demo[location][long]", Location.Point.Position.Longitude.ToString());
+            result.Add("demo[location][accuracyMeters]", Location.Accuracy.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            result.Add("demo[location][lat]", Location.Point.Position.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            result.Add("demo[location][long]", Location.Point.Position.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture));
             // A missing, NaN or infinite speed is sent as "0".
-            result.Add("demo[location][speedMetersPerSecond]", (!Location.Speed.HasValue || Double.IsNaN(Location.Speed.Value) || Double.IsInfinity(Location.Speed.Value)) ? "0" : Location.Speed.Value.ToString());
+            result.Add("demo[location][speedMetersPerSecond]", (!Location.Speed.HasValue || Double.IsNaN(Location.Speed.Value) || Double.IsInfinity(Location.Speed.Value)) ? "0" : Location.Speed.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             // This is milliseconds since midnight of the timestamp's own day, not since the epoch.
             // For example, 01:00:00.5 becomes 3600500.
             result.Add("demo[location][timestampMillis]", Math.Round(Location.Timestamp.TimeOfDay.TotalMilliseconds).ToString());

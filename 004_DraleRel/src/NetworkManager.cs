@@ -324,7 +324,7 @@ namespace DraleRel
                                     table.Save(req);
 
                                     //Send out notifications for finally completed (failed or done) requests
-                                    if (t.Result.Result == NetworkResultStatus.DONE || req.RetryCount == req.RetryPass)
+                                    if (t.Result.Result != NetworkResultStatus.ERROR || req.RetryCount == req.RetryPass)
                                     {
                                         completed.Add(t.Result);
                                     }

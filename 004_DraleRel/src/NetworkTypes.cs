@@ -51,6 +51,8 @@ namespace DraleRel
     [System.Runtime.Serialization.EnumMemberAttribute(Value = "1")]
     DONE = 1,
     [System.Runtime.Serialization.EnumMemberAttribute(Value = "2")]
-    ERROR = 2
+    ERROR = 2,
+    [System.Runtime.Serialization.EnumMemberAttribute(Value = "3")]
+    FAILED = 3
   }
 }

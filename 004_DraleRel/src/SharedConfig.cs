@@ -4,7 +4,8 @@ namespace DraleRel
 {
   enum ConfigConnectionType{
     WIFI,
-    OTHER
+    OTHER,
+    ANY = OTHER
   }
 
   /// <summary>

@@ -333,7 +333,7 @@ namespace DraleRel
 
         public IDiagnosticLog GetLogger<T>()
         {
-            return new Logger<T>(this as IEnvironment);
+            return new Logger<T>(this);
         }
 
         /// <summary>

@@ -7,13 +7,13 @@ namespace DraleRel
   [Windows.Foundation.Metadata.VersionAttribute(18022400)]
   [Windows.Foundation.Metadata.MarshalingBehaviorAttribute(Windows.Foundation.Metadata.MarshalingType.Agile)]
   [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
-  public sealed class ZentezaAd : global::DraleRel.IZentezaAdClass
+  public sealed partial class ZentezaAd : global::DraleRel.IZentezaAdClass
   {
     /// <summary>
     /// Returns a textual dump of the instance state for diagnostics.
     /// </summary>
-    public extern string DumpContent();
+    public string DumpContent() => controller.DumpContent();
 
-    public override extern string ToString();
+    public override string ToString() => GetType().FullName;
   }
 }

@@ -333,7 +333,7 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
         if (disposed)
             init();
 
-        if (fileStream.Length > DBObjectHeader.Length)
+        if (fileStream.Length > DBObjectHeader.Length + DBFileHeader.Length)
         {
             lock (fileStream)
             {

@@ -225,7 +225,8 @@ namespace DraleRel.adplay
             Replay,
             Mute,
             UnMute,
-            Back
+            Back,
+            None
         }
         public ClickEvent(Action action)
         {

@@ -106,8 +106,8 @@ namespace DraleRel.bridge
         /// </summary>
         JsonObject getInitialPropertiesDic()
         {
-            int ScreenHeight = InstanceManager.Environemnt[adContext.Namespace].DeviceInfo.ScreenHeight;
-            int ScreenWidth = InstanceManager.Environemnt[adContext.Namespace].DeviceInfo.ScreenWidth;
+            int ScreenHeight = (int)InstanceManager.Environemnt[adContext.Namespace].DeviceInfo.ScreenHeight;
+            int ScreenWidth = (int)InstanceManager.Environemnt[adContext.Namespace].DeviceInfo.ScreenWidth;
 
             var sizePropertiesDic = new Dictionary<string, string>()
             {
