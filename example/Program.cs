@@ -17,8 +17,10 @@ namespace Example
                 case "tile":
                     Tile(args.Skip(1).ToArray());
                     return 0;
+                case "drale":
+                    return DraleRelExample.Run();
                 default:
-                    Console.Error.WriteLine("usage: example tile [message…]");
+                    Console.Error.WriteLine("usage: example tile [message…] | drale");
                     return 2;
             }
         }
