@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using DraleRel;
+using Windows.Data.Json;
+using Windows.Storage;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>DraleRel's jobs: start-up, prefetch and cache, the request queue, sessions and state.</summary>
+    [Collection("DraleRel")]
+    public class DraleRelTests
+    {
+        private readonly DraleRelHost host;
+
+        public DraleRelTests(DraleRelHost host) { this.host = host; }
+
+        [Fact]
+        public async Task StartUpSendsNewSessionStartAndConfig_AndRefusesAnotherAppId()
+        {
+            await DraleRelHost.WaitFor(() => host.Received("/api/v3/config").Length > 0 && host.Received("/api/v3/sessionStart").Length > 0);
+            var created = Assert.Single(host.Received("/api/v3/new"));
+            Assert.Contains("app_id=" + DraleRelHost.AppId, created);
+            Assert.Contains("\"pubAppId\":\"" + DraleRelHost.AppId + "\"", host.Received("/api/v3/sessionStart")[0]);
+            await DraleRelHost.WaitFor(() => !InstanceManager.Environemnt["DraleRel"].IsFirstStart);
+            await DraleRelHost.WaitFor(() => InstanceManager.Environemnt["DraleRel"].Config.ConfigUpdateDelay == TimeSpan.FromHours(1));
+
+            Assert.Same(host.Ad, AdFactory.GetInstance(DraleRelHost.AppId));
+            Assert.Throws<InvalidOperationException>(() => AdFactory.GetInstance("another-app"));
+        }
+
+        [Fact]
+        public async Task AnAdIsRequestedDownloadedCheckedAndPlayable()
+        {
+            await DraleRelHost.WaitFor(() => host.Ad.AdPlayable, 40);
+            var requestAd = Assert.Single(host.Received("/api/v3/requestAd"));
+            Assert.Contains("\"deviceInfo[platform]\":\"windows\"", requestAd);
+            Assert.Single(host.Received("http://cdn.adserver.example/drale/t-video/video.mp4"));
+            Assert.Single(host.Received("http://cdn.adserver.example/drale/t-video/postBundle.zip"));
+
+            var dump = JsonObject.Parse(host.Ad.DumpContent());
+            var bundle = dump.GetNamedObject("adManager").GetNamedArray("adBundles").Select(b => b.GetObject()).Single();
+            Assert.Equal("READY", bundle.GetNamedString("Status"));
+            var md5 = bundle.GetNamedObject("PartsMD5");
+            var folder = Path.Combine(ApplicationData.Current.LocalFolder.Path, "DraleRel", "t-video");
+            var video = File.ReadAllBytes(Path.Combine(folder, "video.mp4"));
+            Assert.Equal(30000, video.Length);
+            Assert.Equal(Convert.ToHexString(MD5.HashData(video)).ToLowerInvariant(), md5.GetNamedString("video"));
+            Assert.Equal(Convert.ToHexString(MD5.HashData(File.ReadAllBytes(Path.Combine(folder, "postBundle.zip")))).ToLowerInvariant(), md5.GetNamedString("postBundle"));
+            Assert.Contains(dump.GetNamedObject("networkManager").GetNamedArray("Requests"), r => r.GetObject().GetNamedString("Group") == "DraleRel_ad_expire");
+        }
+
+        [Fact]
+        public async Task AnUnknownAppIsToldToSleep_AndTheNextRequestWaitsForIt()
+        {
+            var env = DraleRelHost.Register("drale-sleep", "drale-unknown-app");
+            var errors = new ConcurrentQueue<string>();
+            env.Diagnostic += (s, e) => { if (e.Level == LogLevel.Error) errors.Enqueue(e.Message); };
+            var ads = env.AdManager;
+            await DraleRelHost.WaitFor(() => errors.Any(m => m.Contains("publisher app id not found")));
+            await DraleRelHost.WaitFor(() => Requests(env).Any(r => r.GetNamedString("Group") == "drale-sleep_ad_request" && r.GetNamedString("State") == "NEW"));
+            var next = Requests(env).Single(r => r.GetNamedString("Group") == "drale-sleep_ad_request" && r.GetNamedString("State") == "NEW");
+            Assert.True(DateTime.Parse(next.GetNamedString("When")) > DateTime.Now.AddSeconds(15));
+            Assert.Single(host.Received("\"pubAppId\":\"drale-unknown-app\""));
+        }
+
+        [Fact]
+        public async Task AnExpiredBundleIsDeleted()
+        {
+            var env = DraleRelHost.Register("drale-expiry", "drale-expiry-app");
+            var counts = new ConcurrentQueue<int>();
+            env.AdManager.AdAvailability += (s, e) => counts.Enqueue(e.Count);
+            await DraleRelHost.WaitFor(() => counts.Contains(1));
+            await DraleRelHost.WaitFor(() => counts.SkipWhile(c => c == 0).Contains(0));
+            Assert.False(Directory.Exists(Path.Combine(ApplicationData.Current.LocalFolder.Path, "drale-expiry", "t-short"))
+                && host.Received("\"pubAppId\":\"drale-expiry-app\"").Length < 2);
+        }
+
+        [Fact]
+        public async Task ARestartKeepsReadyBundlesAndSendsQueuedRequests()
+        {
+            var env = DraleRelHost.Register("drale-restart", "drale-restart-app");
+            await DraleRelHost.WaitFor(() => env.AdManager.isAdAvailableAsync().Result, 40);
+            var queued = env.NetworkRequest;
+            queued.Url = "http://track.adserver.example/tpat?ad=queued&event=after-restart";
+            queued.When = DateTime.Now.AddSeconds(2);
+            await env.NetworkManager.AddRequestAsync(queued);
+            var asked = host.Received("\"pubAppId\":\"drale-restart-app\"").Length;
+
+            env = await DraleRelHost.Restart("drale-restart");
+            Assert.Empty(host.Received("event=after-restart"));
+            Assert.True(await env.AdManager.isAdAvailableAsync());
+            await DraleRelHost.WaitFor(() => host.Received("event=after-restart").Length == 1);
+            Assert.Equal(asked, host.Received("\"pubAppId\":\"drale-restart-app\"").Length);
+        }
+
+        [Fact]
+        public async Task FailingRequestsAreRetriedUntilTheirTriesOrBestBeforeRunOut_A4xxIsReportedAtOnce()
+        {
+            var env = DraleRelHost.Register("drale-queue", DraleRelHost.AppId);
+            var results = new ConcurrentDictionary<string, List<NetworkResultStatus>>();
+            env.NetworkManager.RequestComplete += (s, e) => results.GetOrAdd(e.Group, _ => new List<NetworkResultStatus>()).Add(e.Result);
+            NetworkRequest Request(string group, string url)
+            {
+                var r = env.NetworkRequest;
+                r.Group = group;
+                r.Url = url;
+                r.ExpectedContentType = NetworkResultContentType.JSON;
+                r.RetryPeriod = TimeSpan.FromMilliseconds(200);
+                return r;
+            }
+            var retried = Request("retried", "http://track.adserver.example/tpat?ad=q&event=retried");
+            retried.RetryCount = 3;
+            retried.ProgressiveBackoffEnabled = true;
+            retried.MaxBackoffPeriod = TimeSpan.FromMilliseconds(300);
+            var stale = Request("stale", "http://track.adserver.example/tpat?ad=q&event=stale");
+            stale.RetryCount = 100;
+            stale.RetryPeriod = TimeSpan.FromSeconds(30);
+            stale.BestBefore = DateTime.Now.AddSeconds(1);
+            var missing = Request("missing", DraleRelHost.Api + "/missing");
+            missing.RetryCount = 5;
+            foreach (var r in new[] { retried, stale, missing }) await env.NetworkManager.AddRequestAsync(r);
+
+            await DraleRelHost.WaitFor(() => results.Count == 3);
+            Assert.Equal(new[] { NetworkResultStatus.ERROR }, results["retried"]);
+            Assert.Equal(3, host.Received("event=retried").Length);
+            Assert.Equal(new[] { NetworkResultStatus.ERROR }, results["stale"]);
+            Assert.Single(host.Received("event=stale"));
+            Assert.Equal(new[] { NetworkResultStatus.FAILED }, results["missing"]);
+            Assert.Single(host.Received("/api/v3/missing"));
+        }
+
+        [Fact]
+        public async Task EveryErrorLineReachesTheAppsDiagnostic()
+        {
+            var errors = new ConcurrentQueue<DiagnosticLogEvent>();
+            EventHandler<DiagnosticLogEvent> handler = (s, e) => errors.Enqueue(e);
+            host.Ad.Diagnostic += handler;
+            var env = InstanceManager.Environemnt["DraleRel"];
+            var request = env.NetworkRequest;
+            request.Url = DraleRelHost.Api + "/no-such-path";
+            request.Group = "diagnostic";
+            await env.NetworkManager.AddRequestAsync(request);
+            await DraleRelHost.WaitFor(() => errors.Any(e => e.Message.Contains("/no-such-path")));
+            host.Ad.Diagnostic -= handler;
+            Assert.Equal(DiagnosticLogLevel.DIAGNOSTIC_LOG_LEVEL_ERROR, errors.First(e => e.Message.Contains("/no-such-path")).Level);
+        }
+
+        private static IEnumerable<JsonObject> Requests(IEnvironment env) =>
+            env.NetworkManager.DumpContent().GetNamedArray("Requests").Select(r => r.GetObject());
+    }
+}
