@@ -77,8 +77,7 @@ namespace Tests
             env.AdManager.AdAvailability += (s, e) => counts.Enqueue(e.Count);
             await DraleRelHost.WaitFor(() => counts.Contains(1));
             await DraleRelHost.WaitFor(() => counts.SkipWhile(c => c == 0).Contains(0));
-            Assert.False(Directory.Exists(Path.Combine(ApplicationData.Current.LocalFolder.Path, "drale-expiry", "t-short"))
-                && host.Received("\"pubAppId\":\"drale-expiry-app\"").Length < 2);
+            await DraleRelHost.WaitFor(() => host.Received("\"pubAppId\":\"drale-expiry-app\"").Length >= 2);
         }
 
         [Fact]
