@@ -710,9 +710,9 @@ namespace DraleRel.adplay
 
         public async Task<bool> openAsync(string url)
         {
-                // The URL arrives escaped from the creative and is unescaped before parsing; a
-                // store product link is rewritten to the store's product page.
-                System.Uri openUri = new System.Uri(System.Uri.UnescapeDataString(url));
+                // The URL arrives unescaped by the command; a store product link is rewritten to
+                // the store's product page.
+                System.Uri openUri = new System.Uri(url);
                 string pid;
                 if (MiscUtils.GetWindowsProductID(ns, openUri, out pid))
                 {
@@ -728,7 +728,7 @@ namespace DraleRel.adplay
             {
                 url = @"https://www.adprovider.example/privacy/";
             }
-            return await doOpenUriAsync(new System.Uri(System.Uri.UnescapeDataString(url)), Log);
+            return await doOpenUriAsync(new System.Uri(url), Log);
         }
 
         private static bool isLaunchableUri(Uri uri)
@@ -1016,12 +1016,17 @@ namespace DraleRel.adplay
 
         private async Task<bool> reloadAfterResume()
         {
-            if (activeControllerTag == VideoViewController.VideoViewControllerTag)
+            try
             {
-                await (viewControllers[VideoViewController.VideoViewControllerTag] as VideoViewController).ReloadMediaElement();
+                if (activeControllerTag == VideoViewController.VideoViewControllerTag)
+                {
+                    await (viewControllers[VideoViewController.VideoViewControllerTag] as VideoViewController).ReloadMediaElement();
+                }
             }
-
-            resuming = false;
+            finally
+            {
+                resuming = false;
+            }
             return true;
         }
 

@@ -11,9 +11,8 @@ namespace DraleRel.adplay
 		public static MRAIDCommand createMRAIDCommand(string commandName, Dictionary<string, string> commandParams, ISDKCommandInterface cmdHandler)
 		{
 			MRAIDCommand mRAIDCommand = null;
-			// Matching is ordinal and case-sensitive: every key is lowercase except
-			// "successfulView", so a sender must use exactly that mixed case for it and lowercase
-			// for the rest.
+			// Matching is ordinal and case-sensitive; the names come from Uri.Host, which is lower
+			// case, so every key is lower case.
 			switch (commandName)
 			{
 				case "setorientationproperties": mRAIDCommand = new MRAIDSetOrientationCommand(commandParams, cmdHandler); break;
@@ -28,7 +27,7 @@ namespace DraleRel.adplay
 				case "action": mRAIDCommand = new MRAIDUserInteractionCommand(commandParams, cmdHandler); break;
 				case "actionwithvalue": mRAIDCommand = new MRAIDActionWithValueCommand(commandParams, cmdHandler); break;
 				case "error": mRAIDCommand = new MRAIDErrorCommand(commandParams, cmdHandler); break;
-				case "successfulView": mRAIDCommand = new MRAIDSuccessfulViewCommand(commandParams, cmdHandler); break;
+				case "successfulview": mRAIDCommand = new MRAIDSuccessfulViewCommand(commandParams, cmdHandler); break;
 			}
 
 			return mRAIDCommand;
