@@ -49,6 +49,7 @@ namespace Example
                 }
                 else
                 {
+                    await Task.Delay(TimeSpan.FromSeconds(2)); // lets the start-up requests finish
                     Console.WriteLine("drale: DumpContent " + ad.DumpContent());
                     Result = 0;
                 }

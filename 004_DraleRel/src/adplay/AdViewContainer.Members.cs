@@ -76,7 +76,7 @@ namespace DraleRel.bridge
                 webView.NavigationStarting -= WebView_NavigationStarting;
                 webView = null;
             }
-            if (adContext?.APIMediator.JSInterface == this as IJSCommandInterface) adContext.APIMediator.JSInterface = null;
+            if (adContext?.APIMediator.JSInterface == this as DraleRel.adplay.IJSCommandInterface) adContext.APIMediator.JSInterface = null;
         }
     }
 }
