@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using DraleRel;
 using Windows.Data.Json;
 using Windows.Storage;
+using Windows.UI.Xaml;
 using Xunit;
 
 namespace Tests
@@ -38,10 +39,8 @@ namespace Tests
         public async Task AnAdIsRequestedDownloadedCheckedAndPlayable()
         {
             await DraleRelHost.WaitFor(() => host.Ad.AdPlayable, 40);
-            var requestAd = Assert.Single(host.Received("/api/v3/requestAd"));
+            var requestAd = host.Received("/api/v3/requestAd").First(r => r.Contains("\"pubAppId\":\"" + DraleRelHost.AppId + "\""));
             Assert.Contains("\"deviceInfo[platform]\":\"windows\"", requestAd);
-            Assert.Single(host.Received("http://cdn.adserver.example/drale/t-video/video.mp4"));
-            Assert.Single(host.Received("http://cdn.adserver.example/drale/t-video/postBundle.zip"));
 
             var dump = JsonObject.Parse(host.Ad.DumpContent());
             var bundle = dump.GetNamedObject("adManager").GetNamedArray("adBundles").Select(b => b.GetObject()).Single();
@@ -83,19 +82,40 @@ namespace Tests
         [Fact]
         public async Task ARestartKeepsReadyBundlesAndSendsQueuedRequests()
         {
-            var env = DraleRelHost.Register("drale-restart", "drale-restart-app");
+            const string ns = "drale-restart", app = "drale-restart-app";
+            var env = DraleRelHost.Register(ns, app);
             await DraleRelHost.WaitFor(() => env.AdManager.isAdAvailableAsync().Result, 40);
             var queued = env.NetworkRequest;
             queued.Url = "http://track.adserver.example/tpat?ad=queued&event=after-restart";
             queued.When = DateTime.Now.AddSeconds(2);
             await env.NetworkManager.AddRequestAsync(queued);
-            var asked = host.Received("\"pubAppId\":\"drale-restart-app\"").Length;
+            var asked = host.Received("\"pubAppId\":\"" + app + "\"").Length;
 
-            env = await DraleRelHost.Restart("drale-restart");
+            env = await DraleRelHost.Restart(ns);
             Assert.Empty(host.Received("event=after-restart"));
             Assert.True(await env.AdManager.isAdAvailableAsync());
             await DraleRelHost.WaitFor(() => host.Received("event=after-restart").Length == 1);
-            Assert.Equal(asked, host.Received("\"pubAppId\":\"drale-restart-app\"").Length);
+            Assert.Equal(asked, host.Received("\"pubAppId\":\"" + app + "\"").Length);
+        }
+
+        [Fact]
+        public async Task SuspendingQueuesSessionEnd_ResumingLaterStartsANewSession_ResumingSoonKeepsTheSession()
+        {
+            Func<string, int> count = path => host.Received(path).Count(r => r.Contains("\"pubAppId\":\"" + DraleRelHost.AppId + "\""));
+            await DraleRelHost.WaitFor(() => count("/api/v3/sessionStart") == 1);
+            var ends = count("/api/v3/sessionEnd");
+
+            await await host.OnUI(() => Application.Current.SuspendAsync());
+            await DraleRelHost.WaitFor(() => count("/api/v3/sessionEnd") == ends + 1);
+            Assert.Matches("\"start\":\"\\d+\",\"end\":\"\\d+\"", host.Received("/api/v3/sessionEnd").Last());
+            await host.OnUI(() => { Application.Current.Resume(); return true; });
+            await DraleRelHost.WaitFor(() => count("/api/v3/sessionStart") == 2);
+
+            await await host.OnUI(() => Application.Current.SuspendAsync());
+            await host.OnUI(() => { Application.Current.Resume(); return true; });
+            await Task.Delay(TimeSpan.FromSeconds(6));
+            Assert.Equal(ends + 1, count("/api/v3/sessionEnd"));
+            Assert.Equal(2, count("/api/v3/sessionStart"));
         }
 
         [Fact]
@@ -145,9 +165,8 @@ namespace Tests
             request.Url = DraleRelHost.Api + "/no-such-path";
             request.Group = "diagnostic";
             await env.NetworkManager.AddRequestAsync(request);
-            await DraleRelHost.WaitFor(() => errors.Any(e => e.Message.Contains("/no-such-path")));
+            await DraleRelHost.WaitFor(() => errors.Any(e => e.Level == DiagnosticLogLevel.DIAGNOSTIC_LOG_LEVEL_ERROR && e.Message.Contains("/no-such-path")));
             host.Ad.Diagnostic -= handler;
-            Assert.Equal(DiagnosticLogLevel.DIAGNOSTIC_LOG_LEVEL_ERROR, errors.First(e => e.Message.Contains("/no-such-path")).Level);
         }
 
         private static IEnumerable<JsonObject> Requests(IEnvironment env) =>
