@@ -18,8 +18,10 @@ namespace Example
                     Tile(args.Skip(1).ToArray());
                     return 0;
                 case "telvovan": return TelvoVanExample.Run();
+                case "drale":
+                    return DraleRelExample.Run();
                 default:
-                    Console.Error.WriteLine("usage: example tile [message…] | telvovan");
+                    Console.Error.WriteLine("usage: example tile [message…] | telvovan | drale");
                     return 2;
             }
         }
