@@ -75,6 +75,7 @@ namespace AdServers
         private void RegisterHosts()
         {
             MapTelvoVan();
+            RegisterDraleRel();
         }
 
         private void Map(string host, Func<HttpContext, Task> handler) => hosts[host] = handler;
