@@ -63,6 +63,7 @@ namespace Tests
             finally
             {
                 Console.SetOut(console);
+                FreshStart();
             }
             if (error != null) ExceptionDispatchInfo.Throw(error);
             return output.ToString().Split('\n').Where(l => l.StartsWith("[launcher] ")).Select(l => l.Substring(11).Trim()).ToArray();
@@ -95,7 +96,8 @@ namespace Tests
                 .Select(i => Find(VisualTreeHelper.GetChild(root, i), name)).FirstOrDefault(e => e != null);
         }
 
-        /// <summary>A new app start: the ad caches and the showing flag, which live as long as the process, are empty.</summary>
+        /// <summary>A new app start (and none left behind for other tests): the ad caches and the showing flag, which
+        /// live as long as the process, are empty.</summary>
         private static void FreshStart()
         {
             var sdk = typeof(AdControl).Assembly;
