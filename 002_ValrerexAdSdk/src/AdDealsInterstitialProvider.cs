@@ -8,7 +8,7 @@ namespace Valrerex.AdSdk
 	{
         private static readonly Log Log = new Log("AdDeals Interstitial Provider");
         
-		override internal string AdServerId => ServerIds.AdDealsServerId(AdType.Interstitial);
+		override internal string AdServerId => Providers.AdDealsServerId(AdType.Interstitial);
 
 		AdDealsPopupAd mAd;
 

@@ -26,7 +26,7 @@ namespace Valrerex.AdSdk
             CacheAd();
         }
 
-        internal override string AdServerId => ServerIds.AdDealsServerId(AdFormat.Video);
+        internal override string AdServerId => Providers.AdDealsServerId(AdType.Video);
 
         internal override void Close()
         {

@@ -17,7 +17,7 @@ using System.Diagnostics;
 
 namespace Valrerex.AdSdk
 {
-    internal sealed class AdManager : IAdManagerClass
+    public sealed class AdManager : IAdManagerClass
     {
         private static readonly Log Log = new Log("AdManager");
         private static readonly AdManager sInstance = new AdManager();        
@@ -88,9 +88,9 @@ namespace Valrerex.AdSdk
             DeviceFamily = GetDeviceFamily();
             Log.Debug("Device family is: {0}", DeviceFamily);
 
-            mDefaultBannerProviderPriority = ProviderServerId.PubcenterServerId(AdType.Video);
-            mDefaultInterstitialProviderPriority = ProviderServerId.PubcenterServerId(AdType.Video);
-            mDefaultVideoProviderPriority = ProviderServerId.PubcenterServerId(AdType.Video);
+            mDefaultBannerProviderPriority = Providers.PubcenterServerId(AdType.Banner);
+            mDefaultInterstitialProviderPriority = Providers.PubcenterServerId(AdType.Interstitial);
+            mDefaultVideoProviderPriority = Providers.PubcenterServerId(AdType.Video);
             mInterstitialManager = new InterstitialManager(this);
             mVideoManager = new VideoManager(this);
             mBannerManager = new BannerManager(this);
@@ -260,7 +260,7 @@ namespace Valrerex.AdSdk
                 e.Handled = true;
                 if (mBannerManager != null)
                 {
-                    mBannerManager.BannerException(ProviderServerId.SmaatoServerId(AdType.Banner));
+                    mBannerManager.BannerException(Providers.SmaatoServerId(AdType.Banner));
                 }
                 return;
             }
@@ -272,6 +272,7 @@ namespace Valrerex.AdSdk
 
         private void LogMissingSetting(string name)
         {
+            Log.Info("Setting \"{0}\" was not received from the server; using the default.", name);
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace Valrerex.AdSdk
 			return false;
 		}
 
-		public void ShowPromotion(PromotionPlacement promotionPlacement)
+		public void ShowPromotion(PromotionType promotionPlacement)
 		{
 			var placement = (int) promotionPlacement;
 

@@ -210,7 +210,7 @@ namespace Valrerex.AdSdk
 			Load();
 		}
 
-		internal void SetLogLevel(AdSdkLogLevel level)
+		internal void SetLogLevel(LogLevel level)
 		{
 			Log.LogLevel = level;
 		}

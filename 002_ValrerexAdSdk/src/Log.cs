@@ -11,6 +11,11 @@ namespace Valrerex.AdSdk
         private void Print(LogLevel level, string format, params object[] args)
         {
             LogLevel globalLogLevel = LogLevel;
+            if (level == LogLevel.Disabled || level > globalLogLevel)
+                return;
+            // Callers also pass ready-made text, which may hold braces, with no arguments.
+            var text = args == null || args.Length == 0 ? format : string.Format(format, args);
+            System.Console.WriteLine(mPrefix + ": " + text);
         }
 
         /// <summary>
@@ -25,6 +30,7 @@ namespace Valrerex.AdSdk
 
         internal void Debug(string format, params object[] args)
         {
+            Print(LogLevel.Debug, format, args);
         }
 
         internal void Info(string format, params object[] args)

@@ -13,26 +13,26 @@ namespace Valrerex.AdSdk
         private static readonly Log Log = new Log(nameof(MicrosoftBannerProvider));
 
         /// <summary>
-        /// This map has the only sizes OnCreate accepts; any other BannerSize makes the lookup
+        /// This map has the only sizes OnCreate accepts; any other MicrosoftBannerSize makes the lookup
         /// throw.
         /// </summary>
-        private static readonly Dictionary<BannerSize, Size> SizeMap = new Dictionary<BannerSize, Size> {{BannerSize.MicrosoftBannerSize_250_250, new Size(250, 250)},
-			{BannerSize.MicrosoftBannerSize_300_250, new Size(300, 250)},
-			{BannerSize.MicrosoftBannerSize_728_90, new Size(728, 90)},
-			{BannerSize.MicrosoftBannerSize_160_600, new Size(160, 600)},
-			{BannerSize.MicrosoftBannerSize_300_600, new Size(300, 600)},
-			{BannerSize.MicrosoftBannerSize_300_50, new Size(300, 50)},
-			{BannerSize.MicrosoftBannerSize_320_50, new Size(320, 50)},
-			{BannerSize.MicrosoftBannerSize_480_80, new Size(480, 80)},
-			{BannerSize.MicrosoftBannerSize_640_100, new Size(640, 100)},
+        private static readonly Dictionary<MicrosoftBannerSize, Size> SizeMap = new Dictionary<MicrosoftBannerSize, Size> {{MicrosoftBannerSize.MicrosoftBannerSize_250_250, new Size(250, 250)},
+			{MicrosoftBannerSize.MicrosoftBannerSize_300_250, new Size(300, 250)},
+			{MicrosoftBannerSize.MicrosoftBannerSize_728_90, new Size(728, 90)},
+			{MicrosoftBannerSize.MicrosoftBannerSize_160_600, new Size(160, 600)},
+			{MicrosoftBannerSize.MicrosoftBannerSize_300_600, new Size(300, 600)},
+			{MicrosoftBannerSize.MicrosoftBannerSize_300_50, new Size(300, 50)},
+			{MicrosoftBannerSize.MicrosoftBannerSize_320_50, new Size(320, 50)},
+			{MicrosoftBannerSize.MicrosoftBannerSize_480_80, new Size(480, 80)},
+			{MicrosoftBannerSize.MicrosoftBannerSize_640_100, new Size(640, 100)},
         };
 
         private string mApplicationId;
         private string mBannerId;
         private AdControl mAdControl;
-        private BannerSize mSize;
+        private MicrosoftBannerSize mSize;
 
-        internal MicrosoftBannerProvider(string applicationId, string adUnitId, BannerSize size)
+        internal MicrosoftBannerProvider(string applicationId, string adUnitId, MicrosoftBannerSize size)
         {
             mApplicationId = applicationId;
             mBannerId = adUnitId;
@@ -43,7 +43,7 @@ namespace Valrerex.AdSdk
         {
             get
             {
-                return Backend.PubcenterServerId(AdType.Banner);
+                return Providers.PubcenterServerId(AdType.Banner);
             }
         }
 
@@ -99,6 +99,18 @@ namespace Valrerex.AdSdk
         protected override void OnResume()
         {
             mAdControl.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
+        /// OnCreate builds a new control each time, so this one is unhooked and dropped.
+        /// </summary>
+        protected override void OnClose()
+        {
+            if (mAdControl == null) return;
+            mAdControl.AdRefreshed -= AdControl_AdRefreshed;
+            mAdControl.ErrorOccurred -= AdControl_ErrorOccurred;
+            RemoveControl(mAdControl);
+            mAdControl = null;
         }
 
         private void AdControl_AdRefreshed(object sender, RoutedEventArgs e)

@@ -15,7 +15,7 @@ namespace Valrerex.AdSdk
         private string mApplicationId;
         private string mAdUnitId;
 
-        internal override string AdServerId => ServerIds.PubcenterServerId(AdFormat.Interstitial);
+        internal override string AdServerId => Providers.PubcenterServerId(AdType.Interstitial);
 
         internal MicrosoftInterstitialProvider(string appId, string adUnitId)
         {
@@ -32,7 +32,7 @@ namespace Valrerex.AdSdk
 
             // Requests the first ad at construction so one can already be ready when Load is
             // called.
-            mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+            mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
         }
 
         internal override void Close()
@@ -41,7 +41,7 @@ namespace Valrerex.AdSdk
             {
                 mFullscreenAd.Close();
                 // Requesting again right after closing keeps an ad cached for the next Load.
-                mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+                mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
             }
         }
 
@@ -55,7 +55,7 @@ namespace Valrerex.AdSdk
             if (mFullscreenAd.State == InterstitialAdState.Ready)
                 OnLoaded();
             else
-                mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+                mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
         }
 
         internal override void Show()
@@ -86,7 +86,7 @@ namespace Valrerex.AdSdk
 
             OnFinished(false);
             // Re-request after a finished show so the next Load can complete without waiting.
-            mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+            mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
         }
 
         private void FullscreenAd_ErrorOccurred(object sender, AdErrorEventArgs e)
@@ -102,7 +102,7 @@ namespace Valrerex.AdSdk
 
             // True marks the show as cancelled rather than completed.
             OnFinished(true);
-            mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+            mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
         }
     }
 }

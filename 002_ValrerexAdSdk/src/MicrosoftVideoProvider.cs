@@ -31,7 +31,7 @@ namespace Valrerex.AdSdk
 
 			// Requests an ad at construction so one may already be Ready by the time the manager
 			// calls Load.
-			mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+			mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
         }
 
         internal override void Load()
@@ -48,11 +48,11 @@ namespace Valrerex.AdSdk
             }
             else
             {
-                mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+                mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
             }
         }
 
-        internal override string AdServerId { get { return ServerIds.PubcenterServerId(AdFormat.Video); } }
+        internal override string AdServerId { get { return Providers.PubcenterServerId(AdType.Video); } }
 
         internal override bool IsVideoAvailable()
         {
@@ -82,7 +82,7 @@ namespace Valrerex.AdSdk
                  mFullscreenAd.Close();
                  // Closing discards the shown ad, so a new request starts right away to keep one
                  // ready.
-                 mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+                 mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
             }
         }
 
@@ -110,7 +110,7 @@ namespace Valrerex.AdSdk
             OnFinished(false);
             // The finished ad cannot be shown again, so the next one is requested here; the same
             // applies after a cancel.
-            mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+            mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
         }
 
         private void FullscreenAd_ErrorOccurred(object sender, AdErrorEventArgs e)
@@ -125,10 +125,10 @@ namespace Valrerex.AdSdk
         {
 			Log.Info("Video ad was cancelled");
             OnFinished(true);
-            mFullscreenAd.RequestAd(AdType.Video, mApplicationId, mAdUnitId);
+            mFullscreenAd.RequestAd(Microsoft.Advertising.WinRT.UI.AdType.Video, mApplicationId, mAdUnitId);
         }
 
-        internal override void SetLogLevel(Log.LogLevels level)
+        internal override void SetLogLevel(LogLevel level)
         {
             Log.LogLevel = level;
         }

@@ -6,7 +6,7 @@ using SOMAW10;
 
 namespace Valrerex.AdSdk
 {
-    internal enum SmaatoBannerSize
+    public enum SmaatoBannerSize
     {
         SmaatoBannerSize_120_600 = 0,
         SmaatoBannerSize_300_250 = 1,
@@ -65,7 +65,7 @@ namespace Valrerex.AdSdk
             }
         }
 
-        internal override string AdServerId { get { return Providers.SmaatoServerId(Type.Banner); } }
+        internal override string AdServerId { get { return Providers.SmaatoServerId(AdType.Banner); } }
 
         /// <summary>
         /// This is false before OnCreate and after OnClose, because mAdViewer is null then.

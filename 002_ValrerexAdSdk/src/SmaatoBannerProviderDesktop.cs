@@ -55,7 +55,7 @@ namespace Valrerex.AdSdk
             }
         }
 
-        internal override string AdServerId { get { return Providers.SmaatoServerId(Type.Banner); } }
+        internal override string AdServerId { get { return Providers.SmaatoServerId(AdType.Banner); } }
 
         internal override bool IsVisible()
         {

@@ -12,7 +12,7 @@ namespace Valrerex.AdSdk
         private static readonly Log Log = new Log("SmaatoInterstitialProvider");
         private SomaInterstitialAd mInterstitial;
 
-        internal override string AdServerId => ServerIds.SmaatoServerId(AdFormat.Interstitial);
+        internal override string AdServerId => Providers.SmaatoServerId(AdType.Interstitial);
 
         internal SmaatoInterstitialProvider(int publisherId, int adSpaceId)
         {

@@ -35,7 +35,7 @@ namespace Valrerex.AdSdk
         {
             get
             {
-                return Backend.TelvoVanServerId(AdType.Banner);
+                return Providers.TelvoVanServerId(AdType.Banner);
             }
         }
 
@@ -69,9 +69,9 @@ namespace Valrerex.AdSdk
                 mAdController.AdClick += AdController_AdClick;
                 mAdController.NoAd += AdController_NoAd;
                 mAdController.AdCovered += AdController_AdCovered;
-                // The control refreshes itself every 60000 ms, the same as the manager's rotation
-                // interval.
-                mAdController.RefreshInterval = 60000;
+                // The control refreshes itself every 60 s (it counts seconds), the same as the
+                // manager's rotation interval.
+                mAdController.RefreshInterval = 60;
                 AddControl(mAdController);
                 mAdController.Visibility = Visibility.Visible;
             }
@@ -110,6 +110,16 @@ namespace Valrerex.AdSdk
         protected override void OnResume()
         {
             mAdController.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
+        /// The control and its handlers are kept, since OnCreate reuses it.
+        /// </summary>
+        protected override void OnClose()
+        {
+            if (mAdController == null) return;
+            mAdController.Visibility = Visibility.Collapsed;
+            RemoveControl(mAdController);
         }
 
         private void AdController_NoAd(object sender, NoAdEventArgs e)

@@ -46,7 +46,7 @@ namespace Valrerex.AdSdk
 			mFullscreenAd.LoadAdAsync();
 		}
 
-		override internal string AdServerId => ServerIds.TelvoVanServerId(AdType.Interstitial);
+		override internal string AdServerId => Providers.TelvoVanServerId(AdType.Interstitial);
 
 		override internal void Show()
 		{

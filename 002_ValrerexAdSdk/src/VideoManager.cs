@@ -295,7 +295,7 @@ namespace Valrerex.AdSdk
 			}
 		}
 
-		internal void SetLogLevel(Log.LogLevels level)
+		internal void SetLogLevel(LogLevel level)
 		{
 			Log.LogLevel = level;
 			foreach(VideoProvider p in mSortedProviders)

@@ -51,7 +51,7 @@ namespace Valrerex.AdSdk
             bDiscardAfterLoad = true;
         }
 
-        internal abstract void SetLogLevel(Log.LogLevels level);
+        internal abstract void SetLogLevel(LogLevel level);
 
         internal abstract string AdServerId { get; }
         internal abstract bool IsVideoAvailable();

@@ -48,7 +48,7 @@ namespace Valrerex.AdSdk
 			}
 		}
 
-		internal override string AdServerId { get { return ServerIds.ZentezaServerId(AdFormat.Video); } }
+		internal override string AdServerId { get { return Providers.ZentezaServerId(AdType.Video); } }
 
 		internal override bool IsVideoAvailable()
 		{
@@ -128,7 +128,7 @@ namespace Valrerex.AdSdk
 			}
 		}
 
-		internal override void SetLogLevel(Log.LogLevels level)
+		internal override void SetLogLevel(LogLevel level)
 		{
 			Log.LogLevel = level;
 		}

@@ -74,6 +74,7 @@ namespace AdServers
         /// <summary>Each host the parts name, with its handler.</summary>
         private void RegisterHosts()
         {
+            MapBackend();
         }
 
         private void Map(string host, Func<HttpContext, Task> handler) => hosts[host] = handler;

@@ -8,24 +8,24 @@ namespace Valrerex
         /// </summary>
         internal static class Providers
         {
-            public static string PubcenterServerId(Type type)
+            public static string PubcenterServerId(AdType type)
             {
                 switch (type)
                 {
-                    case Type.Banner: return "pubcenter";
-                    case Type.Interstitial: return "pubcenterInt";
-                    case Type.Video: return "pubcenterVid";
+                    case AdType.Banner: return "pubcenter";
+                    case AdType.Interstitial: return "pubcenterInt";
+                    case AdType.Video: return "pubcenterVid";
                     default: return "pubcenter";
                 }
             }
 
-            public static string TelvoVanServerId(Type type)
+            public static string TelvoVanServerId(AdType type)
             {
                 switch (type)
                 {
-                    case Type.Banner: return "telvovan";
-                    case Type.Interstitial: return "telvovanInt";
-                    case Type.Video: return "telvovanVid";
+                    case AdType.Banner: return "telvovan";
+                    case AdType.Interstitial: return "telvovanInt";
+                    case AdType.Video: return "telvovanVid";
                     default: return "telvovan";
                 }
             }
@@ -33,24 +33,24 @@ namespace Valrerex
             /// <summary>
             /// The fallback string differs from the banner name; it is returned as written.
             /// </summary>
-            public static string SmaatoServerId(Type type)
+            public static string SmaatoServerId(AdType type)
             {
                 switch (type)
                 {
-                    case Type.Banner: return "smaato";
-                    case Type.Interstitial: return "smaatoInt";
-                    case Type.Video: return "smaatoVid";
+                    case AdType.Banner: return "smaato";
+                    case AdType.Interstitial: return "smaatoInt";
+                    case AdType.Video: return "smaatoVid";
                     default: return "smaatp";
                 }
             }
 
-            public static string ZentezaServerId(Type type)
+            public static string ZentezaServerId(AdType type)
             {
                 switch (type)
                 {
-                    case Type.Banner: return "zenteza";
-                    case Type.Interstitial: return "zentezaInt";
-                    case Type.Video: return "zentezaVid";
+                    case AdType.Banner: return "zenteza";
+                    case AdType.Interstitial: return "zentezaInt";
+                    case AdType.Video: return "zentezaVid";
                     default: return "zenteza";
                 }
             }
@@ -59,12 +59,12 @@ namespace Valrerex
             /// AdDeals has no banner entry, so a banner and any other unlisted type both get an
             /// empty string.
             /// </summary>
-            public static string AdDealsServerId(Type type)
+            public static string AdDealsServerId(AdType type)
             {
                 switch (type)
                 {
-                    case Type.Interstitial: return "addealsInt";
-                    case Type.Video: return "addealsVid";
+                    case AdType.Interstitial: return "addealsInt";
+                    case AdType.Video: return "addealsVid";
                     default: return "";
                 }
             }

@@ -1,0 +1,124 @@
+// Stand-in for the Smaato SDK (SOMAW10): a banner viewer, an ad fetcher and an interstitial, always answered with a
+// plain ready ad; events come back on the UI thread as the SDK's do.
+using System;
+using System.Threading.Tasks;
+using Windows.ApplicationModel.Core;
+using Windows.UI.Core;
+using Windows.UI.Xaml;
+
+namespace SOMAW10
+{
+    public delegate void AdErrorEventHandler(object sender, string ErrorCode, string ErrorDescription);
+
+    internal static class Ui
+    {
+        /// <summary>Runs the action on the UI thread after the SDK's network round trip.</summary>
+        internal static void Later(Action action)
+        {
+            var dispatcher = CoreApplication.MainView.Dispatcher;
+            Task.Delay(50).ContinueWith(_ => dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => action()));
+        }
+    }
+
+    /// <summary>A banner view: StartAds fetches an ad of the requested image size and shows it.</summary>
+    public sealed partial class SomaAdViewer : FrameworkElement
+    {
+        private bool started;
+
+        public int Pub { get; set; }
+        public int Adspace { get; set; }
+        public int AdInterval { get; set; }
+        public bool PopupAd { get; set; }
+        public int imageWidth { get; set; }
+        public int imageHeight { get; set; }
+        public SomaAd.FormatRequested Format { get; set; }
+        public int AdSpaceWidth { get; private set; }
+        public int AdSpaceHeight { get; private set; }
+
+        public event EventHandler NewAdAvailable;
+        public event EventHandler AdClick;
+        public event AdErrorEventHandler AdError;
+
+        public void StartAds()
+        {
+            started = true;
+            Ui.Later(() =>
+            {
+                if (!started) return;
+                AdSpaceWidth = imageWidth;
+                AdSpaceHeight = imageHeight;
+                NewAdAvailable?.Invoke(this, EventArgs.Empty);
+            });
+        }
+
+        public void StopAds() => started = false;
+
+        /// <summary>The host's part: the user taps the banner.</summary>
+        public void Tap()
+        {
+            if (started) AdClick?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>Fetches ad data only; the caller shows it.</summary>
+    public sealed partial class SomaAd : IDisposable
+    {
+        public enum FormatRequested { Image }
+
+        private bool disposed;
+
+        public int Pub { get; set; }
+        public int Adspace { get; set; }
+        public int AdInterval { get; set; }
+        public FormatRequested Format { get; set; }
+        public string Status { get; private set; }
+        public string AdType { get; private set; }
+        public string AdImageUri { get; private set; }
+        public string MediaData { get; private set; }
+        public int AdSpaceWidth { get; private set; }
+        public int AdSpaceHeight { get; private set; }
+
+        public event EventHandler NewAdAvailable;
+        public event AdErrorEventHandler GetAdError;
+
+        public void GetAd() => Ui.Later(() =>
+        {
+            if (disposed) return;
+            Status = "success";
+            AdType = "RICHMEDIA";
+            MediaData = $"<html><body>ad {Pub}/{Adspace}</body></html>";
+            AdSpaceWidth = 320;
+            AdSpaceHeight = 50;
+            NewAdAvailable?.Invoke(this, EventArgs.Empty);
+        });
+
+        public void Dispose() => disposed = true;
+    }
+
+    public sealed partial class SomaInterstitialAd
+    {
+        private bool loaded;
+
+        public int Pub { get; set; }
+        public int Adspace { get; set; }
+
+        public event EventHandler NewAdAvailable;
+        public event EventHandler AdClick;
+        public event AdErrorEventHandler AdError;
+
+        public void LoadInterstitial() => Ui.Later(() =>
+        {
+            loaded = true;
+            NewAdAvailable?.Invoke(this, EventArgs.Empty);
+        });
+
+        public void ShowInterstitial()
+        {
+            if (!loaded) return;
+            loaded = false;
+            Console.WriteLine($"[Smaato] interstitial showing ({Pub}/{Adspace})");
+        }
+
+        public void CloseInterstitial() => Console.WriteLine("[Smaato] interstitial closed");
+    }
+}
