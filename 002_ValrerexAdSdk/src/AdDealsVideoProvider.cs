@@ -77,7 +77,7 @@ namespace Valrerex.AdSdk
             var ad = mAd;
 
             // Windows phone requires status bar to be hidden
-            if (AdManager.Instance.GetDeviceFamily() == "Windows.Phone")
+            if (AdManager.Instance.GetDeviceFamily() == "Windows.Mobile")
             {
                 // On phones, system overlays are hidden and the status bar is hidden before the ad
                 // is shown.
@@ -103,7 +103,7 @@ namespace Valrerex.AdSdk
                 return;
 
             // Windows phone requires status bar to be un-hidden
-            if (AdManager.Instance.GetDeviceFamily() == "Windows.Phone")
+            if (AdManager.Instance.GetDeviceFamily() == "Windows.Mobile")
             {
                 ApplicationView.GetForCurrentView().SuppressSystemOverlays = false;
                 StatusBar.GetForCurrentView().ShowAsync();

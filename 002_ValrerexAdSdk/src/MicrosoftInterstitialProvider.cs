@@ -74,10 +74,12 @@ namespace Valrerex.AdSdk
             if (!bDiscardAfterLoad)
             {
                 OnLoaded();
-                bDiscardAfterLoad = false;
             }
             else
+            {
+                bDiscardAfterLoad = false;
                 mFullscreenAd.Close();
+            }
         }
 
         private void FullscreenAd_Completed(object sender, object e)

@@ -95,10 +95,10 @@ namespace Valrerex.AdSdk
             if (!bDiscardAfterLoad)
             {
                 OnLoaded();
-                bDiscardAfterLoad = false;
             }
             else
             {
+                bDiscardAfterLoad = false;
                 mFullscreenAd.Close();
             }
         }

@@ -130,6 +130,7 @@ namespace Valrerex.AdSdk
 			if (mState == State.Loading)
 			{
 				Log.Error("Already loading a video");
+				return;
 			}
 			else if (mState == State.Loaded)
 			{
@@ -140,6 +141,7 @@ namespace Valrerex.AdSdk
 					return;
 				}
 				mAdManager.OnVideoLoaded();
+				return;
 			}
 
 			Log.Info("Loading video");
@@ -157,6 +159,7 @@ namespace Valrerex.AdSdk
 			}
 
 			mPlayAfterLoad = playAfterLoad;
+			mState = State.Loading;
 			RunInUiThread(v =>
 			{
 				mCurrentProvider.Load();
