@@ -25,6 +25,9 @@ namespace SOMAW10
     {
         private bool started;
 
+        /// <summary>A tap on the banner is a click on the ad.</summary>
+        public SomaAdViewer() => Tapped += (sender, e) => AdClick?.Invoke(this, EventArgs.Empty);
+
         public int Pub { get; set; }
         public int Adspace { get; set; }
         public int AdInterval { get; set; }
@@ -52,12 +55,6 @@ namespace SOMAW10
         }
 
         public void StopAds() => started = false;
-
-        /// <summary>The host's part: the user taps the banner.</summary>
-        public void Tap()
-        {
-            if (started) AdClick?.Invoke(this, EventArgs.Empty);
-        }
     }
 
     /// <summary>Fetches ad data only; the caller shows it.</summary>
