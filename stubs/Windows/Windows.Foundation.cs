@@ -1,5 +1,7 @@
-// Stand-in for Windows.Foundation (async interfaces, geometry, metadata attributes) of the Windows Runtime.
+// Stand-in for Windows.Foundation (async interfaces, geometry, metadata attributes, error codes) of the Windows Runtime,
+// with the .NET interop pieces (await, event token tables, array attributes).
 using System;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 namespace Windows.Foundation
@@ -8,7 +10,7 @@ namespace Windows.Foundation
 
     public enum AsyncStatus { Started = 0, Completed = 1, Canceled = 2, Error = 3 }
 
-    public interface IAsyncInfo
+    public partial interface IAsyncInfo
     {
         AsyncStatus Status { get; }
         Exception ErrorCode { get; }
@@ -16,11 +18,13 @@ namespace Windows.Foundation
         void Close();
     }
 
-    public interface IAsyncAction : IAsyncInfo { void GetResults(); }
+    public partial interface IAsyncAction : IAsyncInfo { void GetResults(); }
 
-    public interface IAsyncOperation<TResult> : IAsyncInfo { TResult GetResults(); }
+    public partial interface IAsyncOperation<TResult> : IAsyncInfo { TResult GetResults(); }
 
-    public interface IStringable { string ToString(); }
+    public partial interface IAsyncOperationWithProgress<TResult, TProgress> : IAsyncInfo { TResult GetResults(); }
+
+    public partial interface IStringable { string ToString(); }
 
     /// <summary>An async action or operation over a .NET task.</summary>
     public partial class TaskAsyncInfo : IAsyncAction
@@ -46,6 +50,25 @@ namespace Windows.Foundation
         public TaskAsyncOperation(Task<TResult> task) : base(task) { }
 
         public new TResult GetResults() => ((Task<TResult>)Task).GetAwaiter().GetResult();
+    }
+
+    public sealed partial class TaskAsyncOperationWithProgress<TResult, TProgress> : TaskAsyncInfo, IAsyncOperationWithProgress<TResult, TProgress>
+    {
+        public TaskAsyncOperationWithProgress(Task<TResult> task) : base(task) { }
+
+        public new TResult GetResults() => ((Task<TResult>)Task).GetAwaiter().GetResult();
+    }
+
+    /// <summary>A Windows Runtime error code; .NET code sees it as the exception it stands for.</summary>
+    public partial struct HResult
+    {
+        private Exception exception;
+
+        public int Value;
+
+        public static implicit operator HResult(Exception exception) => new HResult { Value = exception?.HResult ?? 0, exception = exception };
+
+        public static implicit operator Exception(HResult result) => result.exception ?? Marshal.GetExceptionForHR(result.Value);
     }
 
     public partial struct Point
@@ -74,7 +97,7 @@ namespace Windows.Foundation
 
 namespace Windows.Foundation.Collections
 {
-    public interface IPropertySet : global::System.Collections.Generic.IDictionary<string, object> { }
+    public partial interface IPropertySet : global::System.Collections.Generic.IDictionary<string, object> { }
 }
 
 namespace Windows.Foundation.Metadata
@@ -83,38 +106,38 @@ namespace Windows.Foundation.Metadata
     public enum ThreadingModel { STA = 1, MTA = 2, Both = 3, InvalidThreading = 0 }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class ActivatableAttribute : Attribute
+    public sealed partial class ActivatableAttribute : Attribute
     {
         public ActivatableAttribute(uint version) { }
         public ActivatableAttribute(Type type, uint version) { }
     }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class StaticAttribute : Attribute { public StaticAttribute(Type type, uint version) { } }
+    public sealed partial class StaticAttribute : Attribute { public StaticAttribute(Type type, uint version) { } }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class VersionAttribute : Attribute { public VersionAttribute(uint version) { } }
+    public sealed partial class VersionAttribute : Attribute { public VersionAttribute(uint version) { } }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class DefaultOverloadAttribute : Attribute { }
+    public sealed partial class DefaultOverloadAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class ExclusiveToAttribute : Attribute { public ExclusiveToAttribute(Type typeName) { } }
+    public sealed partial class ExclusiveToAttribute : Attribute { public ExclusiveToAttribute(Type typeName) { } }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class GuidAttribute : Attribute
+    public sealed partial class GuidAttribute : Attribute
     {
         public GuidAttribute(uint a, ushort b, ushort c, byte d, byte e, byte f, byte g, byte h, byte i, byte j, byte k) { }
     }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class MarshalingBehaviorAttribute : Attribute { public MarshalingBehaviorAttribute(MarshalingType behavior) { } }
+    public sealed partial class MarshalingBehaviorAttribute : Attribute { public MarshalingBehaviorAttribute(MarshalingType behavior) { } }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class OverloadAttribute : Attribute { public OverloadAttribute(string method) { } }
+    public sealed partial class OverloadAttribute : Attribute { public OverloadAttribute(string method) { } }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class ThreadingAttribute : Attribute { public ThreadingAttribute(ThreadingModel model) { } }
+    public sealed partial class ThreadingAttribute : Attribute { public ThreadingAttribute(ThreadingModel model) { } }
 
     public static partial class ApiInformation
     {
@@ -142,12 +165,86 @@ namespace System
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source) =>
             source is TaskAsyncInfo info ? (Task<TResult>)info.Task : Task.Run(source.GetResults);
 
+        public static Task<TResult> AsTask<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source) =>
+            source is TaskAsyncInfo info ? (Task<TResult>)info.Task : Task.Run(source.GetResults);
+
         public static TaskAwaiter GetAwaiter(this IAsyncAction source) => source.AsTask().GetAwaiter();
+
+        public static TaskAwaiter<TResult> GetAwaiter<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source) => source.AsTask().GetAwaiter();
 
         public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source) => source.AsTask().GetAwaiter();
 
         public static IAsyncAction AsAsyncAction(this Task source) => new TaskAsyncInfo(source);
 
         public static IAsyncOperation<TResult> AsAsyncOperation<TResult>(this Task<TResult> source) => new TaskAsyncOperation<TResult>(source);
+    }
+}
+
+namespace Windows.Foundation.Diagnostics
+{
+    public enum LoggingLevel { Verbose = 0, Information = 1, Warning = 2, Error = 3, Critical = 4 }
+}
+
+namespace System.Runtime.InteropServices.WindowsRuntime
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Threading;
+
+    [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
+    public sealed partial class ReadOnlyArrayAttribute : Attribute { }
+
+    public partial struct EventRegistrationToken
+    {
+        internal ulong Value;
+    }
+
+    /// <summary>The handlers of one event by their tokens; InvocationList combines them in the order they were added.</summary>
+    public sealed partial class EventRegistrationTokenTable<T> where T : class
+    {
+        private readonly List<KeyValuePair<EventRegistrationToken, T>> handlers = new List<KeyValuePair<EventRegistrationToken, T>>();
+        private ulong lastToken;
+
+        public static EventRegistrationTokenTable<T> GetOrCreateEventRegistrationTokenTable(ref EventRegistrationTokenTable<T> refEventTable) =>
+            refEventTable ?? Interlocked.CompareExchange(ref refEventTable, new EventRegistrationTokenTable<T>(), null) ?? refEventTable;
+
+        public T InvocationList
+        {
+            get { lock (handlers) return (T)(object)Delegate.Combine(handlers.Select(pair => (Delegate)(object)pair.Value).ToArray()); }
+            set
+            {
+                lock (handlers)
+                {
+                    handlers.Clear();
+                    if (value != null) AddEventHandler(value);
+                }
+            }
+        }
+
+        public EventRegistrationToken AddEventHandler(T handler)
+        {
+            if (handler == null) return default;
+            lock (handlers)
+            {
+                var token = new EventRegistrationToken { Value = ++lastToken };
+                handlers.Add(new KeyValuePair<EventRegistrationToken, T>(token, handler));
+                return token;
+            }
+        }
+
+        public void RemoveEventHandler(EventRegistrationToken token)
+        {
+            lock (handlers) handlers.RemoveAll(pair => pair.Key.Value == token.Value);
+        }
+
+        /// <summary>Removes the last registration of this handler.</summary>
+        public void RemoveEventHandler(T handler)
+        {
+            lock (handlers)
+            {
+                var index = handlers.FindLastIndex(pair => pair.Value.Equals(handler));
+                if (index >= 0) handlers.RemoveAt(index);
+            }
+        }
     }
 }
