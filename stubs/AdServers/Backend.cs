@@ -78,11 +78,14 @@ namespace AdServers
                 var lastShown = (int?)request["news_last_shown"] ?? 0;
                 reply["news"] = new JsonObject
                 {
-                    ["popup"] = new JsonArray(news.Where(n => (bool?)n["popup"] == true && (int)n["time"] > lastShown).Select(n => (JsonNode)(string)n["id"]).ToArray()),
-                    ["new"] = news.Count(n => (int)n["time"] > lastRead),
+                    ["popup"] = new JsonArray(news.Where(n => (bool?)n["popup"] == true && Time(n) > lastShown).Select(n => (JsonNode)(string)n["id"]).ToArray()),
+                    ["new"] = news.Count(n => Time(n) > lastRead),
                 };
             }
             return reply;
         }
+
+        /// <summary>A news item's time, in Unix seconds, whatever number type the inventory holds it in.</summary>
+        private static long Time(JsonNode news) => long.Parse(news["time"].ToJsonString());
     }
 }
