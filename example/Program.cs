@@ -17,8 +17,11 @@ namespace Example
                 case "tile":
                     Tile(args.Skip(1).ToArray());
                     return 0;
+                case "telvovan": return TelvoVanExample.Run();
+                case "drale":
+                    return DraleRelExample.Run();
                 default:
-                    Console.Error.WriteLine("usage: example tile [message…]");
+                    Console.Error.WriteLine("usage: example tile [message…] | telvovan | drale");
                     return 2;
             }
         }

@@ -75,6 +75,8 @@ namespace AdServers
         private void RegisterHosts()
         {
             MapBackend();
+            MapTelvoVan();
+            RegisterDraleRel();
         }
 
         private void Map(string host, Func<HttpContext, Task> handler) => hosts[host] = handler;
