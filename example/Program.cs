@@ -20,8 +20,10 @@ namespace Example
                 case "telvovan": return TelvoVanExample.Run();
                 case "drale":
                     return DraleRelExample.Run();
+                case "ads":
+                    return Ads.Run();
                 default:
-                    Console.Error.WriteLine("usage: example tile [message…] | telvovan | drale");
+                    Console.Error.WriteLine("usage: example tile [message…] | telvovan | drale | ads");
                     return 2;
             }
         }
