@@ -43,6 +43,7 @@ namespace AdDealsUniversalSDKW81.Views.UserControls
         private static AdDealsPopupAd showing;
         private readonly AdManager.AdKind kind;
         private bool cached;
+        private int shows;
 
         internal AdDealsPopupAd(AdManager.AdKind kind) { this.kind = kind; }
 
@@ -72,9 +73,10 @@ namespace AdDealsUniversalSDKW81.Views.UserControls
             Console.WriteLine($"[AdDeals] {kind} ad showing");
             if (kind == AdManager.AdKind.Video)
             {
+                var show = ++shows;
                 Ui.Later(() =>
                 {
-                    if (showing != this) return;
+                    if (showing != this || show != shows) return;
                     VideoRewardGranted?.Invoke(this, EventArgs.Empty);
                     CloseShowingAd();
                 }, PlayMilliseconds);

@@ -54,6 +54,7 @@ namespace Microsoft.Advertising.WinRT.UI
         public static int PlayMilliseconds { get; set; } = 2000;
 
         private static InterstitialAd showing;
+        private int shows;
 
         public InterstitialAdState State { get; private set; } = InterstitialAdState.NotReady;
         public string CountryOrRegion { get; set; }
@@ -81,7 +82,11 @@ namespace Microsoft.Advertising.WinRT.UI
             State = InterstitialAdState.Showing;
             showing = this;
             Console.WriteLine("[Microsoft Advertising] fullscreen video ad showing");
-            Ui.Later(() => End(Completed), PlayMilliseconds);
+            var show = ++shows;
+            Ui.Later(() =>
+            {
+                if (show == shows) End(Completed);
+            }, PlayMilliseconds);
         }
 
         public void Close()
