@@ -54,7 +54,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task AfterItsShowLimitTheNextProviderTakesOver()
+        public async Task AfterItsShowLimitTheNextProviderTakesOver_AndSkipAdMovesOnToo()
         {
             await using var app = await StartWithBanners("pubcenter,smaato");
             await app.OnUI(ads => ads.ShowBanners());
@@ -68,6 +68,11 @@ namespace Tests
             await Shown<SomaAdViewer>(app);
             Assert.Empty(await app.OnScreen<MicrosoftBanner>());
             await AdSdkHost.WaitFor(() => Stored("BannerImpressions").Values["smaato"] is 1);
+
+            await app.OnUI(ads => ads.SkipAd(AdType.Banner));
+            await Shown<SomaAdViewer>(app, 0);
+            await app.OnUI(ads => ads.ShowBanners());
+            await Shown<MicrosoftBanner>(app);
         }
 
         [Fact]
