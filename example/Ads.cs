@@ -68,8 +68,10 @@ namespace Example
 
                 Console.WriteLine($"ads: {ads.GetPackageName()} on {ads.GetDeviceFamily()} {ads.GetDeviceArchitecture()}, backend {ads.ServerUrl}");
                 var settings = Until("SettingsReceived");
+                ads.SetLogLevel(LogLevel.Debug);   // the SDK's log shows the backend's reply
                 ads.Initialize(3);
                 await settings;
+                ads.SetLogLevel(LogLevel.Info);
                 Console.WriteLine($"ads: settings interstitial_interval={ads.GetIntSetting("interstitial_interval", 60)} " +
                     $"shop_banner={ads.GetStringSetting("shop_banner", "off")} missing={ads.GetIntSetting("missing", 7)}");
 
