@@ -115,6 +115,7 @@ namespace Tests
             await app.OnUI(ads => ads.ShowBanners());
             await AdSdkHost.WaitFor(async () => (await app.OnScreen<MicrosoftBanner>()).Length == 1);
             var stored = ApplicationData.Current.LocalSettings.CreateContainer("Valrerex.AdSdk", ApplicationDataCreateDisposition.Always);
+            await AdSdkHost.WaitFor(() => stored.Containers["BannerImpressions"].Values.ContainsKey("pubcenter"));
 
             await await app.OnUI(_ => Application.Current.SuspendAsync());
             Assert.False(await app.OnUI(ads => ads.IsCrossPromotionOpen()));
