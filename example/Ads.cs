@@ -112,10 +112,15 @@ namespace Example
                     await finished;
                 }
 
-                // A rewarded video, watched to its end; one that does not end in time is skipped for the next provider's.
+                // A rewarded video, watched to its end, whose end card the user closes with Back; one that does not end
+                // in time is skipped for the next provider's.
                 var video = Until("VideoFinished", "VideoCancelled", "VideoPlaybackFailed", "VideoLoadingFailed");
                 ads.LoadAndPlayVideo();
-                if (await Task.WhenAny(video, Task.Delay(15000)) != video)
+                if (await Task.WhenAny(video, Task.Delay(8000)) != video)
+                {
+                    Console.WriteLine($"ads: the user presses Back: {SystemNavigationManager.PressBack()}");
+                }
+                if (await Task.WhenAny(video, Task.Delay(7000)) != video)
                 {
                     Console.WriteLine("ads: the video did not end; the game skips to the next provider");
                     video = Until("VideoFinished", "VideoCancelled", "VideoPlaybackFailed", "VideoLoadingFailed");
