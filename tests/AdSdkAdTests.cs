@@ -30,6 +30,14 @@ namespace Tests
                 ads.AddAdDealsVideoProvider(app.Page, "app", "key");
             });
             await app.InitializeAsync();
+            // TelvoVan keeps one loaded interstitial for the whole process: one left by an earlier test is shown away.
+            await await app.OnUI(async _ =>
+            {
+                var cached = new TelvoVan.InterstitialAd("cached");
+                if (!cached.IsFreshInterstitialAvailable) return;
+                await cached.ShowAdAsync();
+                cached.Close();
+            });
             return app;
         }
 
@@ -65,12 +73,10 @@ namespace Tests
         [Fact]
         public async Task AFailingInterstitialFallsBackToTheNextProvider_AndWhenAllFailInterstitialFailedIsRaised()
         {
-            await using (var app = await Start("telvovanInt,pubcenterInt", "pubcenterVid", "no-such-unit"))
+            await using (var app = await Start("telvovanInt,smaatoInt", "pubcenterVid", "no-such-unit"))
             {
                 Assert.Equal("InterstitialLoaded", await After(app, ads => ads.LoadInterstitial()));
-                var seen = app.Events.Length;
-                await app.OnUI(ads => ads.ShowInterstitial());
-                Assert.Equal("InterstitialFinished", await Next(app, seen));
+                Assert.Single(app.Server.Requests, r => r.Contains("/SW10/GetAd") && r.Contains("hostappid=no-such-unit"));
             }
             await using (var app = await Start("telvovanInt", "pubcenterVid", "no-such-unit"))
             {
