@@ -184,10 +184,14 @@ namespace DraleRel.adplay
 		 */
 		public async Task MarkAdViewCompleted()
 		{
-			await DraleRel.utils.MiscUtils.ExclusiveExecutionGuard(
-				mutex, () =>
+			await DraleRel.utils.MiscUtils.ExclusiveTaskExecutionGuard(
+				mutex, async () =>
 				{
 					doMarkAdViewCompleted();
+					// Saved as the other records are, so the end of the ad reads it back.
+					await getDbInstance();
+					await db.BulkWriteAsync(() => sessions.Save(adSession));
+					return true;
 				});
 		}
 

@@ -43,11 +43,9 @@ namespace DraleRel.utils
             var name = Uri.UnescapeDataString(path ?? "").TrimStart('/');
             if (!entries.TryGetValue(name, out byte[] bytes)) throw new FileNotFoundException(name);
             var stream = new InMemoryRandomAccessStream();
-            using (var output = stream.AsStreamForWrite())
-            {
-                output.Write(bytes, 0, bytes.Length);
-                output.Flush();
-            }
+            var output = stream.AsStreamForWrite();
+            output.Write(bytes, 0, bytes.Length);
+            output.Flush();
             return stream.GetInputStreamAt(0);
         }
     }

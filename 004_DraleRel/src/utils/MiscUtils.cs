@@ -309,12 +309,10 @@ namespace DraleRel.utils
         {
             var image = new BitmapImage();
             var stream = new InMemoryRandomAccessStream();
-            using (var writer = stream.AsStreamForWrite())
-            {
-                var bytes = Convert.FromBase64String(base64);
-                writer.Write(bytes, 0, bytes.Length);
-                writer.Flush();
-            }
+            var bytes = Convert.FromBase64String(base64);
+            var writer = stream.AsStreamForWrite();
+            writer.Write(bytes, 0, bytes.Length);
+            writer.Flush();
             stream.Seek(0);
             image.SetSource(stream);
             return image;
