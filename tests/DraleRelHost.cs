@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -10,6 +11,7 @@ using Windows.ApplicationModel.Core;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Media;
 using Xunit;
 
 namespace Tests
@@ -26,6 +28,7 @@ namespace Tests
         public AdServer Server { get; }
         public ZentezaAd Ad { get; private set; }
         public CoreDispatcher Dispatcher { get; private set; }
+        public Grid AppContent { get; } = new Grid();
         private readonly TaskCompletionSource<bool> launched = new TaskCompletionSource<bool>();
 
         public DraleRelHost()
@@ -45,7 +48,7 @@ namespace Tests
 
             protected override void OnLaunched(LaunchActivatedEventArgs args)
             {
-                Window.Current.Content = new Grid();
+                Window.Current.Content = host.AppContent;
                 host.Dispatcher = Window.Current.Dispatcher;
                 host.launched.SetResult(true);
             }
@@ -60,6 +63,23 @@ namespace Tests
 
         /// <summary>The requests the server received for a path of DraleRel's API (or any URL part).</summary>
         public string[] Received(string part) => Server.Requests.Where(r => r.Contains(part)).ToArray();
+
+        /// <summary>The elements of a type in the shown part of the window's tree.</summary>
+        public static IEnumerable<T> Visible<T>(DependencyObject root) where T : class
+        {
+            if (root is UIElement element && element.Visibility != Visibility.Visible) yield break;
+            if (root is T found) yield return found;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+                foreach (var child in Visible<T>(VisualTreeHelper.GetChild(root, i))) yield return child;
+        }
+
+        /// <summary>The shown web view, once its page has loaded (the player has run scripts in it).</summary>
+        public async Task<WebView> ShownWebView()
+        {
+            WebView web = null;
+            await WaitFor(() => (web = OnUI(() => Visible<WebView>(Window.Current.Content).FirstOrDefault(w => w.InvokedScripts.Count > 0)).Result) != null);
+            return web;
+        }
 
         public static async Task WaitFor(Func<bool> condition, int seconds = 20)
         {

@@ -617,7 +617,9 @@ namespace DraleRel
                             Log.Trace("No valid ads are available, can't play");
                             await MiscUtils.ExecuteTaskInUIThreadAsync(async delegate
                             { 
-                                MiscUtils.CurrentContent = prevView;
+                                // The window's content is put back only if the player replaced it.
+                                if (isAdViewLoaded)
+                                    MiscUtils.CurrentContent = prevView;
                                 await disposePlayer();
 
                                 // A cached ad that failed to load is marked bad, so it is not
