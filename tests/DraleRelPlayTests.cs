@@ -93,6 +93,19 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ResumingDuringADownloadedVideoLeavesBackWorking()
+        {
+            var id = await Play(host.Ad);
+            await await host.OnUI(() => Application.Current.SuspendAsync());
+            await host.OnUI(() => { Application.Current.Resume(); return true; });
+            var close = await host.OnUI(() => DraleRelHost.Visible<Button>(Window.Current.Content).Single(b => b.Name == "vg_close"));
+            await DraleRelHost.WaitFor(() => host.OnUI(() => close.Opacity).Result == 1);
+            await Task.Delay(500);
+            await host.OnUI(SystemNavigationManager.PressBack);
+            await WaitForEnd(id);
+        }
+
+        [Fact]
         public async Task AtTheEndCard_PrivacyReplayAndDownloadWork()
         {
             var output = Capture();
@@ -110,8 +123,7 @@ namespace Tests
             Assert.Contains("end t-video cta=True", events);
             Assert.Contains("[launcher] http://cta.adserver.example/t-video", output.ToString());
             await DraleRelHost.WaitFor(() => Report(id)?.Contains("\"Clicks\":\"[\\\"replay\\\",\\\"download\\\"]\"") == true);
-            Assert.Contains("\"PlaysStart\":\"[\\\"", Report(id));
-            Assert.Equal(2, Report(id).Split("PlaysStart")[1].Split(']')[0].Count(c => c == ','.ToString()[0]) + 1);
+            Assert.Matches("\"PlaysStart\":\"\\[\\\\\"\\d+\\\\\",\\\\\"\\d+\\\\\"\\]\"", Report(id));
         }
 
         [Fact]

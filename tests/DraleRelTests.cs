@@ -102,20 +102,21 @@ namespace Tests
         public async Task SuspendingQueuesSessionEnd_ResumingLaterStartsANewSession_ResumingSoonKeepsTheSession()
         {
             Func<string, int> count = path => host.Received(path).Count(r => r.Contains("\"pubAppId\":\"" + DraleRelHost.AppId + "\""));
-            await DraleRelHost.WaitFor(() => count("/api/v3/sessionStart") == 1);
+            await DraleRelHost.WaitFor(() => count("/api/v3/sessionStart") > 0);
+            var starts = count("/api/v3/sessionStart");
             var ends = count("/api/v3/sessionEnd");
 
             await await host.OnUI(() => Application.Current.SuspendAsync());
             await DraleRelHost.WaitFor(() => count("/api/v3/sessionEnd") == ends + 1);
             Assert.Matches("\"start\":\"\\d+\",\"end\":\"\\d+\"", host.Received("/api/v3/sessionEnd").Last());
             await host.OnUI(() => { Application.Current.Resume(); return true; });
-            await DraleRelHost.WaitFor(() => count("/api/v3/sessionStart") == 2);
+            await DraleRelHost.WaitFor(() => count("/api/v3/sessionStart") == starts + 1);
 
             await await host.OnUI(() => Application.Current.SuspendAsync());
             await host.OnUI(() => { Application.Current.Resume(); return true; });
             await Task.Delay(TimeSpan.FromSeconds(6));
             Assert.Equal(ends + 1, count("/api/v3/sessionEnd"));
-            Assert.Equal(2, count("/api/v3/sessionStart"));
+            Assert.Equal(starts + 1, count("/api/v3/sessionStart"));
         }
 
         [Fact]
