@@ -17,10 +17,13 @@ namespace Example
                 case "tile":
                     Tile(args.Skip(1).ToArray());
                     return 0;
+                case "telvovan": return TelvoVanExample.Run();
                 case "drale":
                     return DraleRelExample.Run();
+                case "ads":
+                    return Ads.Run();
                 default:
-                    Console.Error.WriteLine("usage: example tile [message…] | drale");
+                    Console.Error.WriteLine("usage: example tile [message…] | telvovan | drale | ads");
                     return 2;
             }
         }

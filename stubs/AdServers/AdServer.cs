@@ -74,6 +74,8 @@ namespace AdServers
         /// <summary>Each host the parts name, with its handler.</summary>
         private void RegisterHosts()
         {
+            MapBackend();
+            MapTelvoVan();
             RegisterDraleRel();
         }
 
