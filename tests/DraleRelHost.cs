@@ -114,6 +114,8 @@ namespace Tests
 
         public void Dispose()
         {
+            // The SDK outlives the tests in this process: its queues stop so that nothing reaches later tests.
+            foreach (var env in InstanceManager.Environemnt.Values.ToList()) env.NetworkManager.Pause();
             Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => Application.Current.Exit()).AsTask().Wait();
             Server.DisposeAsync().AsTask().Wait();
         }

@@ -19,7 +19,7 @@ namespace AdServers
         private const string DraleFiles = "cdn.adserver.example";
         private const string DraleTracking = "track.adserver.example";
 
-        /// <summary>How many ads each device (its "isu") has been served: the next ad is the one after.</summary>
+        /// <summary>How many ads each app on each device (its "isu") has been served: the next ad is the one after.</summary>
         private readonly ConcurrentDictionary<string, int> draleServed = new ConcurrentDictionary<string, int>();
 
         private JsonObject Drale => Inventory["drale"]?.AsObject() ?? new JsonObject();
@@ -104,7 +104,7 @@ namespace AdServers
             var ads = (drale["ads"]?.AsArray() ?? new JsonArray()).Select(a => a.AsObject())
                 .Where(a => a["apps"] == null || a["apps"].AsArray().Any(x => (string)x == appId)).ToList();
             if (ads.Count == 0) return sleep;
-            var ad = ads[(draleServed.AddOrUpdate(isu, 1, (_, n) => n + 1) - 1) % ads.Count];
+            var ad = ads[(draleServed.AddOrUpdate(isu + " " + appId, 1, (_, n) => n + 1) - 1) % ads.Count];
             var id = (string)ad["id"];
             var files = $"http://{DraleFiles}/drale/{Uri.EscapeDataString(id)}/";
             var reply = new JsonObject
