@@ -129,9 +129,9 @@ namespace Tests
                 var image = Find(OpenView(), "AdImage");
                 image.RaiseTapped();
                 Assert.Null(clicked);
-                await Task.Delay(1200);
+                await Task.Delay(2000);
                 image.RaiseTapped();
-                await Task.Delay(100);
+                await Task.Delay(300);
                 interstitial.Close();
             });
             Assert.Equal(21, clicked.SizedAdId);
