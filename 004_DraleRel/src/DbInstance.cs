@@ -15,7 +15,6 @@ namespace DraleRel
     /// </summary>
     internal class DbInstance : IDisposable
     {
-        private readonly string ns;
         private readonly StorageFolder dataFolder;
         private readonly Dictionary<Type, TypeMap> maps = new Dictionary<Type, TypeMap>();
         private readonly Dictionary<Type, DbTable> tables = new Dictionary<Type, DbTable>();
@@ -23,7 +22,6 @@ namespace DraleRel
 
         public DbInstance(string ns, StorageFolder dataFolder)
         {
-            this.ns = ns;
             this.dataFolder = dataFolder;
         }
 

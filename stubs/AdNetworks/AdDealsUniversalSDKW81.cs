@@ -2,9 +2,8 @@
 // always answered with a plain ready ad; events come back on the UI thread as the SDK's do.
 using System;
 using System.Threading.Tasks;
-using Windows.ApplicationModel.Core;
-using Windows.UI.Core;
 using Windows.UI.Xaml.Controls;
+using AdNetworks;
 using AdDealsUniversalSDKW81.Views.UserControls;
 
 namespace AdDealsUniversalSDKW81
@@ -20,16 +19,6 @@ namespace AdDealsUniversalSDKW81
 
         public static Task<AdDealsPopupAd> GetPopupAd(Panel panel, AdKind kind) => Task.FromResult(new AdDealsPopupAd(kind));
     }
-
-    internal static class Ui
-    {
-        /// <summary>Runs the action on the UI thread after the given time (the SDK's network round trip).</summary>
-        internal static void Later(Action action, int milliseconds = 50)
-        {
-            var dispatcher = CoreApplication.MainView.Dispatcher;
-            Task.Delay(milliseconds).ContinueWith(_ => dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => action()));
-        }
-    }
 }
 
 namespace AdDealsUniversalSDKW81.Views.UserControls
@@ -38,7 +27,7 @@ namespace AdDealsUniversalSDKW81.Views.UserControls
     public sealed partial class AdDealsPopupAd
     {
         /// <summary>How long the stand-in's video ad plays.</summary>
-        public static int PlayMilliseconds { get; set; } = 2000;
+        private const int PlayMilliseconds = 2000;
 
         private static AdDealsPopupAd showing;
         private readonly AdManager.AdKind kind;

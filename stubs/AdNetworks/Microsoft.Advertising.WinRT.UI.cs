@@ -6,6 +6,21 @@ using Windows.ApplicationModel.Core;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
+using AdNetworks;
+
+namespace AdNetworks
+{
+    /// <summary>Shared by the ad network stand-ins.</summary>
+    internal static class Ui
+    {
+        /// <summary>Runs the action on the UI thread after the given time (the SDK's network round trip).</summary>
+        internal static void Later(Action action, int milliseconds = 50)
+        {
+            var dispatcher = CoreApplication.MainView.Dispatcher;
+            Task.Delay(milliseconds).ContinueWith(_ => dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => action()));
+        }
+    }
+}
 
 namespace Microsoft.Advertising
 {
@@ -22,16 +37,6 @@ namespace Microsoft.Advertising.WinRT.UI
     {
         public string ErrorMessage { get; internal set; }
         public Microsoft.Advertising.ErrorCode ErrorCode { get; internal set; }
-    }
-
-    internal static class Ui
-    {
-        /// <summary>Runs the action on the UI thread after the given time (the SDK's network round trip).</summary>
-        internal static void Later(Action action, int milliseconds = 50)
-        {
-            var dispatcher = CoreApplication.MainView.Dispatcher;
-            Task.Delay(milliseconds).ContinueWith(_ => dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => action()));
-        }
     }
 
     public sealed partial class AdControl : Control

@@ -1,24 +1,12 @@
 // Stand-in for the Smaato SDK (SOMAW10): a banner viewer, an ad fetcher and an interstitial, always answered with a
 // plain ready ad; events come back on the UI thread as the SDK's do.
 using System;
-using System.Threading.Tasks;
-using Windows.ApplicationModel.Core;
-using Windows.UI.Core;
 using Windows.UI.Xaml;
+using AdNetworks;
 
 namespace SOMAW10
 {
     public delegate void AdErrorEventHandler(object sender, string ErrorCode, string ErrorDescription);
-
-    internal static class Ui
-    {
-        /// <summary>Runs the action on the UI thread after the SDK's network round trip.</summary>
-        internal static void Later(Action action)
-        {
-            var dispatcher = CoreApplication.MainView.Dispatcher;
-            Task.Delay(50).ContinueWith(_ => dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => action()));
-        }
-    }
 
     /// <summary>A banner view: StartAds fetches an ad of the requested image size and shows it.</summary>
     public sealed partial class SomaAdViewer : FrameworkElement

@@ -27,8 +27,6 @@ namespace AdServers
         /// <summary>Every request received, as "METHOD URL body".</summary>
         public ConcurrentQueue<string> Requests { get; } = new ConcurrentQueue<string>();
 
-        public int Port { get; private set; }
-
         private AdServer(JsonObject inventory)
         {
             Inventory = inventory;
@@ -45,8 +43,7 @@ namespace AdServers
         {
             var server = new AdServer(JsonNode.Parse(File.ReadAllText(inventoryFile)).AsObject());
             await server.app.StartAsync();
-            server.Port = new Uri(server.app.Urls.First()).Port;
-            HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{server.Port}");
+            HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{new Uri(server.app.Urls.First()).Port}");
             return server;
         }
 
@@ -80,5 +77,25 @@ namespace AdServers
         }
 
         private void Map(string host, Func<HttpContext, Task> handler) => hosts[host] = handler;
+
+        /// <summary>The request's body as a JSON object ({} when empty); null when it is not one.</summary>
+        private static async Task<JsonObject> ReadJsonAsync(HttpRequest request)
+        {
+            var text = await new StreamReader(request.Body).ReadToEndAsync();
+            try
+            {
+                return text.Length == 0 ? new JsonObject() : JsonNode.Parse(text).AsObject();
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private static Task WriteJsonAsync(HttpResponse response, JsonNode reply)
+        {
+            response.ContentType = "application/json";
+            return response.WriteAsync(reply.ToJsonString());
+        }
     }
 }

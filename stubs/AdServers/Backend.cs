@@ -1,7 +1,6 @@
 // Stand-in for the ad SDK's backend (http://ads-backend.example:3000/ and its staging twin): the startup request
 // answered from the inventory's "backend" key, banner statistics and promotion counters.
 using System.Collections.Concurrent;
-using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -21,12 +20,8 @@ namespace AdServers
 
         private async Task Backend(HttpContext context)
         {
-            JsonObject request;
-            try
-            {
-                request = JsonNode.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync()).AsObject();
-            }
-            catch (System.Exception)
+            var request = await ReadJsonAsync(context.Request);
+            if (request == null)
             {
                 context.Response.StatusCode = 400;
                 return;
@@ -53,8 +48,7 @@ namespace AdServers
                     context.Response.StatusCode = 404;
                     return;
             }
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.ToJsonString());
+            await WriteJsonAsync(context.Response, reply);
         }
 
         /// <summary>Priorities, settings and promotions as the inventory has them; the news counted from the times

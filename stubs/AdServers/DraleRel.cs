@@ -40,13 +40,8 @@ namespace AdServers
                 context.Response.StatusCode = 404;
                 return;
             }
-            var text = await new StreamReader(request.Body).ReadToEndAsync();
-            JsonObject body;
-            try
-            {
-                body = text.Length == 0 ? new JsonObject() : JsonNode.Parse(text).AsObject();
-            }
-            catch (Exception)
+            var body = await ReadJsonAsync(request);
+            if (body == null)
             {
                 context.Response.StatusCode = 400;
                 return;
@@ -86,8 +81,7 @@ namespace AdServers
                     context.Response.StatusCode = 404;
                     return;
             }
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.ToJsonString());
+            await WriteJsonAsync(context.Response, reply);
         }
 
         /// <summary>The next ad of the inventory for this app and device, with its file and tracking

@@ -69,13 +69,7 @@ namespace Windows.System
 
 namespace Windows.ApplicationModel.Activation
 {
-    public enum ApplicationExecutionState { NotRunning = 0, Running = 1, Suspended = 2, Terminated = 3, ClosedByUser = 4 }
-
-    public sealed partial class LaunchActivatedEventArgs
-    {
-        public string Arguments { get; internal set; } = "";
-        public ApplicationExecutionState PreviousExecutionState { get; internal set; }
-    }
+    public sealed partial class LaunchActivatedEventArgs { }
 }
 
 namespace Windows.ApplicationModel.Background
@@ -110,8 +104,5 @@ namespace Windows.ApplicationModel.Background
         public event BackgroundTaskCanceledEventHandler Canceled;
 
         public BackgroundTaskDeferral GetDeferral() => Deferral = new BackgroundTaskDeferral();
-
-        /// <summary>The system cancels the task.</summary>
-        public void Cancel(BackgroundTaskCancellationReason reason) => Canceled?.Invoke(this, reason);
     }
 }

@@ -45,12 +45,6 @@ namespace Windows.Data.Json
 
         public static JsonValue Parse(string input) => Wrap(JsonText.Parse(input));
 
-        public static bool TryParse(string input, out JsonValue result)
-        {
-            result = JsonText.TryParse(input, out var value) ? Wrap(value) : null;
-            return result != null;
-        }
-
         internal static JsonValue Wrap(IJsonValue value) => value as JsonValue ?? new JsonValue(value.ValueType, value);
 
         public string Stringify() => JsonText.Stringify(this);
@@ -102,29 +96,13 @@ namespace Windows.Data.Json
 
         public JsonValue GetNamedValue(string name) => values.TryGetValue(name, out var value) ? JsonValue.Wrap(value) : throw JsonText.NotFound(name);
 
-        public JsonValue GetNamedValue(string name, JsonValue defaultValue) => values.TryGetValue(name, out var value) ? JsonValue.Wrap(value) : defaultValue;
-
-        public void SetNamedValue(string name, IJsonValue value) => this[name] = value;
-
         public JsonObject GetNamedObject(string name) => GetNamedValue(name).GetObject();
 
         public JsonObject GetNamedObject(string name, JsonObject defaultValue) => values.TryGetValue(name, out var value) ? value.GetObject() : defaultValue;
 
         public JsonArray GetNamedArray(string name) => GetNamedValue(name).GetArray();
 
-        public JsonArray GetNamedArray(string name, JsonArray defaultValue) => values.TryGetValue(name, out var value) ? value.GetArray() : defaultValue;
-
         public string GetNamedString(string name) => GetNamedValue(name).GetString();
-
-        public string GetNamedString(string name, string defaultValue) => values.TryGetValue(name, out var value) ? value.GetString() : defaultValue;
-
-        public double GetNamedNumber(string name) => GetNamedValue(name).GetNumber();
-
-        public double GetNamedNumber(string name, double defaultValue) => values.TryGetValue(name, out var value) ? value.GetNumber() : defaultValue;
-
-        public bool GetNamedBoolean(string name) => GetNamedValue(name).GetBoolean();
-
-        public bool GetNamedBoolean(string name, bool defaultValue) => values.TryGetValue(name, out var value) ? value.GetBoolean() : defaultValue;
 
         public IJsonValue this[string key]
         {
@@ -168,14 +146,6 @@ namespace Windows.Data.Json
         private readonly List<IJsonValue> items = new List<IJsonValue>();
 
         public JsonArray() { }
-
-        public static JsonArray Parse(string input) => JsonText.Parse(input) as JsonArray ?? throw JsonText.Invalid();
-
-        public static bool TryParse(string input, out JsonArray result)
-        {
-            result = JsonText.TryParse(input, out var value) ? value as JsonArray : null;
-            return result != null;
-        }
 
         public JsonValueType ValueType => JsonValueType.Array;
 

@@ -13,7 +13,6 @@ namespace Windows.Data.Xml.Dom
 
     public interface IXmlNode : IXmlNodeSerializer
     {
-        string NodeName { get; }
         IXmlNode AppendChild(IXmlNode newChild);
     }
 
@@ -23,8 +22,6 @@ namespace Windows.Data.Xml.Dom
         internal readonly Sx.XmlNode Node;
 
         internal XmlNodeBase(Sx.XmlNode node) { Node = node; }
-
-        public string NodeName => Node.Name;
 
         public string InnerText { get => Node.InnerText; set => Node.InnerText = value; }
 
@@ -50,8 +47,6 @@ namespace Windows.Data.Xml.Dom
     {
         internal XmlElement(Sx.XmlElement element) : base(element) { }
 
-        public string TagName => Node.Name;
-
         public void SetAttribute(string attributeName, string attributeValue) => ((Sx.XmlElement)Node).SetAttribute(attributeName, attributeValue);
 
         public string GetAttribute(string attributeName) => ((Sx.XmlElement)Node).GetAttribute(attributeName);
@@ -65,8 +60,6 @@ namespace Windows.Data.Xml.Dom
 
         private Sx.XmlDocument Document => (Sx.XmlDocument)Node;
 
-        public XmlElement DocumentElement => (XmlElement)Wrap(Document.DocumentElement);
-
         public void LoadXml(string xml) => Document.LoadXml(xml);
 
         public XmlNodeList GetElementsByTagName(string tagName) => new XmlNodeList(Document.GetElementsByTagName(tagName));
@@ -79,8 +72,6 @@ namespace Windows.Data.Xml.Dom
         private readonly Sx.XmlNodeList nodes;
 
         internal XmlNodeList(Sx.XmlNodeList nodes) { this.nodes = nodes; }
-
-        public uint Length => (uint)nodes.Count;
 
         public int Count => nodes.Count;
 

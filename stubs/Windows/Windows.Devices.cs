@@ -12,7 +12,6 @@ namespace Windows.Devices.Geolocation
     {
         public double Latitude;
         public double Longitude;
-        public double Altitude;
     }
 
     public sealed partial class Geopoint
@@ -52,8 +51,6 @@ namespace Windows.Devices.Enumeration.Pnp
 
     public sealed partial class PnpObject
     {
-        public string Id { get; internal set; }
-        public PnpObjectType Type { get; internal set; }
         public IReadOnlyDictionary<string, object> Properties { get; internal set; }
 
         /// <summary>No devices are known here: the collection is empty.</summary>

@@ -165,12 +165,7 @@ namespace System
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source) =>
             source is TaskAsyncInfo info ? (Task<TResult>)info.Task : Task.Run(source.GetResults);
 
-        public static Task<TResult> AsTask<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source) =>
-            source is TaskAsyncInfo info ? (Task<TResult>)info.Task : Task.Run(source.GetResults);
-
         public static TaskAwaiter GetAwaiter(this IAsyncAction source) => source.AsTask().GetAwaiter();
-
-        public static TaskAwaiter<TResult> GetAwaiter<TResult, TProgress>(this IAsyncOperationWithProgress<TResult, TProgress> source) => source.AsTask().GetAwaiter();
 
         public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source) => source.AsTask().GetAwaiter();
 
@@ -194,23 +189,19 @@ namespace System.Runtime.InteropServices.WindowsRuntime
     [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
     public sealed partial class ReadOnlyArrayAttribute : Attribute { }
 
-    public partial struct EventRegistrationToken
-    {
-        internal ulong Value;
-    }
+    public partial struct EventRegistrationToken { }
 
-    /// <summary>The handlers of one event by their tokens; InvocationList combines them in the order they were added.</summary>
+    /// <summary>The handlers of one event; InvocationList combines them in the order they were added.</summary>
     public sealed partial class EventRegistrationTokenTable<T> where T : class
     {
-        private readonly List<KeyValuePair<EventRegistrationToken, T>> handlers = new List<KeyValuePair<EventRegistrationToken, T>>();
-        private ulong lastToken;
+        private readonly List<T> handlers = new List<T>();
 
         public static EventRegistrationTokenTable<T> GetOrCreateEventRegistrationTokenTable(ref EventRegistrationTokenTable<T> refEventTable) =>
             refEventTable ?? Interlocked.CompareExchange(ref refEventTable, new EventRegistrationTokenTable<T>(), null) ?? refEventTable;
 
         public T InvocationList
         {
-            get { lock (handlers) return (T)(object)Delegate.Combine(handlers.Select(pair => (Delegate)(object)pair.Value).ToArray()); }
+            get { lock (handlers) return (T)(object)Delegate.Combine(handlers.Cast<Delegate>().ToArray()); }
             set
             {
                 lock (handlers)
@@ -223,18 +214,8 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 
         public EventRegistrationToken AddEventHandler(T handler)
         {
-            if (handler == null) return default;
-            lock (handlers)
-            {
-                var token = new EventRegistrationToken { Value = ++lastToken };
-                handlers.Add(new KeyValuePair<EventRegistrationToken, T>(token, handler));
-                return token;
-            }
-        }
-
-        public void RemoveEventHandler(EventRegistrationToken token)
-        {
-            lock (handlers) handlers.RemoveAll(pair => pair.Key.Value == token.Value);
+            if (handler != null) lock (handlers) handlers.Add(handler);
+            return default;
         }
 
         /// <summary>Removes the last registration of this handler.</summary>
@@ -242,7 +223,7 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         {
             lock (handlers)
             {
-                var index = handlers.FindLastIndex(pair => pair.Value.Equals(handler));
+                var index = handlers.FindLastIndex(h => h.Equals(handler));
                 if (index >= 0) handlers.RemoveAt(index);
             }
         }

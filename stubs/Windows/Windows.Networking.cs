@@ -49,11 +49,7 @@ namespace Windows.Networking.Connectivity
 
         internal ConnectionProfile() { }
 
-        public string ProfileName => "Ethernet";
-
         public bool IsWwanConnectionProfile => false;
-
-        public bool IsWlanConnectionProfile => false;
 
         public NetworkAdapter NetworkAdapter { get; } = new NetworkAdapter();
 

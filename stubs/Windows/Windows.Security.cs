@@ -30,34 +30,21 @@ namespace Windows.Security.Cryptography.Core
     public static partial class HashAlgorithmNames
     {
         public static string Md5 => "MD5";
-        public static string Sha1 => "SHA1";
-        public static string Sha256 => "SHA256";
-        public static string Sha384 => "SHA384";
-        public static string Sha512 => "SHA512";
     }
 
     public sealed partial class HashAlgorithmProvider
     {
         private readonly Func<byte[], byte[]> hash;
 
-        private HashAlgorithmProvider(string name, Func<byte[], byte[]> hash)
-        {
-            AlgorithmName = name;
-            this.hash = hash;
-            HashLength = (uint)hash(new byte[0]).Length;
-        }
-
-        public string AlgorithmName { get; }
-
-        public uint HashLength { get; }
+        private HashAlgorithmProvider(Func<byte[], byte[]> hash) { this.hash = hash; }
 
         public static HashAlgorithmProvider OpenAlgorithm(string algorithm) => algorithm?.ToUpperInvariant() switch
         {
-            "MD5" => new HashAlgorithmProvider("MD5", MD5.HashData),
-            "SHA1" => new HashAlgorithmProvider("SHA1", SHA1.HashData),
-            "SHA256" => new HashAlgorithmProvider("SHA256", SHA256.HashData),
-            "SHA384" => new HashAlgorithmProvider("SHA384", SHA384.HashData),
-            "SHA512" => new HashAlgorithmProvider("SHA512", SHA512.HashData),
+            "MD5" => new HashAlgorithmProvider(MD5.HashData),
+            "SHA1" => new HashAlgorithmProvider(SHA1.HashData),
+            "SHA256" => new HashAlgorithmProvider(SHA256.HashData),
+            "SHA384" => new HashAlgorithmProvider(SHA384.HashData),
+            "SHA512" => new HashAlgorithmProvider(SHA512.HashData),
             _ => throw new ArgumentException($"The hash algorithm is not supported: {algorithm}", nameof(algorithm)),
         };
 
@@ -77,8 +64,6 @@ namespace Windows.Security.ExchangeActiveSyncProvisioning
         }
 
         public Guid Id { get; }
-
-        public string FriendlyName => Environment.MachineName;
 
         public string OperatingSystem => "WINDOWS";
 

@@ -23,7 +23,6 @@ namespace Windows.Storage.Streams
     public partial interface IOutputStream : IDisposable
     {
         IAsyncOperationWithProgress<uint, uint> WriteAsync(IBuffer buffer);
-        IAsyncOperation<bool> FlushAsync();
     }
 
     public partial interface IRandomAccessStream : IInputStream, IOutputStream
@@ -34,8 +33,6 @@ namespace Windows.Storage.Streams
         bool CanWrite { get; }
         void Seek(ulong position);
         IInputStream GetInputStreamAt(ulong position);
-        IOutputStream GetOutputStreamAt(ulong position);
-        IRandomAccessStream CloneStream();
     }
 
     public partial interface IContentTypeProvider
@@ -110,10 +107,6 @@ namespace Windows.Storage.Streams
 
         public IInputStream GetInputStreamAt(ulong position) => new StreamView(shared, position, ContentType);
 
-        public IOutputStream GetOutputStreamAt(ulong position) => new StreamView(shared, position, ContentType);
-
-        public IRandomAccessStream CloneStream() => new StreamView(shared, 0, ContentType);
-
         internal int Read(byte[] array, int offset, int count)
         {
             lock (shared)
@@ -163,8 +156,6 @@ namespace Windows.Storage.Streams
             }));
         }
 
-        public IAsyncOperation<bool> FlushAsync() => Task.Run(() => { Flush(); return true; }).AsAsyncOperation();
-
         public void Dispose()
         {
             lock (shared)
@@ -195,15 +186,9 @@ namespace Windows.Storage.Streams
 
         public IInputStream GetInputStreamAt(ulong position) => View.GetInputStreamAt(position);
 
-        public IOutputStream GetOutputStreamAt(ulong position) => View.GetOutputStreamAt(position);
-
-        public IRandomAccessStream CloneStream() => View.CloneStream();
-
         public IAsyncOperationWithProgress<IBuffer, uint> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options) => View.ReadAsync(buffer, count, options);
 
         public IAsyncOperationWithProgress<uint, uint> WriteAsync(IBuffer buffer) => View.WriteAsync(buffer);
-
-        public IAsyncOperation<bool> FlushAsync() => View.FlushAsync();
 
         public void Dispose() => View.Dispose();
     }
@@ -215,8 +200,6 @@ namespace Windows.Storage.Streams
         private readonly MemoryStream unstored = new MemoryStream();
 
         public DataWriter(IOutputStream outputStream) { stream = StreamView.Of(outputStream); }
-
-        public uint UnstoredBufferLength => (uint)unstored.Length;
 
         public void WriteBytes(byte[] value) => unstored.Write(value, 0, value.Length);
 

@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Windows.ApplicationModel;
@@ -18,8 +17,6 @@ using Windows.Storage.Streams;
 namespace Windows.Storage
 {
     public enum ApplicationDataCreateDisposition { Always = 0, Existing = 1 }
-
-    public enum ApplicationDataLocality { Local = 0, Roaming = 1, Temporary = 2, LocalCache = 3 }
 
     public sealed partial class ApplicationData
     {
@@ -35,7 +32,7 @@ namespace Windows.Storage
             Directory.CreateDirectory(Path.Combine(root, "LocalState"));
             LocalFolder = new StorageFolder(Path.Combine(root, "LocalState"));
             settingsFile = Path.Combine(root, "settings.json");
-            LocalSettings = new ApplicationDataContainer(this, "", null);
+            LocalSettings = new ApplicationDataContainer(this);
             if (File.Exists(settingsFile))
             {
                 LocalSettings.Load(JsonNode.Parse(File.ReadAllText(settingsFile)).AsObject());
@@ -63,16 +60,11 @@ namespace Windows.Storage
         private readonly ApplicationData owner;
         private readonly Dictionary<string, ApplicationDataContainer> containers = new Dictionary<string, ApplicationDataContainer>();
 
-        internal ApplicationDataContainer(ApplicationData owner, string name, ApplicationDataContainer parent)
+        internal ApplicationDataContainer(ApplicationData owner)
         {
             this.owner = owner;
-            Name = name;
             Values = new ApplicationDataContainerSettings(owner);
         }
-
-        public string Name { get; }
-
-        public ApplicationDataLocality Locality => ApplicationDataLocality.Local;
 
         public IPropertySet Values { get; }
 
@@ -88,7 +80,7 @@ namespace Windows.Storage
             {
                 if (containers.TryGetValue(name, out container)) return container;
                 if (disposition == ApplicationDataCreateDisposition.Existing) return null;
-                containers[name] = container = new ApplicationDataContainer(owner, name, this);
+                containers[name] = container = new ApplicationDataContainer(owner);
             }
             owner.Save();
             return container;
@@ -116,7 +108,7 @@ namespace Windows.Storage
             foreach (var pair in json["values"].AsObject()) ((ApplicationDataContainerSettings)Values).LoadValue(pair.Key, SettingValues.FromJson(pair.Value));
             foreach (var pair in json["containers"].AsObject())
             {
-                var container = new ApplicationDataContainer(owner, pair.Key, this);
+                var container = new ApplicationDataContainer(owner);
                 container.Load(pair.Value.AsObject());
                 containers[pair.Key] = container;
             }
@@ -291,9 +283,7 @@ namespace Windows.Storage
     {
         string Name { get; }
         string Path { get; }
-        DateTimeOffset DateCreated { get; }
         IAsyncAction DeleteAsync();
-        IAsyncOperation<BasicProperties> GetBasicPropertiesAsync();
     }
 
     public partial interface IStorageFile : IStorageItem
@@ -313,8 +303,6 @@ namespace Windows.Storage
 
         public string Name => global::System.IO.Path.GetFileName(Path);
 
-        public DateTimeOffset DateCreated => Directory.GetCreationTimeUtc(Path);
-
         public IAsyncOperation<StorageFolder> CreateFolderAsync(string desiredName, CreationCollisionOption options) => Run(() =>
         {
             var path = StorageItems.Create(this, desiredName, options, Directory.Exists);
@@ -333,17 +321,12 @@ namespace Windows.Storage
         public IAsyncOperation<StorageFolder> GetFolderAsync(string name) => Run(() =>
             Directory.Exists(StorageItems.Combine(this, name)) ? new StorageFolder(StorageItems.Combine(this, name)) : throw StorageItems.NotFound(name));
 
-        public IAsyncOperation<StorageFile> GetFileAsync(string name) => Run(() =>
-            File.Exists(StorageItems.Combine(this, name)) ? new StorageFile(StorageItems.Combine(this, name)) : throw StorageItems.NotFound(name));
-
         public IAsyncOperation<IStorageItem> GetItemAsync(string name) => Run(() => StorageItems.Item(StorageItems.Combine(this, name)) ?? throw StorageItems.NotFound(name));
 
         public IAsyncOperation<IReadOnlyList<IStorageItem>> GetItemsAsync() => Run(() =>
             (IReadOnlyList<IStorageItem>)Directory.GetFileSystemEntries(Path).Select(StorageItems.Item).Where(item => item != null).ToList());
 
         public IAsyncAction DeleteAsync() => Task.Run(() => Directory.Delete(Path, true)).AsAsyncAction();
-
-        public IAsyncOperation<BasicProperties> GetBasicPropertiesAsync() => Run(() => new BasicProperties(0, Directory.GetLastWriteTimeUtc(Path)));
 
         private static IAsyncOperation<T> Run<T>(Func<T> work) => Task.Run(work).AsAsyncOperation();
     }
@@ -360,8 +343,6 @@ namespace Windows.Storage
         public string FileType => global::System.IO.Path.GetExtension(Path);
 
         public string ContentType => StorageItems.ContentType(FileType);
-
-        public DateTimeOffset DateCreated => File.GetCreationTimeUtc(Path);
 
         /// <summary>
         /// Opens a file of the application by its URI: ms-appx:/// is the running program's base directory,
@@ -402,15 +383,6 @@ namespace Windows.Storage
             var info = new FileInfo(Path);
             return info.Exists ? new BasicProperties((ulong)info.Length, info.LastWriteTimeUtc) : throw StorageItems.NotFound(Name);
         }).AsAsyncOperation();
-    }
-
-    public static partial class FileIO
-    {
-        public static IAsyncOperation<IBuffer> ReadBufferAsync(IStorageFile file) => Task.Run(() => File.ReadAllBytes(file.Path).AsBuffer()).AsAsyncOperation();
-
-        public static IAsyncOperation<string> ReadTextAsync(IStorageFile file) => File.ReadAllTextAsync(file.Path).AsAsyncOperation();
-
-        public static IAsyncAction WriteTextAsync(IStorageFile file, string contents) => File.WriteAllTextAsync(file.Path, contents).AsAsyncAction();
     }
 
     /// <summary>Paths, names and errors shared by files and folders.</summary>
@@ -479,8 +451,6 @@ namespace Windows.Storage.FileProperties
         public ulong Size { get; }
 
         public DateTimeOffset DateModified { get; }
-
-        public DateTimeOffset ItemDate => DateModified;
     }
 }
 
@@ -495,9 +465,6 @@ namespace System.IO
 
     public static partial class WindowsRuntimeStorageExtensions
     {
-        public static Task<Stream> OpenStreamForReadAsync(this IStorageFile windowsRuntimeFile) =>
-            Task.Run(() => (Stream)new FileStream(windowsRuntimeFile.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-
         /// <summary>Opens the file for writing at its start, keeping its content.</summary>
         public static Task<Stream> OpenStreamForWriteAsync(this IStorageFile windowsRuntimeFile) =>
             Task.Run(() => (Stream)new FileStream(windowsRuntimeFile.Path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete));

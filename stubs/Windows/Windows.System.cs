@@ -67,15 +67,8 @@ namespace Windows.System.UserProfile
 
 namespace Windows.System.Display
 {
-    /// <summary>Keeps the display on while active; there is no display to keep on here.</summary>
-    public sealed partial class DisplayRequest
-    {
-        private int active;
-
-        public void RequestActive() => active++;
-
-        public void RequestRelease() => active = active > 0 ? active - 1 : throw new InvalidOperationException("No active display request to release.");
-    }
+    /// <summary>The parts name the namespace and call nothing in it.</summary>
+    public sealed partial class DisplayRequest { }
 }
 
 namespace Windows.System.Threading

@@ -15,10 +15,7 @@ namespace Windows.UI.Core
 
     public delegate void IdleDispatchedHandler(IdleDispatchedHandlerArgs e);
 
-    public sealed partial class IdleDispatchedHandlerArgs
-    {
-        public bool IsDispatcherIdle => true;
-    }
+    public sealed partial class IdleDispatchedHandlerArgs { }
 
     /// <summary>The UI thread's queue: work posted to it runs in order on the thread that runs the loop.</summary>
     public sealed partial class CoreDispatcher

@@ -106,6 +106,12 @@ namespace Windows.UI.Xaml
 
         public Rect Bounds => CoreWindow.Bounds;
 
+        /// <summary>The current window's size; the 1280x720 screen's outside a running app.</summary>
+        internal static Size CurrentSize
+        {
+            get { var b = current?.Bounds ?? new Rect(0, 0, 1280, 720); return new Size(b.Width, b.Height); }
+        }
+
         public bool Visible => CoreWindow.Visible;
 
         /// <summary>The root of the window's tree: setting it unloads the old root and loads the new one.</summary>
@@ -176,6 +182,13 @@ namespace Windows.UI.Xaml
         public DependencyObject() { Dispatcher = Window.Current?.Dispatcher ?? CoreApplication.MainView?.Dispatcher; }
 
         public CoreDispatcher Dispatcher { get; }
+
+        /// <summary>Runs the action on the object's dispatcher queue, or at once when it has none.</summary>
+        internal void Post(Action action)
+        {
+            if (Dispatcher != null) Dispatcher.Post(action);
+            else action();
+        }
     }
 
     /// <summary>A timer whose ticks run on the dispatcher queue of the thread that made it.</summary>

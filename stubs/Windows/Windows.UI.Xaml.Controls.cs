@@ -84,11 +84,6 @@ namespace Windows.UI.Xaml.Controls
 
         public RowDefinitionCollection RowDefinitions { get; } = new RowDefinitionCollection();
 
-        public static int GetRow(FrameworkElement element) => (int)element.GetValue(RowProperty);
-        public static void SetRow(FrameworkElement element, int value) => element.SetValue(RowProperty, value);
-        public static int GetColumn(FrameworkElement element) => (int)element.GetValue(ColumnProperty);
-        public static void SetColumn(FrameworkElement element, int value) => element.SetValue(ColumnProperty, value);
-        public static int GetRowSpan(FrameworkElement element) => (int)element.GetValue(RowSpanProperty);
         public static void SetRowSpan(FrameworkElement element, int value) => element.SetValue(RowSpanProperty, value);
     }
 
@@ -195,15 +190,13 @@ namespace Windows.UI.Xaml.Controls
         protected DependencyObject GetTemplateChild(string childName) =>
             templateNames != null && templateNames.TryGetValue(childName, out var child) ? child as DependencyObject : null;
 
-        public bool ApplyTemplate() => EnsureTemplate();
-
         internal override IEnumerable<UIElement> VisualChildren => templateRoot == null ? Enumerable.Empty<UIElement>() : new[] { templateRoot };
         internal override bool HitsItself => templateRoot == null && Background != null;
 
         /// <summary>Builds the template once (when there is one) and calls OnApplyTemplate.</summary>
-        internal bool EnsureTemplate()
+        internal void EnsureTemplate()
         {
-            if (templateNames != null) return false;
+            if (templateNames != null) return;
             if (Style == null && DefaultStyleKey is Type key && Markup.XamlReader.DefaultStyle(key) is Style defaultStyle)
             {
                 defaultStyle.ApplyTo(this);
@@ -211,13 +204,10 @@ namespace Windows.UI.Xaml.Controls
             templateNames = new Dictionary<string, object>();
             if (Template != null)
             {
-                var names = new Dictionary<string, object>();
-                templateRoot = Markup.XamlReader.Build(Template, this, names) as FrameworkElement;
-                templateNames = names;
+                templateRoot = Markup.XamlReader.Build(Template, this, templateNames) as FrameworkElement;
                 templateRoot?.Attach(this);
             }
             OnApplyTemplate();
-            return Template != null;
         }
     }
 
@@ -381,12 +371,6 @@ namespace Windows.UI.Xaml.Controls
             });
         }
 
-        private void Post(Action action)
-        {
-            if (Dispatcher != null) Dispatcher.Post(action);
-            else action();
-        }
-
         /// <summary>Records the call; no script runs, so the answer is "".</summary>
         public IAsyncOperation<string> InvokeScriptAsync(string scriptName, IEnumerable<string> arguments)
         {
@@ -403,7 +387,7 @@ namespace Windows.UI.Xaml.Controls
     public sealed partial class MediaElement : FrameworkElement
     {
         /// <summary>The length every opened source gets.</summary>
-        public static TimeSpan OpenedLength { get; set; } = TimeSpan.FromSeconds(3);
+        private static readonly TimeSpan OpenedLength = TimeSpan.FromSeconds(3);
 
         private Uri source;
         private TimeSpan position;
@@ -510,12 +494,6 @@ namespace Windows.UI.Xaml.Controls
             Post(() => CurrentStateChanged?.Invoke(this, new RoutedEventArgs()));
         }
 
-        private void Post(Action action)
-        {
-            if (Dispatcher != null) Dispatcher.Post(action);
-            else action();
-        }
-
         private static TimeSpan Min(TimeSpan a, TimeSpan b) => a < b ? a : b;
     }
 
@@ -588,12 +566,7 @@ namespace Windows.UI.Xaml.Controls.Primitives
         internal override IEnumerable<UIElement> VisualChildren => child == null ? Enumerable.Empty<UIElement>() : new[] { child };
         internal override bool HitsItself => false;
 
-        internal override Size SizeForChildren(FrameworkElement child)
-        {
-            var bounds = Window.Current?.Bounds ?? new Rect(0, 0, 1280, 720);
-            return new Size(bounds.Width, bounds.Height);
-        }
-
+        internal override Size SizeForChildren(FrameworkElement child) => Window.CurrentSize;
     }
 }
 

@@ -47,7 +47,6 @@ namespace Windows.UI.Xaml.Media
 
     public sealed partial class CompositeTransform : Transform
     {
-        public double TranslateX { get; set; }
         public double TranslateY { get; set; }
     }
 
@@ -99,7 +98,7 @@ namespace Windows.UI.Xaml.Media
                     drawn.Add(element);
                 }
             }
-            var children = element.VisualChildren.Select((c, i) => (c, i)).OrderBy(t => (int)t.c.GetValue(Canvas.ZIndexProperty)).ThenBy(t => t.i);
+            var children = element.VisualChildren.Select((c, i) => (c, i)).OrderBy(t => Canvas.GetZIndex(t.c)).ThenBy(t => t.i);
             foreach (var (child, _) in children.ToList()) Collect(child, rect, drawn);
         }
     }
@@ -109,19 +108,12 @@ namespace Windows.UI.Xaml.Media.Imaging
 {
     public partial class BitmapSource : ImageSource
     {
-        /// <summary>The bytes the stream held (nothing is decoded).</summary>
-        internal byte[] Data;
-
-        /// <summary>Reads the stream from its position to its end, then opens the bitmap.</summary>
+        /// <summary>Reads the stream from its position to its end (nothing is decoded), then opens the bitmap.</summary>
         public void SetSource(IRandomAccessStream streamSource)
         {
-            var bytes = new MemoryStream();
-            streamSource.AsStreamForRead().CopyTo(bytes);
-            Data = bytes.ToArray();
+            streamSource.AsStreamForRead().CopyTo(Stream.Null);
             Opened();
         }
-
-        public IAsyncAction SetSourceAsync(IRandomAccessStream streamSource) => Task.Run(() => SetSource(streamSource)).AsAsyncAction();
 
         internal virtual void Opened() { }
     }
@@ -162,29 +154,12 @@ namespace Windows.UI.Xaml.Media.Imaging
             shownBy.Add(image);
             if (opened) Post(image.RaiseImageOpened);
         }
-
-        private void Post(Action action)
-        {
-            if (Dispatcher != null) Dispatcher.Post(action);
-            else action();
-        }
     }
 
-    /// <summary>Renders nothing: it records the element's size as its pixel size.</summary>
+    /// <summary>Renders nothing (there is no renderer).</summary>
     public sealed partial class RenderTargetBitmap : ImageSource
     {
-        public int PixelWidth { get; private set; }
-        public int PixelHeight { get; private set; }
-
-        public IAsyncAction RenderAsync(UIElement element) => RenderAsync(element, 0, 0);
-
-        public IAsyncAction RenderAsync(UIElement element, int scaledWidth, int scaledHeight)
-        {
-            var fe = element as FrameworkElement;
-            PixelWidth = scaledWidth > 0 ? scaledWidth : (int)(fe?.ActualWidth ?? 0);
-            PixelHeight = scaledHeight > 0 ? scaledHeight : (int)(fe?.ActualHeight ?? 0);
-            return Task.CompletedTask.AsAsyncAction();
-        }
+        public IAsyncAction RenderAsync(UIElement element) => Task.CompletedTask.AsAsyncAction();
     }
 }
 
@@ -196,7 +171,6 @@ namespace Windows.UI.Xaml.Media.Animation
     {
         internal DependencyObject Target;
         internal string TargetProperty;
-        internal string TargetName;
 
         public Duration Duration { get; set; } = new Duration(TimeSpan.FromSeconds(1));
 
@@ -218,24 +192,18 @@ namespace Windows.UI.Xaml.Media.Animation
 
         public static void SetTarget(Timeline timeline, DependencyObject target) => timeline.Target = target;
         public static void SetTargetProperty(Timeline element, string path) => element.TargetProperty = path;
-        public static void SetTargetName(Timeline element, string name) => element.TargetName = name;
 
         public void Begin()
         {
             foreach (var child in Children)
             {
-                var target = child.Target ?? Target;
-                var name = child.TargetName ?? TargetName;
-                if (target == null && name != null) target = Markup.XamlReader.FindNamed(this, name);
-                Markup.XamlReader.SetPath(target, child.TargetProperty ?? TargetProperty, child.FinalValue);
+                Markup.XamlReader.SetPath(child.Target ?? Target, child.TargetProperty ?? TargetProperty, child.FinalValue);
             }
-            var dispatcher = Dispatcher;
-            void Done()
+            Post(() =>
             {
                 foreach (var child in Children) child.RaiseCompleted();
                 RaiseCompleted();
-            }
-            if (dispatcher != null) dispatcher.Post(Done); else Done();
+            });
         }
 
         public void Stop() { }

@@ -57,23 +57,21 @@ namespace Windows.UI.Xaml
 
     public sealed partial class DependencyProperty
     {
-        private DependencyProperty(string name, Type propertyType, Type ownerType, PropertyMetadata metadata)
+        private DependencyProperty(Type propertyType, PropertyMetadata metadata)
         {
-            Name = name; PropertyType = propertyType; OwnerType = ownerType; Metadata = metadata ?? new PropertyMetadata(null);
+            PropertyType = propertyType; Metadata = metadata ?? new PropertyMetadata(null);
         }
 
-        internal string Name { get; }
         internal Type PropertyType { get; }
-        internal Type OwnerType { get; }
         internal PropertyMetadata Metadata { get; }
 
         internal object Default => Metadata.DefaultValue ?? (PropertyType.IsValueType ? Activator.CreateInstance(PropertyType) : null);
 
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata) =>
-            new DependencyProperty(name, propertyType, ownerType, typeMetadata);
+            new DependencyProperty(propertyType, typeMetadata);
 
         public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata) =>
-            new DependencyProperty(name, propertyType, ownerType, defaultMetadata);
+            new DependencyProperty(propertyType, defaultMetadata);
 
         /// <summary>Finds the property <paramref name="name"/> declared as a static XxxProperty on the type or its bases.</summary>
         internal static DependencyProperty Find(Type type, string name)
@@ -154,8 +152,7 @@ namespace Windows.UI.Xaml
 
     public sealed partial class SizeChangedEventArgs : RoutedEventArgs
     {
-        internal SizeChangedEventArgs(Size previousSize, Size newSize) { PreviousSize = previousSize; NewSize = newSize; }
-        public Size PreviousSize { get; }
+        internal SizeChangedEventArgs(Size newSize) { NewSize = newSize; }
         public Size NewSize { get; }
     }
 
@@ -300,7 +297,6 @@ namespace Windows.UI.Xaml
         public Thickness Margin { get => (Thickness)GetValue(MarginProperty); set => SetValue(MarginProperty, value); }
         public HorizontalAlignment HorizontalAlignment { get => (HorizontalAlignment)GetValue(HorizontalAlignmentProperty); set => SetValue(HorizontalAlignmentProperty, value); }
         public VerticalAlignment VerticalAlignment { get => (VerticalAlignment)GetValue(VerticalAlignmentProperty); set => SetValue(VerticalAlignmentProperty, value); }
-        public object DataContext { get; set; }
         public object Tag { get; set; }
         public string Name { get; set; } = "";
         public DependencyObject Parent => parent;
@@ -325,12 +321,7 @@ namespace Windows.UI.Xaml
 
         private static double Clamp(double value, double min, double max) => Math.Max(min, Math.Min(max, value));
 
-        private Size ParentSize()
-        {
-            if (parent is FrameworkElement p) return p.SizeForChildren(this);
-            var bounds = Window.Current?.Bounds ?? new Rect(0, 0, 1280, 720);
-            return new Size(bounds.Width, bounds.Height);
-        }
+        private Size ParentSize() => parent is FrameworkElement p ? p.SizeForChildren(this) : Window.CurrentSize;
 
         /// <summary>The room this element gives a child.</summary>
         internal virtual Size SizeForChildren(FrameworkElement child) => new Size(ActualWidth, ActualHeight);
@@ -338,12 +329,7 @@ namespace Windows.UI.Xaml
         /// <summary>The child's offset inside this element.</summary>
         internal virtual Point OffsetOfChild(FrameworkElement child) => Align(SizeForChildren(child), child);
 
-        internal Point OffsetInParent()
-        {
-            if (parent is FrameworkElement p) return p.OffsetOfChild(this);
-            var bounds = Window.Current?.Bounds ?? new Rect(0, 0, 1280, 720);
-            return Align(new Size(bounds.Width, bounds.Height), this);
-        }
+        internal Point OffsetInParent() => parent is FrameworkElement p ? p.OffsetOfChild(this) : Align(Window.CurrentSize, this);
 
         /// <summary>Places a child in a room of the given size by its margin and alignments.</summary>
         internal static Point Align(Size room, FrameworkElement child)
@@ -371,8 +357,6 @@ namespace Windows.UI.Xaml
 
         protected virtual void OnApplyTemplate() { }
 
-        internal void CallOnApplyTemplate() => OnApplyTemplate();
-
         /// <summary>Finds a named element in this element's subtree (a loaded XAML's names first).</summary>
         public object FindName(string name)
         {
@@ -396,9 +380,8 @@ namespace Windows.UI.Xaml
             var size = new Size(ActualWidth, ActualHeight);
             if (size.Width != lastSize.Width || size.Height != lastSize.Height)
             {
-                var previous = lastSize;
                 lastSize = size;
-                SizeChanged?.Invoke(this, new SizeChangedEventArgs(previous, size));
+                SizeChanged?.Invoke(this, new SizeChangedEventArgs(size));
             }
             if (!loaded && inTree)
             {

@@ -75,8 +75,8 @@ namespace Windows.UI.ViewManagement
         {
             get
             {
-                var b = Windows.UI.Xaml.Window.Current?.Bounds ?? new Rect(0, 0, 1280, 720);
-                return b.Height > b.Width ? ApplicationViewOrientation.Portrait : ApplicationViewOrientation.Landscape;
+                var size = Windows.UI.Xaml.Window.CurrentSize;
+                return size.Height > size.Width ? ApplicationViewOrientation.Portrait : ApplicationViewOrientation.Landscape;
             }
         }
 
