@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using AdServers;
 using DraleRel;
 using Windows.ApplicationModel.Activation;
+using Windows.Devices.Geolocation;
+using Windows.System.Power;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
@@ -81,6 +83,9 @@ namespace Example
             protected override async void OnLaunched(LaunchActivatedEventArgs args)
             {
                 Window.Current.Content = appContent;
+                // The device: a discharging battery with the energy saver on, and a known position.
+                PowerManager.SimulateBattery(BatteryStatus.Discharging, EnergySaverStatus.On, 42);
+                Geolocator.SimulatePosition(new BasicGeoposition { Latitude = 48.8584, Longitude = 2.2945 }, 25);
                 var ad = AdFactory.GetInstance(AppId, new DraleRelConfig());
                 var playable = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 ad.Diagnostic += (s, e) =>

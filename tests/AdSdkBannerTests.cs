@@ -116,7 +116,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ImpressionsAndClicksAreSentAtTheNextStart_ThenCleared()
+        public async Task RequestsImpressionsAndClicksAreSentAtTheNextStart_ThenCleared()
         {
             await using (var app = await StartWithBanners("smaato"))
             {
@@ -131,7 +131,7 @@ namespace Tests
                 var stats = app.Received("api/stats").Single();
                 Assert.Equal("{\"smaato\":1}", stats["impressions"].ToJsonString());
                 Assert.Equal("{\"smaato\":1}", stats["clicks"].ToJsonString());
-                Assert.Equal("{}", stats["requests"].ToJsonString());
+                Assert.Equal("{\"smaato\":1}", stats["requests"].ToJsonString());
                 Assert.Empty(Stored("BannerImpressions").Values);
             }
             await using (var app = await StartWithBanners("smaato", fresh: false))

@@ -8,6 +8,8 @@ using AdServers;
 using DraleRel;
 using Windows.ApplicationModel.Activation;
 using Windows.ApplicationModel.Core;
+using Windows.Devices.Geolocation;
+using Windows.System.Power;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
@@ -18,7 +20,8 @@ namespace Tests
 {
     /// <summary>
     /// What DraleRel tests share: the server stand-in with the tests' inventory, a UI thread started with
-    /// Application.Start, and the SDK, which a process starts once (AdFactory keeps one instance).
+    /// Application.Start, and the SDK, which a process starts once (AdFactory keeps one instance), on a device with a
+    /// battery and a position.
     /// </summary>
     public sealed class DraleRelHost : IDisposable
     {
@@ -37,6 +40,8 @@ namespace Tests
             var ui = new Thread(() => Application.Start(_ => new HostApp(this))) { IsBackground = true };
             ui.Start();
             launched.Task.Wait();
+            PowerManager.SimulateBattery(BatteryStatus.Charging, EnergySaverStatus.Off, 57);
+            Geolocator.SimulatePosition(new BasicGeoposition { Latitude = 52.5, Longitude = -13.25 });
             Ad = OnUI(() => AdFactory.GetInstance(AppId, new DraleRelConfig())).GetAwaiter().GetResult();
         }
 

@@ -7,7 +7,9 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using DraleRel;
 using Windows.Data.Json;
+using Windows.Devices.Geolocation;
 using Windows.Storage;
+using Windows.System.Power;
 using Windows.UI.Xaml;
 using Xunit;
 
@@ -41,6 +43,8 @@ namespace Tests
             await DraleRelHost.WaitFor(() => host.Ad.AdPlayable, 40);
             var requestAd = host.Received("/api/v3/requestAd").First(r => r.Contains("\"pubAppId\":\"" + DraleRelHost.AppId + "\""));
             Assert.Contains("\"deviceInfo[platform]\":\"windows\"", requestAd);
+            Assert.Contains("\"batteryState\":\"charging\",\"isBatterySaverEnabled\":\"false\",\"batteryLevel\":\"57\"", requestAd);
+            Assert.Contains("\"demo[location][lat]\":\"52.5\",\"demo[location][long]\":\"-13.25\"", requestAd);
 
             var dump = JsonObject.Parse(host.Ad.DumpContent());
             var bundle = dump.GetNamedObject("adManager").GetNamedArray("adBundles").Select(b => b.GetObject()).Single();
@@ -55,8 +59,11 @@ namespace Tests
         }
 
         [Fact]
-        public async Task AnUnknownAppIsToldToSleep_AndTheNextRequestWaitsForIt()
+        public async Task AnUnknownAppIsToldToSleep_AndTheNextRequestWaitsForIt_NoBatteryOrPositionIsSent()
         {
+            await DraleRelHost.WaitFor(() => host.Received("/api/v3/requestAd").Any(r => r.Contains(DraleRelHost.AppId)));
+            PowerManager.SimulateBattery(BatteryStatus.NotPresent, EnergySaverStatus.Disabled, 100);
+            Geolocator.SimulatePosition(null);
             var env = DraleRelHost.Register("drale-sleep", "drale-unknown-app");
             var errors = new ConcurrentQueue<string>();
             env.Diagnostic += (s, e) => { if (e.Level == LogLevel.Error) errors.Enqueue(e.Message); };
@@ -65,7 +72,9 @@ namespace Tests
             await DraleRelHost.WaitFor(() => Requests(env).Any(r => r.GetNamedString("Group") == "drale-sleep_ad_request" && r.GetNamedString("State") == "NEW"));
             var next = Requests(env).Single(r => r.GetNamedString("Group") == "drale-sleep_ad_request" && r.GetNamedString("State") == "NEW");
             Assert.True(DateTime.Parse(next.GetNamedString("When")) > DateTime.Now.AddSeconds(15));
-            Assert.Single(host.Received("\"pubAppId\":\"drale-unknown-app\""));
+            var requestAd = Assert.Single(host.Received("\"pubAppId\":\"drale-unknown-app\""));
+            Assert.DoesNotContain("battery", requestAd);
+            Assert.DoesNotContain("demo[location]", requestAd);
         }
 
         [Fact]

@@ -547,6 +547,16 @@ namespace Valrerex.AdSdk
                     break;
             }
         }
+
+        internal void RecordRequest(AdType type, string adServerId)
+        {
+            switch (type)
+            {
+                case AdType.Banner:
+                    mBannerStatistics.RecordRequest(adServerId);
+                    break;
+            }
+        }
         #endregion
 
         #region Methods called from Internal events

@@ -341,6 +341,7 @@ namespace Valrerex.AdSdk
                             {
                                 Log.Info("Refreshing banner ({0}).", mCurrentProvider.AdServerId);
                                 mCurrentProvider.Refresh();
+                                mManager.RecordRequest(AdType.Banner, mCurrentProvider.AdServerId);
                                 TimerScheduleNext(BannerRefreshInterval);
                             }
                             else
@@ -385,6 +386,7 @@ namespace Valrerex.AdSdk
                 }
                 mCurrentProvider = mSortedProviders[mCurrentIndex];
                 RunInUiThread( v => mCurrentProvider.Create());
+                mManager.RecordRequest(AdType.Banner, mCurrentProvider.AdServerId);
                 Log.Info("Created banner {0}.", mCurrentProvider.AdServerId);
                 // This timer is a fallback. If neither a load nor a failure arrives, the next tick
                 // rotates on; a load reschedules it from the time of the load.

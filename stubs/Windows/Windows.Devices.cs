@@ -1,5 +1,5 @@
-// Stand-in for Windows.Devices (geolocation, device enumeration) of the Windows Runtime: location access is denied,
-// and there are no devices to enumerate.
+// Stand-in for Windows.Devices (geolocation, device enumeration) of the Windows Runtime: location access is denied
+// unless the host's part sets a position (Geolocator.SimulatePosition), and there are no devices to enumerate.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -34,9 +34,26 @@ namespace Windows.Devices.Geolocation
 
     public sealed partial class Geolocator
     {
-        /// <summary>Fails as Windows does when the user has denied the app location access.</summary>
-        public IAsyncOperation<Geoposition> GetGeopositionAsync() =>
-            Task.FromException<Geoposition>(new UnauthorizedAccessException("Access is denied.") { HResult = unchecked((int)0x80070005) }).AsAsyncOperation();
+        private static Geopoint simulated;
+        private static double simulatedAccuracy;
+
+        /// <summary>The host's part: the device is at this position from now on, or has none again (null).</summary>
+        public static void SimulatePosition(BasicGeoposition? position, double accuracyMeters = 10)
+        {
+            simulatedAccuracy = accuracyMeters;
+            simulated = position.HasValue ? new Geopoint { Position = position.Value } : null;
+        }
+
+        /// <summary>The position the host's part set, read now; with none, fails as Windows does when the user has
+        /// denied the app location access.</summary>
+        public IAsyncOperation<Geoposition> GetGeopositionAsync()
+        {
+            var point = simulated;
+            if (point == null)
+                return Task.FromException<Geoposition>(new UnauthorizedAccessException("Access is denied.") { HResult = unchecked((int)0x80070005) }).AsAsyncOperation();
+            var coordinate = new Geocoordinate { Accuracy = simulatedAccuracy, Point = point, Timestamp = DateTimeOffset.Now };
+            return Task.FromResult(new Geoposition { Coordinate = coordinate }).AsAsyncOperation();
+        }
     }
 }
 

@@ -1,6 +1,7 @@
-// Stand-in for Windows.System (launcher, device profile, user profile, display requests) of the Windows
-// Runtime: a launched URI is written as one line to standard output; the device is a Windows 10 desktop; the user
-// has the advertising id turned off and the language of the process's culture.
+// Stand-in for Windows.System (launcher, device profile, user profile, display requests, power) of the Windows
+// Runtime: a launched URI is written as one line to standard output; the device is a Windows 10 desktop with no
+// battery unless the host's part sets one (PowerManager.SimulateBattery); the user has the advertising id turned off
+// and the language of the process's culture.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,6 +17,29 @@ namespace Windows.System
         {
             Console.WriteLine("[launcher] " + uri.AbsoluteUri);
             return Task.FromResult(true).AsAsyncOperation();
+        }
+    }
+}
+
+namespace Windows.System.Power
+{
+    public enum BatteryStatus { NotPresent = 0, Discharging = 1, Idle = 2, Charging = 3 }
+
+    public enum EnergySaverStatus { Disabled = 0, Off = 1, On = 2 }
+
+    public static partial class PowerManager
+    {
+        public static BatteryStatus BatteryStatus { get; private set; } = BatteryStatus.NotPresent;
+        public static EnergySaverStatus EnergySaverStatus { get; private set; } = EnergySaverStatus.Disabled;
+        public static int RemainingChargePercent { get; private set; } = 100;
+
+        /// <summary>The host's part: the device's battery and energy saver from now on (BatteryStatus.NotPresent: no
+        /// battery, as a desktop reports it).</summary>
+        public static void SimulateBattery(BatteryStatus status, EnergySaverStatus energySaver, int remainingChargePercent)
+        {
+            BatteryStatus = status;
+            EnergySaverStatus = energySaver;
+            RemainingChargePercent = remainingChargePercent;
         }
     }
 }

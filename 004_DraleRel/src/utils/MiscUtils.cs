@@ -12,6 +12,7 @@ using Windows.ApplicationModel.Core;
 using Windows.Data.Json;
 using Windows.Storage;
 using Windows.Storage.Streams;
+using Windows.System.Power;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
@@ -184,10 +185,13 @@ namespace DraleRel.utils
         public static Task<ulong> GetFreeSpace(StorageFolder folder) =>
             Task.Run(() => (ulong)new DriveInfo(Path.GetPathRoot(Path.GetFullPath(folder.Path))).AvailableFreeSpace);
 
-        // The device reports no battery: the three values are unknown ("").
-        public static string GetBatteryState() => "";
-        public static string IsBatterySaverEnabled() => "";
-        public static string GetBatteryLevel() => "";
+        // Each is "" where the device reports no battery.
+        public static string GetBatteryState() =>
+            PowerManager.BatteryStatus == BatteryStatus.NotPresent ? "" : PowerManager.BatteryStatus.ToString().ToLower();
+        public static string IsBatterySaverEnabled() =>
+            PowerManager.BatteryStatus == BatteryStatus.NotPresent ? "" : (PowerManager.EnergySaverStatus == EnergySaverStatus.On).ToString().ToLower();
+        public static string GetBatteryLevel() =>
+            PowerManager.BatteryStatus == BatteryStatus.NotPresent ? "" : PowerManager.RemainingChargePercent.ToString(CultureInfo.InvariantCulture);
 
         public static async Task<string> GetFileMD5Async(StorageFile file)
         {
