@@ -67,14 +67,14 @@ namespace Example
                 Console.WriteLine($"banner: AdLoaded {e.NewAd.AdType} ad {e.NewAd.SizedAdId}: {string.Join(" / ", lines)}");
                 shown.TrySetResult(true);
             };
-            banner.NoAd += (s, e) => Console.WriteLine("banner: NoAd " + e.Message);
-            banner.AdLoadingError += (s, e) => Console.WriteLine("banner: AdLoadingError " + e.Error.Message);
+            banner.NoAd += (s, e) => { Console.WriteLine("banner: NoAd " + e.Message); shown.TrySetResult(false); };
+            banner.AdLoadingError += (s, e) => { Console.WriteLine("banner: AdLoadingError " + e.Error.Message); shown.TrySetResult(false); };
             banner.AdCovered += (s, e) => Console.WriteLine("banner: AdCovered by " + e.CulpritElement);
             banner.AdClick += (s, e) => Console.WriteLine("banner: AdClick on ad " + e.Ad.SizedAdId);
             Window.Current.Content = new Page { Content = new Grid { Background = new SolidColorBrush(Windows.UI.Colors.Black), Children = { banner } } };
             Window.Current.Activate();
 
-            await shown.Task;
+            if (!await shown.Task) return; // no ad to tap: on to the interstitial
             await Task.Delay(1500); // the impression is checked a second after the ad shows
             Console.WriteLine("user: taps the banner");
             TelvoVanExample.Find(banner, "MainAdPanel").RaiseTapped();
@@ -95,8 +95,9 @@ namespace Example
             interstitial.AdClicked += (s, e) => Console.WriteLine("interstitial: AdClicked on ad " + e.Ad.SizedAdId);
             interstitial.AdClosed += (s, e) => { Console.WriteLine("interstitial: AdClosed ad " + e.NewAd.SizedAdId); closed.TrySetResult(true); };
 
-            await interstitial.LoadAdAsync();
+            var loaded = await interstitial.LoadAdAsync();
             Console.WriteLine("interstitial: fresh ad available: " + interstitial.IsFreshInterstitialAvailable);
+            if (loaded == null) return; // NoAd or AdLoadingError: nothing to show
             await interstitial.ShowAdAsync();
             var view = (UserControl)VisualTreeHelper.GetOpenPopups(Window.Current).Single().Child;
             Console.WriteLine($"interstitial: open {interstitial.IsOpen}, full window popup {view.ActualWidth}x{view.ActualHeight}");

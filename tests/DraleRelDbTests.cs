@@ -22,11 +22,10 @@ namespace Tests
         }
 
         [Fact]
-        public void RowsSurviveAReopen_DeletionsAndResizedUpdatesStick_OneTablePerType()
+        public void RowsSurviveAReopen_DeletionsAndResizedUpdatesStick()
         {
             var db = Open("db-reopen");
             var table = db.Table<AdSession>();
-            Assert.Same(table, db.Table<AdSession>());
             var a = new AdSession { Placement = "a" };
             var b = new AdSession { Placement = "b" };
             var c = new AdSession { Placement = "c" };

@@ -84,7 +84,14 @@ namespace Tests
             var counts = new ConcurrentQueue<int>();
             env.AdManager.AdAvailability += (s, e) => counts.Enqueue(e.Count);
             await DraleRelHost.WaitFor(() => counts.Contains(1));
+            var bundles = (await env.GetDbSafeAsync()).Table<AdBundle>();
+            var expired = bundles.LoadAll().Single(b => b.Status == AdBundleState.READY);
+            // The bundle's folder gets a file of the test's: a new download of the same ad does not make it again.
+            var marker = Path.Combine(ApplicationData.Current.LocalFolder.Path, "drale-expiry", expired.LocalCacheFolderName, "marker");
+            File.WriteAllText(marker, "");
             await DraleRelHost.WaitFor(() => counts.SkipWhile(c => c == 0).Contains(0));
+            Assert.DoesNotContain(bundles.LoadAll(), b => b.BestBefore == expired.BestBefore);
+            Assert.False(File.Exists(marker));
             await DraleRelHost.WaitFor(() => host.Received("\"pubAppId\":\"drale-expiry-app\"").Length >= 2);
         }
 

@@ -111,12 +111,14 @@ namespace Tests
             {
                 var ads = new System.Collections.Generic.List<(BannerAdInfo ad, DateTime at)>();
                 var banner = Banner("both", a => ads.Add((a, DateTime.UtcNow)));
+                Window.Current.Content = new Grid { Children = { banner } };
+                await Until(() => ads.Count == 1);
+                var changed = DateTime.UtcNow;
                 banner.RefreshInterval = 5;
                 Assert.Equal(20, banner.RefreshInterval);
-                Window.Current.Content = new Grid { Children = { banner } };
                 await Until(() => ads.Count == 2, 30);
                 Assert.Equal(new[] { "Text", "Image" }, ads.Select(a => a.ad.AdType));
-                Assert.InRange((ads[1].at - ads[0].at).TotalSeconds, 19, 25);
+                Assert.InRange((ads[1].at - changed).TotalSeconds, 19, 25);
                 var image = (Image)Find(banner, "ImageAd");
                 Assert.Equal(Visibility.Visible, image.Visibility);
                 Assert.IsType<BitmapImage>(image.Source);

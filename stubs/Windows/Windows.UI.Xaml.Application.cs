@@ -198,7 +198,20 @@ namespace Windows.UI.Xaml
         private Timer timer;
         private int generation;
 
-        public TimeSpan Interval { get; set; }
+        private TimeSpan interval;
+
+        /// <summary>A new interval on a running timer takes effect for its next wait, which starts now.</summary>
+        public TimeSpan Interval
+        {
+            get { return interval; }
+            set
+            {
+                interval = value;
+                timer?.Change(Period, Period);
+            }
+        }
+
+        private TimeSpan Period => Interval < TimeSpan.FromMilliseconds(1) ? TimeSpan.FromMilliseconds(1) : Interval;
 
         public bool IsEnabled { get; private set; }
 
@@ -209,11 +222,10 @@ namespace Windows.UI.Xaml
             Stop();
             IsEnabled = true;
             var mine = generation;
-            var period = Interval < TimeSpan.FromMilliseconds(1) ? TimeSpan.FromMilliseconds(1) : Interval;
             timer = new Timer(_ => dispatcher.Post(() =>
             {
                 if (IsEnabled && generation == mine) Tick?.Invoke(this, null);
-            }), null, period, period);
+            }), null, Period, Period);
         }
 
         public void Stop()
