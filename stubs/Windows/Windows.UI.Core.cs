@@ -122,7 +122,7 @@ namespace Windows.UI.Core
 
         public Rect Bounds => bounds;
 
-        public bool Visible { get; internal set; } = true;
+        public bool Visible { get; } = true;
 
         public CoreCursor PointerCursor { get; set; } = new CoreCursor(CoreCursorType.Arrow, 0);
 
@@ -137,9 +137,6 @@ namespace Windows.UI.Core
         internal void SetBounds(Rect value) => bounds = value;
 
         internal void Activate(CoreWindowActivationState state) => Activated?.Invoke(this, new WindowActivatedEventArgs(state));
-
-        /// <summary>Host's part: the window is shown (true) or hidden, e.g. minimised (false).</summary>
-        public void SetVisible(bool visible) => Visible = visible;
     }
 
     public sealed partial class CoreCursor

@@ -155,7 +155,7 @@ namespace Windows.UI.Xaml.Controls
         public static DependencyProperty BackgroundProperty { get; } = DependencyProperty.Register(nameof(Background), typeof(Brush), typeof(Control), new PropertyMetadata(null));
         public static DependencyProperty ForegroundProperty { get; } = DependencyProperty.Register(nameof(Foreground), typeof(Brush), typeof(Control), new PropertyMetadata(null));
         public static DependencyProperty BorderThicknessProperty { get; } = DependencyProperty.Register(nameof(BorderThickness), typeof(Thickness), typeof(Control), new PropertyMetadata(new Thickness()));
-        public static DependencyProperty PaddingProperty { get; } = DependencyProperty.Register(nameof(Padding), typeof(Thickness), typeof(Control), new PropertyMetadata(new Thickness()));
+        public static DependencyProperty PaddingProperty { get; } = DependencyProperty.Register("Padding", typeof(Thickness), typeof(Control), new PropertyMetadata(new Thickness()));
         public static DependencyProperty TemplateProperty { get; } = DependencyProperty.Register(nameof(Template), typeof(ControlTemplate), typeof(Control), new PropertyMetadata(null));
         public static DependencyProperty IsEnabledProperty { get; } = DependencyProperty.Register(nameof(IsEnabled), typeof(bool), typeof(Control), new PropertyMetadata(true));
         public static DependencyProperty FontSizeProperty { get; } = DependencyProperty.Register(nameof(FontSize), typeof(double), typeof(Control), new PropertyMetadata(15.0));
@@ -163,7 +163,6 @@ namespace Windows.UI.Xaml.Controls
         public Brush Background { get => (Brush)GetValue(BackgroundProperty); set => SetValue(BackgroundProperty, value); }
         public Brush Foreground { get => (Brush)GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
         public Thickness BorderThickness { get => (Thickness)GetValue(BorderThicknessProperty); set => SetValue(BorderThicknessProperty, value); }
-        public Thickness Padding { get => (Thickness)GetValue(PaddingProperty); set => SetValue(PaddingProperty, value); }
         public ControlTemplate Template { get => (ControlTemplate)GetValue(TemplateProperty); set => SetValue(TemplateProperty, value); }
         public bool IsEnabled { get => (bool)GetValue(IsEnabledProperty); set => SetValue(IsEnabledProperty, value); }
         public double FontSize { get => (double)GetValue(FontSizeProperty); set => SetValue(FontSizeProperty, value); }
@@ -261,22 +260,7 @@ namespace Windows.UI.Xaml.Controls
 
     public sealed partial class Image : FrameworkElement
     {
-        private ImageSource source;
-
-        /// <summary>The image shown; a BitmapImage that is already open raises ImageOpened here too.</summary>
-        public ImageSource Source
-        {
-            get => source;
-            set
-            {
-                source = value;
-                if (value is Media.Imaging.BitmapImage bitmap) bitmap.ShownBy(this);
-            }
-        }
-
-        public event RoutedEventHandler ImageOpened;
-
-        internal void RaiseImageOpened() => ImageOpened?.Invoke(this, new RoutedEventArgs());
+        public ImageSource Source { get; set; }
     }
 
     public sealed partial class NotifyEventArgs
@@ -471,14 +455,6 @@ namespace Windows.UI.Xaml.Controls
             StopClock();
             position = TimeSpan.Zero;
             SetState(MediaElementState.Stopped);
-        }
-
-        /// <summary>Host's part: the source cannot be played.</summary>
-        public void RaiseMediaFailed(string message)
-        {
-            StopClock();
-            SetState(MediaElementState.Closed);
-            MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs(message));
         }
 
         private void StopClock()

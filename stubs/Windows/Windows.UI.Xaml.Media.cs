@@ -1,5 +1,5 @@
 // Stand-in for Windows.UI.Xaml.Media, Media.Imaging and Media.Animation: brushes, transforms, the visual tree's
-// hit testing, bitmaps that open without decoding, and storyboards that apply their final values at once.
+// hit testing, bitmaps that are not decoded, and storyboards that apply their final values at once.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -108,52 +108,17 @@ namespace Windows.UI.Xaml.Media.Imaging
 {
     public partial class BitmapSource : ImageSource
     {
-        /// <summary>Reads the stream from its position to its end (nothing is decoded), then opens the bitmap.</summary>
-        public void SetSource(IRandomAccessStream streamSource)
-        {
-            streamSource.AsStreamForRead().CopyTo(Stream.Null);
-            Opened();
-        }
-
-        internal virtual void Opened() { }
+        /// <summary>Reads the stream from its position to its end (nothing is decoded).</summary>
+        public void SetSource(IRandomAccessStream streamSource) => streamSource.AsStreamForRead().CopyTo(Stream.Null);
     }
 
-    /// <summary>A bitmap from a URI or a stream: nothing is downloaded or decoded; setting UriSource (or a stream)
-    /// opens it, raising ImageOpened on the dispatcher for it and for the images that show it.</summary>
+    /// <summary>A bitmap from a URI or a stream: nothing is downloaded or decoded.</summary>
     public sealed partial class BitmapImage : BitmapSource
     {
-        private Uri uriSource;
-        private bool opened;
-        private readonly List<Image> shownBy = new List<Image>();
-
         public BitmapImage() { }
         public BitmapImage(Uri uriSource) { UriSource = uriSource; }
 
-        public Uri UriSource
-        {
-            get => uriSource;
-            set
-            {
-                uriSource = value;
-                opened = false;
-                if (value != null) Post(Opened);
-            }
-        }
-
-        public event RoutedEventHandler ImageOpened;
-
-        internal override void Opened() => Post(() =>
-        {
-            opened = true;
-            ImageOpened?.Invoke(this, new RoutedEventArgs());
-            foreach (var image in shownBy.ToList()) image.RaiseImageOpened();
-        });
-
-        internal void ShownBy(Image image)
-        {
-            shownBy.Add(image);
-            if (opened) Post(image.RaiseImageOpened);
-        }
+        public Uri UriSource { get; set; }
     }
 
     /// <summary>Renders nothing (there is no renderer).</summary>

@@ -146,7 +146,6 @@ namespace Windows.UI.Xaml
 
     public sealed partial class ExceptionRoutedEventArgs : RoutedEventArgs
     {
-        internal ExceptionRoutedEventArgs(string message) { ErrorMessage = message; }
         public string ErrorMessage { get; }
     }
 
@@ -249,15 +248,6 @@ namespace Windows.UI.Xaml
                 if (el is ButtonBase button) { button.RaiseClick(); break; }
             }
         }
-
-        /// <summary>Host's part: the pointer enters the element.</summary>
-        public void RaisePointerEntered() => PointerEntered?.Invoke(this, new PointerRoutedEventArgs());
-
-        /// <summary>Host's part: the pointer leaves the element.</summary>
-        public void RaisePointerExited() => PointerExited?.Invoke(this, new PointerRoutedEventArgs());
-
-        /// <summary>Host's part: the user presses the pointer on the element.</summary>
-        public void RaisePointerPressed() => PointerPressed?.Invoke(this, new PointerRoutedEventArgs());
 
         /// <summary>Host's part: the user presses a key while the element (or a child) has focus; bubbles until handled.</summary>
         public void RaiseKeyDown(VirtualKey key)
