@@ -70,6 +70,28 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AnAdWithAnEmptyImageUrlIsAnErrorAndOpensNoPopup()
+        {
+            var inventory = Inventory();
+            inventory["telvovan"]["interstitials"].AsArray().Add(new JsonObject { ["SizedAdId"] = 23, ["AdUnitId"] = "blank", ["ImageURL"] = "" });
+            await using var server = await StartServer(inventory);
+            Run(async () =>
+            {
+                await Initialize();
+                var blank = new InterstitialAd("blank");
+                var errors = 0;
+                blank.AdLoadingError += (s, e) => errors++;
+                Assert.Null(await blank.LoadAdAsync());
+                Assert.False(blank.IsFreshInterstitialAvailable);
+                Assert.Null(await blank.ShowAdAsync());
+                Assert.Equal(2, errors);
+                Assert.False(blank.IsOpen);
+                Assert.Equal(21, (await new InterstitialAd("inter").ShowAdAsync()).SizedAdId);
+                OpenView().RaiseKeyDown(VirtualKey.Escape);
+            });
+        }
+
+        [Fact]
         public async Task ALoadAskedForBeforeTheClientIsInitializedRunsOnceItIs()
         {
             await using var server = await StartServer();

@@ -344,7 +344,7 @@ namespace TelvoVan
 
                 InterstitialAdInfo ad = await _networkManager.LoadNewAdAsync(orientation);
 
-                // A "noAd" status is checked before the null-image check, so an empty response
+                // A "noAd" status is checked before the image check, so an empty response
                 // raises NoAd rather than AdLoadingError.
                 if (ad != null && ad.Status == "noAd")
                 {
@@ -352,7 +352,7 @@ namespace TelvoVan
                     return null;
                 }
 
-                if (ad == null || ad.ImageURL == null)
+                if (ad == null || string.IsNullOrEmpty(ad.ImageURL))
                 {
                     Exception exception = new Exception("Network error probably occured");
                     OnAdLoadingError(exception);
@@ -458,6 +458,11 @@ namespace TelvoVan
                 else if (_currentAd.Status == "noAd")
                 {
                     OnNoAd(new NoAdEventArgs("No ad is currently available"));
+                    return null;
+                }
+                else if (string.IsNullOrEmpty(_currentAd.ImageURL))
+                {
+                    OnAdLoadingError(new Exception("Network error probably occured"));
                     return null;
                 }
                 OnAdLoaded(_currentAd);
