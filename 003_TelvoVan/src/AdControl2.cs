@@ -1041,9 +1041,8 @@ namespace TelvoVan
                     break;
                 case "Image":
                     var data = await _networkManager.LoadAdImageAsync(_currentAdInfo);
-                    // Length >= 0 holds for any array, so only a null result leads to the error
-                    // branch.
-                    if (data != null && data.Length >= 0)
+                    // A null or empty result leads to the error branch.
+                    if (data != null && data.Length > 0)
                     {
                         await UseNewAdImage(data);
                     }
@@ -1080,8 +1079,10 @@ namespace TelvoVan
                     _textAdFrame.BorderThickness = new Thickness(1);
                 }
             }
-            catch 
-            {}
+            catch (Exception exception)
+            {
+                OnAdLoadingError(exception);
+            }
         }
 
         /// <summary>

@@ -46,6 +46,7 @@ namespace TelvoVan
 
                 ManageSizes(screenSize);
 
+                this.AdImage.SizeChanged -= this.AdImageSizeChanged;
                 this.AdImage.SizeChanged += this.AdImageSizeChanged;
 
                 // The control must be a tab stop for Focus to succeed. Without focus, KeyDown

@@ -34,13 +34,14 @@ namespace TelvoVan.Banners.Core
 
         public static bool IsAdAvailable(int refreshInterval)
         {
-            if (_cachedAd == null)
+            var cachedAd = _cachedAd;
+            if (cachedAd == null)
             {
                 return false;
             }
             // Freshness ends one second early: cached at 12:00:00 with interval 30, fresh only
             // before 12:00:29.
-            var adExpirationDate = _cachedAd.CachedOn.AddSeconds(refreshInterval - 1);
+            var adExpirationDate = cachedAd.CachedOn.AddSeconds(refreshInterval - 1);
             return DateTimeOffset.Now.CompareTo(adExpirationDate) < 0;
         }
 

@@ -61,7 +61,7 @@ namespace TelvoVan.Banners.Core
             {
                 var uriBuilder = new UriBuilder("http", Host) { Path = "SW10/LogInstallation" };
 
-                var response = await this.httpClient.PostAsync(uriBuilder.Uri, encodedContent);
+                using var response = await this.httpClient.PostAsync(uriBuilder.Uri, encodedContent);
                 // Only an exact "OK" body counts as success; any other body, including an error
                 // page, yields false. Exceptions from the post or the read are caught below and
                 // also yield false.
@@ -109,9 +109,9 @@ namespace TelvoVan.Banners.Core
             {
                 var uriBuilder = new UriBuilder("http", Host) {Path = "SW10/GetAd"};
 
-                var response = await this.httpClient.PostAsync(uriBuilder.Uri, encodedContent);
+                using var response = await this.httpClient.PostAsync(uriBuilder.Uri, encodedContent);
 
-                var dataStream = await response.Content.ReadAsStreamAsync();
+                using var dataStream = await response.Content.ReadAsStreamAsync();
                 // A body that does not parse as BannerAdInfo throws and is caught below, so
                 // callers see null for both no connection and a bad response.
                 var result = new DataContractJsonSerializer(typeof(BannerAdInfo)).ReadObject(dataStream) as BannerAdInfo;

@@ -14,8 +14,7 @@ namespace TelvoVan.Banners.Core
     internal static class DialogHelper
     {
         /// <summary>
-        /// Only cleared after the user dismisses the dialog; if ShowAsync throws, it stays true and
-        /// no later warning is shown.
+        /// Cleared after the user dismisses the dialog, or when ShowAsync throws.
         /// </summary>
         private static bool _isShowing;
 
@@ -63,12 +62,12 @@ namespace TelvoVan.Banners.Core
                     var dialog = new MessageDialog(culprit);
                     dialog.Commands.Add(new UICommand("OK"));
                     await dialog.ShowAsync();
-                    _isShowing = false;
                 }
                 catch
                 {
                     // ignored
                 }
+                _isShowing = false;
             });
             // Reached before the dialog is dismissed, because the async lambda passed to RunAsync
             // is not awaited to completion.

@@ -142,8 +142,8 @@ namespace TelvoVan.Common.Core
         /// <returns>Image bytes as a byte[] or null (if loading or reading fails)</returns>
         public async static Task<byte[]> LoadAdImageAsync(String imageUrl)
         {
-            // A new client is created per call and never disposed.
-            HttpClient httpClient = new HttpClient();
+            // A new client is created per call and disposed when the call ends.
+            using HttpClient httpClient = new HttpClient();
             byte[] imageData;
             try
             {

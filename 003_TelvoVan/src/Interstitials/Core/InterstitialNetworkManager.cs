@@ -41,7 +41,7 @@ namespace TelvoVan.Interstitials.Core
             }
             try
             {
-                var response = await PostAsync("SW10/LogInstallation", GetParameters(orientation));
+                using var response = await PostAsync("SW10/LogInstallation", GetParameters(orientation));
                 return await response.Content.ReadAsStringAsync() == "OK";
             }
             catch
@@ -58,8 +58,8 @@ namespace TelvoVan.Interstitials.Core
             }
             try
             {
-                var response = await PostAsync("SW10/GetAd", GetParameters(orientation));
-                var dataStream = await response.Content.ReadAsStreamAsync();
+                using var response = await PostAsync("SW10/GetAd", GetParameters(orientation));
+                using var dataStream = await response.Content.ReadAsStreamAsync();
                 return new DataContractJsonSerializer(typeof(InterstitialAdInfo)).ReadObject(dataStream) as InterstitialAdInfo;
             }
             catch
