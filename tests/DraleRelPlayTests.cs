@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using DraleRel;
+using DraleRel.adplay;
 using Windows.Graphics.Display;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
@@ -94,11 +96,21 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ResumingDuringADownloadedVideoLeavesBackWorking()
+        public async Task ResumingDuringADownloadedVideoPlaysItOnFromTheSavedPosition_EachTime_AndLeavesBackWorking()
         {
             var id = await Play(host.Ad);
-            await await host.OnUI(() => Application.Current.SuspendAsync());
-            await host.OnUI(() => { Application.Current.Resume(); return true; });
+            var media = await host.OnUI(() => DraleRelHost.Visible<MediaElement>(Window.Current.Content).Single());
+            var opened = 0;
+            await host.OnUI(() => { media.MediaOpened += (s, e) => opened++; return true; });
+            for (int i = 1; i <= 2; i++)
+            {
+                await DraleRelHost.WaitFor(() => host.OnUI(() => media.Position.TotalSeconds).Result > 0.4 * i);
+                await await host.OnUI(() => Application.Current.SuspendAsync());
+                var saved = (double)Windows.Storage.ApplicationData.Current.LocalSettings.Values["videoPlayed"];
+                await host.OnUI(() => { Application.Current.Resume(); return true; });
+                await DraleRelHost.WaitFor(() => host.OnUI(() => opened == i && media.CurrentState == Windows.UI.Xaml.Media.MediaElementState.Playing).Result);
+                Assert.True(await host.OnUI(() => media.Position.TotalSeconds) >= saved);
+            }
             var close = await host.OnUI(() => DraleRelHost.Visible<Button>(Window.Current.Content).Single(b => b.Name == "vg_close"));
             await DraleRelHost.WaitFor(() => host.OnUI(() => close.Opacity).Result == 1);
             await Task.Delay(500);
@@ -140,6 +152,12 @@ namespace Tests
             await DraleRelHost.WaitFor(() => controller.AdPlayable, 40);
             Assert.Equal("t-mraid", await await host.OnUI(() => controller.PlayAdAsync(new AdConfig2()).AsTask()));
             var web = await host.ShownWebView();
+            // A message that is not a URI is ignored, not thrown into the app.
+            var unhandled = new ConcurrentQueue<Exception>();
+            Windows.UI.Xaml.UnhandledExceptionEventHandler catcher = (s, e) => { unhandled.Enqueue(e.Exception); e.Handled = true; };
+            await host.OnUI(() => { Application.Current.UnhandledException += catcher; web.RaiseScriptNotify("ready"); return true; });
+            await host.OnUI(() => { Application.Current.UnhandledException -= catcher; return true; });
+            Assert.Empty(unhandled);
             Assert.Contains(web.InvokedScripts, s => s.Value.Any(v => v.Contains("notifyReadyEvent({") && v.Contains("\"TITLE\":\"Summer\"") && v.Contains("/relativePath/drale-mraid/t-mraid/LOGO.png")));
             foreach (var command in new[] { "setorientationproperties?allowOrientationChange=true&forceOrientation=landscape", "tpat?event=engaged",
                 "open?url=" + Uri.EscapeDataString("http://cta.adserver.example/m?ref=a%2Fb"), "openprivacy", "action?event=play", "actionwithvalue?event=rate&value=5",
@@ -173,6 +191,25 @@ namespace Tests
             Assert.Null(await await host.OnUI(() => controller.PlayAdAsync(new AdConfig2()).AsTask()));
             Assert.Empty(events);
             Assert.Same(host.AppContent, await host.OnUI(() => Window.Current.Content));
+        }
+
+        [Fact]
+        public async Task Statistics_AnErrorReportedFirstIsStored_AndCheckpointsAreReadUnderACommaLocale()
+        {
+            const string ns = "drale-stats";
+            DraleRelHost.Register(ns, "drale-stats-app");
+            var ad = new AdBundle { Id = "t-stats", AdType = "zenteza_local", RequestAd = "{\"tpat\":{\"play_percentage\":[{\"checkpoint\":0.25,\"urls\":[]}]}}" };
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            AdStatistics stats;
+            try { stats = new AdStatistics(ad, ns); }
+            finally { CultureInfo.CurrentCulture = culture; }
+            var session = new AdSession();
+            stats.SetSession(session);
+
+            await stats.ReportError("broken");
+            Assert.Equal(new[] { "broken" }, (await InstanceManager.Environemnt[ns].GetTableSafe<AdSession>().LoadByKeyAsync(session.Id)).ErrorList);
+            Assert.True(await stats.ReportTPAT("play_percentage_25"));
         }
 
         private async Task Send(WebView web, string message)

@@ -419,7 +419,8 @@ namespace Windows.UI.Xaml.Controls
                 if (mine != opening) return;
                 NaturalDuration = new Duration(OpenedLength);
                 MediaOpened?.Invoke(this, new RoutedEventArgs());
-                if (AutoPlay) Play(); else SetState(MediaElementState.Paused);
+                // A Play called by a MediaOpened handler keeps the media playing.
+                if (AutoPlay) Play(); else if (CurrentState == MediaElementState.Opening) SetState(MediaElementState.Paused);
             });
         }
 

@@ -22,7 +22,7 @@ namespace DraleRel.adplay
 			// handler can pick out its own failures.
 			nsTPAT = ns + "_sdk_tpat";
 			netManager = InstanceManager.Environemnt[ns].NetworkManager;
-			// Subscribed for the life of the shared network manager; Dispose does not unsubscribe.
+			// Subscribed until Dispose.
 			netManager.RequestComplete +=
 				NetManager_RequestComplete;
 			Log = InstanceManager.Environemnt[nameSpace]
@@ -134,10 +134,12 @@ namespace DraleRel.adplay
 				{
 					DraleRelJsonObject playPerceJson = val.GetObject();
 
-					// This gets the "checkpoint" value as a percentage.
-					int perce = (int)(Convert.ToDouble(
+					// This gets the "checkpoint" value as a percentage. The value is written with
+					// a dot whatever the locale, and 0.29 * 100 is rounded to 29, not cut to 28.
+					int perce = (int)Math.Round(Convert.ToDouble(
 						DraleRel.utils.MiscUtils
-							.GetNamedValue<string>(playPerceJson, "checkpoint"))
+							.GetNamedValue<string>(playPerceJson, "checkpoint"),
+						System.Globalization.CultureInfo.InvariantCulture)
 						* 100);
 
 					string key = string.Format("play_percentage_{0}", perce);
@@ -204,10 +206,12 @@ namespace DraleRel.adplay
 * @param [in] error The text of the error log. */
 		public async Task ReportError(string error)
 		{
-			await DraleRel.utils.MiscUtils.ExclusiveExecutionGuard(
-				mutex, () =>
+			await DraleRel.utils.MiscUtils.ExclusiveTaskExecutionGuard(
+				mutex, async () =>
 				{
+					await getDbInstance();
 					doReportError(error);
+					return true;
 				});
 		}
 
@@ -215,8 +219,8 @@ namespace DraleRel.adplay
 * @param [in] error The text of the error log. */
 		public void doReportError(string error)
 		{
-			// Errors are saved through sessions without getDbInstance, so reporting an error
-			// before any other reporting call leaves sessions null.
+			// Errors are saved through sessions, which ReportError opens first, since an error can
+			// come before any other report.
 			adSession.ErrorList.Add(error);
 			sessions.Save(adSession);
 		}
@@ -316,10 +320,12 @@ namespace DraleRel.adplay
 						new Dictionary<DateTime, KeyValuePair<string, string>>());
 				}
 
-				// Dictionary.Add throws when two actions in the same play share the same
-				// DateTime.Now value.
+				// Two actions in the same play within one clock tick get distinct times, so
+				// Dictionary.Add keeps both.
+				DateTime time = DateTime.Now;
+				while (adSession.UserActions[playNumber].ContainsKey(time)) time = time.AddTicks(1);
 				adSession.UserActions[playNumber].Add(
-					DateTime.Now,
+					time,
 					new KeyValuePair<string, string>(actionEvent, actionValue));
 
 				sessions.Save(adSession);
@@ -365,8 +371,10 @@ namespace DraleRel.adplay
 							new Dictionary<DateTime, KeyValuePair<string, string>>());
 					}
 
+					DateTime time = DateTime.Now;
+					while (adSession.UserActions[playNumber].ContainsKey(time)) time = time.AddTicks(1);
 					adSession.UserActions[playNumber].Add(
-						DateTime.Now,
+						time,
 						new KeyValuePair<string, string>(
 							userActionMap[action], string.Empty));
 				}
@@ -489,6 +497,7 @@ namespace DraleRel.adplay
 			db = null;
 			sessions = null;
 			adSession = null;
+			netManager.RequestComplete -= NetManager_RequestComplete;
 			netManager = null;
 
 			// After this, every public method throws, since they all take the semaphore.

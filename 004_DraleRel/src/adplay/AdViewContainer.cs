@@ -504,6 +504,9 @@ namespace DraleRel.adplay
             if (currentAd != ad)
             {
                 AdPlayFirstTime = true;
+                // The end of a previous ad detached this container from the mediator; a new ad
+                // attaches it again.
+                adContext.APIMediator.SDKInterface = this;
 
                 currentAd = ad;
                 // This runs before the null check, so a null ad is dereferenced here.
@@ -518,6 +521,9 @@ namespace DraleRel.adplay
                 }
                 JsonObject jsonAdObj = JsonValue.Parse(currentAd.RequestAd).GetObject();
                 string temp = null;
+                // A new ad without CTA fields keeps none of the previous ad's URLs.
+                this.ctaURL = null;
+                this.ctaURLResolved = null;
 
                 if (MiscUtils.TryGetNamedValue<string>(jsonAdObj, "callToActionUrl", out temp) == true)
                 {

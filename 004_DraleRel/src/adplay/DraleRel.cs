@@ -194,7 +194,16 @@ namespace DraleRel.adplay
                         this.Log.Info($"processMRAIDCommand Complete: {commandKV.Key} ");
                         if (isNeedNotifyComplete)
                         {
-                            await this.JSInterface.notifyCommandComplete(commandKV.Key);
+                            // A failed notice is logged, so the head is still removed and the
+                            // semaphore released below.
+                            try
+                            {
+                                await this.JSInterface.notifyCommandComplete(commandKV.Key);
+                            }
+                            catch (Exception e)
+                            {
+                                this.Log.Error($"processMRAIDCommand notifyCommandComplete Error: {commandKV.Key} Params:{e.Message}");
+                            }
                         }
                     }
                     // The head entry stays in the list until its command has run and been
@@ -319,9 +328,13 @@ namespace DraleRel.adplay
                         {
                             // When changes are not allowed, the orientation is fixed to the view's
                             // current one. For example, a view in Portrait gives Portrait, and any
-                            // other orientation gives Landscape.
-                            Windows.UI.ViewManagement.ApplicationViewOrientation devOri = Windows.UI.ViewManagement.ApplicationView.GetForCurrentView().Orientation;
-                            orp.forceOrientation = (devOri == Windows.UI.ViewManagement.ApplicationViewOrientation.Portrait) ? OrientationMode.Portrait : OrientationMode.Landscape;
+                            // other orientation gives Landscape. The view is read on the UI thread,
+                            // since execute runs on the thread pool.
+                            await MiscUtils.ExecuteActionInUIThreadAsync(() =>
+                            {
+                                Windows.UI.ViewManagement.ApplicationViewOrientation devOri = Windows.UI.ViewManagement.ApplicationView.GetForCurrentView().Orientation;
+                                orp.forceOrientation = (devOri == Windows.UI.ViewManagement.ApplicationViewOrientation.Portrait) ? OrientationMode.Portrait : OrientationMode.Landscape;
+                            });
                         }
                         break;
                 }

@@ -154,9 +154,10 @@ namespace DraleRel.adplay
         {
             Log.Trace("ReloadMediaElement: resuming video playing!");
             var settings = ApplicationData.Current.LocalSettings;
-            // Throws when no position was saved, because the value is read without checking the
-            // key. The entry is removed right after reading, so each saved position is used once.
-            double startPos = Double.Parse(settings.Values[VIDEO_POSITION].ToString());
+            // With no saved position the last sampled one is used. The entry is removed right
+            // after reading, so each saved position is used once.
+            object saved;
+            double startPos = settings.Values.TryGetValue(VIDEO_POSITION, out saved) ? Double.Parse(saved.ToString()) : position.TotalSeconds;
             settings.Values.Remove(VIDEO_POSITION);
 
             await DraleRel.utils.MiscUtils.ExecuteTaskInUIThreadAsync(async () =>
@@ -171,11 +172,14 @@ namespace DraleRel.adplay
         }
 
         private bool restoring = false;
+        private double restorePosition;
         public async Task<bool> ReloadMediaElementInternal(double startPos)
         {
 
-            // Sometimes, Source will be null, eg. if app launched with share intent.
-            System.Uri path = media.Source; 
+            // Source is null for a video opened from a stream, so the video's URL is opened again;
+            // Media_MediaOpened then plays it from startPos.
+            restorePosition = startPos;
+            System.Uri path = new Uri(videoURL);
             await setMediaSource(path);
 
             return true;
@@ -283,7 +287,7 @@ namespace DraleRel.adplay
             // checkpoints are reset so milestones are reported again on each run.
             if(State != VideoState.LoadComplete && State != VideoState.Ended)
             {
-                Log.Warn("activeView: wrong state: {0} url: {1}", State.ToString(), (media.Source).ToString());
+                Log.Warn("activeView: wrong state: {0} url: {1}", State.ToString(), videoURL);
                 return false;
             }
             resetCheckPoints();
@@ -335,8 +339,8 @@ namespace DraleRel.adplay
             if (State != VideoState.Inited)
             {
                 Log.Warn("Don't reuse VideoViewControll, please create another one.");
-                ready.SetResult(false);
-                return await ready.Task;
+                ready.TrySetResult(false);
+                return false;
             }
 
             State = VideoState.Loading;
@@ -351,7 +355,7 @@ namespace DraleRel.adplay
                 failedTimeout = Task.WaitAny(ready.Task, Task.Delay(timeout)) != 0;
                 if (failedTimeout)
                 {
-                    ready.SetResult(false);
+                    ready.TrySetResult(false);
                 }
             });
             return await ready.Task;
@@ -512,8 +516,8 @@ namespace DraleRel.adplay
         {
             Log.Trace("Media_MediaOpened called!");
 
-            // Runs only on the first open before a timeout. A later reopen, such as a restore,
-            // keeps the current state and does not touch ready again.
+            // Runs only on the first open before a timeout. A later reopen by a restore does not
+            // touch ready again; it plays the video from the saved position.
             if (!ready.Task.IsCompleted)
             {
                 if (!updatePositionTimer.IsEnabled)
@@ -522,7 +526,11 @@ namespace DraleRel.adplay
                 }
 
                 State = VideoState.LoadComplete;
-                ready.SetResult(true);
+                ready.TrySetResult(true);
+            }
+            else if (restoring)
+            {
+                activeInternal(restorePosition);
             }
         }
 
@@ -622,7 +630,16 @@ namespace DraleRel.adplay
                 videoRootView.SizeChanged += updateSize;
 
 
-                var result = await closeDialog.ShowAsync();
+                ContentDialogResult result;
+                try
+                {
+                    result = await closeDialog.ShowAsync();
+                }
+                finally
+                {
+                    // Detached whether or not the dialog could be shown.
+                    videoRootView.SizeChanged -= updateSize;
+                }
                 // Only the primary choice ends playback and closes the ad with the reward
                 // forfeited. Choosing No leaves the video state as it was.
                 if (result == ContentDialogResult.Primary)
@@ -635,9 +652,6 @@ namespace DraleRel.adplay
                 {
                     Log.Trace("Continue video playback after choosing 'continue'");
                 }
-                // Unsubscribed only on the normal path; if ShowAsync throws, the handler stays
-                // attached.
-                videoRootView.SizeChanged -= updateSize;
             }
             catch (Exception e)
             {

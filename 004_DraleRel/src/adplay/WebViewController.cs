@@ -165,6 +165,7 @@ namespace DraleRel.adplay
 
             webViewBridge = WebViewBridge.create(getAdContext(), ad);
             webViewBridge.setWebView(webView);
+            isLoaded = true;
             return await webViewBridge.LoadWebView();
         }
 

@@ -44,13 +44,18 @@ namespace DraleRel.adplay
         state.stickNextCounter = Math.Max(0, state.stickNextCounter - 1);
         state.stickPrevCounter = Math.Max(0, state.stickPrevCounter - 1);
 
+        // A flag stays set while its button is held and is cleared on release, so each press
+        // fires its key once.
+        state.IsAPressed &= ctrl.Buttons.HasFlag(GamepadButtons.A);
+        state.IsBPressed &= ctrl.Buttons.HasFlag(GamepadButtons.B);
+        state.isDPrev &= ctrl.Buttons.HasFlag(GamepadButtons.DPadUp) || ctrl.Buttons.HasFlag(GamepadButtons.DPadLeft);
+        state.isDNext &= ctrl.Buttons.HasFlag(GamepadButtons.DPadRight) || ctrl.Buttons.HasFlag(GamepadButtons.DPadDown);
+
         if (ctrl.Buttons.HasFlag(GamepadButtons.A))
         {
-          // Toggles on every tick the button is seen down, so a held A fires again on every second
-          // tick (about every 100 ms). The flag is not reset when the button is released.
-          state.IsAPressed = !state.IsAPressed;
-          if (state.IsAPressed)
+          if (!state.IsAPressed)
           {
+            state.IsAPressed = true;
             Log.Trace("Got A key from xbox ctrl");
             // onKeyEvent is raised without a null check, so a subscriber must be attached before
             // start() is called.
@@ -59,29 +64,29 @@ namespace DraleRel.adplay
         }
         else if (ctrl.Buttons.HasFlag(GamepadButtons.B))
         {
-          state.IsBPressed = !state.IsBPressed;
-          if (state.IsBPressed)
+          if (!state.IsBPressed)
           {
+            state.IsBPressed = true;
             Log.Trace("Got B key from xbox ctrl");
             onKeyEvent(this, new KeyInputEvent(KeyCode.b));
           }
         }
         else if (ctrl.Buttons.HasFlag(GamepadButtons.DPadUp) || ctrl.Buttons.HasFlag(GamepadButtons.DPadLeft))
         {
-          // Up and left both map to the p (previous) key, sharing one toggle flag.
-          state.isDPrev = !state.isDPrev;
-          if (state.isDPrev)
+          // Up and left both map to the p (previous) key, sharing one press flag.
+          if (!state.isDPrev)
           {
+            state.isDPrev = true;
             Log.Trace("Got P key from xbox ctrl");
             onKeyEvent(this, new KeyInputEvent(KeyCode.p));
           }
         }
         else if (ctrl.Buttons.HasFlag(GamepadButtons.DPadRight) || ctrl.Buttons.HasFlag(GamepadButtons.DPadDown))
         {
-          // Right and down both map to the n (next) key, sharing one toggle flag.
-          state.isDNext = !state.isDNext;
-          if (state.isDNext)
+          // Right and down both map to the n (next) key, sharing one press flag.
+          if (!state.isDNext)
           {
+            state.isDNext = true;
             Log.Trace("Got N key from xbox ctrl");
             onKeyEvent(this, new KeyInputEvent(KeyCode.n));
           }

@@ -228,9 +228,10 @@ namespace DraleRel.bridge
         {
             Log.Info($"Receive script notify： {e.Value}");
 
-            // A value that is not an absolute URI throws here. Only mraid: URIs go to the
+            // A value that is not an absolute URI is ignored. Only mraid: URIs go to the
             // mediator, with the host as the command and the query split into arguments.
-            Uri uri = new Uri(e.Value);
+            Uri uri;
+            Uri.TryCreate(e.Value, UriKind.Absolute, out uri);
             if (uri != null && uri.Scheme == "mraid")
             {
                 Dictionary<string, string> properties = MiscUtils.SplitJSCommandToDictionary(uri.Query);

@@ -26,8 +26,10 @@ namespace DraleRel.bridge
             LocalStreamUriResolver r = new LocalStreamUriResolver(null, this.Ad.MraidContent, this.mraidJSString);
             this.webView.NavigateToLocalStreamUri(this.webView.BuildLocalStreamUri("tag", "zentezaThirdPartyMraid.html"), r);
             
-            // Runs after navigation starts but before the base load is awaited.
-            await adContext.APIMediator.SDKInterface.useCustomPrivacyAsync("true");
+            // Runs after navigation starts but before the base load is awaited; with no SDK
+            // interface there is no privacy button to hide.
+            if (this.getSdkInterface() != null)
+                await this.getSdkInterface().useCustomPrivacyAsync("true");
             return await base.LoadWebView();
         }
 

@@ -132,9 +132,8 @@ namespace DraleRel.bridge
             // Completing Ready with false here also releases any other awaiters of Ready.
             if (!Ad.IsWebPartExist())
             {
-                // SetResult throws if Ready already completed, so this path assumes no navigation
-                // has finished yet.
-                this.Ready.SetResult(false);
+                // A navigation may have completed Ready already, so it is only tried.
+                this.Ready.TrySetResult(false);
                 return (false);
             }
             
