@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Advertising.WinRT.UI;
 using Valrerex.AdSdk;
@@ -108,6 +109,56 @@ namespace Tests
                 await app.OnUI(ads => ads.ShowInterstitial());
                 await Task.Delay(300);
                 Assert.Equal("InterstitialFinished", await After(app, _ => AdDealsPopupAd.CloseShowingAd()));
+            }
+            finally
+            {
+                InterstitialAd.PlayMilliseconds = 2000;
+            }
+        }
+
+        [Fact]
+        public async Task ALoadRightAfterASkipOrAResumeResetLoadsAnInterstitial()
+        {
+            await using var app = await Start("pubcenterInt,addealsInt", "pubcenterVid");
+            InterstitialAd.PlayMilliseconds = 60000;
+            try
+            {
+                Assert.Equal("InterstitialLoaded", await After(app, ads => ads.LoadInterstitial()));
+                await app.OnUI(ads => ads.ShowInterstitial());
+                await Task.Delay(300);
+                Assert.Equal("InterstitialLoaded", await After(app, ads => { ads.SkipAd(AdType.Interstitial); ads.LoadInterstitial(); }));
+
+                // Back over five minutes after the startup reply: the providers are reset, and the game loads at once.
+                await await app.OnUI(_ => Application.Current.SuspendAsync());
+                Assert.Equal("InterstitialLoaded", await After(app, ads =>
+                {
+                    typeof(AdManager).GetField("mStartupTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ads, DateTime.Now.AddHours(-1));
+                    Application.Current.Resume();
+                    ads.LoadInterstitial();
+                }));
+            }
+            finally
+            {
+                InterstitialAd.PlayMilliseconds = 2000;
+            }
+        }
+
+        [Fact]
+        public async Task ShowVideoBeforeALoadDoesNothing_AndSkipAdClosesTheVideoOnScreen()
+        {
+            await using var app = await Start("pubcenterInt", "pubcenterVid,addealsVid");
+            Assert.Null(await app.OnUI(ads => Record.Exception(() => ads.ShowVideo())));
+            InterstitialAd.PlayMilliseconds = 60000;
+            try
+            {
+                Assert.Equal("VideoLoaded", await After(app, ads => ads.LoadAndPlayVideo()));
+                await AdSdkHost.WaitFor(() => app.OnUI(ads => ads.IsDisplayingVideoAds()));
+                await app.OnUI(ads => ads.SkipAd(AdType.Video));
+                await Task.Delay(300);
+                var seen = app.Events.Length;
+                await app.OnUI(_ => InterstitialAd.CloseShowingAd());
+                await Task.Delay(300);
+                Assert.Equal(seen, app.Events.Length);
             }
             finally
             {

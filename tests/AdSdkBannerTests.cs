@@ -90,6 +90,20 @@ namespace Tests
         }
 
         [Fact]
+        public async Task WhenEveryProviderHasFailedTheNextTimerTickTriesAgain()
+        {
+            await using var app = await StartWithBanners("smaato");
+            Action<AdManager> fail = _ => SynchronizationContext.Current.Post(_ => throw new Exception("network down") { Source = "SOMAW10" }, null);
+            await app.OnUI(ads => { ads.ShowBanners(); fail(ads); });
+            await Task.Delay(300);
+            await app.TickBannerTimer(fail);
+            await Task.Delay(300);
+            Assert.Empty(await app.OnScreen<SomaAdViewer>());
+            await app.TickBannerTimer();
+            await Shown<SomaAdViewer>(app);
+        }
+
+        [Fact]
         public async Task HidingBlockingAndTheNetworkTurnBannersOffAndOn()
         {
             await using var app = await StartWithBanners("pubcenter");
@@ -112,6 +126,15 @@ namespace Tests
             await app.OnUI(ads => ads.SimulateNetwork(false));
             await Shown<MicrosoftBanner>(app, 0);
             await app.OnUI(ads => ads.SimulateNetwork(true));
+            await Shown<MicrosoftBanner>(app);
+
+            // The network drops and comes back during a block: the block holds until it is lifted.
+            await app.OnUI(ads => ads.SetBannerBlock(true));
+            await Shown<MicrosoftBanner>(app, 0);
+            await app.OnUI(ads => { ads.SimulateNetwork(false); ads.SimulateNetwork(true); ads.ShowBanners(); });
+            await Task.Delay(300);
+            Assert.Empty(await app.OnScreen<MicrosoftBanner>());
+            await app.OnUI(ads => ads.SetBannerBlock(false));
             await Shown<MicrosoftBanner>(app);
         }
 

@@ -130,11 +130,13 @@ namespace Tests
                     yield return child;
         }
 
-        /// <summary>The banner rotation timer fires (it waits a minute in the SDK).</summary>
-        public Task TickBannerTimer() => OnUI(ads =>
+        /// <summary>The banner rotation timer fires (it waits a minute in the SDK); then, in the same turn of the UI
+        /// thread, the optional action runs.</summary>
+        public Task TickBannerTimer(Action<AdManager> then = null) => OnUI(ads =>
         {
             var manager = typeof(AdManager).GetField("mBannerManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ads);
             manager.GetType().GetMethod("BannerTimer_Tick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, new object[] { null, null });
+            then?.Invoke(ads);
         });
 
         public static async Task WaitFor(Func<Task<bool>> condition, int seconds = 20)

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Valrerex.AdSdk;
 using Windows.Networking.Connectivity;
 using Windows.Storage;
+using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
@@ -89,6 +90,17 @@ namespace Tests
                 await Task.Delay(500);
                 Assert.Empty(Impressions(app));
             }
+        }
+
+        [Fact]
+        public async Task BackAnswersThePromotionWithNo()
+        {
+            await using var app = await Start(true, Promotion(A, 1), Promotion(B, 2));
+            await Opened(app, A);
+            Assert.True(await app.OnUI(_ => SystemNavigationManager.PressBack()));
+            Assert.False(await app.OnUI(ads => ads.IsCrossPromotionOpen()));
+            await app.OnUI(ads => ads.ShowCrosspromotion((int)PromotionType.ON_STARTUP));
+            await Opened(app, A, B);
         }
 
         [Fact]

@@ -44,13 +44,13 @@ namespace Valrerex.AdSdk
 
         private static void AdDealsManager_InitSDKFailed(object sender, EventArgs e)
         {
-            Log.Debug("SDK initialization failed!");
+            Log.Error("SDK initialization failed!");
             mState = State.NotInitialized;
         }
 
         private static void AdDealsManager_InitSDKSuccess(object sender, EventArgs e)
         {
-            Log.Error("SDK initialized.");
+            Log.Debug("SDK initialized.");
             mState = State.Initialized;
         }
 

@@ -51,6 +51,11 @@ namespace Valrerex.AdSdk
             mSortedProviders = new List<BannerProvider>();
             mState = State.HideAds;
             mManager = manager;
+            var window = Window.Current;
+            if (window == null)
+            {
+                throw new InvalidOperationException("Initialize must be called from the UI thread.");
+            }
             mBannerContainer = new Grid();
             // The overlay starts at the window size; SizeChanged keeps it matched afterwards.
             mBannerContainer.Width = Window.Current.Bounds.Width;
@@ -58,11 +63,6 @@ namespace Valrerex.AdSdk
             Utils.CreatePopup(mBannerContainer);
             mBannerTimer = new DispatcherTimer();
             mBannerTimer.Tick += BannerTimer_Tick;
-            var window = Window.Current;
-            if (window == null)
-            {
-                throw new InvalidOperationException("Initialize must be called from the UI thread.");
-            }
             mDispatcher = Window.Current.Dispatcher;
         }
 
@@ -195,6 +195,11 @@ namespace Valrerex.AdSdk
             {
                 mState = State.NetworkOffWithAds;
             }
+            else if (previous == State.ToggleNoAds || previous == State.ToggleWithAds)
+            {
+                // A block outlasts the network loss, so the unblock still decides.
+                mState = previous;
+            }
             else
             {
                 mState = State.NetworkOff;
@@ -202,8 +207,8 @@ namespace Valrerex.AdSdk
         }
 
         /// <summary>
-        /// Only NetworkOffWithAds brings ads back; any other state ends hidden and stopped, even a
-        /// Toggle state.
+        /// Only NetworkOffWithAds brings ads back; a Toggle state is kept for the unblock, and any
+        /// other state ends hidden and stopped.
         /// </summary>
         internal void NetworkOn()
         {
@@ -212,7 +217,7 @@ namespace Valrerex.AdSdk
                 mState = State.ShowAds;
                 StartBanners();
             }
-            else
+            else if (mState != State.ToggleNoAds && mState != State.ToggleWithAds)
             {
                 mState = State.HideAds;
                 StopBanners();
@@ -510,9 +515,9 @@ namespace Valrerex.AdSdk
                         // otherwise the next one is tried 3000 ms later.
                         if (++mFailedProviders > mSortedProviders.Count)
                         {
-                            // Reset leaves ShowAds for HideAds, so when the timer fires,
-                            // ShowNextBanner does nothing until ShowBanners is called again.
-                            Reset();
+                            // The count starts over and the state stays ShowAds, so when the timer
+                            // fires, ShowNextBanner tries the next provider.
+                            mFailedProviders = 0;
                             Log.Info("All banners failed; waiting for a bit.");
                             TimerScheduleNext(BannerErrorInterval);
                         }

@@ -46,10 +46,12 @@ namespace Valrerex.AdSdk
             mWebView.NavigateToString(promotion.html);
 
             // Back-button handling is hooked only where the hardware button type exists, and Close
-            // unhooks it under the same check.
-            if (ApiInformation.IsTypePresent("Windows.Phone.UI.Input.Hardwarebuttons"))
+            // unhooks it under the same check; a popup the manager closes (on suspend) unhooks it
+            // when the dialog leaves the window.
+            if (ApiInformation.IsTypePresent("Windows.Phone.UI.Input.HardwareButtons"))
             {
                 HardwareButtons.BackPressed += HardwareButtons_BackPressed;
+                Unloaded += (s, e) => HardwareButtons.BackPressed -= HardwareButtons_BackPressed;
             }
         }
 
@@ -167,12 +169,12 @@ namespace Valrerex.AdSdk
         }
 
         /// <summary>
-        /// Every exit path ends here, so the back handler is always removed before the manager
-        /// closes the promotion.
+        /// Every exit path of the dialog ends here, so the back handler is removed before the
+        /// manager closes the promotion.
         /// </summary>
         private void Close()
         {
-            if (ApiInformation.IsTypePresent("Windows.Phone.UI.Input.Hardwarebuttons"))
+            if (ApiInformation.IsTypePresent("Windows.Phone.UI.Input.HardwareButtons"))
             {
                 HardwareButtons.BackPressed -= HardwareButtons_BackPressed;
             }

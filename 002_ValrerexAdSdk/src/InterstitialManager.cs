@@ -53,13 +53,11 @@ namespace Valrerex.AdSdk
 		{
 			if (mCurrentProvider != null)
 			{
-				// Close and clearing run later on the UI thread, so mCurrentProvider is still set
-				// when this method returns.
-				RunInUiThread(v =>
-				{
-					mCurrentProvider.Close();
-					mCurrentProvider = null;
-				});
+				// Close runs later on the UI thread; the field is cleared now, so a Load right
+				// after this starts from the top of the list.
+				var provider = mCurrentProvider;
+				RunInUiThread(v => provider.Close());
+				mCurrentProvider = null;
 			}
 
 			mFailedProviders = mCurrentIndex = 0;
@@ -122,11 +120,9 @@ namespace Valrerex.AdSdk
 		{
 			if (mCurrentProvider != null && mState == State.Showing)
 			{
-				RunInUiThread(v =>
-				{
-					mCurrentProvider.Close();
-					mCurrentProvider = null;
-				});
+				var provider = mCurrentProvider;
+				RunInUiThread(v => provider.Close());
+				mCurrentProvider = null;
 			}
 
 			if (mState == State.Loading)
@@ -143,11 +139,9 @@ namespace Valrerex.AdSdk
 		{
 			if (mCurrentProvider != null && mState == State.Showing)
 			{
-				RunInUiThread(v =>
-				{
-					mCurrentProvider.Close();
-					mCurrentProvider = null;
-				});
+				var provider = mCurrentProvider;
+				RunInUiThread(v => provider.Close());
+				mCurrentProvider = null;
 			}
 
 			mState = State.Ready;

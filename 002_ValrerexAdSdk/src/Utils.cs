@@ -31,8 +31,9 @@ namespace Valrerex.AdSdk
             {
                 Log.Debug("HTTP post to {0}, request={1}", url, request);
 
-                HttpContent content = new StringContent(request, Encoding.UTF8, "application/json");
-                HttpResponseMessage msg = await new HttpClient().PostAsync(new Uri(url), content);
+                using HttpContent content = new StringContent(request, Encoding.UTF8, "application/json");
+                using var client = new HttpClient();
+                using HttpResponseMessage msg = await client.PostAsync(new Uri(url), content);
 
                 if (msg.IsSuccessStatusCode)
                 {

@@ -85,13 +85,11 @@ namespace Valrerex.AdSdk
 		{
 			if(mCurrentProvider != null)
 			{
-				// Provider calls are queued to the UI thread, so the close and the clearing of
-				// mCurrentProvider happen later, after the counters below are already reset.
-				RunInUiThread(v =>
-				{
-					mCurrentProvider.Close();
-					mCurrentProvider = null;
-				});
+				// Provider calls are queued to the UI thread, so the close happens later; the field
+				// is cleared now, so a Load right after this starts from the top of the list.
+				var provider = mCurrentProvider;
+				RunInUiThread(v => provider.Close());
+				mCurrentProvider = null;
 			}
 			mFailedProviders = 0;
 			mCurrentIndex = 0;
@@ -171,9 +169,8 @@ namespace Valrerex.AdSdk
 			if (mState != State.Loaded)
 			{
 				Log.Error("Video is not loaded and is not ready to shown");
+				return;
 			}
-			// Continues even when not Loaded; mCurrentProvider must be non-null here or this line
-			// throws.
 			Log.Info("Showing video {0}.", mCurrentProvider.AdServerId);
 
 			mState = State.Viewing;
@@ -187,9 +184,11 @@ namespace Valrerex.AdSdk
 		{
 			if(mCurrentProvider != null && mState == State.Viewing)
 			{
+				// The field is cleared below before the queued close runs.
+				var provider = mCurrentProvider;
 				RunInUiThread(v =>
 				{
-					mCurrentProvider.Close();
+					provider.Close();
 				});
 			}
 
@@ -209,9 +208,11 @@ namespace Valrerex.AdSdk
 		{
 			if(mCurrentProvider != null && mState == State.Viewing)
 			{
+				// The field is cleared below before the queued close runs.
+				var provider = mCurrentProvider;
 				RunInUiThread(v =>
 				{
-					mCurrentProvider.Close();
+					provider.Close();
 				});
 			}
 			mCurrentProvider = null;
