@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -52,6 +53,58 @@ namespace Tests
                 Assert.Null(table.LoadByKey(a.Id));
                 db.Dispose();
             }
+        }
+
+        [Fact]
+        public void ARewriteCutShortByAStopLeavesATableThatOpensAndReportsTheIncompleteWrite()
+        {
+            var db = Open("db-stop");
+            var table = db.Table<AdSession>();
+            var session = new AdSession { Placement = "short" };
+            table.Save(session);
+            session.Placement = "a longer placement";
+            table.Save(session);
+            db.Dispose();
+            // The file as a stop between the rewrite's two writes leaves it: the write flag set, the old copy live.
+            var path = Path.Combine(ApplicationData.Current.LocalFolder.Path, "db-stop", "AdSession.db");
+            var bytes = File.ReadAllBytes(path);
+            bytes[4] = DBFileHeader.WRITE_FLAG;
+            bytes[DBFileHeader.Length + DBObjectHeader.Length - 1] = 0;
+            File.WriteAllBytes(path, bytes);
+
+            db = Open("db-stop");
+            table = db.Table<AdSession>();
+            Assert.Equal("a longer placement", table.LoadByKey(session.Id).Placement);
+            Assert.ThrowsAny<Exception>(() => table.CheckHeader());
+            db.Dispose();
+        }
+
+        [Fact]
+        public async Task ReadsAndWritesDuringACompactFindTheCompactedRecords()
+        {
+            var db = Open("db-compact");
+            var table = db.Table<AdSession>();
+            var sessions = Enumerable.Range(0, 10).Select(i => new AdSession { Placement = "p" + i }).ToList();
+            foreach (var s in sessions) table.Save(s);
+            var done = false;
+            var compacting = Task.Factory.StartNew(() => { while (!done) table.Compact(); }, TaskCreationOptions.LongRunning);
+            try
+            {
+                for (int i = 0; i < 500; i++)
+                {
+                    // A longer record is appended and its old copy marked deleted, which the next Compact drops.
+                    sessions[i % 10].Placement += "x";
+                    table.Save(sessions[i % 10]);
+                    Assert.Equal(sessions[(i + 5) % 10].Placement, table.LoadByKey(sessions[(i + 5) % 10].Id).Placement);
+                }
+            }
+            finally { done = true; }
+            await compacting.WaitAsync(TimeSpan.FromSeconds(20));
+            db.Dispose();
+
+            db = Open("db-compact");
+            Assert.Equal(sessions.Select(s => s.Placement).OrderBy(p => p), db.Table<AdSession>().LoadAll().Select(s => s.Placement).OrderBy(p => p));
+            db.Dispose();
         }
 
         [Fact]

@@ -4,13 +4,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using DraleRel;
+using DraleRel.adplay;
 using Windows.Data.Json;
 using Windows.Devices.Geolocation;
 using Windows.Storage;
 using Windows.System.Power;
 using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
 using Xunit;
 
 namespace Tests
@@ -45,6 +48,8 @@ namespace Tests
             Assert.Contains("\"deviceInfo[platform]\":\"windows\"", requestAd);
             Assert.Contains("\"batteryState\":\"charging\",\"isBatterySaverEnabled\":\"false\",\"batteryLevel\":\"57\"", requestAd);
             Assert.Contains("\"demo[location][lat]\":\"52.5\",\"demo[location][long]\":\"-13.25\"", requestAd);
+            var located = long.Parse(Regex.Match(requestAd, "\"demo\\[location\\]\\[timestampMillis\\]\":\"(\\d+)\"").Groups[1].Value);
+            Assert.InRange(located, DateTimeOffset.Now.AddHours(-1).ToUnixTimeMilliseconds(), DateTimeOffset.Now.ToUnixTimeMilliseconds());
 
             var dump = JsonObject.Parse(host.Ad.DumpContent());
             var bundle = dump.GetNamedObject("adManager").GetNamedArray("adBundles").Select(b => b.GetObject()).Single();
@@ -184,6 +189,94 @@ namespace Tests
             await env.NetworkManager.AddRequestAsync(request);
             await DraleRelHost.WaitFor(() => errors.Any(e => e.Level == DiagnosticLogLevel.DIAGNOSTIC_LOG_LEVEL_ERROR && e.Message.Contains("/no-such-path")));
             host.Ad.Diagnostic -= handler;
+        }
+
+        [Fact]
+        public async Task FilesAreNamedByTheirUrlsPathWithAQueryOrWithNoFolder_AGzipBodyCarriesItsEncoding()
+        {
+            const string ns = "drale-files";
+            var env = DraleRelHost.Register(ns, "drale-files-app");
+            var results = new ConcurrentDictionary<string, NetworkResult>();
+            env.NetworkManager.RequestComplete += (s, e) => results[e.Group] = e;
+            var file = env.NetworkRequest;
+            file.Group = "no-folder";
+            file.Url = "http://cdn.adserver.example/drale/t-query/video.mp4";
+            file.AsFile = true;
+            var gzip = env.NetworkRequest;
+            gzip.Group = "gzip";
+            gzip.Url = DraleRelHost.Api + "/sessionStart";
+            gzip.Method = NetworkRequestMethod.POSTJSON;
+            gzip.UseGzip = true;
+            gzip.Data.Add("pubAppId", "drale-gzip-app");
+            foreach (var r in new[] { file, gzip }) await env.NetworkManager.AddRequestAsync(r);
+
+            // The server gives this app's ad with file URLs that carry a query.
+            await DraleRelHost.WaitFor(() => env.AdManager.isAdAvailableAsync().Result, 40);
+            Assert.True(File.Exists(Path.Combine(ApplicationData.Current.LocalFolder.Path, ns, "t-query", "video.mp4")));
+            await DraleRelHost.WaitFor(() => results.ContainsKey("no-folder") && results.ContainsKey("gzip"));
+            Assert.Equal("ms-appdata:///local/" + ns + "\\" + ns + file.Id + ".mp4", results["no-folder"].Data);
+            Assert.True(File.Exists(Path.Combine(ApplicationData.Current.LocalFolder.Path, ns, ns + file.Id + ".mp4")));
+            Assert.Equal(NetworkResultStatus.DONE, results["gzip"].Result);
+            Assert.Single(host.Received("{\"pubAppId\":\"drale-gzip-app\"}"));
+        }
+
+        [Fact]
+        public async Task ADataFolderThatCannotBeMadeFailsEachOpenOfTheDb_NoneWaitsForever()
+        {
+            File.WriteAllText(Path.Combine(ApplicationData.Current.LocalFolder.Path, "drale-nodb"), "");
+            var env = DraleRelHost.Register("drale-nodb", DraleRelHost.AppId);
+            foreach (var open in new[] { env.GetDbSafeAsync(), env.GetDbSafeAsync(), env.GetDbSafeAsync() })
+            {
+                Assert.Same(open, await Task.WhenAny(open, Task.Delay(TimeSpan.FromSeconds(5))));
+                await Assert.ThrowsAsync<IOException>(() => open);
+            }
+        }
+
+        [Fact]
+        public async Task DeviceInfoMadeOnTheUIThreadOnAFirstRunDoesNotBlockIt()
+        {
+            ApplicationData.Current.LocalSettings.Values.Remove("zenteza_user_agent");
+            var made = host.OnUI(() => new DeviceInfo());
+            Assert.Same(made, await Task.WhenAny(made, Task.Delay(TimeSpan.FromSeconds(10))));
+            var info = await made;
+            await DraleRelHost.WaitFor(() => info.UserAgent != null);
+        }
+
+        [Fact]
+        public async Task AnAdThatEndsBeforeItStartsEndsThePlay()
+        {
+            const string ns = "drale-endfirst";
+            var env = new EndsFirstEnvironment();
+            InstanceManager.RegisterNameSpace(ns, env);
+            env.EndPoint = DraleRelHost.Api;
+            env.DeviceId.PublisherId = "drale-end-app";
+            var controller = new AdController(ns, 0, UserGender.Unknown);
+            await DraleRelHost.WaitFor(() => controller.AdPlayable, 40);
+
+            var play = controller.PlayAdAsync(new AdConfig2()).AsTask();
+            Assert.Same(play, await Task.WhenAny(play, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.Null(await play);
+            Assert.Same(host.AppContent, await host.OnUI(() => Window.Current.Content));
+        }
+
+        private sealed class EndsFirstEnvironment : StandardEnvironment, IEnvironment
+        {
+            public new IAdViewPlay AdPlayer => new EndsFirstPlayer();
+        }
+
+        /// <summary>A player whose ad ends before it starts, as the SDK's player reports an ad whose first view
+        /// fails to show.</summary>
+        private sealed class EndsFirstPlayer : IAdViewPlay
+        {
+            public event EventHandler<StartEndEvent> OnStartEnd;
+            public AdBundle Ad { get; private set; }
+            public Page Page { get; } = new Page();
+            public bool EndUnexpectedly => false;
+            public bool IsStreaming => false;
+            public Task Initialize(AdConfig2 config, UIElement publisherView) => Task.CompletedTask;
+            public Task<bool> LoadAdAsync(AdBundle ad, AdSession session, TimeSpan? timeout = null) { Ad = ad; return Task.FromResult(true); }
+            public Task<bool> PlayAd() { OnStartEnd?.Invoke(this, new StartEndEvent(true)); return Task.FromResult(false); }
+            public void Dispose() { }
         }
 
         private static IEnumerable<JsonObject> Requests(IEnvironment env) =>

@@ -418,6 +418,7 @@ namespace DraleRel
                     // Completes with the ad when the player reports a start. It completes with
                     // null if the ad ends without ever starting.
                     TaskCompletionSource<AdBundle> beginShowAd = new TaskCompletionSource<AdBundle>();
+                    bool started = false;
                     AdBundle ad0 = null;
 
                     AdSession session = new AdSession();
@@ -467,6 +468,10 @@ namespace DraleRel
                     // Subscribed before loading, so no start or end notice can be missed.
                     player.OnStartEnd += async delegate (object sender, StartEndEvent arg)
                     {
+                        // An end with no start before it has no session to wait for, so its entry
+                        // goes and the end handling does not wait on it.
+                        if (!arg.IsEnd) started = true;
+                        else if (!started) lock (SessionToAd) SessionToAd.Remove(player.Ad.Id);
                         await OnStateChanged(sender, arg);
                         if (arg.IsEnd)
                         {
@@ -1007,7 +1012,12 @@ namespace DraleRel
             }
             Task.Run(async delegate
             {
-                if (!await ready.Task) return;
+                if (!await ready.Task)
+                {
+                    if (deferal != null)
+                        deferal.Complete();
+                    return;
+                }
                 // Runs in the background. Its own delay and pause happen after this handler has
                 // flushed and released the deferral.
                 schedularSessionEnd();

@@ -802,8 +802,8 @@ namespace DraleRel
             );
 
             // 3145728 bytes is 3 * 1024 * 1024, the 3 MB threshold from the comment above.
-            // MaxBundles is lowered to 1 and stays at 1 for the life of this instance, because
-            // nothing shown here raises it again.
+            // MaxBundles is lowered to 1 for the stale cleanup, and goes back to 5 once that
+            // cleanup has left enough space.
             if (a < 3145728)
             {
                 // will delete one bundle if possible (keep one)
@@ -822,6 +822,7 @@ namespace DraleRel
                     return false;
                 }
 
+                MaxBundles = 5;
             }
 
             return true;
@@ -1143,6 +1144,9 @@ namespace DraleRel
                             // Need to try download more if possible.
                             pingBundle();
                         }
+                        // The wakeup's bundle may already be gone (stale cleanup), so the next
+                        // wakeup is still scheduled for the bundles left.
+                        else PingBundleExpiration();
                     }
                     catch (Exception ex)
                     {

@@ -169,9 +169,11 @@ namespace DraleRel
         public DeviceInfo()
         {
             var done = new TaskCompletionSource<bool>();
-            // Screen and WebView work must run on the UI thread, and the result is waited on
-            // synchronously.
-            MiscUtils.ExecuteTaskInUIThreadAsync(async () =>
+            // Screen and WebView work must run on the UI thread, and off it the result is waited
+            // on synchronously. On the UI thread a wait would block the page load that the user
+            // agent needs, so there the user agent is filled in once that page has loaded.
+            bool onUIThread = Window.Current != null;
+            var uiWork = MiscUtils.ExecuteTaskInUIThreadAsync(async () =>
             {
                 var localSettings = ApplicationData.Current.LocalSettings;
                 var rawPixelsPerViewPixel = DisplayInformation.GetForCurrentView().RawPixelsPerViewPixel;
@@ -200,7 +202,8 @@ namespace DraleRel
                 }
                 this.UserAgent = (string)ApplicationData.Current.LocalSettings.Values["zenteza_user_agent"];
                 done.SetResult(true);
-            }).GetAwaiter().GetResult();
+            });
+            if (!onUIThread || uiWork.IsCompleted) uiWork.GetAwaiter().GetResult();
 
             var device = new EasClientDeviceInformation();
             this.Model = String.Format("{0},{1}", device.SystemManufacturer, device.SystemProductName);
@@ -223,8 +226,8 @@ namespace DraleRel
                         break;
                 }
             }
-            // Waits again for the UI-thread task before the object is returned.
-            done.Task.GetAwaiter().GetResult();
+            // Waits again for the UI-thread task before the object is returned, off the UI thread.
+            if (!onUIThread) done.Task.GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -69,9 +69,8 @@ namespace DraleRel
             result.Add("demo[location][long]", Location.Point.Position.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture));
             // A missing, NaN or infinite speed is sent as "0".
             result.Add("demo[location][speedMetersPerSecond]", (!Location.Speed.HasValue || Double.IsNaN(Location.Speed.Value) || Double.IsInfinity(Location.Speed.Value)) ? "0" : Location.Speed.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            // This is milliseconds since midnight of the timestamp's own day, not since the epoch.
-            // For example, 01:00:00.5 becomes 3600500.
-            result.Add("demo[location][timestampMillis]", Math.Round(Location.Timestamp.TimeOfDay.TotalMilliseconds).ToString());
+            // Milliseconds since the Unix epoch.
+            result.Add("demo[location][timestampMillis]", Location.Timestamp.ToUnixTimeMilliseconds().ToString());
             return result;
         }
     }

@@ -509,7 +509,7 @@ namespace DraleRel
                 if (txQuery != null)
                 {
                     txQuery.When = newWhen;
-                    table.SaveAsync(txQuery);
+                    table.Save(txQuery);
                 }
             });
 
@@ -554,8 +554,8 @@ namespace DraleRel
                     url += (url.IndexOf('?') != -1 ? "&" : "?") + String.Format("{0}={1}", Uri.EscapeDataString(key), Uri.EscapeDataString(request.Query[key]));
                 }
 
-                var http = new HttpClient();
-                HttpRequestMessage httpRequest = new HttpRequestMessage();
+                using var http = new HttpClient();
+                using HttpRequestMessage httpRequest = new HttpRequestMessage();
                 httpRequest.RequestUri = new Uri(url);
                 httpRequest.Method = HttpMethod.Get;
 
@@ -573,21 +573,23 @@ namespace DraleRel
 
                     String fileName = string.Empty;
 
+                    // With no folder name the file goes straight into the namespace folder.
                     if (request.LocalCacheFileFolderName != String.Empty)
-                    {
                         cacheFolder = await folder.CreateFolderAsync(request.LocalCacheFileFolderName, CreationCollisionOption.OpenIfExists);
-                        // The default name is namespace + id + URL extension. A non-empty Cid2
-                        // replaces it, and the URL extension is added when Cid2 has none: "banner"
-                        // from ".../a.png" becomes "banner.png".
-                        fileName = ns + request.Id + Path.GetExtension(url);
+                    else
+                        cacheFolder = folder;
 
-                        if (request.Cid2 != string.Empty)
-                        {
-                            fileName = Path.GetExtension(request.Cid2) == String.Empty ? request.Cid2 + Path.GetExtension(url) : request.Cid2;
-                        }
+                    // The default name is namespace + id + URL extension. A non-empty Cid2
+                    // replaces it, and the URL extension is added when Cid2 has none: "banner"
+                    // from ".../a.png?v=2" becomes "banner.png". The extension is taken from the
+                    // URL's path, so a query does not end up in the name.
+                    fileName = ns + request.Id + Path.GetExtension(httpRequest.RequestUri.AbsolutePath);
+
+                    if (request.Cid2 != string.Empty)
+                    {
+                        fileName = Path.GetExtension(request.Cid2) == String.Empty ? request.Cid2 + Path.GetExtension(httpRequest.RequestUri.AbsolutePath) : request.Cid2;
                     }
 
-                    // cacheFolder is only set when LocalCacheFileFolderName is non-empty.
                     file = await cacheFolder.CreateFileAsync(fileName, CreationCollisionOption.OpenIfExists);
                     var fileInfo = await file.GetBasicPropertiesAsync();
                     if (fileInfo.Size > 0)
@@ -614,7 +616,8 @@ namespace DraleRel
 
                 if (request.UseGzip)
                 {
-                    // The header is set on the request headers even when there is no body.
+                    // Content-Encoding is a content header: request headers take it only with no
+                    // effect, so the compressed body below carries it.
                     httpRequest.Headers.TryAddWithoutValidation("Content-Encoding", "gzip");
                 }
                 if (data.Length > 0)
@@ -630,6 +633,7 @@ namespace DraleRel
                                 compressionStream.Write(serializedData, 0, serializedData.Length);
                             }
                             httpRequest.Content = new ByteArrayContent(memoryStream.ToArray());
+                            httpRequest.Content.Headers.ContentEncoding.Add("gzip");
                         }
                     }
                     else
@@ -694,7 +698,8 @@ namespace DraleRel
                         }
 
                         netResult.Data = "ms-appdata:///local/" + folder.Name;
-                        netResult.Data += "\\" + cacheFolder.Name;
+                        if (cacheFolder != folder)
+                            netResult.Data += "\\" + cacheFolder.Name;
                         netResult.Data += "\\" + file.Name;
                         netResult.IsFile = true;
                     }

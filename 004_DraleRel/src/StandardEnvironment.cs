@@ -146,8 +146,8 @@ namespace DraleRel
         private TaskCompletionSource<bool> dbReady;
         /// <summary>
         /// Opens the database once; concurrent callers after the first wait on dbReady and get the
-        /// same instance. If setup throws, dbReady is never completed and later callers wait
-        /// forever.
+        /// same instance. If setup throws, the callers waiting on dbReady get the error, and the
+        /// next call tries again.
         /// </summary>
         public async Task<DbInstance> GetDbSafeAsync()
         {
@@ -171,66 +171,80 @@ namespace DraleRel
                 return db;
             }
 
-            var dataFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(NameSpace, CreationCollisionOption.OpenIfExists);
-
-            // A fatal log on an earlier run leaves the flag set; the whole namespace folder is
-            // wiped before the db is opened so corrupted data isn't reloaded.
-            if ((this as IEnvironment).IsFatal)
+            try
             {
-                log.Warn("There was fatal error on prev run, going to make full cleanup");
+                var dataFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(NameSpace, CreationCollisionOption.OpenIfExists);
 
-                try
+                // A fatal log on an earlier run leaves the flag set; the whole namespace folder is
+                // wiped before the db is opened so corrupted data isn't reloaded.
+                if ((this as IEnvironment).IsFatal)
                 {
-                    var li = await dataFolder.GetItemsAsync();
+                    log.Warn("There was fatal error on prev run, going to make full cleanup");
 
-                    foreach(var l in li)
-                        await l.DeleteAsync();
-
-                    // The Lex.db subfolder may already be gone after the loop above; a missing
-                    // item is expected and ignored.
                     try
                     {
-                        var lexFolder = (StorageFolder)await dataFolder.GetItemAsync("Lex.db");
-                        await (await lexFolder.GetItemAsync(NameSpace)).DeleteAsync();
+                        var li = await dataFolder.GetItemsAsync();
+
+                        foreach(var l in li)
+                            await l.DeleteAsync();
+
+                        // The Lex.db subfolder may already be gone after the loop above; a missing
+                        // item is expected and ignored.
+                        try
+                        {
+                            var lexFolder = (StorageFolder)await dataFolder.GetItemAsync("Lex.db");
+                            await (await lexFolder.GetItemAsync(NameSpace)).DeleteAsync();
+                        }
+                        catch (FileNotFoundException) { }
                     }
-                    catch (FileNotFoundException) { }
-                }
-                catch (Exception e)
-                {
-                    // Cleanup failures are logged only, and the fatal flag is still cleared below
-                    // so the wipe isn't retried on every start.
-                    log.Error("Full cleanup fail", e);
+                    catch (Exception e)
+                    {
+                        // Cleanup failures are logged only, and the fatal flag is still cleared below
+                        // so the wipe isn't retried on every start.
+                        log.Error("Full cleanup fail", e);
+                    }
+
+                    (this as IEnvironment).IsFatal = false;
                 }
 
-                (this as IEnvironment).IsFatal = false;
+                // Mappings must be declared before Initialize; changing ids or index names changes
+                // what the stored tables expect.
+                db = new DbInstance(NameSpace, dataFolder);
+
+                db.Map<AdBundle>()
+                    .Automap(i => i.Id)
+                    .WithIndex("State", i => i.Status)
+                    .WithIndex("BestBefore", i => i.BestBefore)
+                    ;
+
+                db.Map<AdSession>()
+                    .Automap(i => i.Id)
+                    ;
+
+                db.Map<NetworkRequest>()
+                    .Automap(i => i.Id)
+                    .WithIndex("StateWhen", i => i.State, i => i.When)
+                    .WithIndex("BestBefore", i => i.BestBefore)
+                    .WithIndex("cid1", i => i.Group)
+                    ;
+
+                db.Initialize();
+
+                // Releases waiting callers only after Initialize, so they never see a half-mapped db.
+                dbReady.SetResult(true);
+                return db;
             }
-
-            // Mappings must be declared before Initialize; changing ids or index names changes
-            // what the stored tables expect.
-            db = new DbInstance(NameSpace, dataFolder);
-
-            db.Map<AdBundle>()
-                .Automap(i => i.Id)
-                .WithIndex("State", i => i.Status)
-                .WithIndex("BestBefore", i => i.BestBefore)
-                ;
-
-            db.Map<AdSession>()
-                .Automap(i => i.Id)
-                ;
-
-            db.Map<NetworkRequest>()
-                .Automap(i => i.Id)
-                .WithIndex("StateWhen", i => i.State, i => i.When)
-                .WithIndex("BestBefore", i => i.BestBefore)
-                .WithIndex("cid1", i => i.Group)
-                ;
-
-            db.Initialize();
-
-            // Releases waiting callers only after Initialize, so they never see a half-mapped db.
-            dbReady.SetResult(true);
-            return db;
+            catch (Exception ex)
+            {
+                // Waiting callers get the error, and a later call opens the db again.
+                var failed = dbReady;
+                lock (thisLock)
+                {
+                    dbReady = null;
+                }
+                failed.SetException(ex);
+                throw;
+            }
         }
 
         // Network request related stuff 

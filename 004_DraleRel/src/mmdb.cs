@@ -24,7 +24,8 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
     Windows.Security.Cryptography.Core.HashAlgorithmProvider hashProvider = Windows.Security.Cryptography.Core.HashAlgorithmProvider.OpenAlgorithm(Windows.Security.Cryptography.Core.HashAlgorithmNames.Md5);
 
     public  Dictionary<object, DBObjectContainer> table = new Dictionary<Object, DBObjectContainer>();
-    ReaderWriterLockSlim tableLock = new ReaderWriterLockSlim();
+    // Recursive, so that Compact can re-read the table (init) while it holds the write lock.
+    ReaderWriterLockSlim tableLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
     public TypedDbTable(string[] indexNames, StorageFile file)
     {
@@ -262,9 +263,10 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
                             cont.Indexes.Add(index, ((T)cont.Object).GetIndex(index));
 
                         }
-                        // The primary key must be unique among live records. Dictionary.Add throws
-                        // on a duplicate key.
-                        table.Add(((T)cont.Object).GetPrimaryKey(), cont);
+                        // Two live records with one key are left by a stop between appending a
+                        // rewritten record and marking the old one deleted; the later one, the
+                        // rewrite, is kept, and the write flag left set tells CheckHeader.
+                        table[((T)cont.Object).GetPrimaryKey()] = cont;
                         // Only the header and index values stay in the table after loading. The
                         // object reference is dropped here.
                         cont.Object = null;
@@ -333,51 +335,61 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
         if (disposed)
             init();
 
-        if (fileStream.Length > DBObjectHeader.Length + DBFileHeader.Length)
+        // Other reads and writes wait until init has taken the new offsets, so none of them goes
+        // through an old one.
+        tableLock.EnterWriteLock();
+        try
         {
-            lock (fileStream)
+            if (fileStream.Length > DBObjectHeader.Length + DBFileHeader.Length)
             {
-                fileStream.Seek(DBFileHeader.Length, SeekOrigin.Begin);
-                DBObjectHeader header = null;
-                // The buffer is sized to the whole file, which is an upper bound because live
-                // records can never take more space than the original file.
-                var newStreamData = new byte[fileStream.Length];
-                int offset = 0;
-                do
+                lock (fileStream)
                 {
-                    header = new DBObjectHeader();
-                    var b = new byte[DBObjectHeader.Length];
-                    fileStream.Read(b, 0, DBObjectHeader.Length);
-
-                    // The header's offset is the position where its bytes began, which is one
-                    // header length before the current position.
-                    header.Deserialize(b, fileStream.Position - DBObjectHeader.Length);
-
-                    if (header.Deleted == false)
+                    fileStream.Seek(DBFileHeader.Length, SeekOrigin.Begin);
+                    DBObjectHeader header = null;
+                    // The buffer is sized to the whole file, which is an upper bound because live
+                    // records can never take more space than the original file.
+                    var newStreamData = new byte[fileStream.Length];
+                    int offset = 0;
+                    do
                     {
-                        System.Buffer.BlockCopy(b, 0, newStreamData, offset, b.Length);
-                        offset += b.Length;
-                        var o = new byte[header.DataSize];
-                        fileStream.Read(o, 0, header.DataSize);
-                        System.Buffer.BlockCopy(o, 0, newStreamData, offset, o.Length);
-                        offset += o.Length;
-                    }
-                    fileStream.Seek(header.FileOffset + DBObjectHeader.Length + header.DataSize, SeekOrigin.Begin);
-                } while (header.FileOffset + DBObjectHeader.Length + header.DataSize != fileStream.Length);
+                        header = new DBObjectHeader();
+                        var b = new byte[DBObjectHeader.Length];
+                        fileStream.Read(b, 0, DBObjectHeader.Length);
 
-                // The file is cut to zero, and the write flag is set again before the live records
-                // are written back after the file header.
-                fileStream.SetLength(0);
-                fileStream.Flush();
-                _fileHeader.SetWriteFlag(fileStream);
-                fileStream.Seek(DBFileHeader.Length, SeekOrigin.Begin);
-                fileStream.Write(newStreamData, 0, offset);
-                fileStream.Flush();
-                _fileHeader.ClearWriteFlag(fileStream);
+                        // The header's offset is the position where its bytes began, which is one
+                        // header length before the current position.
+                        header.Deserialize(b, fileStream.Position - DBObjectHeader.Length);
+
+                        if (header.Deleted == false)
+                        {
+                            System.Buffer.BlockCopy(b, 0, newStreamData, offset, b.Length);
+                            offset += b.Length;
+                            var o = new byte[header.DataSize];
+                            fileStream.Read(o, 0, header.DataSize);
+                            System.Buffer.BlockCopy(o, 0, newStreamData, offset, o.Length);
+                            offset += o.Length;
+                        }
+                        fileStream.Seek(header.FileOffset + DBObjectHeader.Length + header.DataSize, SeekOrigin.Begin);
+                    } while (header.FileOffset + DBObjectHeader.Length + header.DataSize != fileStream.Length);
+
+                    // The file is cut to zero, and the write flag is set again before the live records
+                    // are written back after the file header.
+                    fileStream.SetLength(0);
+                    fileStream.Flush();
+                    _fileHeader.SetWriteFlag(fileStream);
+                    fileStream.Seek(DBFileHeader.Length, SeekOrigin.Begin);
+                    fileStream.Write(newStreamData, 0, offset);
+                    fileStream.Flush();
+                    _fileHeader.ClearWriteFlag(fileStream);
+                }
+                // Live records now sit at new offsets, so the in-memory table is rebuilt from the
+                // file.
+                init();
             }
-            // Live records now sit at new offsets, so the in-memory table is rebuilt from the
-            // file.
-            init();
+        }
+        finally
+        {
+            tableLock.ExitWriteLock();
         }
     }
 

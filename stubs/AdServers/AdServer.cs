@@ -52,6 +52,7 @@ namespace AdServers
         private async Task Dispatch(HttpContext context)
         {
             var request = context.Request;
+            if (request.Headers.ContentEncoding == "gzip") request.Body = new System.IO.Compression.GZipStream(request.Body, System.IO.Compression.CompressionMode.Decompress);
             request.EnableBuffering();
             var body = await new StreamReader(request.Body).ReadToEndAsync();
             request.Body.Position = 0;

@@ -113,8 +113,8 @@ namespace AdServers
             switch ((string)ad["adType"])
             {
                 case "zenteza_local":
-                    reply["url"] = files + "video.mp4";
-                    if (ad["endCard"] != null) reply["postBundle"] = files + "postBundle.zip";
+                    reply["url"] = files + "video.mp4" + (string)ad["fileQuery"];
+                    if (ad["endCard"] != null) reply["postBundle"] = files + "postBundle.zip" + (string)ad["fileQuery"];
                     break;
                 case "zenteza_mraid":
                     reply["templateURL"] = files + "template.zip";
