@@ -665,7 +665,7 @@ namespace DraleRel
                     timeout = TimeSpan.FromMinutes(1);
                 http.Timeout = timeout;
 
-                var response = await http.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await http.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead);
                 statusCode = (int)response.StatusCode;
                 if (!response.IsSuccessStatusCode)
                 {

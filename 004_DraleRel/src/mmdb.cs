@@ -372,8 +372,8 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
                         fileStream.Seek(header.FileOffset + DBObjectHeader.Length + header.DataSize, SeekOrigin.Begin);
                     } while (header.FileOffset + DBObjectHeader.Length + header.DataSize != fileStream.Length);
 
-                    // The file is cut to zero, and the write flag is set again before the live records
-                    // are written back after the file header.
+                    // The file is cut to zero, and the write flag is set again before the live
+                    // records are written back after the file header.
                     fileStream.SetLength(0);
                     fileStream.Flush();
                     _fileHeader.SetWriteFlag(fileStream);
