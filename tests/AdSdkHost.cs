@@ -161,7 +161,13 @@ namespace Tests
 
         public async ValueTask DisposeAsync()
         {
-            await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => Application.Current.Exit());
+            // The app's popups close with it, so what the SDK hooked to the process-wide Back button goes too (the
+            // DraleRel tests press Back in this process).
+            await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
+            {
+                foreach (var popup in VisualTreeHelper.GetOpenPopups(Window.Current).ToList()) popup.IsOpen = false;
+                Application.Current.Exit();
+            });
             ui.Join();
             await Server.DisposeAsync();
         }
