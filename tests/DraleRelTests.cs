@@ -101,6 +101,18 @@ namespace Tests
         }
 
         [Fact]
+        public async Task OnceSpaceIsBackAfterALowSpaceCheck_ASeenAdIsReplaced()
+        {
+            var env = DraleRelHost.Register("drale-space", "drale-space-app");
+            await DraleRelHost.WaitFor(() => env.AdManager.isAdAvailableAsync().Result, 40);
+            // A check that found under 3 MB free left room for one bundle; the disk has room again.
+            env.AdManager.MaxBundles = 1;
+            var bundle = await env.AdManager.GetBundleToPlayAsync();
+            await env.AdManager.NotifyAdIsSeen(bundle.Id);
+            await DraleRelHost.WaitFor(() => host.Received("/api/v3/requestAd").Count(r => r.Contains("\"pubAppId\":\"drale-space-app\"")) >= 2);
+        }
+
+        [Fact]
         public async Task ARestartKeepsReadyBundlesAndSendsQueuedRequests()
         {
             const string ns = "drale-restart", app = "drale-restart-app";

@@ -802,8 +802,8 @@ namespace DraleRel
             );
 
             // 3145728 bytes is 3 * 1024 * 1024, the 3 MB threshold from the comment above.
-            // MaxBundles is lowered to 1 for the stale cleanup, and goes back to 5 once that
-            // cleanup has left enough space.
+            // MaxBundles is lowered to 1 for the stale cleanup, and goes back to 5 once there is
+            // enough space again, after that cleanup or at a later check.
             if (a < 3145728)
             {
                 // will delete one bundle if possible (keep one)
@@ -822,9 +822,9 @@ namespace DraleRel
                     return false;
                 }
 
-                MaxBundles = 5;
             }
 
+            MaxBundles = 5;
             return true;
         }
 
