@@ -17,7 +17,7 @@ namespace HillClimbRacing.BackgroundTasks
             var deferral = taskInstance.GetDeferral();
 
             // Associate a cancellation handler with the background task.
-            taskInstance.Canceled += new BackgroundTaskCanceledEventHandler(Cancel);
+            taskInstance.Canceled += Cancel;
 
             // Update runs synchronously, so the deferral only covers this call.
             Update();
@@ -76,7 +76,7 @@ namespace HillClimbRacing.BackgroundTasks
             largeTileBinding = smallTileXml.ImportNode(largeTileBinding, true);
 
             // Add all the tile bindings to the visual element of the document
-            var tileVisual = ((XmlElement)smallTileXml.GetElementsByTagName("visual").Item(0));
+            var tileVisual = (XmlElement)smallTileXml.GetElementsByTagName("visual").Item(0);
             // Setting branding to none hides the app name on every size.
             tileVisual.SetAttribute("branding", "none");
             tileVisual.AppendChild(mediumTileBinding);
