@@ -1,4 +1,4 @@
-// Stand-in additions for 003 TelvoVan: Window.Activated, which its banner follows for the impression check.
+// Stand-in for Windows.UI.Xaml.Window.Activated, which the TelvoVan banner follows for the impression check.
 using Windows.UI.Core;
 
 namespace Windows.UI.Xaml
