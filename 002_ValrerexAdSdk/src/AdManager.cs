@@ -167,7 +167,7 @@ namespace Valrerex.AdSdk
         public void SetDefaultPriority(AdType type, params string[] list)
         {
             Log.Info("Setting new default list for {0} size {1}", type.ToString(), list.Length);
-            var newList = string.Join(",", list.ToArray());
+            var newList = string.Join(",", list);
             if (newList != "")
                 switch (type)
                 {
@@ -674,7 +674,6 @@ namespace Valrerex.AdSdk
 
         private string CreateStartupRequest()
         {
-            var arch = GetDeviceArchitecture();
             var packageName = GetPackageName();
             var deviceFamily = GetDeviceFamily();
             var clientInfo = new Windows.Security.ExchangeActiveSyncProvisioning.EasClientDeviceInformation();
@@ -703,14 +702,9 @@ namespace Valrerex.AdSdk
         {
             Log.Info("Sorting providers.");
 
-            var mBPs = BannerProviderPriority.Split(',');
-            mBannerManager.SortProviders(mBPs);
-
-            var mIPs = InterstitialProviderPriority.Split(',');
-            mInterstitialManager.SortProviders(mIPs);
-
-            var mVPs = VideoProviderPriority.Split(',');
-            mVideoManager.SortProviders(mVPs);
+            mBannerManager.SortProviders(BannerProviderPriority.Split(','));
+            mInterstitialManager.SortProviders(InterstitialProviderPriority.Split(','));
+            mVideoManager.SortProviders(VideoProviderPriority.Split(','));
         }
 
         private void ProcessStartupResponse(Json.StartupResponse response)
@@ -941,9 +935,7 @@ namespace Valrerex.AdSdk
         {
             AssertNotInitialized();
 
-            BannerProvider banner = null;
-
-            banner = new SmaatoBannerProvider(publisherId, adSpaceId, size);
+            var banner = new SmaatoBannerProvider(publisherId, adSpaceId, size);
 
             mBannerManager.AddProvider(banner);
         }

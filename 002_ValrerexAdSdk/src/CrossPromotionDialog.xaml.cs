@@ -194,8 +194,7 @@ namespace Valrerex.AdSdk
             string cpGuid = mPromotion.guid.ToString();
             string advId = mManager.GetAdvertisingId();
 
-            string jsonRequest = JSONHelper.CreatePromotionRequest(deviceSid, deviceFamily, deviceLocale, cpGuid, advId);
-            return jsonRequest;
+            return JSONHelper.CreatePromotionRequest(deviceSid, deviceFamily, deviceLocale, cpGuid, advId);
         }
     }
 }

@@ -183,7 +183,7 @@ namespace Valrerex.AdSdk
 			if (mPromotionContainer == null) return;
 
 			// Assumes the container was parented to a Popup by Utils.CreatePopup.
-			var popup = (mPromotionContainer.Parent as Popup);
+			var popup = mPromotionContainer.Parent as Popup;
 			popup.IsOpen = false;
 			popup.Child = null;
 			mPromotionContainer = null;

@@ -81,8 +81,7 @@ namespace Valrerex.AdSdk
             int time = Utils.GetUnixTime();
             string locale = mAdManager.GetLocale();
 
-            var c = Json.JSONHelper.CreateBannerStatistics(pkgName, deviceFamily, time, locale, impressions, clicks, requests);
-            return c;
+            return Json.JSONHelper.CreateBannerStatistics(pkgName, deviceFamily, time, locale, impressions, clicks, requests);
         }
     }
 }
