@@ -188,13 +188,13 @@ namespace Valrerex.AdSdk
         /// </summary>
         private string CreateServerRequest()
         {
-            string deviceSid = mManager.GetAdManager().GetPackageName();
+            string packageName = mManager.GetAdManager().GetPackageName();
             string deviceFamily = mManager.GetAdManager().GetDeviceFamily();
             string deviceLocale = mManager.GetLocale();
             string cpGuid = mPromotion.guid.ToString();
             string advId = mManager.GetAdvertisingId();
 
-            return JSONHelper.CreatePromotionRequest(deviceSid, deviceFamily, deviceLocale, cpGuid, advId);
+            return JSONHelper.CreatePromotionRequest(packageName, deviceFamily, deviceLocale, cpGuid, advId);
         }
     }
 }
