@@ -110,7 +110,7 @@ namespace Tests
         /// <summary>Ends a namespace as the process would at exit, and registers it again: a restart.</summary>
         internal static async Task<IEnvironment> Restart(string ns)
         {
-            var old = InstanceManager.Environemnt[ns];
+            var old = InstanceManager.Environment[ns];
             await old.GetDbSafeAsync();
             var appId = old.DeviceId.PublisherId;
             InstanceManager.shutdownNameSpace(ns);
@@ -120,7 +120,7 @@ namespace Tests
         public void Dispose()
         {
             // The SDK outlives the tests in this process: its queues stop so that nothing reaches later tests.
-            foreach (var env in InstanceManager.Environemnt.Values.ToList()) env.NetworkManager.Pause();
+            foreach (var env in InstanceManager.Environment.Values.ToList()) env.NetworkManager.Pause();
             Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => Application.Current.Exit()).AsTask().Wait();
             Server.DisposeAsync().AsTask().Wait();
         }

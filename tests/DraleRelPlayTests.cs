@@ -208,7 +208,7 @@ namespace Tests
             stats.SetSession(session);
 
             await stats.ReportError("broken");
-            Assert.Equal(new[] { "broken" }, (await InstanceManager.Environemnt[ns].GetTableSafe<AdSession>().LoadByKeyAsync(session.Id)).ErrorList);
+            Assert.Equal(new[] { "broken" }, (await InstanceManager.Environment[ns].GetTableSafe<AdSession>().LoadByKeyAsync(session.Id)).ErrorList);
             Assert.True(await stats.ReportTPAT("play_percentage_25"));
         }
 

@@ -33,8 +33,8 @@ namespace Tests
             var created = Assert.Single(host.Received("/api/v3/new"));
             Assert.Contains("app_id=" + DraleRelHost.AppId, created);
             Assert.Contains("\"pubAppId\":\"" + DraleRelHost.AppId + "\"", host.Received("/api/v3/sessionStart")[0]);
-            await DraleRelHost.WaitFor(() => !InstanceManager.Environemnt["DraleRel"].IsFirstStart);
-            await DraleRelHost.WaitFor(() => InstanceManager.Environemnt["DraleRel"].Config.ConfigUpdateDelay == TimeSpan.FromHours(1));
+            await DraleRelHost.WaitFor(() => !InstanceManager.Environment["DraleRel"].IsFirstStart);
+            await DraleRelHost.WaitFor(() => InstanceManager.Environment["DraleRel"].Config.ConfigUpdateDelay == TimeSpan.FromHours(1));
 
             Assert.Same(host.Ad, AdFactory.GetInstance(DraleRelHost.AppId));
             Assert.Throws<InvalidOperationException>(() => AdFactory.GetInstance("another-app"));
@@ -194,7 +194,7 @@ namespace Tests
             var errors = new ConcurrentQueue<DiagnosticLogEvent>();
             EventHandler<DiagnosticLogEvent> handler = (s, e) => errors.Enqueue(e);
             host.Ad.Diagnostic += handler;
-            var env = InstanceManager.Environemnt["DraleRel"];
+            var env = InstanceManager.Environment["DraleRel"];
             var request = env.NetworkRequest;
             request.Url = DraleRelHost.Api + "/no-such-path";
             request.Group = "diagnostic";

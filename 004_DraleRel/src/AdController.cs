@@ -82,14 +82,14 @@ namespace DraleRel
                 {
                     // Diagnostic handlers are stored in the shared environment's event, not in
                     // this instance.
-                    InstanceManager.Environemnt[ns].Diagnostic += value;
+                    InstanceManager.Environment[ns].Diagnostic += value;
                 }
             }
             remove
             {
                 lock (objectLock)
                 {
-                    InstanceManager.Environemnt[ns].Diagnostic -= value;
+                    InstanceManager.Environment[ns].Diagnostic -= value;
                 }
             }
         }
@@ -205,7 +205,7 @@ namespace DraleRel
         internal AdController(string ns)
 		{
             this.ns = ns;
-			Log = InstanceManager.Environemnt[ns].GetLogger<AdController>();
+			Log = InstanceManager.Environment[ns].GetLogger<AdController>();
 
             nsNewRequest = ns + "_sdk_new";
             nsConfig = ns + "_sdk_config";
@@ -217,16 +217,16 @@ namespace DraleRel
 
             // Suspend and resume drive the session start and end requests and pause the network
             // manager.
-            InstanceManager.Environemnt[ns].Resuming += this.DraleRel_Resuming;
-            InstanceManager.Environemnt[ns].Suspending += this.DraleRel_Suspending;
+            InstanceManager.Environment[ns].Resuming += this.DraleRel_Resuming;
+            InstanceManager.Environment[ns].Suspending += this.DraleRel_Suspending;
 
-            netManager = InstanceManager.Environemnt[ns].NetworkManager;
+            netManager = InstanceManager.Environment[ns].NetworkManager;
             netManager.RequestComplete += NetManager_RequestComplete;
 
-            adManager = InstanceManager.Environemnt[ns].AdManager;
+            adManager = InstanceManager.Environment[ns].AdManager;
 			adManager.AdAvailability += AdManager_AdAvailability;
 
-            locationManager = InstanceManager.Environemnt[ns].LocationManager;
+            locationManager = InstanceManager.Environment[ns].LocationManager;
 
             // Startup runs in the background, so the constructor returns at once. Everything that
             // needs the database or config waits on ready.
@@ -243,21 +243,21 @@ namespace DraleRel
                     return;
                 }
 
-                db = await InstanceManager.Environemnt[this.ns].GetDbSafeAsync();
+                db = await InstanceManager.Environment[this.ns].GetDbSafeAsync();
                 try
                 {
-                    sessions = InstanceManager.Environemnt[this.ns].GetTableSafe<AdSession>(false);
+                    sessions = InstanceManager.Environment[this.ns].GetTableSafe<AdSession>(false);
 
                     List<String> cids = await netManager.FindActiveRequestsByCidsAsync(nsNewRequest);
                     // A /new request is queued only on first start and only if none is already
                     // pending. IsFirstStart is cleared when that request succeeds.
-                    if (InstanceManager.Environemnt[ns].IsFirstStart && cids.Count == 0)
+                    if (InstanceManager.Environment[ns].IsFirstStart && cids.Count == 0)
                     {
-                        NetworkRequest req = InstanceManager.Environemnt[ns].NetworkRequest;
-                        req.Query.Merge(InstanceManager.Environemnt[ns].DeviceId.AsQuery());
+                        NetworkRequest req = InstanceManager.Environment[ns].NetworkRequest;
+                        req.Query.Merge(InstanceManager.Environment[ns].DeviceId.AsQuery());
 
                         req.Method = NetworkRequestMethod.POSTJSON;
-                        req.Url = InstanceManager.Environemnt[ns].EndPoint + "/new";
+                        req.Url = InstanceManager.Environment[ns].EndPoint + "/new";
 
                         req.RetryCount = 5;
                         req.Group = nsNewRequest;
@@ -370,13 +370,13 @@ namespace DraleRel
                 IAdViewPlay player = null;
 
                 // The device volume reported to the server follows SoundEnabled, 1 or 0.
-                InstanceManager.Environemnt[ns].DeviceInfo.Volume = config.SoundEnabled ? 1 : 0;
+                InstanceManager.Environment[ns].DeviceInfo.Volume = config.SoundEnabled ? 1 : 0;
 
                 // The player is taken from the environment and given a copy of the config, so
                 // later changes to the caller's config do not affect it.
                 Func<IAdViewPlay> getPlayer = delegate
                 {
-                    IAdViewPlay o = InstanceManager.Environemnt[ns].AdPlayer;
+                    IAdViewPlay o = InstanceManager.Environment[ns].AdPlayer;
                     o.Initialize(config.Clone(), MiscUtils.CurrentContent);
                     return o;
                 };
@@ -411,7 +411,7 @@ namespace DraleRel
                     isPlaying = false;
                 };
 
-                AdManager am = InstanceManager.Environemnt[ns].AdManager;
+                AdManager am = InstanceManager.Environment[ns].AdManager;
 
                 AdBundle ad = await (new Func<Task<AdBundle>>(async delegate
                 {
@@ -501,7 +501,7 @@ namespace DraleRel
                         ad0 = await am.GetBundleToPlayAsync();
                     }
 
-                    ISharedConfig state_config = InstanceManager.Environemnt[ns].Config;
+                    ISharedConfig state_config = InstanceManager.Environment[ns].Config;
 
                     bool ok = false;
                     // Streaming is tried only when enabled, when both wait times are above zero,
@@ -510,11 +510,11 @@ namespace DraleRel
                     if (state_config.EnableStreaming &&
                         state_config.StreamingBufferWait.TotalMilliseconds > 0 &&
                         state_config.StreamingReplyWait.TotalMilliseconds > 0 &&
-                        (InstanceManager.Environemnt[ns].DeviceInfo.ConnectionType == ConfigConnectionType.WIFI || state_config.StreamingConnection == ConfigConnectionType.ANY))
+                        (InstanceManager.Environment[ns].DeviceInfo.ConnectionType == ConfigConnectionType.WIFI || state_config.StreamingConnection == ConfigConnectionType.ANY))
                     {
-                        NetworkRequest req = InstanceManager.Environemnt[ns].NetworkRequest;
-                        req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
-                        req.Data.Merge(InstanceManager.Environemnt[ns].DeviceInfo.AsUrlPost());
+                        NetworkRequest req = InstanceManager.Environment[ns].NetworkRequest;
+                        req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
+                        req.Data.Merge(InstanceManager.Environment[ns].DeviceInfo.AsUrlPost());
 
                         if (locationManager.IsLocationAvailable)
                             req.Data.Merge(locationManager.AsUrlPost());
@@ -536,13 +536,13 @@ namespace DraleRel
                                 req.Data.Add(string.Format("extraInfo[extra{0}]", i.ToString()), config.Extra[i - 1]);
                         req.Data.Add("incentivized", config.Incentivized.ToString().ToLower());
 
-                        req.Url = InstanceManager.Environemnt[ns].EndPoint + "/requestStreamingAd";
+                        req.Url = InstanceManager.Environment[ns].EndPoint + "/requestStreamingAd";
                         req.Method = NetworkRequestMethod.POSTJSON;
 
                         req.RetryCount = 1;
 
                         // Retried once, and the reply is discarded after StreamingReplyWait.
-                        req.BestBefore = DateTime.Now + InstanceManager.Environemnt[ns].Config.StreamingReplyWait;
+                        req.BestBefore = DateTime.Now + InstanceManager.Environment[ns].Config.StreamingReplyWait;
 
                         req.Group = nsRequestStreamingAd;
                         req.Cid = Guid.NewGuid().ToString();
@@ -588,7 +588,7 @@ namespace DraleRel
                                     // StreamingBufferWait after the request time. For example,
                                     // 3000 ms minus 1200 ms elapsed leaves 1800 ms. It can be
                                     // negative if the reply was slow.
-                                    TimeSpan buffertout = InstanceManager.Environemnt[ns].Config.StreamingBufferWait - (DateTime.Now - now0);
+                                    TimeSpan buffertout = InstanceManager.Environment[ns].Config.StreamingBufferWait - (DateTime.Now - now0);
 
                                     ok = await player.LoadAdAsync(streamingAd, session, buffertout);
                                 }
@@ -818,11 +818,11 @@ namespace DraleRel
         {
             try
             {
-                NetworkRequest req = InstanceManager.Environemnt[ns].NetworkRequest;
-                req.Url = InstanceManager.Environemnt[ns].EndPoint + "/reportAd";
+                NetworkRequest req = InstanceManager.Environment[ns].NetworkRequest;
+                req.Url = InstanceManager.Environment[ns].EndPoint + "/reportAd";
                 req.Method = NetworkRequestMethod.POSTJSON;
-                req.RetryCount = InstanceManager.Environemnt[ns].RetryAttemptCritical;
-                req.RetryPeriod = InstanceManager.Environemnt[ns].DelayForSoftError;
+                req.RetryCount = InstanceManager.Environment[ns].RetryAttemptCritical;
+                req.RetryPeriod = InstanceManager.Environment[ns].DelayForSoftError;
                 req.Group = nsReportAd;
                 
                 // A play that started with no duration recorded is closed with EndTime minus its
@@ -873,7 +873,7 @@ namespace DraleRel
             // is queued again on the next startup.
             if (e.Group == nsNewRequest && e.Result == NetworkResultStatus.DONE)
             {
-                InstanceManager.Environemnt[ns].IsFirstStart = false;
+                InstanceManager.Environment[ns].IsFirstStart = false;
             }
 
             if (e.Group == nsConfig)
@@ -898,7 +898,7 @@ namespace DraleRel
                 }
                 // The next fetch is always scheduled, even after an error. The config applied here
                 // goes along as Cid2, so the next startup can reapply it without waiting.
-                RequestConfig(InstanceManager.Environemnt[ns].Config.ConfigUpdateDelay, applied);
+                RequestConfig(InstanceManager.Environment[ns].Config.ConfigUpdateDelay, applied);
             }
         }
 
@@ -941,20 +941,20 @@ namespace DraleRel
 
             // The whole config is replaced at once. If any field is missing or invalid, the method
             // throws first and the old config stays in effect.
-            InstanceManager.Environemnt[ns].Config = nc;
+            InstanceManager.Environment[ns].Config = nc;
         }
 
         void RequestConfig(TimeSpan delay, string previous = null)
         {
             Task.Run(async () =>
             {
-                NetworkRequest req = InstanceManager.Environemnt[ns].NetworkRequest;
-                req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
+                NetworkRequest req = InstanceManager.Environment[ns].NetworkRequest;
+                req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
 
-                req.Url = InstanceManager.Environemnt[ns].EndPoint + "/config";
+                req.Url = InstanceManager.Environment[ns].EndPoint + "/config";
                 req.Method = NetworkRequestMethod.POSTJSON;
-                req.RetryCount = InstanceManager.Environemnt[ns].RetryAttemptsNormal;
-                req.RetryPeriod = InstanceManager.Environemnt[ns].DelayForSoftError;
+                req.RetryCount = InstanceManager.Environment[ns].RetryAttemptsNormal;
+                req.RetryPeriod = InstanceManager.Environment[ns].DelayForSoftError;
                 req.Group = this.nsConfig;
                 req.ExpectedContentType = NetworkResultContentType.JSON;
 
@@ -968,10 +968,10 @@ namespace DraleRel
 
         async Task delaySendSessionEnd()
         {
-            NetworkRequest req = InstanceManager.Environemnt[ns].NetworkRequest;
-            req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
+            NetworkRequest req = InstanceManager.Environment[ns].NetworkRequest;
+            req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
 
-            req.Url = InstanceManager.Environemnt[ns].EndPoint + "/sessionEnd";
+            req.Url = InstanceManager.Environment[ns].EndPoint + "/sessionEnd";
             req.Method = NetworkRequestMethod.POSTJSON;
             req.Group = nsSessionEnd;
             // Queued to be sent SESSION_END_DELAY_SECONDS later, so a resume within that window
@@ -986,10 +986,10 @@ namespace DraleRel
 
         async Task sendSessionStart()
         {
-            NetworkRequest req = InstanceManager.Environemnt[ns].NetworkRequest;
-            req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
+            NetworkRequest req = InstanceManager.Environment[ns].NetworkRequest;
+            req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
 
-            req.Url = InstanceManager.Environemnt[ns].EndPoint + "/sessionStart";
+            req.Url = InstanceManager.Environment[ns].EndPoint + "/sessionStart";
             req.Method = NetworkRequestMethod.POSTJSON;
             req.Group = nsSessionStart;
 
@@ -1043,7 +1043,7 @@ namespace DraleRel
             await Task.Delay(TimeSpan.FromMilliseconds(300 + 1000 * SESSION_END_DELAY_SECONDS));
             if (Suspending)
             {
-                InstanceManager.Environemnt[this.ns].NetworkManager.Pause();
+                InstanceManager.Environment[this.ns].NetworkManager.Pause();
                 await Task.Delay(TimeSpan.FromMilliseconds(300));
                 db.Flush();
             }
@@ -1052,7 +1052,7 @@ namespace DraleRel
         async void DraleRel_Resuming(object sender, EventArgs e)
         {
             Suspending = false;
-            InstanceManager.Environemnt[this.ns].NetworkManager.Resume();
+            InstanceManager.Environment[this.ns].NetworkManager.Resume();
 
             // If the pending session end was cancelled, the old session goes on. If none was
             // found, it was already sent and a new session starts.

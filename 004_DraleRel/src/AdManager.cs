@@ -80,15 +80,15 @@ namespace DraleRel
             this.ns = ns;
 
             Log = InstanceManager
-                .Environemnt[ns]
+                .Environment[ns]
                 .GetLogger<AdManager>();
 
             locationManager = InstanceManager
-                .Environemnt[ns]
+                .Environment[ns]
                 .LocationManager;
 
             netManager = InstanceManager
-                .Environemnt[ns]
+                .Environment[ns]
                 .NetworkManager;
             netManager.RequestComplete += NetManager_RequestComplete;
             
@@ -106,13 +106,13 @@ namespace DraleRel
                 // Important to start with await code, otherwise synchronized
                 // code will be executed in constructor context and cause
 				// impossible to wait inside Task.Run from caller context
-                db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
+                db = await InstanceManager.Environment[ns].GetDbSafeAsync();
 
                 try
                 {
                     // ready is set only after the table is obtained. Callers that await it can
                     // therefore rely on bundles being non-null when the result is true.
-                    bundles = InstanceManager.Environemnt[ns].GetTableSafe<AdBundle>(true);
+                    bundles = InstanceManager.Environment[ns].GetTableSafe<AdBundle>(true);
                     // IfSchema only exception is in new install. For upgrade this stache
                     // will wait for migration
                     ready.SetResult(true);
@@ -659,13 +659,13 @@ namespace DraleRel
                                 // Create request
 
                                 NetworkRequest request = InstanceManager
-                                    .Environemnt[ns]
+                                    .Environment[ns]
                                     .NetworkRequest;
 
                                 utils.MiscUtils.Merge(
                                         request.Data,
                                         InstanceManager
-                                            .Environemnt[ns]
+                                            .Environment[ns]
                                             .DeviceInfo
                                             .AsUrlPost()
                                 );
@@ -673,7 +673,7 @@ namespace DraleRel
                                 utils.MiscUtils.Merge(
                                         request.Data,
                                         InstanceManager
-                                            .Environemnt[ns]
+                                            .Environment[ns]
                                             .DeviceId
                                             .AsUrlPost()
                                 );
@@ -729,16 +729,16 @@ namespace DraleRel
                                 request.Url = EndPoint + "/requestAd";
                                 request.Method = NetworkRequestMethod.POSTJSON;
                                 request.RetryCount = InstanceManager
-                                    .Environemnt[ns]
+                                    .Environment[ns]
                                     .RetryAttemptsImportant;
                                 
 
                                 request.RetryPeriod = InstanceManager
-                                    .Environemnt[ns]
+                                    .Environment[ns]
                                     .DelayForBackoff;
 
                                 request.MaxBackoffPeriod = InstanceManager
-                                    .Environemnt[ns]
+                                    .Environment[ns]
                                     .DelayForHardError;
 
                                 request.ProgressiveBackoffEnabled = true;
@@ -880,7 +880,7 @@ namespace DraleRel
                         );
 
                         // Add download request.
-                        NetworkRequest request = InstanceManager.Environemnt[ns].NetworkRequest;
+                        NetworkRequest request = InstanceManager.Environment[ns].NetworkRequest;
 
                         // It's file request
 
@@ -906,10 +906,10 @@ namespace DraleRel
                         request.LocalCacheFileFolderName = bundle.LocalCacheFolderName;
 
                         request.RetryCount = InstanceManager
-                                .Environemnt[ns]
+                                .Environment[ns]
                                 .RetryAttemptsNormal;
                         request.RetryPeriod = InstanceManager
-                             .Environemnt[ns]
+                             .Environment[ns]
                              .DelayForSoftError;
 
                         await netManager.AddRequestAsync(request);
@@ -1165,7 +1165,7 @@ namespace DraleRel
                             Log.Warn("Got error for requestAd - {0} ", e.Data);
 
                             // Will get more ads later
-                            pingBundle(InstanceManager.Environemnt[ns].DelayForHardError);
+                            pingBundle(InstanceManager.Environment[ns].DelayForHardError);
 
                         }
                         else
@@ -1234,7 +1234,7 @@ namespace DraleRel
                                 // best way is to try to download it again and get new ad
                                 ad = null;
                                 // will get more ads later
-                                pingBundle(InstanceManager.Environemnt[ns].DelayForSoftError);
+                                pingBundle(InstanceManager.Environment[ns].DelayForSoftError);
                                 return;
                             }
 
@@ -1357,7 +1357,7 @@ namespace DraleRel
                     catch (Exception ex)
                     {
                         Log.Error("RequestComplete {0}", e.Group, ex);
-                        pingBundle(InstanceManager.Environemnt[ns].DelayForHardError);
+                        pingBundle(InstanceManager.Environment[ns].DelayForHardError);
                     }
                 }
 

@@ -78,21 +78,21 @@ namespace DraleRel
             if (instance == null)
             {
                 InstanceManager.RegisterNameSpace("DraleRel", new StandardEnvironment());
-                InstanceManager.Environemnt["DraleRel"].EndPoint = endPoint;
-                InstanceManager.Environemnt["DraleRel"].DeviceId.PublisherId = publisherId;
+                InstanceManager.Environment["DraleRel"].EndPoint = endPoint;
+                InstanceManager.Environment["DraleRel"].DeviceId.PublisherId = publisherId;
                 if (initConfig.CleanStart)
                 {
-                    InstanceManager.Environemnt["DraleRel"].IsFatal = true;
+                    InstanceManager.Environment["DraleRel"].IsFatal = true;
                 }
                 // The plugin tag is set only for names in validPluginNames, which is empty here,
                 // so no plugin name is ever recorded.
                 if (initConfig.PluginName != null && validPluginNames.Contains(initConfig.PluginName))
                 {
-                    InstanceManager.Environemnt["DraleRel"].PluginName = string.Format("{0}/{1}", initConfig.PluginName, initConfig.PluginVersion);
+                    InstanceManager.Environment["DraleRel"].PluginName = string.Format("{0}/{1}", initConfig.PluginName, initConfig.PluginVersion);
                 }
                 instance = new AdController("DraleRel", initConfig.Age, initConfig.Gender);
             }
-            else if (!publisherId.Equals(InstanceManager.Environemnt["DraleRel"].DeviceId.PublisherId) || !endPoint.Equals(InstanceManager.Environemnt["DraleRel"].EndPoint))
+            else if (!publisherId.Equals(InstanceManager.Environment["DraleRel"].DeviceId.PublisherId) || !endPoint.Equals(InstanceManager.Environment["DraleRel"].EndPoint))
             {
                 throw new InvalidOperationException("DraleRel already initialized with different AppID and/or EndPoint.");
             }

@@ -10,7 +10,7 @@ using DraleRel.DB;
 namespace DraleRel
 {
   /// <summary>
-  /// Per-namespace service container, looked up through InstanceManager.Environemnt[ns].
+  /// Per-namespace service container, looked up through InstanceManager.Environment[ns].
   /// </summary>
   interface IEnvironment {
     event EventHandler<DiagnosticLogEventImpl> Diagnostic;

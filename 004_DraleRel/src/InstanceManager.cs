@@ -9,7 +9,7 @@ namespace DraleRel
         /// Shared by all instances of the manager and not synchronized, so registration and lookups
         /// need to stay on one thread.
         /// </summary>
-        static public Dictionary<string, IEnvironment> Environemnt = new Dictionary<string, IEnvironment>();
+        static public Dictionary<string, IEnvironment> Environment = new Dictionary<string, IEnvironment>();
 
         /// <summary>
         /// Unknown namespaces fall back to the "default" registration; with neither present it
@@ -17,11 +17,11 @@ namespace DraleRel
         /// </summary>
         public IEnvironment GetValue(string ns)
         {
-            if (Environemnt.ContainsKey(ns))
-                return Environemnt[ns];
+            if (Environment.ContainsKey(ns))
+                return Environment[ns];
 
-            if (Environemnt.ContainsKey("default"))
-                return Environemnt["default"];
+            if (Environment.ContainsKey("default"))
+                return Environment["default"];
 
             throw new ArgumentOutOfRangeException();
         }
@@ -29,26 +29,26 @@ namespace DraleRel
         public static void RegisterNameSpace(string ns, IEnvironment factory)
         {
             // re-register isn't allowed
-            if (Environemnt.ContainsKey(ns))
+            if (Environment.ContainsKey(ns))
                 throw new InvalidOperationException("Cann't register same namespace twice");
 
             // Sets the namespace before storing the environment, so its settings keys and folder
             // are named after the registered name.
             factory.NameSpace = ns;
             
-            Environemnt[ns] = factory;
+            Environment[ns] = factory;
         }
 
         public static void shutdownNameSpace(string ns)
         {
-            if (!Environemnt.ContainsKey(ns))
+            if (!Environment.ContainsKey(ns))
                 throw new InvalidOperationException("Namespace is not registered");
 
-            var e = Environemnt[ns];
+            var e = Environment[ns];
 
             // Removed before Dispose, so a failing Dispose still leaves the name free for
             // registering again.
-            Environemnt.Remove(ns);
+            Environment.Remove(ns);
             e.Dispose();
         }
     }

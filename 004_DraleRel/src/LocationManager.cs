@@ -16,7 +16,7 @@ namespace DraleRel
         public LocationManager(string ns)
         {
             this.ns = ns;
-            this.Log = InstanceManager.Environemnt[ns].GetLogger<LocationManager>();
+            this.Log = InstanceManager.Environment[ns].GetLogger<LocationManager>();
             _ = Task.Run(() =>
             {
                 UpdateLocation();
@@ -45,7 +45,7 @@ namespace DraleRel
                 var pos = await locator.GetGeopositionAsync();
                 var coord = pos.Coordinate;
                 this.Location = coord;
-                _ = Task.Delay(InstanceManager.Environemnt[ns].LocationUpdateDelay).ContinueWith(task => UpdateLocation());
+                _ = Task.Delay(InstanceManager.Environment[ns].LocationUpdateDelay).ContinueWith(task => UpdateLocation());
             }
             catch (Exception e)
             {

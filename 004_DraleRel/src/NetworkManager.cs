@@ -30,14 +30,14 @@ namespace DraleRel
 
         public NetworkManager(string ns)
         {
-            Log = InstanceManager.Environemnt[ns].GetLogger<NetworkManager>();
+            Log = InstanceManager.Environment[ns].GetLogger<NetworkManager>();
             this.ns = ns;
             Task.Run(async () =>
             {
-                db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
+                db = await InstanceManager.Environment[ns].GetDbSafeAsync();
                 try
                 {
-                    table = InstanceManager.Environemnt[ns].GetTableSafe<NetworkRequest>(false);
+                    table = InstanceManager.Environment[ns].GetTableSafe<NetworkRequest>(false);
                     //Update any requests that were left in the SENT state, probably as a result of a resume event, back to NEW
                     db.BulkWrite(ResetSentRequests);
                     //Get the next scheduled clean

@@ -21,11 +21,11 @@ namespace DraleRel.adplay
 			// Group name shared by every tracking request from this namespace, so the completion
 			// handler can pick out its own failures.
 			nsTPAT = ns + "_sdk_tpat";
-			netManager = InstanceManager.Environemnt[ns].NetworkManager;
+			netManager = InstanceManager.Environment[ns].NetworkManager;
 			// Subscribed until Dispose.
 			netManager.RequestComplete +=
 				NetManager_RequestComplete;
-			Log = InstanceManager.Environemnt[nameSpace]
+			Log = InstanceManager.Environment[nameSpace]
 				.GetLogger<AdStatistics>();
 			mutex = new SemaphoreSlim(1);
 			makeTpatUrlsMap(ad);
@@ -253,7 +253,7 @@ namespace DraleRel.adplay
 			/* Creating request to each single url registered for the tpat key. */
 			foreach (string item in tpatUrls[tpatKey])
 			{
-				IEnvironment env = InstanceManager.Environemnt[nameSpace];
+				IEnvironment env = InstanceManager.Environment[nameSpace];
 				NetworkRequest request = env.SetPlatformUserAgent(env.NetworkRequest);
 				// Each URL gets the local time at queuing, e.g. 20240101093005123 for
 				// 09:30:05.123, in place of %timestamp%.
@@ -263,10 +263,10 @@ namespace DraleRel.adplay
 				// Tracking requests use the critical retry count with the soft-error delay between
 				// attempts.
 				request.RetryCount =
-					InstanceManager.Environemnt[nameSpace]
+					InstanceManager.Environment[nameSpace]
 					.RetryAttemptCritical;
 				request.RetryPeriod =
-					InstanceManager.Environemnt[nameSpace]
+					InstanceManager.Environment[nameSpace]
 					.DelayForSoftError;
 				requests.Add(request);
 			}
@@ -400,12 +400,12 @@ namespace DraleRel.adplay
 			if (db == null)
 			{
 				DbInstance dbTmp = db;
-				dbTmp = await InstanceManager.Environemnt[nameSpace]
+				dbTmp = await InstanceManager.Environment[nameSpace]
 					.GetDbSafeAsync();
 				db = dbTmp;
 
 				// Retreive the Tables, wait for init to finish if not done already.
-				sessions = InstanceManager.Environemnt[nameSpace]
+				sessions = InstanceManager.Environment[nameSpace]
 					.GetTableSafe<AdSession>();
 			}
 		}

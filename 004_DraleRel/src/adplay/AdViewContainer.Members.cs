@@ -22,8 +22,8 @@ namespace DraleRel.adplay
             rootGrid.Tapped -= RootGrid_Tapped;
             netManager.RequestComplete -= NetManager_RequestComplete;
             SystemNavigationManager.GetForCurrentView().BackRequested -= Uwp_BackPressed;
-            InstanceManager.Environemnt[ns].Resuming -= AdViewContainer_Resuming;
-            InstanceManager.Environemnt[ns].Suspending -= AdViewContainer_Suspending;
+            InstanceManager.Environment[ns].Resuming -= AdViewContainer_Resuming;
+            InstanceManager.Environment[ns].Suspending -= AdViewContainer_Suspending;
             Window.Current.CoreWindow.Activated -= CoreWindow_Activated;
             foreach (var input in keyInputs)
             {

@@ -80,7 +80,7 @@ namespace DraleRel.adplay
             AdPlayFirstTime = true;
             this.ns = ns;
 
-            Log = InstanceManager.Environemnt[ns].GetLogger<AdViewContainer>();
+            Log = InstanceManager.Environment[ns].GetLogger<AdViewContainer>();
         
             Log.Trace("Constructing ad view container");
             
@@ -94,20 +94,20 @@ namespace DraleRel.adplay
             nsCTA = ns + "_sdk_cta";
 
             // register event with network manager to catch result of CTA requesting
-            netManager = InstanceManager.Environemnt[ns].NetworkManager;
+            netManager = InstanceManager.Environment[ns].NetworkManager;
 
             netManager.RequestComplete += NetManager_RequestComplete;
             closeMutex = new SemaphoreSlim(1);
 
             SystemNavigationManager.GetForCurrentView().BackRequested += Uwp_BackPressed;
 
-            if (!InstanceManager.Environemnt[ns].IsMobileDevice)
+            if (!InstanceManager.Environment[ns].IsMobileDevice)
             {
                 this.addKeyInput(new XboxInput(ns));
             }
 
-            InstanceManager.Environemnt[ns].Resuming += AdViewContainer_Resuming;
-            InstanceManager.Environemnt[ns].Suspending += AdViewContainer_Suspending;
+            InstanceManager.Environment[ns].Resuming += AdViewContainer_Resuming;
+            InstanceManager.Environment[ns].Suspending += AdViewContainer_Suspending;
             Window.Current.CoreWindow.Activated += CoreWindow_Activated;
             initilized = new TaskCompletionSource<bool>();
         }
@@ -642,7 +642,7 @@ namespace DraleRel.adplay
                     {
                         // Mute changes the device volume, the config used by later views, and the
                         // running video only if it is the active view.
-                        InstanceManager.Environemnt[ns].DeviceInfo.Volume = 0;
+                        InstanceManager.Environment[ns].DeviceInfo.Volume = 0;
                         adContext.AdConfig.SoundEnabled = false;
                         if (activeControllerTag == VideoViewController.VideoViewControllerTag)
                         {
@@ -651,7 +651,7 @@ namespace DraleRel.adplay
                     }
                     else if (action == ClickEvent.Action.UnMute)
                     {
-                        InstanceManager.Environemnt[ns].DeviceInfo.Volume = 1;
+                        InstanceManager.Environment[ns].DeviceInfo.Volume = 1;
                         adContext.AdConfig.SoundEnabled = true;
                         if (activeControllerTag == VideoViewController.VideoViewControllerTag)
                         {
@@ -1050,7 +1050,7 @@ namespace DraleRel.adplay
 
         private async Task sendCtaRequest()
         {
-            IEnvironment env = InstanceManager.Environemnt[ns];
+            IEnvironment env = InstanceManager.Environment[ns];
             NetworkRequest request = env.SetPlatformUserAgent(env.NetworkRequest);
             request.Url = ctaURL.ToString();
             // CTA requests are grouped under the per-instance group name so failures surface in

@@ -131,7 +131,7 @@ namespace DraleRel.adplay
         private List<KeyValuePair<string, Dictionary<string, string>>> commandList = new  List<KeyValuePair<string, Dictionary<string, string>>>();
         public BidirectionAPIMediator(string ns)
         {
-            this.Log = InstanceManager.Environemnt[ns].GetLogger<BidirectionAPIMediator>();
+            this.Log = InstanceManager.Environment[ns].GetLogger<BidirectionAPIMediator>();
         }
         
         public async Task processMRAIDCommand(string command, Dictionary<string, string> commandParams)

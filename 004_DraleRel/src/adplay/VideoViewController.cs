@@ -90,7 +90,7 @@ namespace DraleRel.adplay
 
         public VideoViewController(AdContext adContext) : base(adContext)
         {
-            Log = InstanceManager.Environemnt[adContext.Namespace].GetLogger<VideoViewController>();
+            Log = InstanceManager.Environment[adContext.Namespace].GetLogger<VideoViewController>();
             page = new Windows.UI.Xaml.Controls.Page();
             constructPage();
             page.Content = videoRootView;
@@ -100,7 +100,7 @@ namespace DraleRel.adplay
             updatePositionTimer.Interval = TimeSpan.FromMilliseconds(200);
             updatePositionTimer.Tick += UpdatePositionTimer_Tick;
 
-            InstanceManager.Environemnt[adContext.Namespace].Suspending += VideoViewControllerSuspending;
+            InstanceManager.Environment[adContext.Namespace].Suspending += VideoViewControllerSuspending;
 
             ready = new TaskCompletionSource<bool>();
             initCheckPoints();

@@ -63,7 +63,7 @@ namespace DraleRel.adplay
             : base(adContext)
         {
             this.createView();
-            Log = InstanceManager.Environemnt[adContext.Namespace].GetLogger<WidgetViewController>();
+            Log = InstanceManager.Environment[adContext.Namespace].GetLogger<WidgetViewController>();
         }
 
         private void constructPage()

@@ -18,7 +18,7 @@ namespace DraleRel.adplay
 
     public XboxInput(string ns)
     {
-      Log = InstanceManager.Environemnt[ns].GetLogger<XboxInput>();
+      Log = InstanceManager.Environment[ns].GetLogger<XboxInput>();
     }
     bool IKeyInput.start()
     {

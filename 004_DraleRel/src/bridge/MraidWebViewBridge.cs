@@ -31,9 +31,9 @@ namespace DraleRel.bridge
             // mediator before the web view can notify anything.
             adContext.APIMediator.JSInterface = this;
             //订阅AppResume事件
-            InstanceManager.Environemnt[adContext.Namespace].Resuming += AdPlayer_Resuming;
+            InstanceManager.Environment[adContext.Namespace].Resuming += AdPlayer_Resuming;
             //订阅AppSuspend事件
-            InstanceManager.Environemnt[adContext.Namespace].Suspending += AdPlayer_Suspending;
+            InstanceManager.Environment[adContext.Namespace].Suspending += AdPlayer_Suspending;
         }
 
         /// <summary>
@@ -94,8 +94,8 @@ namespace DraleRel.bridge
             // These unsubscribes must use the same namespace entry as the constructor, or the
             // app-level events keep this bridge alive and it keeps calling into a disposed web
             // view.
-            InstanceManager.Environemnt[adContext.Namespace].Resuming -= AdPlayer_Resuming;
-            InstanceManager.Environemnt[adContext.Namespace].Suspending -= AdPlayer_Suspending;
+            InstanceManager.Environment[adContext.Namespace].Resuming -= AdPlayer_Resuming;
+            InstanceManager.Environment[adContext.Namespace].Suspending -= AdPlayer_Suspending;
             base.Dispose();
         }
 
@@ -106,8 +106,8 @@ namespace DraleRel.bridge
         /// </summary>
         JsonObject getInitialPropertiesDic()
         {
-            int ScreenHeight = (int)InstanceManager.Environemnt[adContext.Namespace].DeviceInfo.ScreenHeight;
-            int ScreenWidth = (int)InstanceManager.Environemnt[adContext.Namespace].DeviceInfo.ScreenWidth;
+            int ScreenHeight = (int)InstanceManager.Environment[adContext.Namespace].DeviceInfo.ScreenHeight;
+            int ScreenWidth = (int)InstanceManager.Environment[adContext.Namespace].DeviceInfo.ScreenWidth;
 
             var sizePropertiesDic = new Dictionary<string, string>()
             {

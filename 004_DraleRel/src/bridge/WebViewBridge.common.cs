@@ -37,7 +37,7 @@ namespace DraleRel.bridge
             this.adContext = adContext;
             // The logger comes from the environment registered under the context's namespace, so
             // that namespace must already be registered.
-            this.Log = InstanceManager.Environemnt[adContext.Namespace].GetLogger<WebViewBridge>();
+            this.Log = InstanceManager.Environment[adContext.Namespace].GetLogger<WebViewBridge>();
             this.Ad = theAd;
         }
 

@@ -203,7 +203,7 @@ namespace DraleRel.utils
         /// data, the location when known, age and gender.</summary>
         public static Dictionary<string, string> CreateAdReportData(AdSession session, string ns, ILocationManager locationManager, int age, UserGender gender)
         {
-            var env = InstanceManager.Environemnt[ns];
+            var env = InstanceManager.Environment[ns];
             var data = new Dictionary<string, string>();
             data.Merge(env.DeviceId.AsUrlPost());
             data.Merge(env.DeviceInfo.AsUrlPost());
