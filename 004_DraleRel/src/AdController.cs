@@ -316,7 +316,7 @@ namespace DraleRel
         private async Task<bool> checkDiskSpace()
         {
             // Needs at least 3145728 bytes (3 × 1024 × 1024, so 3 MiB) free in local app storage.
-            return (await MiscUtils.GetFreeSpace(Windows.Storage.ApplicationData.Current.LocalFolder)) >= 3145728;
+            return (await MiscUtils.GetFreeSpace(Windows.Storage.ApplicationData.Current.LocalFolder)) >= Constants.SPACE_BYTES_NEEDED;
         }
 
         private void AdManager_AdAvailability(object sender, AdManager.AdAvailaibilityEvent e)

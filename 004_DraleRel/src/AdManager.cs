@@ -804,7 +804,7 @@ namespace DraleRel
             // 3145728 bytes is 3 * 1024 * 1024, the 3 MB threshold from the comment above.
             // MaxBundles is lowered to 1 for the stale cleanup, and goes back to 5 once there is
             // enough space again, after that cleanup or at a later check.
-            if (a < 3145728)
+            if (a < Constants.SPACE_BYTES_NEEDED)
             {
                 // will delete one bundle if possible (keep one)
                 MaxBundles = 1;
@@ -817,7 +817,7 @@ namespace DraleRel
                     Windows.Storage.ApplicationData.Current.LocalFolder
                 );
 
-                if (a < 3145728)
+                if (a < Constants.SPACE_BYTES_NEEDED)
                 {
                     return false;
                 }
@@ -1271,7 +1271,7 @@ namespace DraleRel
                             if (prevCampaign != null)
                             {
                                 // it has been served before. should be impossible
-                                if ((int)prevCampaign.Status <= 3)
+                                if (prevCampaign.Status <= AdBundleState.READY)
                                 {
                                     throw new InvalidOperationException("Same Campaign shouldn't be downloaded twice");
                                 }

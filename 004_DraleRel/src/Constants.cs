@@ -197,12 +197,10 @@ namespace DraleRel
 
         /// <summary>
         /// The space bytes Needed, 3 MBs.
+        /// 3145728 is 3 × 1024 × 1024 bytes.
         /// </summary>
         internal const ulong SPACE_BYTES_NEEDED = 3145728;
 
-        /// <summary>
-        /// 3145728 is 3 × 1024 × 1024 bytes.
-        /// </summary>
         internal const string REQUEST_DISK_FREE_SPACE = "bytesAvailable";
 
         internal const string BATTERY_LEVEL = "batteryLevel";

@@ -945,7 +945,7 @@ namespace DraleRel.adplay
         {
             // Key 2 acts as back in both views; other keys go to the end card web view, or with a
             // video active, to the overlay as a tap.
-            if (key == 2)
+            if (key == KeyInputEvent.BACK)
             {
                 processBackPressed();
             }
@@ -959,7 +959,7 @@ namespace DraleRel.adplay
         {
             if (!handleKeyForDialog(key))
             {
-                if (key == 2)
+                if (key == KeyInputEvent.BACK)
                 {
                     processBackPressed();
                 }
@@ -976,12 +976,12 @@ namespace DraleRel.adplay
             // DialogResult 2, and any other key is swallowed without closing the dialog.
             if (this.CancelDialogSource != null)
             {
-                if (key == 2)
+                if (key == KeyInputEvent.BACK)
                 {
                     this.DialogResult = 1;
                     this.CancelDialogSource.Cancel();
                 }
-                else if (key == 1)
+                else if (key == KeyInputEvent.ENTER)
                 {
                     this.DialogResult = 2;
                     this.CancelDialogSource.Cancel();

@@ -116,7 +116,7 @@ namespace DraleRel.bridge
         public override void HandleKeyEvent(int key)
         {
             // Key code 1 is treated as Enter.
-            if (key == 1)
+            if (key == KeyInputEvent.ENTER)
             {
                 Log.Debug("Process Enter button, go to download");
                 MiscUtils.InvokeScriptAsync(this.Log, this.webView, "doSomething('download')");

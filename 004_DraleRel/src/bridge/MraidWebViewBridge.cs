@@ -306,15 +306,15 @@ namespace DraleRel.bridge
         /// </summary>
         public override void HandleKeyEvent(int key)
         {
-            if (key == 1)
+            if (key == KeyInputEvent.ENTER)
             {    // okay key
                 clickFocusedElement();
             }
-            if (key == 3)
+            if (key == KeyInputEvent.NEXT)
             {    // rightkey,downkey
                 focusNextElement();
             }
-            if (key == 4)
+            if (key == KeyInputEvent.PREVIOUS)
             {    // leftkey,upkey
                 focusPreviousElement();
             }
