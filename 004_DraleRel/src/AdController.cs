@@ -319,7 +319,7 @@ namespace DraleRel
             return (await MiscUtils.GetFreeSpace(Windows.Storage.ApplicationData.Current.LocalFolder)) >= Constants.SPACE_BYTES_NEEDED;
         }
 
-        private void AdManager_AdAvailability(object sender, AdManager.AdAvailaibilityEvent e)
+        private void AdManager_AdAvailability(object sender, AdManager.AdAvailabilityEvent e)
         {
             Task.Run(async delegate
             {
@@ -364,8 +364,8 @@ namespace DraleRel
                 // A null config is treated as the default AdConfig2.
                 if (config == null) config = new AdConfig2();
 
-                Windows.Graphics.Display.DisplayOrientations curOrienation = Windows.Graphics.Display.DisplayOrientations.None; ;
-                Windows.Graphics.Display.DisplayOrientations origOrienation = Windows.Graphics.Display.DisplayOrientations.None;
+                Windows.Graphics.Display.DisplayOrientations curOrientation = Windows.Graphics.Display.DisplayOrientations.None; ;
+                Windows.Graphics.Display.DisplayOrientations origOrientation = Windows.Graphics.Display.DisplayOrientations.None;
 
                 IAdViewPlay player = null;
 
@@ -404,8 +404,8 @@ namespace DraleRel
 
                     // The orientation that was current is applied first, then the auto-rotation
                     // preference saved before playback is restored.
-                    Windows.Graphics.Display.DisplayInformation.AutoRotationPreferences = curOrienation;
-                    Windows.Graphics.Display.DisplayInformation.AutoRotationPreferences = origOrienation;
+                    Windows.Graphics.Display.DisplayInformation.AutoRotationPreferences = curOrientation;
+                    Windows.Graphics.Display.DisplayInformation.AutoRotationPreferences = origOrientation;
                     GC.Collect();
 
                     isPlaying = false;
@@ -459,8 +459,8 @@ namespace DraleRel
                     // Orientation state and the player must be read and created on the UI thread.
                     await MiscUtils.ExecuteActionInUIThreadAsync(delegate
                     {
-                        curOrienation = Windows.Graphics.Display.DisplayInformation.GetForCurrentView().CurrentOrientation;
-                        origOrienation = Windows.Graphics.Display.DisplayInformation.AutoRotationPreferences;
+                        curOrientation = Windows.Graphics.Display.DisplayInformation.GetForCurrentView().CurrentOrientation;
+                        origOrientation = Windows.Graphics.Display.DisplayInformation.AutoRotationPreferences;
 
                         player = getPlayer();
                     });
@@ -548,7 +548,7 @@ namespace DraleRel
                         req.Cid = Guid.NewGuid().ToString();
                         req.ExpectedContentType = NetworkResultContentType.JSON;
 
-                        TaskCompletionSource<NetworkResult> stremingrequest = new TaskCompletionSource<NetworkResult>();
+                        TaskCompletionSource<NetworkResult> streamingRequest = new TaskCompletionSource<NetworkResult>();
 
                         // Only the completion for this request's Cid is taken. The handler is
                         // attached before the request is queued, so a fast reply is not missed,
@@ -556,7 +556,7 @@ namespace DraleRel
                         EventHandler<NetworkResult> handler = delegate (object source, NetworkResult e)
                         {
                             if (e.Group == nsRequestStreamingAd && e.Cid == req.Cid)
-                                stremingrequest.SetResult(e);
+                                streamingRequest.SetResult(e);
                         };
                         try
                         {
@@ -566,8 +566,8 @@ namespace DraleRel
 
                             await netManager.AddRequestAsync(req);
 
-                            await stremingrequest.Task;
-                            NetworkResult res = stremingrequest.Task.Result;
+                            await streamingRequest.Task;
+                            NetworkResult res = streamingRequest.Task.Result;
                             if (res.Result == NetworkResultStatus.DONE)
                             {
                                 JsonObject json = JsonValue.Parse(res.Data).GetObject();
@@ -588,9 +588,9 @@ namespace DraleRel
                                     // StreamingBufferWait after the request time. For example,
                                     // 3000 ms minus 1200 ms elapsed leaves 1800 ms. It can be
                                     // negative if the reply was slow.
-                                    TimeSpan buffertout = InstanceManager.Environment[ns].Config.StreamingBufferWait - (DateTime.Now - now0);
+                                    TimeSpan bufferTimeout = InstanceManager.Environment[ns].Config.StreamingBufferWait - (DateTime.Now - now0);
 
-                                    ok = await player.LoadAdAsync(streamingAd, session, buffertout);
+                                    ok = await player.LoadAdAsync(streamingAd, session, bufferTimeout);
                                 }
                                 else Log.Trace("shouldStream is not present, null or false, continue cached");
                             }
@@ -786,7 +786,7 @@ namespace DraleRel
                         if (adseen != null)
                         {
                             await SendAdReport(session);
-                            adManager.FireAddAvailabilityChanges();
+                            adManager.FireAdAvailabilityChanges();
                         }
                     } catch (Exception ex)
                     {
@@ -1004,31 +1004,31 @@ namespace DraleRel
         void DraleRel_Suspending(object sender, Windows.ApplicationModel.SuspendingEventArgs e)
         {
             Suspending = true;
-            Windows.ApplicationModel.SuspendingDeferral deferal = null;
+            Windows.ApplicationModel.SuspendingDeferral deferral = null;
             if (e != null)
             {
                 Log.Trace(string.Format("Suspending sdk with deadline {0} ({1}s)", e.SuspendingOperation.Deadline.ToString(), (e.SuspendingOperation.Deadline - DateTimeOffset.Now).TotalSeconds));
-                deferal = e.SuspendingOperation.GetDeferral();
+                deferral = e.SuspendingOperation.GetDeferral();
             }
             Task.Run(async delegate
             {
                 if (!await ready.Task)
                 {
-                    if (deferal != null)
-                        deferal.Complete();
+                    if (deferral != null)
+                        deferral.Complete();
                     return;
                 }
                 // Runs in the background. Its own delay and pause happen after this handler has
                 // flushed and released the deferral.
-                schedularSessionEnd();
+                scheduleSessionEnd();
                 Log.Trace("Suspending complete");
                 db.Flush();
-                if (deferal != null)
-                    deferal.Complete();
+                if (deferral != null)
+                    deferral.Complete();
             });
         }
 
-        async Task schedularSessionEnd()
+        async Task scheduleSessionEnd()
         {
             try
             {
@@ -1064,7 +1064,7 @@ namespace DraleRel
 
         /// <summary>
         /// Used both for scheduling the session end and for the wait before pausing in
-        /// schedularSessionEnd.
+        /// scheduleSessionEnd.
         /// </summary>
         readonly int SESSION_END_DELAY_SECONDS = 5;
     }

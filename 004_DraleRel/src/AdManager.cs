@@ -33,10 +33,10 @@ namespace DraleRel
         /**
          * Fired when AdManager may have changed the count of available ads.
          */
-        public class AdAvailaibilityEvent : EventArgs {
+        public class AdAvailabilityEvent : EventArgs {
             public int Count { get; set; }
         }
-        public event EventHandler<AdAvailaibilityEvent> AdAvailability;
+        public event EventHandler<AdAvailabilityEvent> AdAvailability;
 
         public string EndPoint { get; set; }
 
@@ -387,8 +387,8 @@ namespace DraleRel
         {
             try
             {
-                List<string> good = new List<string>();
-                // good actually collects the ids of parts that failed. Any failed part sends the
+                List<string> badParts = new List<string>();
+                // badParts collects the ids of parts that failed. Any failed part sends the
                 // whole bundle back to LOAD through GotCorruptedBundle, and only the failed parts
                 // are dropped there.
                 foreach (string partid in ad.PartsReady.Keys)
@@ -396,13 +396,13 @@ namespace DraleRel
                     bool goodPart = await isPartGoodById(ad, partid);
                     if (!goodPart)
                     {
-                        good.Add(partid);
+                        badParts.Add(partid);
                     }
                 }
 
-                if (good.Count > 0)
+                if (badParts.Count > 0)
                 {
-                    GotCorruptedBundle(ad.Id, good);
+                    GotCorruptedBundle(ad.Id, badParts);
                     return false;
                 }
                
@@ -572,7 +572,7 @@ namespace DraleRel
 
         }
 
-        public void FireAddAvailabilityChanges()
+        public void FireAdAvailabilityChanges()
         {
             try
             {
@@ -588,7 +588,7 @@ namespace DraleRel
                 });
                 if (AdAvailability != null)
                 {
-                    AdAvailability.Invoke(this, new AdAvailaibilityEvent()
+                    AdAvailability.Invoke(this, new AdAvailabilityEvent()
                     {
                         Count = count
                     });
@@ -1103,7 +1103,7 @@ namespace DraleRel
                 Log.Fatal("Can't mark corrupted bundle", e);
             }
 
-            FireAddAvailabilityChanges();
+            FireAdAvailabilityChanges();
             this.pingBundleParts();
         }
 
@@ -1138,7 +1138,7 @@ namespace DraleRel
                         if (dust.Count > 0)
                         {
                             await CleanBundles(dust);
-                            FireAddAvailabilityChanges();
+                            FireAdAvailabilityChanges();
                             PingBundleExpiration();
 
                             // Need to try download more if possible.
@@ -1339,7 +1339,7 @@ namespace DraleRel
                               // upper level know the Ad is available. This must be
                               // called for bundle in READY state, so there are a 
                               // lot of place, where it should be called.
-                                FireAddAvailabilityChanges();
+                                FireAdAvailabilityChanges();
                                 pingBundle();
                             }
 
@@ -1442,7 +1442,7 @@ namespace DraleRel
 
                                 if (ad.PartsReady.Count == ad.PartsUrls.Count)
                                 {
-                                    FireAddAvailabilityChanges();
+                                    FireAdAvailabilityChanges();
                                 }
 
                                 // Each finished part can change how much space is used, so stale

@@ -137,11 +137,7 @@ namespace DraleRel
         internal const string APIPARAM_INVISIBLE = "invisible";
         internal const string APIPARAM_VISIBLE = "visible";
         internal const string APIPARAM_GONE = "gone";
-        /// <summary>
-        /// The spelling of the constant name is kept as it stands; the value is correctly
-        /// "portrait".
-        /// </summary>
-        internal const string APIPARAM_PORTARIT = "portrait";
+        internal const string APIPARAM_PORTRAIT = "portrait";
         internal const string APIPARAM_LANDSCAPE = "landscape";
         internal const string APIPARAM_NONE = "none";
         internal const string APIPARAM_UNDEFINED = "undefined";

@@ -43,7 +43,7 @@ namespace DraleRel
                     //Get the next scheduled clean
                     AdjustNextClean();
                     //Get the next scheduled expiration
-                    AdjustNextEpire(null, DateTime.Now);
+                    AdjustNextExpire(null, DateTime.Now);
                     //Signal to any waiting thread that this object is ready to process reqs
                     ready.SetResult(true);
                     //Trigger network processing
@@ -72,7 +72,7 @@ namespace DraleRel
             //Save default values to the database
             await table.SaveAsync(request);
             //Adjust the scheduling of the next expiration, if needed
-            AdjustNextEpire(request.BestBefore, DateTime.Now);
+            AdjustNextExpire(request.BestBefore, DateTime.Now);
             //Trigger network processing
             ping();
         }
@@ -392,7 +392,7 @@ namespace DraleRel
                 FireNetworkResult(res);
             }
             // Passing null makes the next expiry be read again from the index after this batch.
-            AdjustNextEpire(null, now);
+            AdjustNextExpire(null, now);
         }
 
         private async Task clean()
@@ -465,7 +465,7 @@ namespace DraleRel
                 nextClean = txQuery.Take(1).ToList()[0].When;
             }
         }
-        private void AdjustNextEpire(DateTime? newExpire, DateTime now)
+        private void AdjustNextExpire(DateTime? newExpire, DateTime now)
         {
             if (newExpire == null)
             {
@@ -485,7 +485,7 @@ namespace DraleRel
             {
                 nextExpire = newExpire.Value;
                 TimeSpan timeToExpire = nextExpire - now;
-                //Calls to this AdjustNextEpire function originating from the worker (expire) thread can sometimes provide a negative delay.
+                //Calls to this AdjustNextExpire function originating from the worker (expire) thread can sometimes provide a negative delay.
                 //Add a minor delay here to avoid Task.Delay throwing an exception because of a negative value.
                 timeToExpire += TimeSpan.FromMilliseconds(50);
                 if (timeToExpire.TotalMilliseconds < 0) timeToExpire = TimeSpan.FromMilliseconds(0);

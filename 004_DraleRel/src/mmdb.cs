@@ -661,7 +661,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
 {
     TypedDbTable<T> _table;
     string index;
-    List<object> machingKeys = null;
+    List<object> matchingKeys = null;
     bool updateQuery = true;
     public int take = -1;
     IndexComparer comparer = null;
@@ -711,9 +711,9 @@ internal class IndexQuery<T, I1> where T : DBEntity
             if(take>-1)
             {
 
-            machingKeys = entries.OrderBy(v => v, comparer).Take(take).Select(v => v.Key).ToList();
+            matchingKeys = entries.OrderBy(v => v, comparer).Take(take).Select(v => v.Key).ToList();
         }else {
-            machingKeys = entries.OrderBy(v => v, comparer).Select(v => v.Key).ToList();
+            matchingKeys = entries.OrderBy(v => v, comparer).Select(v => v.Key).ToList();
 
         }
         }
@@ -743,7 +743,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
     public int Count()
     {
         execute();
-        return machingKeys.Count;
+        return matchingKeys.Count;
     }
 
     public Task<int> CountAsync()
@@ -756,7 +756,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
 
         execute();
 
-        return machingKeys.Select(v => (K)v).ToList();
+        return matchingKeys.Select(v => (K)v).ToList();
     }
 
     public IndexQuery<T, I1> Take(int count)
@@ -767,7 +767,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
         // afterwards cannot bring back keys that were trimmed off.
         if (updateQuery == false)
         {
-            this.machingKeys = this.machingKeys.Take(take).ToList<object>();
+            this.matchingKeys = this.matchingKeys.Take(take).ToList<object>();
         }
         else 
             this.updateQuery = true;
@@ -798,7 +798,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
 
         // Each key is loaded again under its own read lock. A key deleted since execute yields
         // null in the list.
-        return machingKeys.Select(v => this._table.LoadByKey(v)).ToList();
+        return matchingKeys.Select(v => this._table.LoadByKey(v)).ToList();
 
 
     }

@@ -31,7 +31,7 @@ namespace DraleRel.adplay
 			makeTpatUrlsMap(ad);
 			// Must run after makeTpatUrlsMap, since the dedup map takes its keys from tpatUrls; an
 			// event missing from tpatUrls can never be reported.
-			makeTaptDedupMap();
+			makeTpatDedupMap();
 		}
 
 		/** Build the map tpatUrls (<EventName,URLs>), parsing the Json
@@ -60,7 +60,7 @@ namespace DraleRel.adplay
 			}
 		}
 
-		private void makeTaptDedupMap()
+		private void makeTpatDedupMap()
 		{
 			tpatDedupMap = new Dictionary<string, bool>();
 

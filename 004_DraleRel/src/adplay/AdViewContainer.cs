@@ -54,7 +54,7 @@ namespace DraleRel.adplay
         private bool AdPlayFirstTime;
         private bool resuming;
         private SemaphoreSlim closeMutex;
-        private TaskCompletionSource<bool> initilized;
+        private TaskCompletionSource<bool> initialized;
         public int DialogResult { get; set; }
         public CancellationTokenSource CancelDialogSource { get; set; }
 
@@ -109,7 +109,7 @@ namespace DraleRel.adplay
             InstanceManager.Environment[ns].Resuming += AdViewContainer_Resuming;
             InstanceManager.Environment[ns].Suspending += AdViewContainer_Suspending;
             Window.Current.CoreWindow.Activated += CoreWindow_Activated;
-            initilized = new TaskCompletionSource<bool>();
+            initialized = new TaskCompletionSource<bool>();
         }
 
         private void addKeyInput(IKeyInput input)
@@ -212,7 +212,7 @@ namespace DraleRel.adplay
 
             // Releases any LoadAdAsync call that is already waiting; a second Initialize would
             // throw here because the result can only be set once.
-            initilized.SetResult(true);
+            initialized.SetResult(true);
         }
 
         public async Task<bool> adViewController_StateChanged(object sender, ActiveState e)
@@ -267,7 +267,7 @@ namespace DraleRel.adplay
 
             // Loading waits until all three controllers exist, since doLoadAdAsync indexes them
             // directly.
-            await initilized.Task;
+            await initialized.Task;
             result = true;
 
             await MiscUtils.ExecuteTaskInUIThreadAsync(async () =>

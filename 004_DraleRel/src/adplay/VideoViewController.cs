@@ -17,7 +17,7 @@ namespace DraleRel.adplay
     {
         public static string VideoViewControllerTag = "VideoViewController";
 
-        private static double VideoProgressReportThreshHold = 2;
+        private static double VideoProgressReportThreshold = 2;
         private static TimeSpan DefaultTimeSpan = TimeSpan.Zero;
 
         private MediaElement media = null;
@@ -134,7 +134,7 @@ namespace DraleRel.adplay
                     // about 0.67 percent, so the 4-point window normally catches at least one
                     // tick. A checkpoint at 100 is reached only if a tick lands above 98 percent
                     // before MediaEnded stops the timer.
-                    if (checkPoints[point] == false && Math.Abs(point - percentage) < VideoProgressReportThreshHold)
+                    if (checkPoints[point] == false && Math.Abs(point - percentage) < VideoProgressReportThreshold)
                     {
                         checkPoints[point] = true;
                         getSdkInterface().tpatAsync(String.Format("play_percentage_{0}", point));

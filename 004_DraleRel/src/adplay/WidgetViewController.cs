@@ -280,11 +280,11 @@ namespace DraleRel.adplay
 
                 //local video check.If the adplan is preloaded , there is no need to check the callToAction url
                 String url_value = ad.PartsReady.ContainsKey("video") ? ad.PartsReady["video"] : null;
-                bool isVideoLocal = false;
+                bool isVideoStreamed = false;
                 if (url_value != null)
                 {
                     Uri video_uri = new Uri(url_value);
-                    isVideoLocal = video_uri.Scheme == "http" || video_uri.Scheme == "https";
+                    isVideoStreamed = video_uri.Scheme == "http" || video_uri.Scheme == "https";
                 }
 
                 String callToActionUrl = null;
@@ -294,7 +294,7 @@ namespace DraleRel.adplay
                 // The CTA is switched off when the video part's URI uses http or https and neither
                 // callToActionUrl nor callToActionDest is a valid URL. If there is no video entry
                 // in PartsReady, this check never switches the CTA off.
-                if (ctaEnabled && isVideoLocal && !MiscUtils.isValidUrl(callToActionUrl)
+                if (ctaEnabled && isVideoStreamed && !MiscUtils.isValidUrl(callToActionUrl)
                     && !MiscUtils.isValidUrl(callToActionDest))
                 {
                     ctaEnabled = false;

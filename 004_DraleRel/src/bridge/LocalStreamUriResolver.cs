@@ -25,10 +25,10 @@ namespace DraleRel.bridge
         String thirdPartyMraidContent;
         String zentezaMRAIDMinJSContent;
 
-        public LocalStreamUriResolver(InMemoryZipHelper zipStream, string thridPartyMraidConent, String zentezaMRAIDMinJSContent)
+        public LocalStreamUriResolver(InMemoryZipHelper zipStream, string thirdPartyMraidContent, String zentezaMRAIDMinJSContent)
         {
             this.zipStream = zipStream;
-            this.thirdPartyMraidContent = thridPartyMraidConent;
+            this.thirdPartyMraidContent = thirdPartyMraidContent;
             this.zentezaMRAIDMinJSContent = zentezaMRAIDMinJSContent;
 
         }

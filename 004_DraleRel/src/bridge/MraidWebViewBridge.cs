@@ -404,7 +404,7 @@ namespace DraleRel.bridge
             await sendNotifyReadyEvent();
         }
 
-        async Task dispatchOrientationChanged()
+        async Task dispatchCommandComplete()
         {
             if (webView == null) {
                 return;
@@ -414,7 +414,7 @@ namespace DraleRel.bridge
 
         private async Task commandRunOnUIThread()
         {
-            await MiscUtils.ExecuteTaskInUIThreadAsync(dispatchOrientationChanged);
+            await MiscUtils.ExecuteTaskInUIThreadAsync(dispatchCommandComplete);
         }
         private async Task commandFireVideoCompleteRunOnUIThread()
         {
