@@ -345,7 +345,7 @@ namespace DraleRel
 
         public Windows.Foundation.IAsyncOperation<string> PlayAdAsync(AdConfig2 config)
         {
-            return (playAdAsync(config)).AsAsyncOperation<string>();
+            return playAdAsync(config).AsAsyncOperation<string>();
         }
 
         async Task<string> playAdAsync(AdConfig2 config)
@@ -364,7 +364,7 @@ namespace DraleRel
                 // A null config is treated as the default AdConfig2.
                 if (config == null) config = new AdConfig2();
 
-                Windows.Graphics.Display.DisplayOrientations curOrientation = Windows.Graphics.Display.DisplayOrientations.None; ;
+                Windows.Graphics.Display.DisplayOrientations curOrientation = Windows.Graphics.Display.DisplayOrientations.None;
                 Windows.Graphics.Display.DisplayOrientations origOrientation = Windows.Graphics.Display.DisplayOrientations.None;
 
                 IAdViewPlay player = null;

@@ -51,13 +51,12 @@ namespace DraleRel
             // The bool is lower-cased to "true" or "false" to match the protocol.
             var fields = new Dictionary<string, string> { { "pubAppId", this.PublisherId },
             { "isu", this.HardwareId}, { "adTrackingEnabled", this.AdTrackingEnabled.ToString().ToLower() }};
-            var final = fields;
             // ifa is only sent when tracking is allowed, so an empty ID never goes out.
             if (this.AdTrackingEnabled)
             {
-                final.Add("ifa", this.AdvertisingId);
+                fields.Add("ifa", this.AdvertisingId);
             }
-            return final;
+            return fields;
         }
 
         /// <summary>
@@ -67,12 +66,11 @@ namespace DraleRel
         {
             var fields = new Dictionary<string, string> { { "app_id", this.PublisherId },
             { "isu", this.HardwareId}, { "adTrackingEnabled", this.AdTrackingEnabled.ToString().ToLower() }};
-            var final = fields;
             if (this.AdTrackingEnabled)
             {
-                final.Add("ifa", this.AdvertisingId);
+                fields.Add("ifa", this.AdvertisingId);
             }
-            return final;
+            return fields;
         }
     }
 }

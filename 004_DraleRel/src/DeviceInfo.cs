@@ -216,7 +216,7 @@ namespace DraleRel
                 switch (profile.IsWwanConnectionProfile)
                 {
                     case true:
-                        if (profile.NetworkAdapter.IanaInterfaceType == (244) || profile.NetworkAdapter.IanaInterfaceType == (243))
+                        if (profile.NetworkAdapter.IanaInterfaceType == 244 || profile.NetworkAdapter.IanaInterfaceType == 243)
                         {
                             if (profile.GetNetworkNames().Count > 0)
                             {

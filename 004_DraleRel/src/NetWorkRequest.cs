@@ -79,9 +79,9 @@ namespace DraleRel
                 case "StateWhen":
                     // This is a composite key of state and then time, so both values are returned
                     // in this order.
-                    return new object[] { ((object)State).ToPrimitiveType(), ((object)When).ToPrimitiveType() };
+                    return new object[] { State.ToPrimitiveType(), When.ToPrimitiveType() };
                 case "BestBefore":
-                    return new object[] { ((object)BestBefore).ToPrimitiveType() };
+                    return new object[] { BestBefore.ToPrimitiveType() };
                 // The "cid1" index is keyed on Group, not on Cid.
                 case "cid1":
                     return new object[] { Group.ToPrimitiveType() };
@@ -91,7 +91,7 @@ namespace DraleRel
 
         public object GetPrimaryKey()
         {
-            return Id.ToPrimitiveType() as object;
+            return Id.ToPrimitiveType();
         }
 
         /// <summary>

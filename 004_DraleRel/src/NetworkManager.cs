@@ -49,7 +49,7 @@ namespace DraleRel
                     //Trigger network processing
                     ping();
                     //Monitor network status
-                    Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += NetworkInformation_NetworkStatusChanged; ;
+                    Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += NetworkInformation_NetworkStatusChanged;
                 }
                 catch (Exception ex)
                 {

@@ -177,7 +177,7 @@ namespace DraleRel
 
                 // A fatal log on an earlier run leaves the flag set; the whole namespace folder is
                 // wiped before the db is opened so corrupted data isn't reloaded.
-                if ((this as IEnvironment).IsFatal)
+                if (IsFatal)
                 {
                     log.Warn("There was fatal error on prev run, going to make full cleanup");
 
@@ -204,7 +204,7 @@ namespace DraleRel
                         log.Error("Full cleanup fail", e);
                     }
 
-                    (this as IEnvironment).IsFatal = false;
+                    IsFatal = false;
                 }
 
                 // Mappings must be declared before Initialize; changing ids or index names changes
@@ -360,7 +360,7 @@ namespace DraleRel
             // next db open.
             if (level == LogLevel.Fatal)
             {
-                (this as IEnvironment).IsFatal = true;
+                IsFatal = true;
             }
 
             if (Diagnostic != null)

@@ -156,7 +156,7 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
 
             // Data starts right after the record header. For example, a record at offset 100 has
             // its data at 100 + DBObjectHeader.Length.
-            int offset = (int)cont.Header.FileOffset + DBObjectHeader.Length;
+            int offset = cont.Header.FileOffset + DBObjectHeader.Length;
             var obj = new byte[cont.Header.DataSize];
             lock (fileStream)
             {
@@ -520,8 +520,7 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
     {
         using (var ms = new System.IO.MemoryStream(buffer))
         {
-            var obj = (T)(new DataContractSerializer(typeof(T))).ReadObject(ms);
-            return obj;
+            return (T)(new DataContractSerializer(typeof(T))).ReadObject(ms);
         }
     }
 

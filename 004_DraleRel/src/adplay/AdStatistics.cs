@@ -399,10 +399,8 @@ namespace DraleRel.adplay
 			// Only set up table ref once, threading issues might double create (with same db though).
 			if (db == null)
 			{
-				DbInstance dbTmp = db;
-				dbTmp = await InstanceManager.Environment[nameSpace]
+				db = await InstanceManager.Environment[nameSpace]
 					.GetDbSafeAsync();
-				db = dbTmp;
 
 				// Retreive the Tables, wait for init to finish if not done already.
 				sessions = InstanceManager.Environment[nameSpace]

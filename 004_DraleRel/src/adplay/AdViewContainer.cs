@@ -339,14 +339,11 @@ namespace DraleRel.adplay
                 await createViewController(viewControllerTag);
             }
 
-            Dictionary<string, bool> stateDic = viewControllerState;
-            string viewTag = viewControllerTag;
-
             bool result = await viewControllers[viewControllerTag].Load(currentAd, timeout);
 
             // The load outcome is stored per tag; activeViewController and the end-of-video paths
             // read this map to decide whether a view may be shown.
-            stateDic[viewTag] = result;
+            viewControllerState[viewControllerTag] = result;
 
             return viewControllerState[viewControllerTag];
         }
@@ -588,10 +585,10 @@ namespace DraleRel.adplay
             {
                 // The resolved destination is preferred over the raw CTA URL; when neither is set
                 // nothing is launched.
-                System.Uri leavingCallback = ctaURLResolved != null ? ctaURLResolved : (ctaURL != null ? ctaURL : null);
+                System.Uri leavingCallback = ctaURLResolved ?? ctaURL;
 
                 // True when the raw CTA URL is the one opened, including when both URLs are null.
-                bool leavingByClickout = leavingCallback == ctaURL ? true : false;
+                bool leavingByClickout = leavingCallback == ctaURL;
 
                 string productid;
                 if (MiscUtils.GetWindowsProductID(ns, leavingCallback, out productid))

@@ -292,7 +292,7 @@ namespace DraleRel.adplay
         }
         async protected override Task execute()
         {
-            if (this.commandHandler != null && this.commandHandler != null)
+            if (this.commandHandler != null)
             {
                 // Both parameters must be present. A missing one throws ArgumentException, which
                 // the mediator catches and logs.

@@ -19,7 +19,7 @@ namespace DraleRel.adplay
 
         protected override async Task execute()
         {
-            if (this.commandHandler != null && this.commandHandler != null)
+            if (this.commandHandler != null)
             {
                 if (!this.commandParams.ContainsKey("url"))
                 {

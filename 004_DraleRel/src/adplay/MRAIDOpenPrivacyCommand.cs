@@ -16,7 +16,7 @@ namespace DraleRel.adplay
 
         protected override async Task execute()
         {
-            if (this.commandHandler != null && this.commandHandler != null)
+            if (this.commandHandler != null)
             {
                 // The url is optional here, unlike the open command; null is passed when absent.
                 string url = null;

@@ -274,8 +274,7 @@ namespace DraleRel.adplay
             // thread, because the MediaElement belongs to the UI thread.
             await System.Threading.Tasks.Task.Run(async () =>
             {
-                var uri = path;
-                var file = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(uri);
+                var file = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(path);
                 stream = await file.OpenReadAsync();
                 mimeType = file.FileType;
             });

@@ -217,7 +217,7 @@ namespace DraleRel.adplay
             // them. The PRIVACY text is a Grid, so it uses Tapped.
             ctaBtn.Click += vg_cta_Tapped;
             muteBtn.Click += vg_mute_Tapped;
-            incentivized = (Boolean)getAdContext().AdConfig.Incentivized;
+            incentivized = getAdContext().AdConfig.Incentivized;
             // Setting Muted also picks the icon, so this must come after constructPage has created
             // vg_mute.
             Muted = !getAdContext().AdConfig.SoundEnabled;
