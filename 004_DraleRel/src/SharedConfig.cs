@@ -20,4 +20,14 @@ namespace DraleRel
     TimeSpan StreamingBufferWait { get; set; }
     Boolean EnableStreaming { get; set; }
   }
+
+  /// <summary>The settings in force until the server's /config replaces them: no streaming.</summary>
+  internal sealed class SharedConfig : ISharedConfig
+  {
+    public ConfigConnectionType StreamingConnection { get; set; } = ConfigConnectionType.WIFI;
+    public TimeSpan ConfigUpdateDelay { get; set; } = TimeSpan.FromHours(1);
+    public TimeSpan StreamingReplyWait { get; set; } = TimeSpan.Zero;
+    public TimeSpan StreamingBufferWait { get; set; } = TimeSpan.Zero;
+    public bool EnableStreaming { get; set; }
+  }
 }

@@ -2,7 +2,8 @@ using System;
 
 namespace DraleRel
 {
-    // The halves of the internal classes whose other half is in DraleRel.Internal.cs.
+    // The properties of the internal classes, whose other halves are in DraleRel.Internal.cs, and
+    // the internal form of DraleRelConfig.
 
     internal sealed partial class AdConfig2
     {
@@ -32,16 +33,6 @@ namespace DraleRel
         public string PluginVersion { get; set; }
         public int Age { get; set; }
         public UserGender Gender { get; set; } = UserGender.Unknown;
-    }
-
-    /// <summary>The settings in force until the server's /config replaces them: no streaming.</summary>
-    internal sealed class SharedConfig : ISharedConfig
-    {
-        public ConfigConnectionType StreamingConnection { get; set; } = ConfigConnectionType.WIFI;
-        public TimeSpan ConfigUpdateDelay { get; set; } = TimeSpan.FromHours(1);
-        public TimeSpan StreamingReplyWait { get; set; } = TimeSpan.Zero;
-        public TimeSpan StreamingBufferWait { get; set; } = TimeSpan.Zero;
-        public bool EnableStreaming { get; set; }
     }
 
     internal sealed partial class AdPlayableEventArgs2
