@@ -505,11 +505,11 @@ namespace DraleRel
             //Perform operation
             await db.BulkWriteAsync(() =>
             {
-                var txQuery = table.LoadByKey(requestId);
-                if (txQuery != null)
+                var request = table.LoadByKey(requestId);
+                if (request != null)
                 {
-                    txQuery.When = newWhen;
-                    table.Save(txQuery);
+                    request.When = newWhen;
+                    table.Save(request);
                 }
             });
 

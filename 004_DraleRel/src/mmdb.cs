@@ -157,14 +157,14 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
             // Data starts right after the record header. For example, a record at offset 100 has
             // its data at 100 + DBObjectHeader.Length.
             int offset = cont.Header.FileOffset + DBObjectHeader.Length;
-            var obj = new byte[cont.Header.DataSize];
+            var data = new byte[cont.Header.DataSize];
             lock (fileStream)
             {
                 fileStream.Seek(offset, SeekOrigin.Begin);
-                fileStream.Read(obj, 0, cont.Header.DataSize);
+                fileStream.Read(data, 0, cont.Header.DataSize);
             }
 
-            var h = hashProvider.HashData(obj.AsBuffer()).ToArray();
+            var h = hashProvider.HashData(data.AsBuffer()).ToArray();
 
             // The stored hash is checked on every read. Any mismatch is treated as corruption and
             // throws rather than returning partial data.
@@ -173,7 +173,7 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
                 throw new Exception("Db is corrupted");
             }
 
-            return this.Deserialize(obj);
+            return this.Deserialize(data);
         };
         this.init();
     }
