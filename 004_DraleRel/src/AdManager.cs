@@ -33,10 +33,10 @@ namespace DraleRel
         /**
          * Fired when AdManager may have changed the count of available ads.
          */
-        public class AdAvailaibilityEvent : EventArgs {
+        public class AdAvailabilityEvent : EventArgs {
             public int Count { get; set; }
         }
-        public event EventHandler<AdAvailaibilityEvent> AdAvailability;
+        public event EventHandler<AdAvailabilityEvent> AdAvailability;
 
         public string EndPoint { get; set; }
 
@@ -80,15 +80,15 @@ namespace DraleRel
             this.ns = ns;
 
             Log = InstanceManager
-                .Environemnt[ns]
+                .Environment[ns]
                 .GetLogger<AdManager>();
 
             locationManager = InstanceManager
-                .Environemnt[ns]
+                .Environment[ns]
                 .LocationManager;
 
             netManager = InstanceManager
-                .Environemnt[ns]
+                .Environment[ns]
                 .NetworkManager;
             netManager.RequestComplete += NetManager_RequestComplete;
             
@@ -106,13 +106,13 @@ namespace DraleRel
                 // Important to start with await code, otherwise synchronized
                 // code will be executed in constructor context and cause
 				// impossible to wait inside Task.Run from caller context
-                db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
+                db = await InstanceManager.Environment[ns].GetDbSafeAsync();
 
                 try
                 {
                     // ready is set only after the table is obtained. Callers that await it can
                     // therefore rely on bundles being non-null when the result is true.
-                    bundles = InstanceManager.Environemnt[ns].GetTableSafe<AdBundle>(true);
+                    bundles = InstanceManager.Environment[ns].GetTableSafe<AdBundle>(true);
                     // IfSchema only exception is in new install. For upgrade this stache
                     // will wait for migration
                     ready.SetResult(true);
@@ -387,8 +387,8 @@ namespace DraleRel
         {
             try
             {
-                List<string> good = new List<string>();
-                // good actually collects the ids of parts that failed. Any failed part sends the
+                List<string> badParts = new List<string>();
+                // badParts collects the ids of parts that failed. Any failed part sends the
                 // whole bundle back to LOAD through GotCorruptedBundle, and only the failed parts
                 // are dropped there.
                 foreach (string partid in ad.PartsReady.Keys)
@@ -396,13 +396,13 @@ namespace DraleRel
                     bool goodPart = await isPartGoodById(ad, partid);
                     if (!goodPart)
                     {
-                        good.Add(partid);
+                        badParts.Add(partid);
                     }
                 }
 
-                if (good.Count > 0)
+                if (badParts.Count > 0)
                 {
-                    GotCorruptedBundle(ad.Id, good);
+                    GotCorruptedBundle(ad.Id, badParts);
                     return false;
                 }
                
@@ -572,7 +572,7 @@ namespace DraleRel
 
         }
 
-        public void FireAddAvailabilityChanges()
+        public void FireAdAvailabilityChanges()
         {
             try
             {
@@ -588,7 +588,7 @@ namespace DraleRel
                 });
                 if (AdAvailability != null)
                 {
-                    AdAvailability.Invoke(this, new AdAvailaibilityEvent()
+                    AdAvailability.Invoke(this, new AdAvailabilityEvent()
                     {
                         Count = count
                     });
@@ -659,13 +659,13 @@ namespace DraleRel
                                 // Create request
 
                                 NetworkRequest request = InstanceManager
-                                    .Environemnt[ns]
+                                    .Environment[ns]
                                     .NetworkRequest;
 
                                 utils.MiscUtils.Merge(
                                         request.Data,
                                         InstanceManager
-                                            .Environemnt[ns]
+                                            .Environment[ns]
                                             .DeviceInfo
                                             .AsUrlPost()
                                 );
@@ -673,7 +673,7 @@ namespace DraleRel
                                 utils.MiscUtils.Merge(
                                         request.Data,
                                         InstanceManager
-                                            .Environemnt[ns]
+                                            .Environment[ns]
                                             .DeviceId
                                             .AsUrlPost()
                                 );
@@ -729,16 +729,16 @@ namespace DraleRel
                                 request.Url = EndPoint + "/requestAd";
                                 request.Method = NetworkRequestMethod.POSTJSON;
                                 request.RetryCount = InstanceManager
-                                    .Environemnt[ns]
+                                    .Environment[ns]
                                     .RetryAttemptsImportant;
                                 
 
                                 request.RetryPeriod = InstanceManager
-                                    .Environemnt[ns]
+                                    .Environment[ns]
                                     .DelayForBackoff;
 
                                 request.MaxBackoffPeriod = InstanceManager
-                                    .Environemnt[ns]
+                                    .Environment[ns]
                                     .DelayForHardError;
 
                                 request.ProgressiveBackoffEnabled = true;
@@ -804,7 +804,7 @@ namespace DraleRel
             // 3145728 bytes is 3 * 1024 * 1024, the 3 MB threshold from the comment above.
             // MaxBundles is lowered to 1 for the stale cleanup, and goes back to 5 once there is
             // enough space again, after that cleanup or at a later check.
-            if (a < 3145728)
+            if (a < Constants.SPACE_BYTES_NEEDED)
             {
                 // will delete one bundle if possible (keep one)
                 MaxBundles = 1;
@@ -817,7 +817,7 @@ namespace DraleRel
                     Windows.Storage.ApplicationData.Current.LocalFolder
                 );
 
-                if (a < 3145728)
+                if (a < Constants.SPACE_BYTES_NEEDED)
                 {
                     return false;
                 }
@@ -880,7 +880,7 @@ namespace DraleRel
                         );
 
                         // Add download request.
-                        NetworkRequest request = InstanceManager.Environemnt[ns].NetworkRequest;
+                        NetworkRequest request = InstanceManager.Environment[ns].NetworkRequest;
 
                         // It's file request
 
@@ -906,10 +906,10 @@ namespace DraleRel
                         request.LocalCacheFileFolderName = bundle.LocalCacheFolderName;
 
                         request.RetryCount = InstanceManager
-                                .Environemnt[ns]
+                                .Environment[ns]
                                 .RetryAttemptsNormal;
                         request.RetryPeriod = InstanceManager
-                             .Environemnt[ns]
+                             .Environment[ns]
                              .DelayForSoftError;
 
                         await netManager.AddRequestAsync(request);
@@ -1103,7 +1103,7 @@ namespace DraleRel
                 Log.Fatal("Can't mark corrupted bundle", e);
             }
 
-            FireAddAvailabilityChanges();
+            FireAdAvailabilityChanges();
             this.pingBundleParts();
         }
 
@@ -1138,7 +1138,7 @@ namespace DraleRel
                         if (dust.Count > 0)
                         {
                             await CleanBundles(dust);
-                            FireAddAvailabilityChanges();
+                            FireAdAvailabilityChanges();
                             PingBundleExpiration();
 
                             // Need to try download more if possible.
@@ -1165,7 +1165,7 @@ namespace DraleRel
                             Log.Warn("Got error for requestAd - {0} ", e.Data);
 
                             // Will get more ads later
-                            pingBundle(InstanceManager.Environemnt[ns].DelayForHardError);
+                            pingBundle(InstanceManager.Environment[ns].DelayForHardError);
 
                         }
                         else
@@ -1234,7 +1234,7 @@ namespace DraleRel
                                 // best way is to try to download it again and get new ad
                                 ad = null;
                                 // will get more ads later
-                                pingBundle(InstanceManager.Environemnt[ns].DelayForSoftError);
+                                pingBundle(InstanceManager.Environment[ns].DelayForSoftError);
                                 return;
                             }
 
@@ -1271,7 +1271,7 @@ namespace DraleRel
                             if (prevCampaign != null)
                             {
                                 // it has been served before. should be impossible
-                                if ((int)prevCampaign.Status <= 3)
+                                if (prevCampaign.Status <= AdBundleState.READY)
                                 {
                                     throw new InvalidOperationException("Same Campaign shouldn't be downloaded twice");
                                 }
@@ -1339,7 +1339,7 @@ namespace DraleRel
                               // upper level know the Ad is available. This must be
                               // called for bundle in READY state, so there are a 
                               // lot of place, where it should be called.
-                                FireAddAvailabilityChanges();
+                                FireAdAvailabilityChanges();
                                 pingBundle();
                             }
 
@@ -1357,7 +1357,7 @@ namespace DraleRel
                     catch (Exception ex)
                     {
                         Log.Error("RequestComplete {0}", e.Group, ex);
-                        pingBundle(InstanceManager.Environemnt[ns].DelayForHardError);
+                        pingBundle(InstanceManager.Environment[ns].DelayForHardError);
                     }
                 }
 
@@ -1442,7 +1442,7 @@ namespace DraleRel
 
                                 if (ad.PartsReady.Count == ad.PartsUrls.Count)
                                 {
-                                    FireAddAvailabilityChanges();
+                                    FireAdAvailabilityChanges();
                                 }
 
                                 // Each finished part can change how much space is used, so stale

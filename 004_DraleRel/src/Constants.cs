@@ -137,11 +137,7 @@ namespace DraleRel
         internal const string APIPARAM_INVISIBLE = "invisible";
         internal const string APIPARAM_VISIBLE = "visible";
         internal const string APIPARAM_GONE = "gone";
-        /// <summary>
-        /// The spelling of the constant name is kept as it stands; the value is correctly
-        /// "portrait".
-        /// </summary>
-        internal const string APIPARAM_PORTARIT = "portrait";
+        internal const string APIPARAM_PORTRAIT = "portrait";
         internal const string APIPARAM_LANDSCAPE = "landscape";
         internal const string APIPARAM_NONE = "none";
         internal const string APIPARAM_UNDEFINED = "undefined";
@@ -197,12 +193,10 @@ namespace DraleRel
 
         /// <summary>
         /// The space bytes Needed, 3 MBs.
+        /// 3145728 is 3 × 1024 × 1024 bytes.
         /// </summary>
         internal const ulong SPACE_BYTES_NEEDED = 3145728;
 
-        /// <summary>
-        /// 3145728 is 3 × 1024 × 1024 bytes.
-        /// </summary>
         internal const string REQUEST_DISK_FREE_SPACE = "bytesAvailable";
 
         internal const string BATTERY_LEVEL = "batteryLevel";

@@ -30,26 +30,26 @@ namespace DraleRel
 
         public NetworkManager(string ns)
         {
-            Log = InstanceManager.Environemnt[ns].GetLogger<NetworkManager>();
+            Log = InstanceManager.Environment[ns].GetLogger<NetworkManager>();
             this.ns = ns;
             Task.Run(async () =>
             {
-                db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
+                db = await InstanceManager.Environment[ns].GetDbSafeAsync();
                 try
                 {
-                    table = InstanceManager.Environemnt[ns].GetTableSafe<NetworkRequest>(false);
+                    table = InstanceManager.Environment[ns].GetTableSafe<NetworkRequest>(false);
                     //Update any requests that were left in the SENT state, probably as a result of a resume event, back to NEW
                     db.BulkWrite(ResetSentRequests);
                     //Get the next scheduled clean
                     AdjustNextClean();
                     //Get the next scheduled expiration
-                    AdjustNextEpire(null, DateTime.Now);
+                    AdjustNextExpire(null, DateTime.Now);
                     //Signal to any waiting thread that this object is ready to process reqs
                     ready.SetResult(true);
                     //Trigger network processing
                     ping();
                     //Monitor network status
-                    Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += NetworkInformation_NetworkStatusChanged; ;
+                    Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += NetworkInformation_NetworkStatusChanged;
                 }
                 catch (Exception ex)
                 {
@@ -72,7 +72,7 @@ namespace DraleRel
             //Save default values to the database
             await table.SaveAsync(request);
             //Adjust the scheduling of the next expiration, if needed
-            AdjustNextEpire(request.BestBefore, DateTime.Now);
+            AdjustNextExpire(request.BestBefore, DateTime.Now);
             //Trigger network processing
             ping();
         }
@@ -392,7 +392,7 @@ namespace DraleRel
                 FireNetworkResult(res);
             }
             // Passing null makes the next expiry be read again from the index after this batch.
-            AdjustNextEpire(null, now);
+            AdjustNextExpire(null, now);
         }
 
         private async Task clean()
@@ -465,7 +465,7 @@ namespace DraleRel
                 nextClean = txQuery.Take(1).ToList()[0].When;
             }
         }
-        private void AdjustNextEpire(DateTime? newExpire, DateTime now)
+        private void AdjustNextExpire(DateTime? newExpire, DateTime now)
         {
             if (newExpire == null)
             {
@@ -485,7 +485,7 @@ namespace DraleRel
             {
                 nextExpire = newExpire.Value;
                 TimeSpan timeToExpire = nextExpire - now;
-                //Calls to this AdjustNextEpire function originating from the worker (expire) thread can sometimes provide a negative delay.
+                //Calls to this AdjustNextExpire function originating from the worker (expire) thread can sometimes provide a negative delay.
                 //Add a minor delay here to avoid Task.Delay throwing an exception because of a negative value.
                 timeToExpire += TimeSpan.FromMilliseconds(50);
                 if (timeToExpire.TotalMilliseconds < 0) timeToExpire = TimeSpan.FromMilliseconds(0);
@@ -505,11 +505,11 @@ namespace DraleRel
             //Perform operation
             await db.BulkWriteAsync(() =>
             {
-                var txQuery = table.LoadByKey(requestId);
-                if (txQuery != null)
+                var request = table.LoadByKey(requestId);
+                if (request != null)
                 {
-                    txQuery.When = newWhen;
-                    table.Save(txQuery);
+                    request.When = newWhen;
+                    table.Save(request);
                 }
             });
 

@@ -156,15 +156,15 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
 
             // Data starts right after the record header. For example, a record at offset 100 has
             // its data at 100 + DBObjectHeader.Length.
-            int offset = (int)cont.Header.FileOffset + DBObjectHeader.Length;
-            var obj = new byte[cont.Header.DataSize];
+            int offset = cont.Header.FileOffset + DBObjectHeader.Length;
+            var data = new byte[cont.Header.DataSize];
             lock (fileStream)
             {
                 fileStream.Seek(offset, SeekOrigin.Begin);
-                fileStream.Read(obj, 0, cont.Header.DataSize);
+                fileStream.Read(data, 0, cont.Header.DataSize);
             }
 
-            var h = hashProvider.HashData(obj.AsBuffer()).ToArray();
+            var h = hashProvider.HashData(data.AsBuffer()).ToArray();
 
             // The stored hash is checked on every read. Any mismatch is treated as corruption and
             // throws rather than returning partial data.
@@ -173,7 +173,7 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
                 throw new Exception("Db is corrupted");
             }
 
-            return this.Deserialize(obj);
+            return this.Deserialize(data);
         };
         this.init();
     }
@@ -520,8 +520,7 @@ internal class TypedDbTable<T> : DbTable where T : DBEntity
     {
         using (var ms = new System.IO.MemoryStream(buffer))
         {
-            var obj = (T)(new DataContractSerializer(typeof(T))).ReadObject(ms);
-            return obj;
+            return (T)(new DataContractSerializer(typeof(T))).ReadObject(ms);
         }
     }
 
@@ -661,7 +660,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
 {
     TypedDbTable<T> _table;
     string index;
-    List<object> machingKeys = null;
+    List<object> matchingKeys = null;
     bool updateQuery = true;
     public int take = -1;
     IndexComparer comparer = null;
@@ -711,9 +710,9 @@ internal class IndexQuery<T, I1> where T : DBEntity
             if(take>-1)
             {
 
-            machingKeys = entries.OrderBy(v => v, comparer).Take(take).Select(v => v.Key).ToList();
+            matchingKeys = entries.OrderBy(v => v, comparer).Take(take).Select(v => v.Key).ToList();
         }else {
-            machingKeys = entries.OrderBy(v => v, comparer).Select(v => v.Key).ToList();
+            matchingKeys = entries.OrderBy(v => v, comparer).Select(v => v.Key).ToList();
 
         }
         }
@@ -743,7 +742,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
     public int Count()
     {
         execute();
-        return machingKeys.Count;
+        return matchingKeys.Count;
     }
 
     public Task<int> CountAsync()
@@ -756,7 +755,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
 
         execute();
 
-        return machingKeys.Select(v => (K)v).ToList();
+        return matchingKeys.Select(v => (K)v).ToList();
     }
 
     public IndexQuery<T, I1> Take(int count)
@@ -767,7 +766,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
         // afterwards cannot bring back keys that were trimmed off.
         if (updateQuery == false)
         {
-            this.machingKeys = this.machingKeys.Take(take).ToList<object>();
+            this.matchingKeys = this.matchingKeys.Take(take).ToList<object>();
         }
         else 
             this.updateQuery = true;
@@ -798,7 +797,7 @@ internal class IndexQuery<T, I1> where T : DBEntity
 
         // Each key is loaded again under its own read lock. A key deleted since execute yields
         // null in the list.
-        return machingKeys.Select(v => this._table.LoadByKey(v)).ToList();
+        return matchingKeys.Select(v => this._table.LoadByKey(v)).ToList();
 
 
     }

@@ -54,7 +54,7 @@ namespace DraleRel.adplay
         private bool AdPlayFirstTime;
         private bool resuming;
         private SemaphoreSlim closeMutex;
-        private TaskCompletionSource<bool> initilized;
+        private TaskCompletionSource<bool> initialized;
         public int DialogResult { get; set; }
         public CancellationTokenSource CancelDialogSource { get; set; }
 
@@ -80,7 +80,7 @@ namespace DraleRel.adplay
             AdPlayFirstTime = true;
             this.ns = ns;
 
-            Log = InstanceManager.Environemnt[ns].GetLogger<AdViewContainer>();
+            Log = InstanceManager.Environment[ns].GetLogger<AdViewContainer>();
         
             Log.Trace("Constructing ad view container");
             
@@ -94,22 +94,22 @@ namespace DraleRel.adplay
             nsCTA = ns + "_sdk_cta";
 
             // register event with network manager to catch result of CTA requesting
-            netManager = InstanceManager.Environemnt[ns].NetworkManager;
+            netManager = InstanceManager.Environment[ns].NetworkManager;
 
             netManager.RequestComplete += NetManager_RequestComplete;
             closeMutex = new SemaphoreSlim(1);
 
             SystemNavigationManager.GetForCurrentView().BackRequested += Uwp_BackPressed;
 
-            if (!InstanceManager.Environemnt[ns].IsMobileDevice)
+            if (!InstanceManager.Environment[ns].IsMobileDevice)
             {
                 this.addKeyInput(new XboxInput(ns));
             }
 
-            InstanceManager.Environemnt[ns].Resuming += AdViewContainer_Resuming;
-            InstanceManager.Environemnt[ns].Suspending += AdViewContainer_Suspending;
+            InstanceManager.Environment[ns].Resuming += AdViewContainer_Resuming;
+            InstanceManager.Environment[ns].Suspending += AdViewContainer_Suspending;
             Window.Current.CoreWindow.Activated += CoreWindow_Activated;
-            initilized = new TaskCompletionSource<bool>();
+            initialized = new TaskCompletionSource<bool>();
         }
 
         private void addKeyInput(IKeyInput input)
@@ -212,7 +212,7 @@ namespace DraleRel.adplay
 
             // Releases any LoadAdAsync call that is already waiting; a second Initialize would
             // throw here because the result can only be set once.
-            initilized.SetResult(true);
+            initialized.SetResult(true);
         }
 
         public async Task<bool> adViewController_StateChanged(object sender, ActiveState e)
@@ -267,7 +267,7 @@ namespace DraleRel.adplay
 
             // Loading waits until all three controllers exist, since doLoadAdAsync indexes them
             // directly.
-            await initilized.Task;
+            await initialized.Task;
             result = true;
 
             await MiscUtils.ExecuteTaskInUIThreadAsync(async () =>
@@ -339,14 +339,11 @@ namespace DraleRel.adplay
                 await createViewController(viewControllerTag);
             }
 
-            Dictionary<string, bool> stateDic = viewControllerState;
-            string viewTag = viewControllerTag;
-
             bool result = await viewControllers[viewControllerTag].Load(currentAd, timeout);
 
             // The load outcome is stored per tag; activeViewController and the end-of-video paths
             // read this map to decide whether a view may be shown.
-            stateDic[viewTag] = result;
+            viewControllerState[viewControllerTag] = result;
 
             return viewControllerState[viewControllerTag];
         }
@@ -588,10 +585,10 @@ namespace DraleRel.adplay
             {
                 // The resolved destination is preferred over the raw CTA URL; when neither is set
                 // nothing is launched.
-                System.Uri leavingCallback = ctaURLResolved != null ? ctaURLResolved : (ctaURL != null ? ctaURL : null);
+                System.Uri leavingCallback = ctaURLResolved ?? ctaURL;
 
                 // True when the raw CTA URL is the one opened, including when both URLs are null.
-                bool leavingByClickout = leavingCallback == ctaURL ? true : false;
+                bool leavingByClickout = leavingCallback == ctaURL;
 
                 string productid;
                 if (MiscUtils.GetWindowsProductID(ns, leavingCallback, out productid))
@@ -642,7 +639,7 @@ namespace DraleRel.adplay
                     {
                         // Mute changes the device volume, the config used by later views, and the
                         // running video only if it is the active view.
-                        InstanceManager.Environemnt[ns].DeviceInfo.Volume = 0;
+                        InstanceManager.Environment[ns].DeviceInfo.Volume = 0;
                         adContext.AdConfig.SoundEnabled = false;
                         if (activeControllerTag == VideoViewController.VideoViewControllerTag)
                         {
@@ -651,7 +648,7 @@ namespace DraleRel.adplay
                     }
                     else if (action == ClickEvent.Action.UnMute)
                     {
-                        InstanceManager.Environemnt[ns].DeviceInfo.Volume = 1;
+                        InstanceManager.Environment[ns].DeviceInfo.Volume = 1;
                         adContext.AdConfig.SoundEnabled = true;
                         if (activeControllerTag == VideoViewController.VideoViewControllerTag)
                         {
@@ -945,7 +942,7 @@ namespace DraleRel.adplay
         {
             // Key 2 acts as back in both views; other keys go to the end card web view, or with a
             // video active, to the overlay as a tap.
-            if (key == 2)
+            if (key == KeyInputEvent.BACK)
             {
                 processBackPressed();
             }
@@ -959,7 +956,7 @@ namespace DraleRel.adplay
         {
             if (!handleKeyForDialog(key))
             {
-                if (key == 2)
+                if (key == KeyInputEvent.BACK)
                 {
                     processBackPressed();
                 }
@@ -976,12 +973,12 @@ namespace DraleRel.adplay
             // DialogResult 2, and any other key is swallowed without closing the dialog.
             if (this.CancelDialogSource != null)
             {
-                if (key == 2)
+                if (key == KeyInputEvent.BACK)
                 {
                     this.DialogResult = 1;
                     this.CancelDialogSource.Cancel();
                 }
-                else if (key == 1)
+                else if (key == KeyInputEvent.ENTER)
                 {
                     this.DialogResult = 2;
                     this.CancelDialogSource.Cancel();
@@ -1050,7 +1047,7 @@ namespace DraleRel.adplay
 
         private async Task sendCtaRequest()
         {
-            IEnvironment env = InstanceManager.Environemnt[ns];
+            IEnvironment env = InstanceManager.Environment[ns];
             NetworkRequest request = env.SetPlatformUserAgent(env.NetworkRequest);
             request.Url = ctaURL.ToString();
             // CTA requests are grouped under the per-instance group name so failures surface in

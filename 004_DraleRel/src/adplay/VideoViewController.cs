@@ -17,7 +17,7 @@ namespace DraleRel.adplay
     {
         public static string VideoViewControllerTag = "VideoViewController";
 
-        private static double VideoProgressReportThreshHold = 2;
+        private static double VideoProgressReportThreshold = 2;
         private static TimeSpan DefaultTimeSpan = TimeSpan.Zero;
 
         private MediaElement media = null;
@@ -90,7 +90,7 @@ namespace DraleRel.adplay
 
         public VideoViewController(AdContext adContext) : base(adContext)
         {
-            Log = InstanceManager.Environemnt[adContext.Namespace].GetLogger<VideoViewController>();
+            Log = InstanceManager.Environment[adContext.Namespace].GetLogger<VideoViewController>();
             page = new Windows.UI.Xaml.Controls.Page();
             constructPage();
             page.Content = videoRootView;
@@ -100,7 +100,7 @@ namespace DraleRel.adplay
             updatePositionTimer.Interval = TimeSpan.FromMilliseconds(200);
             updatePositionTimer.Tick += UpdatePositionTimer_Tick;
 
-            InstanceManager.Environemnt[adContext.Namespace].Suspending += VideoViewControllerSuspending;
+            InstanceManager.Environment[adContext.Namespace].Suspending += VideoViewControllerSuspending;
 
             ready = new TaskCompletionSource<bool>();
             initCheckPoints();
@@ -134,7 +134,7 @@ namespace DraleRel.adplay
                     // about 0.67 percent, so the 4-point window normally catches at least one
                     // tick. A checkpoint at 100 is reached only if a tick lands above 98 percent
                     // before MediaEnded stops the timer.
-                    if (checkPoints[point] == false && Math.Abs(point - percentage) < VideoProgressReportThreshHold)
+                    if (checkPoints[point] == false && Math.Abs(point - percentage) < VideoProgressReportThreshold)
                     {
                         checkPoints[point] = true;
                         getSdkInterface().tpatAsync(String.Format("play_percentage_{0}", point));
@@ -274,8 +274,7 @@ namespace DraleRel.adplay
             // thread, because the MediaElement belongs to the UI thread.
             await System.Threading.Tasks.Task.Run(async () =>
             {
-                var uri = path;
-                var file = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(uri);
+                var file = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(path);
                 stream = await file.OpenReadAsync();
                 mimeType = file.FileType;
             });
