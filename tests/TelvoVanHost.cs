@@ -104,7 +104,7 @@ namespace Tests
             const BindingFlags statics = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
             sdk.GetType("TelvoVan.Banners.Core.AdCacher").GetField("_cachedAd", statics).SetValue(null, null);
             sdk.GetType("TelvoVan.Interstitials.Core.InterstitialAdCacher").GetField("_cachedAd", statics).SetValue(null, null);
-            sdk.GetType("TelvoVan.TelvoVanClient2").GetField("IsInterstitialShowing", statics).SetValue(null, false);
+            sdk.GetType("TelvoVan.TelvoVanClientImpl").GetField("IsInterstitialShowing", statics).SetValue(null, false);
         }
 
         private sealed class App : Application

@@ -119,7 +119,7 @@ namespace TelvoVan
 
         private void OnAdLoadingError(Exception exception)
         {
-            TelvoVanClient2.IsInterstitialShowing = false;
+            TelvoVanClientImpl.IsInterstitialShowing = false;
             AdLoadingError?.Invoke(this, new AdLoadingErrorEventArgs(exception));
         }
 
@@ -136,7 +136,7 @@ namespace TelvoVan
         public InterstitialAd(string adUnitId)
         {
             Initialize(adUnitId, false);
-            TelvoVanClient2.OnInitialized += TelvoVanClient_OnInitialized;
+            TelvoVanClientImpl.OnInitialized += TelvoVanClient_OnInitialized;
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace TelvoVan
         public InterstitialAd(string adUnitId, bool isTest)
         {
             Initialize(adUnitId, isTest);
-            TelvoVanClient2.OnInitialized += TelvoVanClient_OnInitialized;
+            TelvoVanClientImpl.OnInitialized += TelvoVanClient_OnInitialized;
         }
 
         private void Initialize(string adUnitId, bool isTest)
@@ -206,9 +206,9 @@ namespace TelvoVan
                 {
                     IsTest = IsTest,
                     AdUnitId = AdUnitId,
-                    AppKey = TelvoVanClient2.AppKey
+                    AppKey = TelvoVanClientImpl.AppKey
                 };
-                _networkManager.InstallationInfo = await TelvoVanClient2.LazyInstallationInfo;
+                _networkManager.InstallationInfo = await TelvoVanClientImpl.LazyInstallationInfo;
             }
         }
 
@@ -243,7 +243,7 @@ namespace TelvoVan
             }
 
             _loggingTimer.Stop();
-            LogImpression(TelvoVanClient2.AppKey);
+            LogImpression(TelvoVanClientImpl.AppKey);
         }
 
         private async void OnNetworkManagerAdLoaded(object sender, InterstitialAdLoadedEventArgs e)
@@ -252,7 +252,7 @@ namespace TelvoVan
             {
                 Exception exception = new Exception("Failed to load an ad");
                 OnAdLoadingError(exception);
-                TelvoVanClient2.IsInterstitialShowing = false;
+                TelvoVanClientImpl.IsInterstitialShowing = false;
                 return;
             }
             else if (e.NewAd.SizedAdId < 0)
@@ -277,7 +277,7 @@ namespace TelvoVan
                 {
                     Exception exception = new Exception("Failed to load an ad");
                     OnAdLoadingError(exception);
-                    TelvoVanClient2.IsInterstitialShowing = false;
+                    TelvoVanClientImpl.IsInterstitialShowing = false;
                     return;
                 }
 
@@ -286,7 +286,7 @@ namespace TelvoVan
                 {
                     Exception exception = new Exception("Failed to load an ad");
                     OnAdLoadingError(exception);
-                    TelvoVanClient2.IsInterstitialShowing = false;
+                    TelvoVanClientImpl.IsInterstitialShowing = false;
                     return;
                 }
                 InterstitialAdCacher.Cache(e.NewAd, cachedImage);
@@ -295,7 +295,7 @@ namespace TelvoVan
             {
                 Exception exception = new Exception("Failed to load an ad");
                 OnAdLoadingError(exception);
-                TelvoVanClient2.IsInterstitialShowing = false;
+                TelvoVanClientImpl.IsInterstitialShowing = false;
             }
         }
 
@@ -318,7 +318,7 @@ namespace TelvoVan
         {
             // Before initialization starts, the request is remembered so the OnInitialized handler
             // can retry it with the same orientation, and the caller still gets an exception.
-            if (TelvoVanClient2.Status == InitializationState.NOT_INITIALIZED)
+            if (TelvoVanClientImpl.Status == InitializationState.NOT_INITIALIZED)
             {
                 IsLoadAdRequested = true;
                 DelayedAdOrientation = orientation;
@@ -327,7 +327,7 @@ namespace TelvoVan
 
             // While initialization is in progress, the request is remembered for a retry and then
             // continues; it may run again once OnInitialized fires.
-            if (TelvoVanClient2.Status == InitializationState.IN_PROGRESS)
+            if (TelvoVanClientImpl.Status == InitializationState.IN_PROGRESS)
             {
                 IsLoadAdRequested = true;
                 DelayedAdOrientation = orientation;
@@ -408,14 +408,14 @@ namespace TelvoVan
 
         private async Task<InterstitialAdInfo> ShowAdTaskAsync(ApplicationViewOrientation orientation)
         {
-            if (TelvoVanClient2.Status == InitializationState.NOT_INITIALIZED)
+            if (TelvoVanClientImpl.Status == InitializationState.NOT_INITIALIZED)
             {
                 IsShowAdRequested = true;
                 DelayedAdOrientation = orientation;
                 throw new Exception(NotInitializedString);
             }
 
-            if (TelvoVanClient2.Status == InitializationState.IN_PROGRESS)
+            if (TelvoVanClientImpl.Status == InitializationState.IN_PROGRESS)
             {
                 IsShowAdRequested = true;
                 DelayedAdOrientation = orientation;
@@ -425,7 +425,7 @@ namespace TelvoVan
 
             // Only one interstitial is shown at a time across the app; a second show request while
             // one is open returns null without raising any event.
-            if (TelvoVanClient2.IsInterstitialShowing)
+            if (TelvoVanClientImpl.IsInterstitialShowing)
             {
                 return null;
             }
@@ -486,7 +486,7 @@ namespace TelvoVan
 
         private void ShowPopup(bool bitmapAvailable)
         {
-            TelvoVanClient2.IsInterstitialShowing = true;
+            TelvoVanClientImpl.IsInterstitialShowing = true;
             // While this one-second timer runs, taps on the ad are ignored, so a tap that lands
             // just as the popup opens does not count as a click.
             _delayTimer.Start();
@@ -560,7 +560,7 @@ namespace TelvoVan
             try
             {
                 InterstitialPopup.IsOpen = false;
-                TelvoVanClient2.IsInterstitialShowing = false;
+                TelvoVanClientImpl.IsInterstitialShowing = false;
             }
             catch
             {

@@ -36,12 +36,12 @@ namespace TelvoVan
     {
         public static global::TelvoVan.TelvoVanInitializationStatus Status
         {
-            get { return (global::TelvoVan.TelvoVanInitializationStatus)TelvoVanClient2.Status; }
-            set { TelvoVanClient2.Status = (global::TelvoVan.InitializationState)value; }
+            get { return (global::TelvoVan.TelvoVanInitializationStatus)TelvoVanClientImpl.Status; }
+            set { TelvoVanClientImpl.Status = (global::TelvoVan.InitializationState)value; }
         }
-        public static void Initialize(string appKey) => TelvoVanClient2.Initialize(appKey);
+        public static void Initialize(string appKey) => TelvoVanClientImpl.Initialize(appKey);
         public static void Initialize(string appKey, global::TelvoVan.CampaignIdReportingMode campaignIdReportingMode) =>
-            TelvoVanClient2.Initialize(appKey, (global::TelvoVan.CampaignFilterMode)campaignIdReportingMode);
+            TelvoVanClientImpl.Initialize(appKey, (global::TelvoVan.CampaignFilterMode)campaignIdReportingMode);
     }
     /// <summary>
     /// Public initialization state exposed through TelvoVanClient.Status; values 0 to 2 mirror

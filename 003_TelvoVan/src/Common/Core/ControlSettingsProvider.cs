@@ -43,7 +43,7 @@ namespace TelvoVan.Common.Core
 
         public async Task<InstallationInfo> GetInstallationInfo()
         {
-            return await TelvoVanClient2.LazyInstallationInfo;
+            return await TelvoVanClientImpl.LazyInstallationInfo;
         }
     }
 }

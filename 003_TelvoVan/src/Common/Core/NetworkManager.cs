@@ -103,7 +103,7 @@ namespace TelvoVan.Common.Core
             try
             {
                 // Modes 1 and 0 are fixed wire values; any other mode is sent as its enum name.
-                switch (TelvoVanClient2.CmpReportingMode)
+                switch (TelvoVanClientImpl.CmpReportingMode)
                 {
                     case CampaignFilterMode.AllCampaigns:
                         parameters.Add(new KeyValuePair<string, string>("cm", "1"));
@@ -112,13 +112,13 @@ namespace TelvoVan.Common.Core
                         parameters.Add(new KeyValuePair<string, string>("cm", "0"));
                         break;
                     default:
-                        parameters.Add(new KeyValuePair<string, string>("cm", TelvoVanClient2.CmpReportingMode.ToString()));
+                        parameters.Add(new KeyValuePair<string, string>("cm", TelvoVanClientImpl.CmpReportingMode.ToString()));
                         break;
                 }
 
                 // In every mode other than AllCampaigns the id is sent only if it contains
                 // "telvovan"; a null id throws inside the check and the catch skips it.
-                if (TelvoVanClient2.CmpReportingMode == CampaignFilterMode.AllCampaigns)
+                if (TelvoVanClientImpl.CmpReportingMode == CampaignFilterMode.AllCampaigns)
                 {
                     if (InstallationInfo != null && InstallationInfo.CampaignId != null)
                         parameters.Add(new KeyValuePair<string, string>("cid", InstallationInfo.CampaignId.ToString()));

@@ -9,7 +9,12 @@ using System.Runtime.CompilerServices;
 using TelvoVan.Interstitials.Core;
 using TelvoVan;
 namespace TelvoVan {
-    internal static class TelvoVanClient2 {
+    /// <summary>
+    /// What TelvoVanClient's statics forward to, with the state the SDK's ads share: the app key, the
+    /// status, the settings and installation info, the campaign mode and whether an interstitial is
+    /// showing.
+    /// </summary>
+    internal static class TelvoVanClientImpl {
         internal const string ControlVersion = "10.2.0.6";
         internal const string DevPlatform = "W10XAML";
         private const string SettingsVersion = "8.1.0.0";
