@@ -827,7 +827,7 @@ namespace TelvoVan
                 {
                     if (parent is FrameworkElement)
                     {
-                        adSum *= ((parent as FrameworkElement)!).Opacity;
+                        adSum *= (parent as FrameworkElement).Opacity;
                     }
                     parent = VisualTreeHelper.GetParent(parent);
                 }

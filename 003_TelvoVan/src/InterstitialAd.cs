@@ -250,8 +250,7 @@ namespace TelvoVan
         {
             if (e.NewAd == null)
             {
-                Exception exception = new Exception("Failed to load an ad");
-                OnAdLoadingError(exception);
+                OnAdLoadingError(new Exception("Failed to load an ad"));
                 TelvoVanClientImpl.IsInterstitialShowing = false;
                 return;
             }
@@ -275,8 +274,7 @@ namespace TelvoVan
                 var array = await ImageLoader.LoadAdImageAsync(e.NewAd.ImageURL);
                 if (array == null)
                 {
-                    Exception exception = new Exception("Failed to load an ad");
-                    OnAdLoadingError(exception);
+                    OnAdLoadingError(new Exception("Failed to load an ad"));
                     TelvoVanClientImpl.IsInterstitialShowing = false;
                     return;
                 }
@@ -284,8 +282,7 @@ namespace TelvoVan
                 var cachedImage = await BitmapImageHelper.CreateBitmapImage(array);
                 if (cachedImage == null)
                 {
-                    Exception exception = new Exception("Failed to load an ad");
-                    OnAdLoadingError(exception);
+                    OnAdLoadingError(new Exception("Failed to load an ad"));
                     TelvoVanClientImpl.IsInterstitialShowing = false;
                     return;
                 }
@@ -293,8 +290,7 @@ namespace TelvoVan
             }
             catch
             {
-                Exception exception = new Exception("Failed to load an ad");
-                OnAdLoadingError(exception);
+                OnAdLoadingError(new Exception("Failed to load an ad"));
                 TelvoVanClientImpl.IsInterstitialShowing = false;
             }
         }
@@ -354,8 +350,7 @@ namespace TelvoVan
 
                 if (ad == null || string.IsNullOrEmpty(ad.ImageURL))
                 {
-                    Exception exception = new Exception("Network error probably occured");
-                    OnAdLoadingError(exception);
+                    OnAdLoadingError(new Exception("Network error probably occured"));
                     return null;
                 }
 
@@ -451,8 +446,7 @@ namespace TelvoVan
                 _currentAd = await _networkManager?.LoadNewAdAsync(orientation);
                 if (_currentAd == null)
                 {
-                    Exception exception = new Exception("Network error probably occured");
-                    OnAdLoadingError(exception);
+                    OnAdLoadingError(new Exception("Network error probably occured"));
                     return null;
                 }
                 else if (_currentAd.Status == "noAd")
@@ -547,7 +541,7 @@ namespace TelvoVan
         {
             // Closing is marshalled to the dispatcher captured at construction, so Close is safe
             // to call from a background thread.
-            await _dispatcher.RunAsync(CoreDispatcherPriority.Normal, new DispatchedHandler(CloseUI));
+            await _dispatcher.RunAsync(CoreDispatcherPriority.Normal, CloseUI);
         }
 
         private void InterstitialAd_OrientationChanged(DisplayInformation sender, object args)

@@ -24,7 +24,7 @@ namespace TelvoVan.Helpers
             {
                 if ((current as Grid) != null)
                 {
-                    if ((current as Grid).GetType().Name == "AdRotatorControl")
+                    if (current.GetType().Name == "AdRotatorControl")
                     {
                         return true;
                     }
@@ -73,7 +73,7 @@ namespace TelvoVan.Helpers
                 GraphElem elem = fifo[i];
                 if (!elem.visited)
                 {
-                    if (elem.obj as Panel is not null)
+                    if (elem.obj is Panel)
                     {
                         foreach (var child in (elem.obj as Panel).Children)
                         {
@@ -108,7 +108,7 @@ namespace TelvoVan.Helpers
             {
                 if ((parent as Panel) != null)
                 {
-                    root = parent as Panel;
+                    root = parent;
                 }
                 parent = VisualTreeHelper.GetParent(parent);
             }

@@ -22,7 +22,7 @@ namespace TelvoVan.Helpers
             {
                 if ((parent as UIElement) != null)
                 {
-                    root = parent as UIElement;
+                    root = parent;
                 }
                 parent = VisualTreeHelper.GetParent(parent);
             }

@@ -114,8 +114,7 @@ namespace TelvoVan.Banners.Core
                 using var dataStream = await response.Content.ReadAsStreamAsync();
                 // A body that does not parse as BannerAdInfo throws and is caught below, so
                 // callers see null for both no connection and a bad response.
-                var result = new DataContractJsonSerializer(typeof(BannerAdInfo)).ReadObject(dataStream) as BannerAdInfo;
-                return result;
+                return new DataContractJsonSerializer(typeof(BannerAdInfo)).ReadObject(dataStream) as BannerAdInfo;
             }
             catch
             {

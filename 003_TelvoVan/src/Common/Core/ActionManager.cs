@@ -27,8 +27,7 @@ namespace TelvoVan.Common.Core
                 _lastClickHandled = DateTime.Now;
                 try
                 {
-                    bool success = await Launcher.LaunchUriAsync(webURI);
-
+                    await Launcher.LaunchUriAsync(webURI);
                 }
                 catch { }
             }

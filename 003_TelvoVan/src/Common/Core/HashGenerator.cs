@@ -16,8 +16,7 @@ namespace TelvoVan.Common.Core
                 BinaryStringEncoding.Utf8);
             HashAlgorithmProvider hashAlgorithmProvider = HashAlgorithmProvider.OpenAlgorithm("SHA1");
             IBuffer buffHash = hashAlgorithmProvider.HashData(buffer);
-            string digest = CryptographicBuffer.EncodeToHexString(buffHash);
-            return digest;
+            return CryptographicBuffer.EncodeToHexString(buffHash);
         }
     }
 }
