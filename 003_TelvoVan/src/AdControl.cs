@@ -939,7 +939,7 @@ namespace TelvoVan
             // current ad on screen.
             if (newAd.Status == "noAd")
             {
-                OnNoAd("No ad is currently available");
+                OnNoAd(TelvoVanClientImpl.NoAdMessage);
                 return;
             }
             UseNewAd(newAd);

@@ -344,7 +344,7 @@ namespace TelvoVan
                 // raises NoAd rather than AdLoadingError.
                 if (ad != null && ad.Status == "noAd")
                 {
-                    OnNoAd(new NoAdEventArgs("No ad is currently available"));
+                    OnNoAd(new NoAdEventArgs(TelvoVanClientImpl.NoAdMessage));
                     return null;
                 }
 
@@ -451,7 +451,7 @@ namespace TelvoVan
                 }
                 else if (_currentAd.Status == "noAd")
                 {
-                    OnNoAd(new NoAdEventArgs("No ad is currently available"));
+                    OnNoAd(new NoAdEventArgs(TelvoVanClientImpl.NoAdMessage));
                     return null;
                 }
                 else if (string.IsNullOrEmpty(_currentAd.ImageURL))
