@@ -119,7 +119,7 @@ namespace TelvoVan
 
         private void OnAdLoadingError(Exception exception)
         {
-            TelvoVanClient2.IsInterstitialShowing = false;
+            TelvoVanClientImpl.IsInterstitialShowing = false;
             AdLoadingError?.Invoke(this, new AdLoadingErrorEventArgs(exception));
         }
 
@@ -136,7 +136,7 @@ namespace TelvoVan
         public InterstitialAd(string adUnitId)
         {
             Initialize(adUnitId, false);
-            TelvoVanClient2.OnInitialized += TelvoVanClient_OnInitialized;
+            TelvoVanClientImpl.OnInitialized += TelvoVanClient_OnInitialized;
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace TelvoVan
         public InterstitialAd(string adUnitId, bool isTest)
         {
             Initialize(adUnitId, isTest);
-            TelvoVanClient2.OnInitialized += TelvoVanClient_OnInitialized;
+            TelvoVanClientImpl.OnInitialized += TelvoVanClient_OnInitialized;
         }
 
         private void Initialize(string adUnitId, bool isTest)
@@ -206,9 +206,9 @@ namespace TelvoVan
                 {
                     IsTest = IsTest,
                     AdUnitId = AdUnitId,
-                    AppKey = TelvoVanClient2.AppKey
+                    AppKey = TelvoVanClientImpl.AppKey
                 };
-                _networkManager.InstallationInfo = await TelvoVanClient2.LazyInstallationInfo;
+                _networkManager.InstallationInfo = await TelvoVanClientImpl.LazyInstallationInfo;
             }
         }
 
@@ -243,16 +243,15 @@ namespace TelvoVan
             }
 
             _loggingTimer.Stop();
-            LogImpression(TelvoVanClient2.AppKey);
+            LogImpression(TelvoVanClientImpl.AppKey);
         }
 
         private async void OnNetworkManagerAdLoaded(object sender, InterstitialAdLoadedEventArgs e)
         {
             if (e.NewAd == null)
             {
-                Exception exception = new Exception("Failed to load an ad");
-                OnAdLoadingError(exception);
-                TelvoVanClient2.IsInterstitialShowing = false;
+                OnAdLoadingError(new Exception("Failed to load an ad"));
+                TelvoVanClientImpl.IsInterstitialShowing = false;
                 return;
             }
             else if (e.NewAd.SizedAdId < 0)
@@ -275,27 +274,24 @@ namespace TelvoVan
                 var array = await ImageLoader.LoadAdImageAsync(e.NewAd.ImageURL);
                 if (array == null)
                 {
-                    Exception exception = new Exception("Failed to load an ad");
-                    OnAdLoadingError(exception);
-                    TelvoVanClient2.IsInterstitialShowing = false;
+                    OnAdLoadingError(new Exception("Failed to load an ad"));
+                    TelvoVanClientImpl.IsInterstitialShowing = false;
                     return;
                 }
 
                 var cachedImage = await BitmapImageHelper.CreateBitmapImage(array);
                 if (cachedImage == null)
                 {
-                    Exception exception = new Exception("Failed to load an ad");
-                    OnAdLoadingError(exception);
-                    TelvoVanClient2.IsInterstitialShowing = false;
+                    OnAdLoadingError(new Exception("Failed to load an ad"));
+                    TelvoVanClientImpl.IsInterstitialShowing = false;
                     return;
                 }
                 InterstitialAdCacher.Cache(e.NewAd, cachedImage);
             }
             catch
             {
-                Exception exception = new Exception("Failed to load an ad");
-                OnAdLoadingError(exception);
-                TelvoVanClient2.IsInterstitialShowing = false;
+                OnAdLoadingError(new Exception("Failed to load an ad"));
+                TelvoVanClientImpl.IsInterstitialShowing = false;
             }
         }
 
@@ -318,7 +314,7 @@ namespace TelvoVan
         {
             // Before initialization starts, the request is remembered so the OnInitialized handler
             // can retry it with the same orientation, and the caller still gets an exception.
-            if (TelvoVanClient2.Status == InitializationState.NOT_INITIALIZED)
+            if (TelvoVanClientImpl.Status == InitializationState.NOT_INITIALIZED)
             {
                 IsLoadAdRequested = true;
                 DelayedAdOrientation = orientation;
@@ -327,7 +323,7 @@ namespace TelvoVan
 
             // While initialization is in progress, the request is remembered for a retry and then
             // continues; it may run again once OnInitialized fires.
-            if (TelvoVanClient2.Status == InitializationState.IN_PROGRESS)
+            if (TelvoVanClientImpl.Status == InitializationState.IN_PROGRESS)
             {
                 IsLoadAdRequested = true;
                 DelayedAdOrientation = orientation;
@@ -348,14 +344,13 @@ namespace TelvoVan
                 // raises NoAd rather than AdLoadingError.
                 if (ad != null && ad.Status == "noAd")
                 {
-                    OnNoAd(new NoAdEventArgs("No ad is currently available"));
+                    OnNoAd(new NoAdEventArgs(TelvoVanClientImpl.NoAdMessage));
                     return null;
                 }
 
                 if (ad == null || string.IsNullOrEmpty(ad.ImageURL))
                 {
-                    Exception exception = new Exception("Network error probably occured");
-                    OnAdLoadingError(exception);
+                    OnAdLoadingError(new Exception("Network error probably occured"));
                     return null;
                 }
 
@@ -408,14 +403,14 @@ namespace TelvoVan
 
         private async Task<InterstitialAdInfo> ShowAdTaskAsync(ApplicationViewOrientation orientation)
         {
-            if (TelvoVanClient2.Status == InitializationState.NOT_INITIALIZED)
+            if (TelvoVanClientImpl.Status == InitializationState.NOT_INITIALIZED)
             {
                 IsShowAdRequested = true;
                 DelayedAdOrientation = orientation;
                 throw new Exception(NotInitializedString);
             }
 
-            if (TelvoVanClient2.Status == InitializationState.IN_PROGRESS)
+            if (TelvoVanClientImpl.Status == InitializationState.IN_PROGRESS)
             {
                 IsShowAdRequested = true;
                 DelayedAdOrientation = orientation;
@@ -425,7 +420,7 @@ namespace TelvoVan
 
             // Only one interstitial is shown at a time across the app; a second show request while
             // one is open returns null without raising any event.
-            if (TelvoVanClient2.IsInterstitialShowing)
+            if (TelvoVanClientImpl.IsInterstitialShowing)
             {
                 return null;
             }
@@ -451,13 +446,12 @@ namespace TelvoVan
                 _currentAd = await _networkManager?.LoadNewAdAsync(orientation);
                 if (_currentAd == null)
                 {
-                    Exception exception = new Exception("Network error probably occured");
-                    OnAdLoadingError(exception);
+                    OnAdLoadingError(new Exception("Network error probably occured"));
                     return null;
                 }
                 else if (_currentAd.Status == "noAd")
                 {
-                    OnNoAd(new NoAdEventArgs("No ad is currently available"));
+                    OnNoAd(new NoAdEventArgs(TelvoVanClientImpl.NoAdMessage));
                     return null;
                 }
                 else if (string.IsNullOrEmpty(_currentAd.ImageURL))
@@ -486,7 +480,7 @@ namespace TelvoVan
 
         private void ShowPopup(bool bitmapAvailable)
         {
-            TelvoVanClient2.IsInterstitialShowing = true;
+            TelvoVanClientImpl.IsInterstitialShowing = true;
             // While this one-second timer runs, taps on the ad are ignored, so a tap that lands
             // just as the popup opens does not count as a click.
             _delayTimer.Start();
@@ -547,7 +541,7 @@ namespace TelvoVan
         {
             // Closing is marshalled to the dispatcher captured at construction, so Close is safe
             // to call from a background thread.
-            await _dispatcher.RunAsync(CoreDispatcherPriority.Normal, new DispatchedHandler(CloseUI));
+            await _dispatcher.RunAsync(CoreDispatcherPriority.Normal, CloseUI);
         }
 
         private void InterstitialAd_OrientationChanged(DisplayInformation sender, object args)
@@ -560,7 +554,7 @@ namespace TelvoVan
             try
             {
                 InterstitialPopup.IsOpen = false;
-                TelvoVanClient2.IsInterstitialShowing = false;
+                TelvoVanClientImpl.IsInterstitialShowing = false;
             }
             catch
             {

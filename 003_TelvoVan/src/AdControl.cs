@@ -827,7 +827,7 @@ namespace TelvoVan
                 {
                     if (parent is FrameworkElement)
                     {
-                        adSum *= ((parent as FrameworkElement)!).Opacity;
+                        adSum *= (parent as FrameworkElement).Opacity;
                     }
                     parent = VisualTreeHelper.GetParent(parent);
                 }
@@ -939,7 +939,7 @@ namespace TelvoVan
             // current ad on screen.
             if (newAd.Status == "noAd")
             {
-                OnNoAd("No ad is currently available");
+                OnNoAd(TelvoVanClientImpl.NoAdMessage);
                 return;
             }
             UseNewAd(newAd);
