@@ -249,10 +249,10 @@ namespace Valrerex.AdSdk
                 mBannerManager.NetworkOff();
             }
 
-            Application.Current.UnhandledException += ApplicationUnhadeledExceptions;
+            Application.Current.UnhandledException += ApplicationUnhandledExceptions;
         }
 
-        private void ApplicationUnhadeledExceptions(object sender, Windows.UI.Xaml.UnhandledExceptionEventArgs e)
+        private void ApplicationUnhandledExceptions(object sender, Windows.UI.Xaml.UnhandledExceptionEventArgs e)
         {
             if (e.Exception.Source == "SOMAW10")
             {
