@@ -320,7 +320,7 @@ namespace TelvoVan
             // settings.
             if (ResetConfig)
             {
-                await setting.SetOrientationLanscape(true);
+                await setting.SetOrientationLandscape(true);
                 await setting.SetOrientationPortrait(true);
                 await setting.SetRequestMobileAdCreative(true);
             }

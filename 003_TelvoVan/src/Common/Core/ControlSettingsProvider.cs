@@ -37,7 +37,7 @@ namespace TelvoVan.Common.Core
         public Task SetCollapseOnError(bool value) { CollapseOnError = value; return Task.CompletedTask; }
         public Task SetEnableAnimation(bool value) { EnableAnimation = value; return Task.CompletedTask; }
         public Task SetRefreshInterval(int value) { RefreshInterval = value; return Task.CompletedTask; }
-        public Task SetOrientationLanscape(bool value) { OrientationLandscape = value; return Task.CompletedTask; }
+        public Task SetOrientationLandscape(bool value) { OrientationLandscape = value; return Task.CompletedTask; }
         public Task SetOrientationPortrait(bool value) { OrientationPortrait = value; return Task.CompletedTask; }
         public Task SetRequestMobileAdCreative(bool value) { RequestMobileAdCreative = value; return Task.CompletedTask; }
 

@@ -72,9 +72,9 @@ namespace TelvoVan.Common.Core
                 parameters.Add(new KeyValuePair<string, string>("DevPlatform", InstallationInfo.DevPlatform));
                 parameters.Add(new KeyValuePair<string, string>("r", InstallationInfo.Region));
                 parameters.Add(new KeyValuePair<string, string>("ConnectionType", InstallationInfo.ConnectionType));
-                // If ProcessorArchicture throws here, the optional device fields below are skipped
+                // If ProcessorArchitecture throws here, the optional device fields below are skipped
                 // as well.
-                parameters.Add(new KeyValuePair<string, string>("ProcessorArchitecture", InstallationInfo.ProcessorArchicture.ToString()));
+                parameters.Add(new KeyValuePair<string, string>("ProcessorArchitecture", InstallationInfo.ProcessorArchitecture.ToString()));
                 parameters.Add(new KeyValuePair<string, string>("PreferredLanguage", InstallationInfo.PreferredLanguage));
                 parameters.Add(new KeyValuePair<string, string>("dfn", InstallationInfo.DeviceFamilyName ));
                 // TickCount changes between calls, so identical requests still differ and cached

@@ -58,12 +58,12 @@ namespace TelvoVan.Common.Core
                         {
                             _SYSTEM_INFO info = new _SYSTEM_INFO();
                             GetNativeSystemInfo(ref info);
-                            installationInfo.ProcessorArchicture = info.wProcessorArchitecture;
+                            installationInfo.ProcessorArchitecture = info.wProcessorArchitecture;
                         }
                         catch
                         {
                             // 0xFFFF marks an unknown architecture when the native call fails.
-                            installationInfo.ProcessorArchicture = 0xFFFF;
+                            installationInfo.ProcessorArchitecture = 0xFFFF;
                         }
                     }
                     #endregion

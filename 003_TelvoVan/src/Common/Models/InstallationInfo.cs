@@ -28,7 +28,7 @@ namespace TelvoVan.Common.Models
         /// Holds a numeric processor architecture code, unlike the other fields, which are all
         /// strings.
         /// </summary>
-        public UInt16 ProcessorArchicture { get; set; }
+        public UInt16 ProcessorArchitecture { get; set; }
         public String CampaignId { get; set; }
     }
 }
